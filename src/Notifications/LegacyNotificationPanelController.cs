@@ -1,0 +1,66 @@
+using MonoMac.AppKit;
+using System;
+using System.Drawing;
+
+using MonoMac.Foundation;
+
+namespace Notifications
+{
+	/// <summary>
+	/// Older multi-button layout that orders the panel front during placement, instead of leaving
+	/// that to Show.
+	/// </summary>
+	internal sealed class LegacyNotificationPanelController: NotificationPanelController 
+	{
+		public LegacyNotificationPanelController () : base(){}
+
+
+        public override void WindowDidLoad ()
+        {
+            base.WindowDidLoad();
+
+            NotificationPanel npanel= this.PanelWindow;
+            npanel.AcceptsMouseMovedEvents = true;
+            npanel.Level = MonoMac.AppKit.NSWindowLevel.PopUpMenu;
+            npanel.IsOpaque = false;
+            npanel.BackgroundColor = MonoMac.AppKit.NSColor.Clear;
+            npanel.ApplyRoundedLayer();
+            // Base WindowDidLoad already subscribes its own handler, so one close triggers Hide
+            // twice; the second call only logs a warning.
+            npanel.WillClose += new EventHandler(window_WillClose);
+        }
+
+
+        protected override void PlaceWindow(TrayAgent.DisplayPosition position)
+        {
+            RectangleF screenRect = NSScreen.Screens[0].Frame;
+            NotificationPanel panelView = PanelWindow;
+            RectangleF panelFrame = panelView.Frame;
+            float dumpBarWidth = 30f;
+            RectangleF dumyFrame = new RectangleF(screenRect.Width - dumpBarWidth,
+                screenRect.Height - dumpBarWidth,
+                dumpBarWidth, dumpBarWidth);
+
+            // Top right with a margin of half the bar width, for example 1440 wide with a 300 wide
+            // panel gives X 1125.
+            panelFrame.X = (float) Math.Round(screenRect.Width - panelFrame.Width - dumpBarWidth/2f);
+            panelFrame.Y = (float) Math.Round(screenRect.Height - panelFrame.Height -
+                                              dumpBarWidth);
+
+            //Hide & reset panel from last usage
+            panelView.AlphaValue = 0f;
+
+            panelView.SetFrame(panelFrame, true);
+            // The second SetFrame overrides the first, leaving a 30 by 30 frame in the top right
+            // corner.
+            panelView.SetFrame(dumyFrame, true);
+            panelView.MakeKeyAndOrderFront (this);
+        }
+
+
+        private void window_WillClose(object sender, EventArgs e)
+        {
+            Hide();
+        }
+	}
+}

@@ -1,0 +1,64 @@
+using System;
+using MonoMac.Foundation;
+using MonoMac.AppKit;
+using Util;
+using Util.IO;
+using Util.ResourceManagement;
+using Util.MonoMac.AppKit;
+
+namespace Notifications
+{
+	/// <summary>
+	/// Subclasses expose the panel's buttons, labels and icon through these abstract properties.
+	/// </summary>
+	internal abstract class NotificationPanelBase : Util.MonoMac.AppKit.CNView
+	{
+		public abstract NSButton PrimaryButton { get; }
+
+		public abstract NSButton CloseButton { get; }
+
+		public abstract NSButton SecondaryButton { get; }
+
+		public abstract NSTextField DetailLabel { get; }
+
+		public abstract NSTextField TitleLabel { get; }
+
+		public abstract NSImageView Icon { get; }
+
+		/// <summary>Initializes and returns a newly allocated object.</summary>
+		/// <param name="handle">A pointer to the native Cocoa object.</param>
+		/// <remarks>This is the designated 'new' constructor.</remarks>
+		protected NotificationPanelBase(System.IntPtr handle) : base(handle)
+		{
+			Log.Trace ("A.CNView.CNView(handle)");
+		}
+
+		/// <summary>Initialize a new instance of an object from it's serialized form.</summary>
+		/// <param name="coder">The decoder being used.</param>
+		[Export ("initWithCoder:")]
+		protected NotificationPanelBase(NSCoder coder) : base(coder)
+		{
+			Log.Trace ("A.CNView.CNView(coder)");
+		}
+
+		/// <summary>Get the current instance of this application's delegate.</summary>
+		public static AppDelegate App
+		{
+			get
+			{
+				// The cast throws if the shared application's delegate is not an AppDelegate.
+				return ((AppDelegate)NSApplication.SharedApplication.Delegate);
+			}
+		}
+
+		/// <summary>Event: Called when the view is about to be drawn.</summary>
+		public override void ViewWillDraw()
+		{
+			// The arpeggio plays only on platforms newer than 10.6, and on every ViewWillDraw
+			// call, so each redraw of the panel can replay it.
+			if (PlatformInfo.Platform > Platform.MacOSX_10_6)
+				App.Sounds.PlaySound(TrayAgent.Sounds.Arpeggio.AsString());
+			base.ViewWillDraw();
+		}
+	}
+}

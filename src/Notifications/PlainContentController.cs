@@ -1,0 +1,121 @@
+using System;
+using MonoMac.Foundation;
+using MonoMac.AppKit;
+using Util;
+
+namespace Notifications
+{
+	[Register ("CocoaNotifViewController")]
+	internal sealed class PlainContentController : NotificationContentController
+	{
+		Notification m_Notification;
+		NSButton m_PrimaryButton;
+		NSButton m_SecondaryButton;
+		NSTextField m_TitleLabel;
+		NSTextField m_DetailLabel;
+
+		public PlainContentController(Notification notification)
+			: base(StringPool.ReadPooledString(16444), notification.WaitBeforeClose)
+		{
+			Check.ArgumentNotNull (notification, StringPool.ReadPooledString(6118));
+			m_Notification = notification;
+		}
+
+		public NotificationView TypedView
+		{
+			get {return (NotificationView)View;}
+		}
+
+		public override void ViewDidLoad()
+		{
+			var view = TypedView;
+
+			m_PrimaryButton = view.PrimaryButton;
+			if (m_PrimaryButton != null)
+				m_PrimaryButton.Activated += PrimaryButton_Activated;
+
+			m_SecondaryButton = view.SecondaryButton;
+			if (m_SecondaryButton != null)
+				m_SecondaryButton.Activated += SecondaryButton_Activated;
+
+			m_TitleLabel = view.TitleLabel;
+			m_DetailLabel = view.DetailLabel;
+
+			// Configure runs before base.ViewDidLoad, which adds a second tracking area and timer;
+			// the buttons must be fetched first because ApplyContent reads the primary button's
+			// font.
+			Configure (m_Notification);
+			base.ViewDidLoad();
+		}
+
+		protected override void BindModel(Notification notification)
+		{
+			Check.ArgumentNotNull (notification, StringPool.ReadPooledString(6118));
+			m_Notification = notification;
+			ApplyContent (notification);
+			ConfigureView (notification);
+		}
+
+		void ConfigureView(Notification notification)
+		{
+			TypedView.Configure (notification);
+		}
+
+		void ApplyContent(Notification notification)
+		{
+			// Throws if the view has no primary button, even though ViewDidLoad tolerates a null
+			// one.
+			var boldFont = NSFont.BoldSystemFontOfSize (m_PrimaryButton.Font.PointSize);
+			var boldAttributes = new NSStringAttributes { Font = boldFont };
+			var launchTitle = new NSAttributedString (notification.LaunchOutText.Value, boldAttributes);
+
+			var grayAttributes = new NSStringAttributes { ForegroundColor = NSColor.Gray };
+			var closeTitle = new NSAttributedString (notification.CloseOutText.Value, grayAttributes);
+
+			ApplyButtonTitle (m_PrimaryButton, notification.ShowsInPanel, launchTitle, notification.LaunchOverText);
+			ApplyButtonTitle (m_SecondaryButton, true, closeTitle, notification.CloseOverText);
+
+			// The detail label receives the title text and the title label the message text.
+			SetAttributedText (m_DetailLabel, notification.CreateTitle ());
+			SetAttributedText (m_TitleLabel, notification.CreateMessage ());
+		}
+
+		static void SetAttributedText(NSTextField field, NSMutableAttributedString text)
+		{
+			var style = CreateParagraphStyle (text);
+			text.AddAttribute (NSAttributedString.ParagraphStyleAttributeName, style, new NSRange (0, text.Length));
+			field.AttributedStringValue = text;
+		}
+
+		static NSMutableParagraphStyle CreateParagraphStyle(NSMutableAttributedString text)
+		{
+			var style = new NSMutableParagraphStyle ();
+			NSRange range;
+			// Only the paragraph style at index 0 is copied, and it is then applied across the
+			// full range.
+			var existing = text.GetAttribute (NSAttributedString.ParagraphStyleAttributeName, 0, out range) as NSParagraphStyle;
+			if (existing != null)
+				style.SetParagraphStyle (existing);
+
+			// Minimum and maximum line height are both pinned to the whole text's measured height,
+			// so a single-line text keeps that exact height.
+			float height = text.Size.Height;
+			style.MaximumLineHeight = height;
+			style.MinimumLineHeight = height;
+			return style;
+		}
+
+		void PrimaryButton_Activated(object sender, EventArgs e)
+		{
+			OnShown ();
+		}
+
+		/// <summary>
+		/// The secondary button raises PrimaryActivated, while the primary button raises Shown.
+		/// </summary>
+		void SecondaryButton_Activated(object sender, EventArgs e)
+		{
+			OnPrimaryActivated ();
+		}
+	}
+}
