@@ -123,7 +123,7 @@ namespace Notifications
         private void
         OnApplicationFoldersCreated(object sender, FSWatcherEventArgs eventArgs)
         {
-            UpdateApplications(fullRefresh: false);
+            UpdateApplications(fullRefresh: true);
             ResetSizeTimer();
         }
     

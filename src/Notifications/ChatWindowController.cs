@@ -54,7 +54,7 @@ namespace Notifications
 			messageRouter.MessageReceived += new EventHandler<MessageEventArgs>(OnRouterMessageReceived);
 			messageRouter.RegisterCommandHandler(new TeamViewerCommandHandler(App.TeamViewerClient));
 			messageRouter.RegisterCommandHandler(new ChatMenuHandler(this));
-			chatState = WindowState.Create(this);
+			chatState = WindowState.CreateEmptyState(this);
 			TeamViewer teamViewer = App.TeamViewerClient;
 			teamViewer.StateChanged += new EventHandler<TeamViewerStateChangedEventArgs>(OnTeamViewerStateChanged);
 			teamViewer.CommandProcessing += new EventHandler<TeamViewerCommandEventArgs>(OnTeamViewerCommandProcessing);
@@ -420,7 +420,7 @@ namespace Notifications
 				}
 				app.StatisticsController.Append(EventKey.Handler, StringPool.ReadPooledString(39721), EventParameter.SubType, message.SubType);
 			}
-			else if (message.Type == MessageType.Text)
+			else if (message.Type == MessageType.Message)
 			{
 				if (verboseLogging)
 				{
@@ -469,12 +469,12 @@ namespace Notifications
 			messageRouter.Dispatch(message);
 			// Screenshots are only taken for text messages and only while ScreenshotLimit is
 			// positive; with the default of zero none are taken.
-			if (ScreenshotLimit > 0 && message.Type == MessageType.Text)
+			if (ScreenshotLimit > 0 && message.Type == MessageType.Message)
 			{
 				string screenshotName = null;
 				// Only user and support senders map to a screenshot name; other sender types take
 				// no screenshot.
-				if (message.SenderType == MessageSenderType.User)
+				if (message.SenderType == MessageSenderType.Client)
 				{
 					screenshotName = StringPool.ReadPooledString(40454);
 				}
@@ -550,7 +550,7 @@ namespace Notifications
 			}
 		}
 		
-		private void StartScreenshotUpload(string tag, string comment, CGImage image, bool isManual, bool sendUp, RectangleF bounds)
+		internal void StartScreenshotUpload(string tag, string comment, CGImage image, bool isManual, bool sendUp, RectangleF bounds)
 		{
 			ScreenshotSaveTask saveTask = new ScreenshotSaveTask();
 			saveTask.tag = tag;

@@ -208,6 +208,14 @@ namespace Notifications
         {
         }
 
+        /// <summary>
+        /// Called when the configuration that made this trigger is replaced: it stops listening to
+        /// events.
+        /// </summary>
+        public virtual void Detach()
+        {
+        }
+
         public virtual string GetPlaceholderText(string placeholder)
         {
             if (placeholder == "ccxApp?Guid_ApplicationEvent")

@@ -1,15 +1,31 @@
 namespace Notifications {
+    using System.Collections.Generic;
+    using System.Linq;
     using Util;
     using TrayAgent.JsApi;
 
     public class MessageRepository {
+        private readonly List<MessageInfo> messages = new List<MessageInfo>();
+
+        /// <summary>
+        /// The page's loadHistory: at most receiverType (the chunk size) of the saved messages that
+        /// follow the one whose Id is receiverId (the page's fromMessageId), in the order they were
+        /// saved; an Id that was not saved starts from the first message.
+        /// </summary>
         public MessageInfo[] GetMessages(int receiverType, long receiverId) {
-            // Always an empty array, whatever the receiver arguments.
-            return EmptyArray<MessageInfo>.Value;
+            lock (this.messages) {
+                var start = this.messages.FindLastIndex(m => m.Id == receiverId) + 1;
+                return this.messages.Skip(start).Take(receiverType).ToArray();
+            }
         }
 
         /// <summary>
-        /// Saved messages are discarded.
+        /// Keeps the message for loadHistory.
         /// </summary>
-        public void SaveMessage(MessageInfo message) {}
+        public void SaveMessage(MessageInfo message) {
+            var checkedMessage = Check.ArgumentNotNull(message, nameof(message));
+            lock (this.messages) {
+                this.messages.Add(message);
+            }
+        }
 }}

@@ -144,7 +144,7 @@ namespace Notifications
 		{
 			// Cast to int first because the page works with the numeric enum value; for example, a
 			// state whose value is 2 arrives as 2.
-			chatStateChangedEvent.Raise( (NSNumber)(int)state );
+			chatStateChangedEvent?.Raise( (NSNumber)(int)state );
 		}
 
 		[Connect( "onMessageReceived" ), JsEvent( "onMessageReceived" )]
@@ -155,7 +155,7 @@ namespace Notifications
 
 		void RaiseMessageReceived( MessageInfo info )
 		{
-			messageReceivedEvent.Raise( info );
+			messageReceivedEvent?.Raise( info );
 		}
 
 		[Connect( "onUnreadMessageCountChanged" ), JsEvent( "onUnreadMessageCountChanged" )]
@@ -166,7 +166,7 @@ namespace Notifications
 
 		void RaiseUnreadMessageCountChanged()
 		{
-			unreadMessageCountChangedEvent.Raise();
+			unreadMessageCountChangedEvent?.Raise();
 		}
 
 		[JsMethod( "logInfo:" )]

@@ -254,6 +254,8 @@ namespace Notifications
         /// <summary>
         /// Crash simulation sets exit code 2 and returns before any application object is created.
         /// </summary>
+        static void Main(string[] args) => Run(args);
+
         private static void Run(string[] args)
         {
             ProxyManager._appNameForCrash = StringPool.ReadPooledString(1050);
@@ -539,7 +541,7 @@ namespace Notifications
 
             chatActiveState = isActive;
             Log.Info(StringPool.ReadPooledString(1955), isActive);
-            ChatWindowController.QaScreenshots = args.qaScreenshots;
+            ChatWindowController.ScreenshotLimit = args.qaScreenshots;
             ProductInfo.SetRegistryValue(StringPool.ReadPooledString(2002), isActive.ToString(), RegistryValueKind.String, true);
             StateChangedEventArgs2 changedArgs = new StateChangedEventArgs2(isActive);
             EventArgsExtensionMethods.Raise(changedArgs, this, ref chatActiveChanged);

@@ -67,7 +67,7 @@ namespace Notifications
         private readonly string PreferredFileName = AppConfig.ConfigFileName;
 
         [ExternalField("NotificationFilesPath")]
-        private static string NotificationFilesPath = Environment.GetFolderPath(Environment.SpecialFolder.Desktop) + "/Talrefen/DevOps/Trayagent/notifs/";
+        internal static string NotificationFilesPath = Environment.GetFolderPath(Environment.SpecialFolder.Desktop) + "/Talrefen/DevOps/Trayagent/notifs/";
 
         [ExternalField("EnableNotificationsStressTest")]
         private static bool EnableNotificationsStressTest = false;

@@ -76,7 +76,7 @@ namespace Notifications {
 
 		#region Display properties
 
-		public virtual NSImage Icon { get { return Icons.AppTaldanoImage.AsNSImage(); } }
+		public virtual NSImage Icon { get { return Icons.AppMacshinyImage.AsNSImage(); } }
 
 		/// <summary>
 		/// A negative backing value means "unset" and falls back to the configured default. Setting

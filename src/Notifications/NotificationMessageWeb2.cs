@@ -62,7 +62,7 @@ namespace Notifications
                 string url)
             : base(
                 widget, 
-                NotificationKind.WebContent, 
+                NotificationKind.Agent, 
                 caption, 
                 string.Empty,
                 string.Empty)

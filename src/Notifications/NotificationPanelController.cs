@@ -47,7 +47,7 @@ namespace Notifications
         {
             switch (panelType)
             {
-            case NotificationPanelType.MultiButton:
+            case NotificationPanelType.Default:
                 return new NotificationPanelController();
             case NotificationPanelType.MultiButtonOld:
                 return new LegacyNotificationPanelController();
@@ -318,6 +318,25 @@ namespace Notifications
             }
         }
 
+
+
+        /// <summary>
+        /// A web pop-up whose page failed to load shows the failure text instead; if that fails
+        /// too, the pop-up is closed.
+        /// </summary>
+        public void ShowFailurePage(string message)
+        {
+            if (!IsVisible)
+            {
+                return;
+            }
+
+            var webContent = currentItemView as WebNotifViewController;
+            if (webContent == null || !webContent.ShowFailurePage(message))
+            {
+                Hide();
+            }
+        }
 
 
         /// <summary>

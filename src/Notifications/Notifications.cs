@@ -150,7 +150,7 @@ namespace Notifications
         /// Defaults the ignored bundle id to the main application's.
         /// </summary>
         public ActiveAppCondition (MonitorBase monitor, string description, IEnumerable<Condition> subConditions) :
-            this (MainApplication.Instances.Default2, monitor, description, subConditions)
+            this (MainApplication.Current.ProductBundleId, monitor, description, subConditions)
         {
         }
 
@@ -162,8 +162,13 @@ namespace Notifications
             _bundleId = bundleId;
             _monitor = monitor;
 
-            // The monitor holds this handler for its lifetime; nothing here unsubscribes.
+            // The monitor holds this handler until Detach.
             _monitor.PathsChanged += OnPathsChanged;
+        }
+
+        public override void Detach ()
+        {
+            _monitor.PathsChanged -= OnPathsChanged;
         }
 
         #endregion
@@ -293,7 +298,7 @@ namespace Notifications
         #region Constructors
 
         public AppCountCondition (MonitorBase monitor, string description, IEnumerable<Condition> subConditions) : 
-            this (MainApplication.Instances.Default2, monitor, description, subConditions)
+            this (MainApplication.Current.ProductBundleId, monitor, description, subConditions)
         {
         }
 
@@ -306,6 +311,11 @@ namespace Notifications
             _monitor = monitor;
 
             _monitor.PathsChanged += OnPathsChanged;
+        }
+
+        public override void Detach ()
+        {
+            _monitor.PathsChanged -= OnPathsChanged;
         }
 
         #endregion

@@ -15,8 +15,7 @@ namespace Notifications {
 		private const int SlowIsActiveThresholdMs = 100;
 
 		/// <summary>
-		/// Subscribed in the constructor and never unsubscribed here, so the receiver keeps this
-		/// trigger alive for as long as the receiver lives.
+		/// Subscribed in the constructor and unsubscribed by Detach.
 		/// </summary>
 		private readonly AppEventReceiver _eventListener;
 
@@ -71,6 +70,10 @@ namespace Notifications {
 			// Events can arrive before any poll of IsActive, so the handler is attached
 			// immediately and starts the idle timer on first use.
 			_eventListener.AppEventReceived += OnAppEventReceived;
+		}
+
+		public override void Detach() {
+			_eventListener.AppEventReceived -= OnAppEventReceived;
 		}
 
 		//--------------------

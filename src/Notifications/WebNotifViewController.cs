@@ -35,6 +35,29 @@ namespace Notifications
 		static WebViewGetRectangle getRectangleHandler;
 		static WebViewGetContextMenuItems getContextMenuItemsHandler;
 
+		public WebNotifViewController(Notification notification,Action showCallback,NotificationPanelController panel)
+			:base("WebNotifView",notification.WaitBeforeClose)
+		{
+			Check.ArgumentNotNull(showCallback,"showCallback");
+			model=notification;
+			urlOpener=Check.ArgumentNotNull(panel,"panel");
+			elementListeners=new List<System.Tuple<DomEventListener,DomNode>>();
+			trackedNodes=new Dictionary<DomNode,bool>();
+			changeUrls=new Dictionary<DomNode,string>();
+			settings=new JsNotificationBridge(this);
+			// The page is bound and the panel shown only once its document has loaded.
+			frameLoadHandler=new WebFrameLoadHandler(doc=>{ AttachListeners(doc); BindBrowseUrl(doc); BindTitle(); showCallback(); },this);
+			// The handlers are kept in static fields so the delegates stay alive while WebKit holds them.
+			if(getRectangleHandler==null)
+				getRectangleHandler=GetEmptyRectangle;
+			if(getContextMenuItemsHandler==null)
+				getContextMenuItemsHandler=GetNoContextMenuItems;
+			webView=new WebView();
+			webView.UIGetFrame=getRectangleHandler;
+			webView.UIGetContextMenuItems=getContextMenuItemsHandler;
+			webView.FrameLoadDelegate=frameLoadHandler;
+		}
+
 		void OnCheck(object sender,EventArgs e)
 		{
 			Util.IO.Log.Error("check");
@@ -87,6 +110,7 @@ namespace Notifications
 			webView.Frame=HostView.Frame;
 			// Unlocks the frame load handler for the new page. DetachListeners locks it again.
 			frameLoadHandler.IsLocked=false;
+			failurePageShown=false;
 			// Drops every cached response in the shared cache, so the page is fetched again rather
 			// than served from an earlier load.
 			ClearUrlCache();
@@ -392,6 +416,8 @@ namespace Notifications
 			}
 			elementListeners.Clear();
 			changeUrls.Clear();
+			trackedNodes.Clear();
+			attachedListenerCount=0;
 			frameLoadHandler.IsLocked=true;
 			document=null;
 		}
@@ -436,6 +462,21 @@ namespace Notifications
 		}
 
 		internal JsNotificationBridge Settings { get { return settings; } }
+
+		bool failurePageShown;
+
+		/// <summary>
+		/// Loads the failure text in place of the page. Returns false when the failure page itself
+		/// failed, so the caller does not loop.
+		/// </summary>
+		internal bool ShowFailurePage(string html)
+		{
+			if(failurePageShown)
+				return false;
+			failurePageShown=true;
+			webView.MainFrame.LoadHtmlString(html,null);
+			return true;
+		}
 
 		/// <summary>
 		/// Records a statistics event for the URL opened under this notification's name.

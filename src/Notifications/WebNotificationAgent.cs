@@ -500,7 +500,7 @@ namespace Notifications
             try
             {
                 var fm = NSFileManager.DefaultManager;
-                var attrs = fm.GetFileSystemAttributes(StringTable.Empty);
+                var attrs = fm.GetFileSystemAttributes("/");
                 totalFreeSpace = attrs.FreeSize;
                 totalSize = attrs.Size;
                 mountedVolumeNSUrls = fm.GetMountedVolumes(null, NSVolumeEnumerationOptions.SkipHiddenVolumes);
@@ -593,8 +593,8 @@ namespace Notifications
                 // throws and the values stay empty.
                 var wmiMountedVolume = SystemInfoProvider as MountWatchCheck;
                 mountedVolumeName = wmiMountedVolume.ActiveName;
-                mountedVolumeFileSystem = wmiMountedVolume.ActivePath;
-                mountedVolumePath = wmiMountedVolume.ActiveType;
+                mountedVolumeFileSystem = wmiMountedVolume.ActiveType;
+                mountedVolumePath = wmiMountedVolume.ActivePath;
             }
             catch (Exception e)
             {

@@ -31,9 +31,13 @@ namespace Notifications
 			Util.IO.Log.Info(StringPool.ReadPooledString(45080));
 			
 			var _app = MainApplication.Current;
-			// The handler subscribes once per instance and is never removed here, so the
-			// application keeps the queue alive.
+			// The handler subscribes once per instance and is removed by Detach.
 			_app.WebNotification += OnWebNotification;
+		}
+
+		internal override void Detach()
+		{
+			MainApplication.Current.WebNotification -= OnWebNotification;
 		}
 
 		/// <summary>

@@ -3,10 +3,7 @@ using System.Xml.XPath;
 
 using Util;
 
-using TrayAgent.Xml.AppEvents;
 
-using Condition = TrayAgent.Xml.AppEvents.Action.Condition;
-using Argument = TrayAgent.Xml.AppEvents.Action.Argument;
 
 
 namespace BellaRio.AppEvents

@@ -72,9 +72,9 @@ namespace TrayAgent.Notifications.Triggers {
 		/// read zero.
 		/// </summary>
 		public override string GetPlaceholderText(string placeholder) {
-			if (placeholder == NotificationsManager.Placeholders.JobSize)
+			if (placeholder == NotificationManager.Placeholders.JobSize)
 				return MeasurementUnitConverter.ConvertSizeToString(_issueSize);
-			if (placeholder == NotificationsManager.Placeholders.JobCount)
+			if (placeholder == NotificationManager.Placeholders.JobCount)
 				return _issueCount.ToString(); // can'r access LocalizedResources from this class  - cross dependencies
 			return base.GetPlaceholderText(placeholder);
 		}

@@ -1,0 +1,99 @@
+// Stand-in for MonoMac (WebKit): DOM events and listeners. Events are made by the console (a click on an
+// element) and dispatched through DomNode.DispatchEvent.
+using System;
+using System.Collections.Generic;
+using MonoMac.Foundation;
+
+namespace MonoMac.WebKit
+{
+    public class DomEvent : DomObject
+    {
+        public const ushort CapturingPhase = 1;
+        public const ushort AtTarget = 2;
+        public const ushort BubblingPhase = 3;
+
+        public DomEvent(string type, bool bubbles, bool cancelable)
+        {
+            Type = type;
+            Bubbles = bubbles;
+            Cancelable = cancelable;
+            Errors = new List<Exception>();
+        }
+
+        public string Type { get; private set; }
+
+        public DomNode Target { get; internal set; }
+
+        public DomNode CurrentTarget { get; internal set; }
+
+        public ushort EventPhase { get; internal set; }
+
+        public bool Bubbles { get; private set; }
+
+        public bool Cancelable { get; private set; }
+
+        public bool DefaultPrevented { get; private set; }
+
+        internal bool PropagationStopped { get; private set; }
+
+        internal int ListenersRun { get; set; }
+
+        internal List<Exception> Errors { get; private set; }
+
+        public void PreventDefault()
+        {
+            if (Cancelable)
+                DefaultPrevented = true;
+        }
+
+        public void StopPropagation()
+        {
+            PropagationStopped = true;
+        }
+    }
+
+    public class DomUIEvent : DomEvent
+    {
+        public DomUIEvent(string type, bool bubbles, bool cancelable, int detail) : base(type, bubbles, cancelable)
+        {
+            Detail = detail;
+        }
+
+        public int Detail { get; private set; }
+    }
+
+    public class DomMouseEvent : DomUIEvent
+    {
+        public DomMouseEvent(string type, bool bubbles, bool cancelable, int detail, DomNode relatedTarget) : base(type, bubbles, cancelable, detail)
+        {
+            RelatedTarget = relatedTarget;
+        }
+
+        public DomNode RelatedTarget { get; private set; }
+
+        /// <summary>The element the pointer goes to: the related target for "mouseout", otherwise the target.</summary>
+        public DomNode ToElement { get { return Type == "mouseout" ? RelatedTarget : Target; } }
+
+    }
+
+    public abstract class DomEventListener : NSObject
+    {
+        public abstract void HandleEvent(DomEvent evt);
+    }
+
+    sealed class ActionEventListener : DomEventListener
+    {
+        readonly Action<DomEvent> callback;
+
+        public ActionEventListener(Action<DomEvent> callback)
+        {
+            this.callback = callback;
+        }
+
+        public override void HandleEvent(DomEvent evt)
+        {
+            if (callback != null)
+                callback(evt);
+        }
+    }
+}
