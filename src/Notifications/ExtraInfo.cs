@@ -1,6 +1,7 @@
 namespace Notifications {
 	using System;
 	using System.Collections.Generic;
+	using System.Runtime.CompilerServices;
 	using System.Text.RegularExpressions;
 
 	using Util;
@@ -39,11 +40,17 @@ namespace Notifications {
 
 		private readonly HashSet<Notification> _timedOut = new HashSet<Notification>();
 
+		/// <summary>
+		/// Notices whose command has run; a notice's command runs once, however often the panel
+		/// reports its launch.
+		/// </summary>
+		private readonly ConditionalWeakTable<Notification, object> _launched = new ConditionalWeakTable<Notification, object>();
+
 		private DateTime _elapsedMarkUtc = DateTime.UtcNow;
 
 		/// <summary>
-		/// Set when the resource a data block describes (volume, network) is not there; the web
-		/// data then reports it as unavailable.
+		/// When set, the web data reports the volume or network as unavailable. The triggers that
+		/// supply those blocks fire only while theirs is there, so nothing here sets it.
 		/// </summary>
 		public bool isUnavailable;
 
@@ -147,10 +154,13 @@ namespace Notifications {
 		}
 
 		/// <summary>
-		/// True when the trigger (if any) is active, every condition of the notification holds and
-		/// no expiry condition does.
+		/// True when the channel has something to show, the trigger (if any) is active, every
+		/// condition of the notification holds and no expiry condition does.
 		/// </summary>
 		internal bool IsReadyToShow() {
+			if (!CanProcess())
+				return false;
+
 			if (this._condition != null && !this._condition.IsActive())
 				return false;
 
@@ -164,7 +174,7 @@ namespace Notifications {
 					return false;
 			}
 
-			return CanProcess();
+			return true;
 		}
 
 		/// <summary>
@@ -286,7 +296,7 @@ namespace Notifications {
 			EventKey eventKey;
 			string screenshotKey;
 			if (started) {
-				eventKey = EventKey.Notification_Controller_Complete;
+				eventKey = EventKey.NotifierAction;
 				screenshotKey = "ClosednotifyCallX";
 			} else if (timedOut) {
 				eventKey = EventKey.Notification_Display_Timeout;
@@ -333,8 +343,7 @@ namespace Notifications {
 				ProductNotification web = notification as ProductNotification;
 				if (web != null) {
 					web.BrowseUrl = actionString;
-					OnCommand(web);
-					OnCompleted(web);
+					RunCommand(web);
 					return;
 				}
 				this.actionHandler.HandleAction(NotificationAction.OpenUrl, actionString, this.Name, null, null, notification.CreatedSeconds);
@@ -405,10 +414,6 @@ namespace Notifications {
 		/// The user launched the notice: its command runs and it counts as completed.
 		/// </summary>
 		public void AddStartNotification(Notification notification) {
-			lock (this._started) {
-				if (!this._started.Add(notification))
-					return;
-			}
 			RunCommand(notification);
 		}
 
@@ -422,22 +427,19 @@ namespace Notifications {
 		/// The web notice's launch: the command the page chose runs.
 		/// </summary>
 		public void LaunchProduct(ProductNotification notification) {
-			lock (this._started) {
-				this._started.Add(notification);
-			}
 			RunCommand(notification);
 		}
 
 		/// <summary>
-		/// A web notice has closed: if the channel holds more (a queue), the scheduler is asked to
-		/// show the next one.
+		/// A web notice is closing: if the channel holds more (a queue), the scheduler is asked to
+		/// show the next one once the panel is down.
 		/// </summary>
 		public void ShowWindow(ProductNotification notification) {
 			if (!CanProcess())
 				return;
 			NotificationManager manager = NotificationManager.Current;
 			if (manager != null)
-				manager.FlushScheduler();
+				CyanApplication.SharedApplication.MainThreadContext.Post(manager.FlushScheduler);
 		}
 
 		public void CaptureScreen(ProductNotification notification) {
@@ -446,6 +448,13 @@ namespace Notifications {
 		}
 
 		private void RunCommand(Notification notification) {
+			lock (this._started) {
+				object seen;
+				if (this._launched.TryGetValue(notification, out seen))
+					return;
+				this._launched.Add(notification, null);
+				this._started.Add(notification);
+			}
 			try {
 				OnCommand(notification);
 			} catch (Exception ex) {

@@ -81,8 +81,8 @@ namespace Notifications
 
 
 		protected override void OnShown() {
+			// The panel launches the product when Shown is raised.
 			base.OnShown();
-			_multiButtonNotifier.LaunchProduct();
 		}
 
 		protected override void OnDismissed() {

@@ -49,8 +49,8 @@ namespace Notifications
 			Check.ArgumentNotNull(notification, StringPool.ReadPooledString(6118));
 
 			BindModel(notification);
-			// Configure and ViewDidLoad both add an area and a timer, so each call stacks another
-			// tracking area and timer on top of any existing ones.
+			// Configure and ViewDidLoad both add an area and a timer; each call stacks another
+			// tracking area, while the timer replaces the running one.
 			AddTrackingArea();
 			AddRefreshLoop();
 		}
@@ -110,8 +110,8 @@ namespace Notifications
 		{
 			var target = new NSAction(OnTimerFired);
 
-			// The previous timer reference is overwritten without being invalidated, so calling
-			// this twice without StopRefreshLoop leaves an earlier timer running.
+			// An earlier timer is stopped first, so only one countdown runs at a time.
+			StopRefreshLoop();
 			_refreshTimer = NSTimer.CreateScheduledTimer (m_RefreshInterval, target);
 		}
 

@@ -114,6 +114,7 @@ namespace Notifications
         private readonly NotificationBlocker _blocker;
         private readonly ThrottleScheduler _scheduler = ThrottleScheduler.Create();
         private readonly object _sync = new object();
+        private readonly object _runLock = new object();
 
         private List<Entry> _entries = new List<Entry>();
         private List<IdleCondition> _triggers = new List<IdleCondition>();
@@ -181,7 +182,7 @@ namespace Notifications
         public void DownloadNotificationXml(NotifXML_EventArgs args)
         {
             Check.ArgumentNotNull(args, "args");
-            string source = GetSource(args);
+            string source = args.Url;
             if (string.IsNullOrWhiteSpace(source))
             {
                 Log.Warn("NotificationManager: notification XML message names no file");
@@ -211,11 +212,6 @@ namespace Notifications
             {
                 Log.Error(string.Format("NotificationManager: cannot load notification XML {0}", path), ex);
             }
-        }
-
-        private static string GetSource(NotifXML_EventArgs args)
-        {
-            return args.Url;
         }
 
         private static Uri ToUri(string source)
@@ -359,7 +355,7 @@ namespace Notifications
                         Info = info,
                         Trigger = trigger,
                         Channel = channel,
-                        JobName = string.Format("{0}#{1}/{2}", info.Name, generation, trigger != null ? trigger.Name : "-"),
+                        JobName = string.Format("{0}#{1}/{2}", info.Name, generation, trigger.Name),
                         NotBeforeUtc = loadedAtUtc.AddSeconds(Math.Max(0L, info.StartDelaySeconds)),
                         RetryAfterUtc = DateTime.MinValue
                     });
@@ -378,8 +374,9 @@ namespace Notifications
                 }
                 else
                 {
+                    // A trigger given again stays in use.
                     oldEntries = _entries;
-                    oldTriggers = _triggers;
+                    oldTriggers = _triggers.Except(triggers).ToList();
                     _entries = entries;
                     _triggers = triggers.ToList();
                     LoadedLabel = label;
@@ -492,7 +489,8 @@ namespace Notifications
         }
 
         /// <summary>
-        /// Due when the trigger and conditions hold and the kind last built is not blocked.
+        /// Due when no notice is on screen, the trigger and conditions hold and the kind last built
+        /// is not blocked.
         /// </summary>
         private bool CanRun(Entry entry)
         {
@@ -500,6 +498,8 @@ namespace Notifications
                 return false;
             try
             {
+                if (entry.Channel.TriggerHelper.IsDisplaying())
+                    return false;
                 NotificationKind? kind = entry.Channel.PresentedKind;
                 if (kind.HasValue && _blocker.IsBlocked(kind.Value))
                     return false;
@@ -518,6 +518,10 @@ namespace Notifications
         /// </summary>
         private bool RunJob(Entry entry)
         {
+            // Scheduler ticks may overlap (a flush during a tick); one show is worked out at a
+            // time.
+            if (!Monitor.TryEnter(_runLock))
+                return false;
             try
             {
                 if (entry.Cancelled || !entry.Info.CanShow() || !entry.Channel.IsReadyToShow())
@@ -541,6 +545,10 @@ namespace Notifications
                 Log.Error(string.Format("NotificationManager: '{0}' failed", entry.JobName), ex);
                 Postpone(entry);
                 return false;
+            }
+            finally
+            {
+                Monitor.Exit(_runLock);
             }
         }
 

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using MonoMac.AppKit;
-using MonoMac.Foundation;
 using Util;
 using Util.IO;
 using Util.ResourceManagement;
@@ -32,10 +31,6 @@ namespace Notifications
 			Refresh();
 		}
 
-		public NSStatusItem StatusItem {
-			get { return statusItem; }
-		}
-
 		/// <summary>
 		/// Reads the icons and titles again and rebuilds the menu in the order of MenuTitles.
 		/// </summary>
@@ -51,7 +46,8 @@ namespace Notifications
 			{
 				menu.AddItem(item);
 			}
-			menu.AddItem(new NSMenuItem(MenuTitles.DebugNotifications.AsString(), new EventHandler(OnDebugNotificationsClicked)));
+			menu.AddItem(new NSMenuItem(MenuTitles.DebugNotifications.AsString(),
+				new EventHandler(OnDebugNotificationsClicked)));
 			menu.AddItem(new NSMenuItem(MenuTitles.Uninstall.AsString(), new EventHandler(OnUninstallClicked)));
 		}
 

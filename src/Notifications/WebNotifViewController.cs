@@ -47,7 +47,8 @@ namespace Notifications
 			settings=new JsNotificationBridge(this);
 			// The page is bound and the panel shown only once its document has loaded.
 			frameLoadHandler=new WebFrameLoadHandler(doc=>{ AttachListeners(doc); BindBrowseUrl(doc); BindTitle(); showCallback(); },this);
-			// The handlers are kept in static fields so the delegates stay alive while WebKit holds them.
+			// The handlers are kept in static fields, so the delegates stay alive while WebKit holds
+			// them.
 			if(getRectangleHandler==null)
 				getRectangleHandler=GetEmptyRectangle;
 			if(getContextMenuItemsHandler==null)

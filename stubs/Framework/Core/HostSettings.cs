@@ -17,6 +17,13 @@ namespace Util
         static readonly object gate = new object();
         static Dictionary<string, string> values;
         static List<string> optionLines;
+        static int generation;
+
+        // Counts the reloads, so that what was derived from the settings (log file) can be redone.
+        internal static int Generation
+        {
+            get { lock (gate) return generation; }
+        }
 
         // The settings file in use (it need not exist).
         public static string FilePath
@@ -84,13 +91,15 @@ namespace Util
             }
         }
 
-        // Reads the file again (ExternalFieldManager.Initialize(true) does this).
+        // Reads the file again (ExternalFieldManager.Initialize(true) does this; a test that changes
+        // TRAYAGENT_SETTINGS in its own process calls it too).
         public static void Reload()
         {
             lock (gate)
             {
                 values = null;
                 optionLines = null;
+                generation++;
             }
             EnsureLoaded();
         }

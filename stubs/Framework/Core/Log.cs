@@ -23,6 +23,7 @@ namespace Util.IO
     {
         static readonly object gate = new object();
         static bool configured;
+        static int configuredGeneration;
         static LogLevel threshold = LogLevel.Info;
         static string filePath;
 
@@ -77,13 +78,15 @@ namespace Util.IO
 
         static void Configure()
         {
-            if (configured)
+            int settingsGeneration = HostSettings.Generation;
+            if (configured && configuredGeneration == settingsGeneration)
                 return;
             lock (gate)
             {
-                if (configured)
+                if (configured && configuredGeneration == settingsGeneration)
                     return;
                 configured = true;
+                configuredGeneration = settingsGeneration;
                 try
                 {
                     LogLevel level;

@@ -32,19 +32,22 @@ namespace Util.Cyan
             this.path = path;
         }
 
-        // The store in the data directory.
+        // The store in the data directory (the settings' DataDirectory of the moment).
         public static ProductRegistry Shared
         {
             get
             {
+                string file = Path.Combine(HostSettings.DataDirectory, FileName);
                 lock (gate)
                 {
-                    if (shared == null)
-                        shared = new ProductRegistry(Path.Combine(HostSettings.DataDirectory, "registry.txt"));
+                    if (shared == null || shared.path != file)
+                        shared = new ProductRegistry(file);
                     return shared;
                 }
             }
         }
+
+        public const string FileName = "registry.txt";
 
         public string FilePath
         {

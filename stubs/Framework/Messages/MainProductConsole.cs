@@ -9,10 +9,11 @@
 //       ChatActive_EventArgs, ChatAppCommandEvent ChatAppCommand_EventArgs, Remote_WebNotifEvent
 //       Remote_WebNotif_EventArgs, SmcMouseOverCounter MainApp_MouseEvent_Args, PAFunnelEvent
 //       PAFunnel_EventArgs, AutoActivationEvent AutoActivation_EventArgs, SmcBuyNowTimestamp none;
-//       "$type" in the JSON picks another class)
+//       "$type" in the JSON picks a derived class)
 //   gs <typeName> <json>               -> HandleRemoteMessage_GS(RemoteMessage with that serialized object)
 //   gs - <text>                        -> the same with plain text (no type)
-//       e.g. gs AppEvent {"app":{"Name":"Cleaner","Id":1},"actor":{"$type":"PluginActorInfo","actor":"Plugin","name":"Cleaner"},...}
+//       e.g. (a plugin of the main product finished cleaning 12 items, 1 MB):
+//       gs AppEvent {"timeUtc":"2026-12-13T16:00:00Z","app":{"Name":"MainProduct","Id":1},"actor":{"$type":"PluginActorInfo","actor":"Plugin","name":"Cleaner"},"action":{"$type":"PluginActionInfo","type":"Clean","operation":"Clean","prevState":"Running","state":"Finished"},"result":{"$type":"PluginResultInfo","size":1048576,"count":12}}
 // JSON: PayloadJson. Each command prints one line: `<verb>: delivered ...` or `<verb>: error: ...`.
 using System;
 using System.Collections.Generic;

@@ -26,10 +26,6 @@ namespace Util.MonoMac.WebKit
         {
         }
 
-        protected CNJsObject(IntPtr handle) : base(handle)
-        {
-        }
-
         /// <summary>Calls <paramref name="action"/> with the script argument converted to T.</summary>
         protected void Call<T>(Action<T> action, NSObject argument)
         {

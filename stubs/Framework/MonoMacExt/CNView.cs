@@ -8,10 +8,6 @@ namespace Util.MonoMac.AppKit
 {
     public class CNView : NSView
     {
-        public CNView()
-        {
-        }
-
         public CNView(IntPtr handle) : base(handle)
         {
         }

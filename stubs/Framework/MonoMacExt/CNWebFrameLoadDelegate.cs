@@ -2,7 +2,6 @@
 // derives from. The callbacks the program overrides (FinishedLoad, ClearedWindowObject,
 // FailedLoadWithError, FailedProvisionalLoad, WillCloseFrame, WillPerformClientRedirect) are the virtual
 // ones of MonoMac.WebKit.WebFrameLoadDelegate, which the web view's frame calls as a page loads.
-using System;
 using MonoMac.WebKit;
 
 namespace Util.MonoMac.WebKit
@@ -10,10 +9,6 @@ namespace Util.MonoMac.WebKit
     public class CNWebFrameLoadDelegate : WebFrameLoadDelegate
     {
         public CNWebFrameLoadDelegate()
-        {
-        }
-
-        public CNWebFrameLoadDelegate(IntPtr handle) : base(handle)
         {
         }
     }

@@ -22,14 +22,14 @@ namespace Util.MonoMac.WebKit
 {
     public static class JsConsole
     {
-        const string Usage = "js <path> [json args...]";
+        const string Usage = "js <path> [json args...]  call a method or read a property of a page's script objects (`js` alone lists them); e.g. js Executer.app.chat.state, js Executer.app.chat.openUrl \"http://127.0.0.1/\"";
         static int registered;
 
         [ThreadStatic]
         static List<string> captured;
 
         /// <summary>Adds the `js` verb to the console (done when the first script object is made; idempotent).</summary>
-        public static void EnsureRegistered()
+        internal static void EnsureRegistered()
         {
             if (System.Threading.Interlocked.Exchange(ref registered, 1) == 0)
                 HostConsole.Register("js", Usage, Run);
@@ -104,7 +104,7 @@ namespace Util.MonoMac.WebKit
                 shown++;
             }
             if (shown == 0)
-                Print("js: no web view has a page with script objects; usage: " + Usage);
+                Print("js: no web view has a page with script objects");
         }
 
         // Walks the path and returns the display form of what comes back; throws with a message on error.

@@ -30,11 +30,6 @@ namespace Util.Net
             }
         }
 
-        public static T Deserialize<T>(string json)
-        {
-            return (T)Deserialize(json, typeof(T));
-        }
-
         public static object Deserialize(string json, Type type)
         {
             if (json == null)

@@ -13,7 +13,7 @@ namespace Util.Net
     public static class Web
     {
         /// <summary>Timeout of a request when the caller gives none (seconds).</summary>
-        public const int DefaultTimeoutSeconds = 100;
+        const int DefaultTimeoutSeconds = 100;
 
         /// <summary>GETs <paramref name="url"/> and returns the body; throws on a network error or a non-2xx status.</summary>
         public static string HttpGet(string url)

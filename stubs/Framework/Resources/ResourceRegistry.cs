@@ -23,7 +23,7 @@ namespace Util.ResourceManagement
 {
     public static class ResourceRegistry
     {
-        public const string TableFileName = "resources.txt";
+        const string TableFileName = "resources.txt";
 
         static readonly object gate = new object();
         static Dictionary<string, string> table;
@@ -48,12 +48,6 @@ namespace Util.ResourceManagement
             EnsureLoaded();
             if (register != null)
                 register(new Registrator());
-        }
-
-        /// <summary>The file the table was read from (null before it is read).</summary>
-        public static string TablePath
-        {
-            get { lock (gate) return tablePath; }
         }
 
         static void EnsureLoaded()

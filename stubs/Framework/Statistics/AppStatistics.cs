@@ -105,7 +105,6 @@ namespace Util.Statistics
     {
         static readonly object gate = new object();
         static bool? hasInternetConnection;
-        static string lastConnectionNote;
 
         // When the main product last reported a buy-now click.
         public static DateTime _lastBuyNow_Time = DateTime.MinValue;
@@ -118,7 +117,6 @@ namespace Util.Statistics
                 if (hasInternetConnection != connected)
                     Log.Info("statistics: internet connection " + (connected ? "up" : "down") + " (" + note + ")");
                 hasInternetConnection = connected;
-                lastConnectionNote = note;
             }
         }
 

@@ -33,13 +33,6 @@ namespace MonoMac.AppKit
         ScreenSaver = 1000,
     }
 
-    public enum NSBackingStore : ulong
-    {
-        Retained = 0,
-        Nonretained = 1,
-        Buffered = 2,
-    }
-
     [Flags]
     public enum NSViewResizingMask : uint
     {
@@ -121,18 +114,9 @@ namespace MonoMac.AppKit
         Natural = 4,
     }
 
-    public enum NSCellStateValue : long
-    {
-        Mixed = -1,
-        Off = 0,
-        On = 1,
-    }
-
     public enum NSEventType : ulong
     {
         LeftMouseDown = 1,
-        LeftMouseUp = 2,
-        MouseMoved = 5,
         MouseEntered = 8,
         MouseExited = 9,
     }

@@ -1,5 +1,5 @@
 // Stand-in for MonoMac (AppKit): alerts and open panels. An alert shows as a window line on the console
-// and is answered at once with its first button; an open panel waits for the console's
+// and is answered at once with its OK button; an open panel waits for the console's
 // `open-panel <path>` (or `open-panel cancel`) answer, or takes one given beforehand.
 using System;
 using System.Collections.Generic;
@@ -8,69 +8,33 @@ using MonoMac.Foundation;
 
 namespace MonoMac.AppKit
 {
-    public enum NSAlertButtonReturn
-    {
-        First = 1000,
-        Second = 1001,
-        Third = 1002,
-    }
-
-    public enum NSAlertStyle : ulong
-    {
-        Warning = 0,
-        Informational = 1,
-        Critical = 2,
-    }
-
     public class NSAlert : NSObject
     {
-        readonly List<string> buttons = new List<string>();
+        const int FirstButtonReturn = 1000;
 
         public string MessageText { get; set; } = string.Empty;
-        public string InformativeText { get; set; } = string.Empty;
-        public NSAlertStyle AlertStyle { get; set; }
 
-        public NSButton AddButton(string title)
-        {
-            buttons.Add(title);
-            return new NSButton { Title = title };
-        }
-
-        // Prints the alert as a window shown and hidden again, answered with its first button.
+        // Prints the alert as a window shown and hidden again, answered with its (only) OK button.
         public int RunModal()
         {
-            var shownButtons = buttons.Count > 0 ? buttons : new List<string> { "OK" };
-            var texts = new List<string> { MessageText };
-            if (!string.IsNullOrEmpty(InformativeText))
-                texts.Add(InformativeText);
-            Host.HostConsole.PrintWindowShown("Alert", "NSAlert", texts, shownButtons);
+            Host.HostConsole.PrintWindowShown("Alert", "NSAlert", new[] { MessageText }, new[] { "OK" });
             Host.HostConsole.PrintWindowHidden("Alert", "NSAlert");
-            return (int)NSAlertButtonReturn.First;
+            return FirstButtonReturn;
         }
     }
 
-    public class NSSavePanel : NSPanel
-    {
-        public NSSavePanel()
-        {
-            Title = "Open";
-        }
-
-        public bool CanCreateDirectories { get; set; }
-        public string[] AllowedFileTypes { get; set; }
-        public NSUrl Url { get { return Urls.FirstOrDefault(); } }
-        public NSUrl[] Urls { get; protected set; } = new NSUrl[0];
-    }
-
-    public class NSOpenPanel : NSSavePanel
+    public class NSOpenPanel : NSPanel
     {
         static string presetChoice;
         static NSOpenPanel waiting;
         Action<int> completion;
 
-        public NSOpenPanel() { }
+        public NSOpenPanel()
+        {
+            Title = "Open";
+        }
 
-        public static NSOpenPanel OpenPanel { get { return new NSOpenPanel(); } }
+        public NSUrl[] Urls { get; private set; } = new NSUrl[0];
 
         public bool CanChooseFiles { get; set; } = true;
         public bool CanChooseDirectories { get; set; }
@@ -92,16 +56,6 @@ namespace MonoMac.AppKit
             if (waiting != null)
                 waiting.Answer(null);
             waiting = this;
-        }
-
-        public int RunModal()
-        {
-            var choice = presetChoice;
-            presetChoice = null;
-            Host.HostConsole.PrintWindowShown(Title, "NSOpenPanel", new string[0], new[] { "Cancel", "Open" });
-            Host.HostConsole.PrintWindowHidden(Title, "NSOpenPanel");
-            Urls = choice == null ? new NSUrl[0] : new[] { NSUrl.FromFilename(choice) };
-            return choice == null ? 0 : 1;
         }
 
         // Host (console, on the main loop): answers the open panel, or keeps the answer for the next one.

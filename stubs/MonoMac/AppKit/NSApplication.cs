@@ -16,8 +16,6 @@ namespace MonoMac.AppKit
         public NSApplicationDelegate(NSCoder coder) : base(coder) { }
 
         public virtual void FinishedLaunching(NSObject notification) { }
-
-        public virtual void WillTerminate(NSNotification notification) { }
     }
 
     public class NSApplication : NSResponder
@@ -48,21 +46,22 @@ namespace MonoMac.AppKit
             var app = SharedApplication;
             NSRunLoopHost.Post(() =>
             {
-                Host.NibLoader.Load("MainMenu", app);
-                if (app.Delegate != null)
-                    app.Delegate.FinishedLaunching(new NSNotification("NSApplicationDidFinishLaunchingNotification", app));
-                Host.HostConsole.Start();
+                // A failing launch is reported by the loop; the application (and the console) keep running.
+                try
+                {
+                    Host.NibLoader.Load("MainMenu", app);
+                    if (app.Delegate != null)
+                        app.Delegate.FinishedLaunching(new NSNotification("NSApplicationDidFinishLaunchingNotification", app));
+                }
+                finally
+                {
+                    Host.HostConsole.Start();
+                }
             });
             NSRunLoopHost.Run();
         }
 
         public NSApplicationDelegate Delegate { get; set; }
-
-        public NSObject WeakDelegate
-        {
-            get { return Delegate; }
-            set { Delegate = (NSApplicationDelegate)value; }
-        }
 
         public NSWindow MainWindow { get; internal set; }
         public NSWindow KeyWindow { get; internal set; }
@@ -108,8 +107,6 @@ namespace MonoMac.AppKit
 
         public void Terminate(NSObject sender)
         {
-            if (Delegate != null)
-                Delegate.WillTerminate(new NSNotification("NSApplicationWillTerminateNotification", this));
             NSRunLoopHost.Stop();
         }
 

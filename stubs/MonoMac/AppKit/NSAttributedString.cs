@@ -14,10 +14,7 @@ namespace MonoMac.AppKit
     {
         public static readonly NSString FontAttributeName = new NSString("NSFont");
         public static readonly NSString ForegroundColorAttributeName = new NSString("NSColor");
-        public static readonly NSString BackgroundColorAttributeName = new NSString("NSBackgroundColor");
         public static readonly NSString ParagraphStyleAttributeName = new NSString("NSParagraphStyle");
-        public static readonly NSString UnderlineStyleAttributeName = new NSString("NSUnderline");
-        public static readonly NSString LinkAttributeName = new NSString("NSLink");
 
         // One attribute set per character; sets are never changed in place, only replaced.
         internal readonly StringBuilder text = new StringBuilder();
@@ -176,21 +173,6 @@ namespace MonoMac.AppKit
             AddAttributes(attrs.Dictionary, range);
         }
 
-        public void SetAttributes(NSDictionary attrs, NSRange range)
-        {
-            Edit(range, set =>
-            {
-                set.Clear();
-                foreach (var pair in attrs)
-                    set[pair.Key.ToString()] = pair.Value;
-            });
-        }
-
-        public void RemoveAttribute(NSString name, NSRange range)
-        {
-            Edit(range, set => set.Remove(name.ToString()));
-        }
-
         // The new characters take the attributes of the first replaced character (or of the one
         // before the range when the range is empty), as Cocoa does.
         public void Replace(NSRange range, string newValue)
@@ -215,9 +197,6 @@ namespace MonoMac.AppKit
             text.Append(other.text.ToString());
             attributes.AddRange(other.attributes);
         }
-
-        public void BeginEditing() { }
-        public void EndEditing() { }
     }
 
     // The typed face of an attribute dictionary.
@@ -247,31 +226,13 @@ namespace MonoMac.AppKit
             set { dictionary[NSAttributedString.ForegroundColorAttributeName] = value; }
         }
 
-        public NSColor BackgroundColor
-        {
-            get { return dictionary[NSAttributedString.BackgroundColorAttributeName] as NSColor; }
-            set { dictionary[NSAttributedString.BackgroundColorAttributeName] = value; }
-        }
-
-        public NSParagraphStyle ParagraphStyle
-        {
-            get { return dictionary[NSAttributedString.ParagraphStyleAttributeName] as NSParagraphStyle; }
-            set { dictionary[NSAttributedString.ParagraphStyleAttributeName] = value; }
-        }
     }
 
     public class NSParagraphStyle : NSObject
     {
-        public static NSParagraphStyle DefaultParagraphStyle { get { return new NSParagraphStyle(); } }
-
         public virtual NSTextAlignment Alignment { get; set; } = NSTextAlignment.Natural;
         public virtual float MinimumLineHeight { get; set; }
         public virtual float MaximumLineHeight { get; set; }
-        public virtual float LineSpacing { get; set; }
-        public virtual float ParagraphSpacing { get; set; }
-        public virtual float HeadIndent { get; set; }
-        public virtual float TailIndent { get; set; }
-        public virtual float FirstLineHeadIndent { get; set; }
     }
 
     public class NSMutableParagraphStyle : NSParagraphStyle
@@ -281,26 +242,15 @@ namespace MonoMac.AppKit
             Alignment = other.Alignment;
             MinimumLineHeight = other.MinimumLineHeight;
             MaximumLineHeight = other.MaximumLineHeight;
-            LineSpacing = other.LineSpacing;
-            ParagraphSpacing = other.ParagraphSpacing;
-            HeadIndent = other.HeadIndent;
-            TailIndent = other.TailIndent;
-            FirstLineHeadIndent = other.FirstLineHeadIndent;
         }
     }
 
     public class NSTextStorage : NSMutableAttributedString
     {
-        readonly List<NSLayoutManager> layoutManagers = new List<NSLayoutManager>();
-
-        public NSTextStorage() { }
         public NSTextStorage(string str) : base(str) { }
-
-        public NSLayoutManager[] LayoutManagers { get { return layoutManagers.ToArray(); } }
 
         public void AddLayoutManager(NSLayoutManager layoutManager)
         {
-            layoutManagers.Add(layoutManager);
             layoutManager.TextStorage = this;
         }
     }
@@ -321,9 +271,7 @@ namespace MonoMac.AppKit
     {
         readonly List<NSTextContainer> containers = new List<NSTextContainer>();
 
-        public NSTextStorage TextStorage { get; internal set; }
-
-        public NSTextContainer[] TextContainers { get { return containers.ToArray(); } }
+        internal NSTextStorage TextStorage { get; set; }
 
         public void AddTextContainer(NSTextContainer container)
         {
@@ -382,14 +330,12 @@ namespace MonoMac.AppKit
             {
                 var words = paragraph.Split(' ');
                 int lineChars = 0;
-                int used = 0;
                 foreach (var word in words)
                 {
                     int needed = lineChars == 0 ? word.Length : lineChars + 1 + word.Length;
                     if (lineChars > 0 && needed > perLine)
                     {
                         yield return new Line { Characters = lineChars + 1, Width = lineChars * charWidth, Height = lineHeight };
-                        used += lineChars + 1;
                         lineChars = word.Length;
                     }
                     else
@@ -399,7 +345,6 @@ namespace MonoMac.AppKit
                     while (lineChars > perLine)
                     {
                         yield return new Line { Characters = perLine, Width = perLine * charWidth, Height = lineHeight };
-                        used += perLine;
                         lineChars -= perLine;
                     }
                 }

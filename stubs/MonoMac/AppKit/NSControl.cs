@@ -51,22 +51,10 @@ namespace MonoMac.AppKit
         public virtual bool Editable { get; set; }
         public virtual bool Selectable { get; set; }
         public virtual bool Bezeled { get; set; }
-        public virtual bool Bordered { get; set; }
         public virtual NSControlSize ControlSize { get; set; }
-        public virtual NSTextAlignment Alignment { get; set; }
-        public virtual NSCellStateValue State { get; set; }
-        public virtual bool Wraps { get; set; }
     }
 
-    public class NSActionCell : NSCell
-    {
-        public NSActionCell() { }
-        public NSActionCell(IntPtr handle) : base(handle) { }
-        [Export("initWithCoder:")]
-        public NSActionCell(NSCoder coder) : base(coder) { }
-    }
-
-    public class NSButtonCell : NSActionCell
+    public class NSButtonCell : NSCell
     {
         string alternateTitle = string.Empty;
         NSAttributedString attributedAlternateTitle;
@@ -97,11 +85,9 @@ namespace MonoMac.AppKit
         public virtual NSBezelStyle BezelStyle { get; set; } = NSBezelStyle.Rounded;
         public virtual NSImageScale ImageScale { get; set; }
         public virtual bool ShowsBorderOnlyWhileMouseInside { get; set; }
-        public virtual NSColor BackgroundColor { get; set; }
-        public virtual string KeyEquivalent { get; set; } = string.Empty;
     }
 
-    public class NSTextFieldCell : NSActionCell
+    public class NSTextFieldCell : NSCell
     {
         public NSTextFieldCell() { }
         public NSTextFieldCell(IntPtr handle) : base(handle) { }
@@ -110,7 +96,6 @@ namespace MonoMac.AppKit
 
         public virtual string PlaceholderString { get; set; }
         public virtual NSColor TextColor { get; set; }
-        public virtual NSColor BackgroundColor { get; set; }
         public virtual bool DrawsBackground { get; set; }
     }
 
@@ -135,7 +120,7 @@ namespace MonoMac.AppKit
 
         internal virtual NSCell CreateCell()
         {
-            return new NSActionCell();
+            return new NSCell();
         }
 
         public virtual bool Enabled
@@ -156,27 +141,10 @@ namespace MonoMac.AppKit
             set { Cell.AttributedStringValue = value; }
         }
 
-        public virtual int IntValue
-        {
-            get
-            {
-                int value;
-                int.TryParse(StringValue, out value);
-                return value;
-            }
-            set { StringValue = value.ToString(); }
-        }
-
         public virtual NSFont Font
         {
             get { return Cell.Font ?? (Cell.Font = NSFont.SystemFontOfSize(NSFont.SystemFontSize)); }
             set { Cell.Font = value; }
-        }
-
-        public virtual NSTextAlignment Alignment
-        {
-            get { return Cell.Alignment; }
-            set { Cell.Alignment = value; }
         }
 
         // Host: a click. Runs what a mouse click runs on an enabled control: Activated, then the
@@ -291,24 +259,6 @@ namespace MonoMac.AppKit
             set { ButtonCell.BezelStyle = value; }
         }
 
-        public virtual NSCellStateValue State
-        {
-            get { return Cell.State; }
-            set { Cell.State = value; }
-        }
-
-        public virtual bool Bordered
-        {
-            get { return Cell.Bordered; }
-            set { Cell.Bordered = value; }
-        }
-
-        public virtual string KeyEquivalent
-        {
-            get { return ButtonCell.KeyEquivalent; }
-            set { ButtonCell.KeyEquivalent = value; }
-        }
-
         public override SizeF FittingSize
         {
             get
@@ -362,12 +312,6 @@ namespace MonoMac.AppKit
             set { Cell.Bezeled = value; }
         }
 
-        public virtual bool Bordered
-        {
-            get { return Cell.Bordered; }
-            set { Cell.Bordered = value; }
-        }
-
         public virtual bool DrawsBackground
         {
             get { return FieldCell.DrawsBackground; }
@@ -378,12 +322,6 @@ namespace MonoMac.AppKit
         {
             get { return FieldCell.TextColor; }
             set { FieldCell.TextColor = value; }
-        }
-
-        public virtual NSColor BackgroundColor
-        {
-            get { return FieldCell.BackgroundColor; }
-            set { FieldCell.BackgroundColor = value; }
         }
 
         public virtual string PlaceholderString
@@ -424,7 +362,5 @@ namespace MonoMac.AppKit
         public NSImageView(RectangleF frameRect) : base(frameRect) { }
 
         public virtual NSImage Image { get; set; }
-        public virtual NSImageScale ImageScaling { get; set; }
-        public virtual bool Editable { get; set; }
     }
 }

@@ -1,9 +1,8 @@
 // Stand-in for MonoMac (AppKit): fonts, colours, images and screens. A font is its name and size, a
-// colour its components, an image its file and size; the screen is a fixed 1440x900 display.
+// colour its components, an image its size; the screen is a fixed 1440x900 display.
 using System;
 using System.Drawing;
 using System.IO;
-using MonoMac.CoreGraphics;
 using MonoMac.Foundation;
 
 namespace MonoMac.AppKit
@@ -12,30 +11,23 @@ namespace MonoMac.AppKit
     {
         public const float SystemFontSize = 13f;
 
-        public NSFont(string fontName, float pointSize, bool bold)
+        NSFont(string fontName, float pointSize)
         {
             FontName = fontName;
             PointSize = pointSize <= 0 ? SystemFontSize : pointSize;
-            IsBold = bold;
         }
 
         public string FontName { get; private set; }
         public float PointSize { get; private set; }
-        public bool IsBold { get; private set; }
 
         public static NSFont SystemFontOfSize(float fontSize)
         {
-            return new NSFont(".AppleSystemUIFont", fontSize, false);
+            return new NSFont(".AppleSystemUIFont", fontSize);
         }
 
         public static NSFont BoldSystemFontOfSize(float fontSize)
         {
-            return new NSFont(".AppleSystemUIFontBold", fontSize, true);
-        }
-
-        public static NSFont FromFontName(string fontName, float fontSize)
-        {
-            return new NSFont(fontName, fontSize, fontName != null && fontName.IndexOf("Bold", StringComparison.OrdinalIgnoreCase) >= 0);
+            return new NSFont(".AppleSystemUIFontBold", fontSize);
         }
 
         public override bool Equals(object obj)
@@ -66,42 +58,18 @@ namespace MonoMac.AppKit
             Name = name;
         }
 
-        public float Red { get; private set; }
-        public float Green { get; private set; }
-        public float Blue { get; private set; }
-        public float Alpha { get; private set; }
-        internal string Name { get; private set; }
-
-        public float RedComponent { get { return Red; } }
-        public float GreenComponent { get { return Green; } }
-        public float BlueComponent { get { return Blue; } }
-        public float AlphaComponent { get { return Alpha; } }
+        float Red { get; set; }
+        float Green { get; set; }
+        float Blue { get; set; }
+        float Alpha { get; set; }
+        string Name { get; set; }
 
         public static NSColor Clear { get { return new NSColor(0, 0, 0, 0, "clear"); } }
         public static NSColor Gray { get { return new NSColor(0.5f, 0.5f, 0.5f, 1, "gray"); } }
-        public static NSColor Black { get { return new NSColor(0, 0, 0, 1, "black"); } }
-        public static NSColor White { get { return new NSColor(1, 1, 1, 1, "white"); } }
-
-        public static NSColor FromDeviceRgba(float red, float green, float blue, float alpha)
-        {
-            return new NSColor(red, green, blue, alpha, null);
-        }
 
         public static NSColor FromCalibratedRgba(float red, float green, float blue, float alpha)
         {
             return new NSColor(red, green, blue, alpha, null);
-        }
-
-        public static NSColor FromSrgb(float red, float green, float blue, float alpha)
-        {
-            return new NSColor(red, green, blue, alpha, null);
-        }
-
-        public CGColor CGColor { get { return new CGColor(Red, Green, Blue, Alpha); } }
-
-        public NSColor ColorWithAlphaComponent(float alpha)
-        {
-            return new NSColor(Red, Green, Blue, alpha, Name);
         }
 
         public override bool Equals(object obj)
@@ -121,13 +89,10 @@ namespace MonoMac.AppKit
         }
     }
 
-    // An image is its source and size. A file image is 32x32 unless it is a PNG whose header gives its size.
+    // An image is its size. A file image is 32x32 unless it is a PNG whose header gives its size;
+    // a missing file gives an empty image.
     public class NSImage : NSObject
     {
-        public NSImage()
-        {
-        }
-
         public NSImage(SizeF size)
         {
             Size = size;
@@ -135,18 +100,15 @@ namespace MonoMac.AppKit
 
         public NSImage(string fileName)
         {
-            FileName = fileName;
             Size = ReadSize(fileName);
         }
 
-        public string FileName { get; private set; }
-        public string Name { get; set; }
         public virtual SizeF Size { get; set; }
-        public bool Template { get; set; }
 
-        public static NSImage ImageNamed(string name)
+        // A named (system or nib) image: nothing is drawn, so only its size.
+        internal static NSImage ImageNamed(string name)
         {
-            return new NSImage(new SizeF(32, 32)) { Name = name };
+            return new NSImage(new SizeF(32, 32));
         }
 
         static SizeF ReadSize(string fileName)
@@ -191,6 +153,5 @@ namespace MonoMac.AppKit
 
         public RectangleF Frame { get; private set; }
         public RectangleF VisibleFrame { get; private set; }
-        public float BackingScaleFactor { get { return 1f; } }
     }
 }

@@ -32,18 +32,6 @@ namespace MonoMac.AppKit
                 NextResponder.MouseDown(theEvent);
         }
 
-        public virtual void MouseUp(NSEvent theEvent)
-        {
-            if (NextResponder != null)
-                NextResponder.MouseUp(theEvent);
-        }
-
-        public virtual void MouseMoved(NSEvent theEvent)
-        {
-            if (NextResponder != null)
-                NextResponder.MouseMoved(theEvent);
-        }
-
         public virtual void MouseEntered(NSEvent theEvent)
         {
             if (NextResponder != null)
@@ -59,14 +47,12 @@ namespace MonoMac.AppKit
 
     public class NSEvent : NSObject
     {
-        public NSEvent(NSEventType type, PointF locationInWindow)
+        public NSEvent(NSEventType type)
         {
             Type = type;
-            LocationInWindow = locationInWindow;
         }
 
         public NSEventType Type { get; private set; }
-        public PointF LocationInWindow { get; private set; }
     }
 
     public class NSTrackingArea : NSObject
@@ -98,10 +84,36 @@ namespace MonoMac.AppKit
         public NSView(NSCoder coder) : base(coder) { }
         public NSView(RectangleF frameRect) { frame = frameRect; }
 
+        // A new size resizes the subviews by their autoresizing masks, as AppKit does.
         public virtual RectangleF Frame
         {
             get { return frame; }
-            set { frame = value; }
+            set
+            {
+                var old = frame.Size;
+                frame = value;
+                if (old != value.Size && old != SizeF.Empty)
+                {
+                    foreach (var view in subviews.ToArray())
+                        view.ResizeWithOldSuperviewSize(value.Width - old.Width, value.Height - old.Height);
+                }
+            }
+        }
+
+        void ResizeWithOldSuperviewSize(float dw, float dh)
+        {
+            var mask = AutoresizingMask;
+            var f = Frame;
+            if ((mask & NSViewResizingMask.WidthSizable) != 0)
+                f.Width = Math.Max(0, f.Width + dw);
+            else if ((mask & NSViewResizingMask.MinXMargin) != 0)
+                f.X += (mask & NSViewResizingMask.MaxXMargin) != 0 ? dw / 2 : dw;
+            if ((mask & NSViewResizingMask.HeightSizable) != 0)
+                f.Height = Math.Max(0, f.Height + dh);
+            else if ((mask & NSViewResizingMask.MinYMargin) != 0)
+                f.Y += (mask & NSViewResizingMask.MaxYMargin) != 0 ? dh / 2 : dh;
+            if (f != Frame)
+                Frame = f;
         }
 
         public virtual RectangleF Bounds
@@ -124,9 +136,6 @@ namespace MonoMac.AppKit
         public virtual bool WantsLayer { get; set; }
         public virtual CALayer Layer { get; set; }
         public virtual NSViewResizingMask AutoresizingMask { get; set; }
-        public virtual bool AutoresizesSubviews { get; set; } = true;
-        public virtual bool NeedsDisplay { get; set; }
-        public virtual int Tag { get; set; }
 
         // Animations act at once: the animator proxy is the view itself.
         public virtual NSObject Animator { get { return this; } }
@@ -220,18 +229,11 @@ namespace MonoMac.AppKit
             return trackingAreas.ToArray();
         }
 
-        public virtual void UpdateTrackingAreas() { }
-
         public virtual void ViewWillDraw() { }
 
         public virtual SizeF FittingSize
         {
             get { return Frame.Size; }
-        }
-
-        public virtual void SizeToFit()
-        {
-            SetFrameSize(FittingSize);
         }
 
         // All views below this one, depth first, in subview order.
@@ -254,11 +256,6 @@ namespace MonoMac.AppKit
         public NSBox(NSCoder coder) : base(coder) { }
 
         public string Title { get; set; } = string.Empty;
-        public NSColor FillColor { get; set; }
-        public NSColor BorderColor { get; set; }
-        public float BorderWidth { get; set; }
-        public float CornerRadius { get; set; }
-        public bool Transparent { get; set; }
     }
 
     public class NSClipView : NSView
@@ -313,14 +310,11 @@ namespace MonoMac.AppKit
             }
         }
 
-        public bool HasVerticalScroller { get; set; }
-        public bool HasHorizontalScroller { get; set; }
     }
 
     public class NSViewController : NSResponder
     {
         readonly string nibName;
-        readonly NSBundle nibBundle;
         NSView view;
         bool loading;
 
@@ -332,13 +326,8 @@ namespace MonoMac.AppKit
         public NSViewController(string nibNameOrNull, NSBundle nibBundleOrNull)
         {
             nibName = nibNameOrNull;
-            nibBundle = nibBundleOrNull;
         }
 
-        public string NibName { get { return nibName; } }
-        public NSBundle NibBundle { get { return nibBundle; } }
-        public NSObject RepresentedObject { get; set; }
-        public string Title { get; set; }
 
         // Loaded on first use, from the nib the controller was made with.
         public virtual NSView View
@@ -377,8 +366,6 @@ namespace MonoMac.AppKit
             get { return base.NextResponder ?? (view != null ? (NSResponder)view.Superview ?? view.Window : null); }
             set { base.NextResponder = value; }
         }
-
-        public bool IsViewLoaded { get { return view != null; } }
 
         public virtual void LoadView()
         {

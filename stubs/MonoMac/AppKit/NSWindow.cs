@@ -32,13 +32,6 @@ namespace MonoMac.AppKit
             Initialize();
         }
 
-        public NSWindow(RectangleF contentRect, NSWindowStyle aStyle, NSBackingStore bufferingType, bool deferCreation)
-        {
-            StyleMask = aStyle;
-            frame = contentRect;
-            Initialize();
-        }
-
         void Initialize()
         {
             if (contentView == null)
@@ -50,9 +43,6 @@ namespace MonoMac.AppKit
         public event EventHandler DidMoved;
         public event EventHandler DidResize;
         public event EventHandler DidBecomeMain;
-        public event EventHandler DidResignMain;
-        public event EventHandler DidBecomeKey;
-        public event EventHandler DidResignKey;
         public event EventHandler DidMiniaturize;
         public event EventHandler DidDeminiaturize;
         public event EventHandler DidEnterFullScreen;
@@ -102,17 +92,13 @@ namespace MonoMac.AppKit
         }
 
         public virtual bool AcceptsMouseMovedEvents { get; set; }
-        public virtual bool HasShadow { get; set; } = true;
-        public virtual bool ReleasedWhenClosed { get; set; }
-        public virtual bool HidesOnDeactivate { get; set; }
-        public virtual SizeF MinSize { get; set; }
-        public virtual SizeF MaxSize { get; set; }
         public virtual NSWindowController WindowController { get; set; }
 
-        public bool IsVisible { get; private set; }
+        bool orderedIn;
+
+        // Ordered in and not miniaturized, as AppKit answers.
+        public bool IsVisible { get { return orderedIn && !IsMiniaturized; } }
         public bool IsMiniaturized { get; private set; }
-        public bool IsKeyWindow { get { return NSApplication.SharedApplication.KeyWindow == this; } }
-        public bool IsMainWindow { get { return NSApplication.SharedApplication.MainWindow == this; } }
 
         // Assigned when the window is first put on screen, as the window server does.
         public int WindowNumber { get; private set; }
@@ -142,22 +128,6 @@ namespace MonoMac.AppKit
                 Raise(DidResize);
         }
 
-        public virtual void SetFrame(RectangleF frameRect, bool display, bool animate)
-        {
-            SetFrame(frameRect, display);
-        }
-
-        public virtual void SetFrameOrigin(PointF point)
-        {
-            SetFrame(new RectangleF(point, frame.Size), true);
-        }
-
-        public virtual void Center()
-        {
-            var screen = NSScreen.MainScreen.VisibleFrame;
-            SetFrameOrigin(new PointF(screen.X + (screen.Width - frame.Width) / 2, screen.Y + (screen.Height - frame.Height) / 2));
-        }
-
         public virtual void MakeKeyAndOrderFront(NSObject sender)
         {
             OrderFront(sender);
@@ -168,9 +138,9 @@ namespace MonoMac.AppKit
 
         public virtual void OrderFront(NSObject sender)
         {
-            if (IsVisible)
+            if (orderedIn)
                 return;
-            IsVisible = true;
+            orderedIn = true;
             if (WindowNumber == 0)
                 WindowNumber = ++lastWindowNumber;
             NSApplication.SetOnScreen(this, true);
@@ -182,11 +152,7 @@ namespace MonoMac.AppKit
             var app = NSApplication.SharedApplication;
             if (app.KeyWindow == this || !CanBecomeKeyWindow)
                 return;
-            var old = app.KeyWindow;
             app.KeyWindow = this;
-            if (old != null)
-                old.Raise(old.DidResignKey);
-            Raise(DidBecomeKey);
         }
 
         public virtual void MakeMainWindow()
@@ -194,29 +160,21 @@ namespace MonoMac.AppKit
             var app = NSApplication.SharedApplication;
             if (app.MainWindow == this || !CanBecomeMainWindow)
                 return;
-            var old = app.MainWindow;
             app.MainWindow = this;
-            if (old != null)
-                old.Raise(old.DidResignMain);
             Raise(DidBecomeMain);
         }
 
         public virtual void OrderOut(NSObject sender)
         {
-            if (!IsVisible)
+            if (!orderedIn)
                 return;
-            IsVisible = false;
+            orderedIn = false;
+            IsMiniaturized = false;
             var app = NSApplication.SharedApplication;
             if (app.KeyWindow == this)
-            {
                 app.KeyWindow = null;
-                Raise(DidResignKey);
-            }
             if (app.MainWindow == this)
-            {
                 app.MainWindow = null;
-                Raise(DidResignMain);
-            }
             NSApplication.SetOnScreen(this, false);
             UpdateSeen();
         }
@@ -238,6 +196,7 @@ namespace MonoMac.AppKit
             if (IsMiniaturized)
                 return;
             IsMiniaturized = true;
+            UpdateSeen();
             Raise(DidMiniaturize);
         }
 
@@ -246,6 +205,7 @@ namespace MonoMac.AppKit
             if (!IsMiniaturized)
                 return;
             IsMiniaturized = false;
+            UpdateSeen();
             Raise(DidDeminiaturize);
         }
 
@@ -256,8 +216,6 @@ namespace MonoMac.AppKit
             StyleMask ^= NSWindowStyle.FullScreenWindow;
             Raise(IsFullScreen ? DidEnterFullScreen : DidExitFullScreen);
         }
-
-        public virtual void Display() { }
 
         void UpdateSeen()
         {
@@ -285,12 +243,6 @@ namespace MonoMac.AppKit
         [Export("initWithCoder:")]
         public NSPanel(NSCoder coder) : base(coder) { }
 
-        public NSPanel(RectangleF contentRect, NSWindowStyle aStyle, NSBackingStore bufferingType, bool deferCreation)
-            : base(contentRect, aStyle, bufferingType, deferCreation) { }
-
-        public virtual bool FloatingPanel { get; set; }
-        public virtual bool BecomesKeyOnlyIfNeeded { get; set; }
-
         public override bool CanBecomeMainWindow
         {
             get { return false; }
@@ -313,13 +265,6 @@ namespace MonoMac.AppKit
             this.windowNibName = windowNibName;
         }
 
-        public NSWindowController(NSWindow window)
-        {
-            Window = window;
-        }
-
-        public string WindowNibName { get { return windowNibName; } }
-
         public bool IsWindowLoaded { get { return window != null; } }
 
         // Loaded on first use, from the nib the controller was made with; then WindowDidLoad.
@@ -332,8 +277,7 @@ namespace MonoMac.AppKit
                     loading = true;
                     try
                     {
-                        WindowWillLoad();
-                        LoadWindow();
+                        Host.NibLoader.Load(windowNibName, this);
                     }
                     finally
                     {
@@ -354,13 +298,6 @@ namespace MonoMac.AppKit
             }
         }
 
-        public virtual void LoadWindow()
-        {
-            Host.NibLoader.Load(windowNibName, this);
-        }
-
-        public virtual void WindowWillLoad() { }
-
         public virtual void WindowDidLoad() { }
 
         public virtual void ShowWindow(NSObject sender)
@@ -368,12 +305,6 @@ namespace MonoMac.AppKit
             var w = Window;
             if (w != null)
                 w.MakeKeyAndOrderFront(sender);
-        }
-
-        public virtual void Close()
-        {
-            if (window != null)
-                window.Close();
         }
     }
 }

@@ -10,9 +10,6 @@ namespace MonoMac.CoreAnimation
         public RectangleF Frame { get; set; }
         public float CornerRadius { get; set; }
         public CGColor BackgroundColor { get; set; }
-        public CGColor BorderColor { get; set; }
         public float BorderWidth { get; set; }
-        public float Opacity { get; set; } = 1f;
-        public bool MasksToBounds { get; set; }
     }
 }

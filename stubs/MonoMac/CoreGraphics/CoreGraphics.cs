@@ -17,7 +17,6 @@ namespace MonoMac.CoreGraphics
         }
 
         public float[] Components { get; private set; }
-        public float Alpha { get { return Components[3]; } }
 
         public void Dispose()
         {

@@ -9,9 +9,7 @@ namespace MonoMac.Foundation
     {
         public RegisterAttribute() { }
         public RegisterAttribute(string name) { Name = name; }
-        public RegisterAttribute(string name, bool isWrapper) { Name = name; IsWrapper = isWrapper; }
         public string Name { get; set; }
-        public bool IsWrapper { get; set; }
     }
 
     [AttributeUsage(AttributeTargets.Method | AttributeTargets.Constructor | AttributeTargets.Property, AllowMultiple = false)]

@@ -10,17 +10,15 @@ namespace MonoMac.Foundation
 
     public class NSObject : IDisposable
     {
-        static long lastHandle;
         Dictionary<string, NSObject> values;
 
         public NSObject()
         {
-            Handle = new IntPtr(System.Threading.Interlocked.Increment(ref lastHandle));
         }
 
+        // MonoMac wraps a native object here; no native objects exist, so the handle is not kept.
         public NSObject(IntPtr handle)
         {
-            Handle = handle != IntPtr.Zero ? handle : new IntPtr(System.Threading.Interlocked.Increment(ref lastHandle));
         }
 
         // Objects read from a nib are decoded here, before the subclass constructor bodies run,
@@ -32,11 +30,7 @@ namespace MonoMac.Foundation
                 coder.DecodeInto(this);
         }
 
-        public IntPtr Handle { get; private set; }
-
         public Class Class { get { return new Class(GetType()); } }
-
-        public virtual string Description { get { return ToString(); } }
 
         public virtual void AwakeFromNib()
         {

@@ -77,18 +77,15 @@ namespace MonoMac.Foundation
         public NSUrl Url { get; private set; }
     }
 
-    // Pages are fetched without a cache here, so there is nothing to drop; the call is counted.
+    // The web view stand-in fetches every page afresh (it keeps no cache), so there is nothing to drop.
     public class NSUrlCache : NSObject
     {
         static readonly NSUrlCache shared = new NSUrlCache();
 
         public static NSUrlCache SharedCache { get { return shared; } }
 
-        public int ClearCount { get; private set; }
-
         public void RemoveAllCachedResponses()
         {
-            ClearCount++;
         }
     }
 
@@ -104,7 +101,6 @@ namespace MonoMac.Foundation
         public static NSBundle MainBundle { get { return main; } }
 
         public string BundlePath { get; private set; }
-        public string ResourcePath { get { return BundlePath; } }
 
         // Loads <nibName>.xib from the bundle folder with the given owner (see Host/NibLoader).
         public static bool LoadNib(string nibName, NSObject owner)
@@ -130,8 +126,6 @@ namespace MonoMac.Foundation
     {
         public ulong Size { get; internal set; }
         public ulong FreeSize { get; internal set; }
-        public long Nodes { get; internal set; }
-        public long FreeNodes { get; internal set; }
     }
 
     public class NSFileManager : NSObject

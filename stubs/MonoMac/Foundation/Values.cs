@@ -59,33 +59,16 @@ namespace MonoMac.Foundation
             return new NSNumber(value);
         }
 
-        public static NSNumber FromDouble(double value)
-        {
-            return new NSNumber(value);
-        }
-
         public static NSNumber FromBoolean(bool value)
         {
             return new NSNumber(value ? 1 : 0);
         }
 
-        public int Int32Value { get { return (int)value; } }
         public double DoubleValue { get { return value; } }
-        public bool BoolValue { get { return value != 0; } }
 
         public static implicit operator NSNumber(int value)
         {
             return new NSNumber(value);
-        }
-
-        public static implicit operator NSNumber(double value)
-        {
-            return new NSNumber(value);
-        }
-
-        public static implicit operator NSNumber(bool value)
-        {
-            return FromBoolean(value);
         }
 
         public override string ToString()
@@ -183,11 +166,6 @@ namespace MonoMac.Foundation
 
         public uint Count { get { return (uint)items.Length; } }
 
-        public static NSArray FromObjects(params NSObject[] items)
-        {
-            return new NSArray(items);
-        }
-
         public static T[] FromArray<T>(NSArray array) where T : NSObject
         {
             if (array == null)
@@ -208,7 +186,7 @@ namespace MonoMac.Foundation
 
     public class NSDictionary : NSObject, IEnumerable<KeyValuePair<NSObject, NSObject>>
     {
-        protected readonly Dictionary<NSObject, NSObject> items = new Dictionary<NSObject, NSObject>();
+        readonly Dictionary<NSObject, NSObject> items = new Dictionary<NSObject, NSObject>();
 
         public NSDictionary()
         {
@@ -241,11 +219,6 @@ namespace MonoMac.Foundation
             return key != null && items.ContainsKey(key);
         }
 
-        public NSObject ObjectForKey(NSObject key)
-        {
-            return this[key];
-        }
-
         public IEnumerator<KeyValuePair<NSObject, NSObject>> GetEnumerator()
         {
             return items.GetEnumerator();
@@ -254,14 +227,6 @@ namespace MonoMac.Foundation
         IEnumerator IEnumerable.GetEnumerator()
         {
             return GetEnumerator();
-        }
-    }
-
-    public class NSMutableDictionary : NSDictionary
-    {
-        public void Add(NSObject key, NSObject value)
-        {
-            items[key] = value;
         }
     }
 

@@ -3,7 +3,6 @@
 // hidden print one line each. Other parts add their commands through Register.
 using System;
 using System.Collections.Generic;
-using System.Drawing;
 using System.Linq;
 using System.Threading;
 using MonoMac.AppKit;
@@ -35,9 +34,11 @@ namespace MonoMac.Host
             Register("click", "click <title|name>      click a button of a visible window (by title, else outlet name) or a tray menu item (by title); e.g. click Reload", Click);
             Register("type", "type <field> <text>     type into an editable text field named as in the `fields:` of `windows` (outlet name, \"placeholder\" or #N); e.g. type TxtAppName Safari", Type);
             Register("mouse", "mouse <enter|exit|down> <window> [<control>]  move the mouse into/out of or click a window (by title, (Class) or #N in `windows`), or one control in it (title or outlet name); e.g. mouse enter (NotifPanel)", Mouse);
+            Register("window", "window <close|minimize|restore|fullscreen|move X Y|resize W H> <window>  what the title bar and the window edges do; e.g. window move Chat 100 200", WindowAction);
             Register("open-panel", "open-panel <path|cancel> answer the open panel (or the next one) with a file; e.g. open-panel /tmp/notifs.xml", OpenPanel);
             Register("quit", "quit                    terminate the application (NSApplication.Main returns)", Quit);
             Register("help", "help                    list the commands", rest => PrintUsage());
+            MonoMac.WebKit.DomConsole.EnsureRegistered();
         }
 
         // Adds a command; the handler gets the rest of the line and runs on the main loop.
@@ -261,7 +262,7 @@ namespace MonoMac.Host
             for (int i = 0; i < items.Length; i++)
             {
                 var menu = items[i].Menu;
-                var titles = menu == null ? new string[0] : menu.Items.Where(m => !m.Hidden && !m.IsSeparatorItem)
+                var titles = menu == null ? new string[0] : menu.Items.Where(m => !m.Hidden)
                     .Select(m => m.Enabled ? m.Title : m.Title + " (disabled)");
                 WriteLine("status item " + (i + 1) + ": " + Quote(items[i].Title) + " menu: " + List(titles));
             }
@@ -269,6 +270,8 @@ namespace MonoMac.Host
 
         static void Click(string title)
         {
+            if (title.Length > 1 && title.StartsWith("\"", StringComparison.Ordinal) && title.EndsWith("\"", StringComparison.Ordinal))
+                title = title.Substring(1, title.Length - 2);
             if (title.Length == 0)
             {
                 WriteLine("error: click: a title is needed");
@@ -347,7 +350,7 @@ namespace MonoMac.Host
             }
             foreach (var window in VisibleWindows())
             {
-                var editable = VisibleViews(window).OfType<NSTextField>().Where(f => f.Editable).ToList();
+                var editable = VisibleViews(window).OfType<NSTextField>().Where(f => f.Editable && !Transparent(f)).ToList();
                 for (int i = 0; i < editable.Count; i++)
                 {
                     var field = editable[i];
@@ -439,7 +442,7 @@ namespace MonoMac.Host
             {
                 var hit = targets.LastOrDefault();
                 if (hit != null)
-                    hit.MouseDown(new NSEvent(NSEventType.LeftMouseDown, PointF.Empty));
+                    hit.MouseDown(new NSEvent(NSEventType.LeftMouseDown));
                 return;
             }
             var owners = targets.SelectMany(v => v.TrackingAreas())
@@ -450,9 +453,57 @@ namespace MonoMac.Host
             foreach (var owner in owners)
             {
                 if (args[0] == "enter")
-                    owner.MouseEntered(new NSEvent(NSEventType.MouseEntered, PointF.Empty));
+                    owner.MouseEntered(new NSEvent(NSEventType.MouseEntered));
                 else
-                    owner.MouseExited(new NSEvent(NSEventType.MouseExited, PointF.Empty));
+                    owner.MouseExited(new NSEvent(NSEventType.MouseExited));
+            }
+        }
+
+        static void WindowAction(string rest)
+        {
+            var args = Arguments(rest);
+            var action = args.Count > 0 ? args[0] : string.Empty;
+            int numbers = action == "move" || action == "resize" ? 2 : 0;
+            float x = 0, y = 0;
+            if (!(action == "close" || action == "minimize" || action == "restore" || action == "fullscreen" || numbers == 2)
+                || args.Count != 2 + numbers
+                || (numbers == 2 && !(float.TryParse(args[2], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out x)
+                    && float.TryParse(args[3], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out y))))
+            {
+                WriteLine("error: window: usage: window <close|minimize|restore|fullscreen|move X Y|resize W H> <window>");
+                return;
+            }
+            // A minimized window is not in the `windows` listing, so restore also looks among the minimized ones.
+            var window = FindWindow(args[1]) ?? (action == "restore"
+                ? NSApplication.SharedApplication.Windows.FirstOrDefault(w => w.IsMiniaturized && (w.Title == args[1] || "(" + w.Class.Name + ")" == args[1]))
+                : null);
+            if (window == null)
+            {
+                WriteLine("error: window: no visible window " + Quote(args[1]));
+                return;
+            }
+            WriteLine("window " + action + ": " + Quote(window.Title) + " (" + window.Class.Name + ")" + (numbers == 2 ? " " + args[2] + " " + args[3] : string.Empty));
+            var frame = window.Frame;
+            switch (action)
+            {
+                case "close":
+                    window.PerformClose(window);
+                    break;
+                case "minimize":
+                    window.Miniaturize(window);
+                    break;
+                case "restore":
+                    window.Deminiaturize(window);
+                    break;
+                case "fullscreen":
+                    window.ToggleFullScreen(window);
+                    break;
+                case "move":
+                    window.SetFrame(new System.Drawing.RectangleF(x, y, frame.Width, frame.Height), true);
+                    break;
+                case "resize":
+                    window.SetFrame(new System.Drawing.RectangleF(frame.X, frame.Y, x, y), true);
+                    break;
             }
         }
 

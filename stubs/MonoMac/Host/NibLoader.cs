@@ -43,7 +43,8 @@ namespace MonoMac.Host
         }
 
         // Loads the nib and returns its top-level objects, or null when there is no such nib file.
-        // An empty name means the nib named after the owner's class ([Register] name, then C# name).
+        // An empty name (a hidden string) means the nib named after the owner's class: its [Register]
+        // name, then its C# name, then the same for each base class outside MonoMac.
         public static NSObject[] Load(string nibName, NSObject owner)
         {
             var path = FindNib(nibName, owner);
@@ -84,10 +85,14 @@ namespace MonoMac.Host
             }
             else if (owner != null)
             {
-                var register = owner.GetType().GetCustomAttribute<RegisterAttribute>(false);
-                if (register != null && !string.IsNullOrEmpty(register.Name))
-                    names.Add(register.Name);
-                names.Add(owner.GetType().Name);
+                // The owner's class, then its base classes (a subclass shares its base's nib).
+                for (var type = owner.GetType(); type != null && type.Assembly != typeof(NibLoader).Assembly; type = type.BaseType)
+                {
+                    var register = type.GetCustomAttribute<RegisterAttribute>(false);
+                    if (register != null && !string.IsNullOrEmpty(register.Name))
+                        names.Add(register.Name);
+                    names.Add(type.Name);
+                }
             }
             foreach (var name in names)
             {
@@ -242,7 +247,6 @@ namespace MonoMac.Host
                 if (menuItem != null)
                 {
                     menuItem.Title = Text(element, "title") ?? string.Empty;
-                    menuItem.KeyEquivalent = Text(element, "keyEquivalent") ?? string.Empty;
                     menuItem.Hidden = Flag(element, "hidden", false);
                     menuItem.Enabled = Flag(element, "enabled", true);
                     var submenu = Keyed(element, "submenu");
@@ -270,9 +274,6 @@ namespace MonoMac.Host
                     if (Flag(style, "HUD", false)) mask |= NSWindowStyle.Hud;
                     window.StyleMask = mask;
                 }
-                window.HasShadow = Flag(element, "hasShadow", true);
-                window.ReleasedWhenClosed = Flag(element, "releasedWhenClosed", true);
-                window.HidesOnDeactivate = Flag(element, "hidesOnDeactivate", false);
                 var alpha = Number(element, "alphaValue");
                 if (alpha.HasValue)
                     window.AlphaValue = alpha.Value;
@@ -361,11 +362,6 @@ namespace MonoMac.Host
                 cell.Selectable = Flag(element, "selectable", false);
                 cell.Enabled = Flag(element, "enabled", true);
                 cell.Bezeled = Text(element, "borderStyle") == "bezel";
-                cell.Bordered = Text(element, "borderStyle") == "border" || Flag(element, "bordered", false);
-                cell.State = Text(element, "state") == "on" ? NSCellStateValue.On : NSCellStateValue.Off;
-                NSTextAlignment alignment;
-                if (TryEnum(Text(element, "alignment"), out alignment))
-                    cell.Alignment = alignment;
                 NSControlSize size;
                 if (TryEnum(Text(element, "controlSize"), out size))
                     cell.ControlSize = size;

@@ -94,12 +94,15 @@ namespace MonoMac.WebKit
                 HostConsole.WriteLine("error: dom: no element " + selector + " in " + view.MainFrame.Url);
                 return;
             }
-            var click = new DomMouseEvent("click", true, true, 1, null);
+            var click = new DomMouseEvent("click", true, true, null);
             bool performDefault = element.DispatchEvent(click);
             HostConsole.WriteLine(string.Format("dom: clicked {0} in \"{1}\": {2} listener(s) ran{3}",
                 element, window.Title, click.ListenersRun, performDefault ? "" : ", default prevented"));
             foreach (var ex in click.Errors)
+            {
                 HostConsole.WriteLine("dom: a listener failed: " + ex.GetType().Name + ": " + ex.Message);
+                Console.Error.WriteLine(ex);
+            }
             if (performDefault)
                 FollowLink(view, element);
         }

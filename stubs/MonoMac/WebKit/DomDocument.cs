@@ -109,10 +109,6 @@ namespace MonoMac.WebKit
                 return wrapper;
             if (node is XmlElement)
                 wrapper = new DomHtmlElement((XmlElement)node, this);
-            else if (node is XmlAttribute)
-                wrapper = new DomAttr((XmlAttribute)node, this);
-            else if (node is XmlText || node is XmlCDataSection || node is XmlWhitespace || node is XmlSignificantWhitespace)
-                wrapper = new DomText(node, this);
             else
                 wrapper = new DomNode(node, this);
             wrappers[node] = wrapper;

@@ -8,10 +8,6 @@ namespace MonoMac.WebKit
 {
     public class DomEvent : DomObject
     {
-        public const ushort CapturingPhase = 1;
-        public const ushort AtTarget = 2;
-        public const ushort BubblingPhase = 3;
-
         public DomEvent(string type, bool bubbles, bool cancelable)
         {
             Type = type;
@@ -24,17 +20,11 @@ namespace MonoMac.WebKit
 
         public DomNode Target { get; internal set; }
 
-        public DomNode CurrentTarget { get; internal set; }
-
-        public ushort EventPhase { get; internal set; }
-
         public bool Bubbles { get; private set; }
 
         public bool Cancelable { get; private set; }
 
         public bool DefaultPrevented { get; private set; }
-
-        internal bool PropagationStopped { get; private set; }
 
         internal int ListenersRun { get; set; }
 
@@ -45,26 +35,18 @@ namespace MonoMac.WebKit
             if (Cancelable)
                 DefaultPrevented = true;
         }
-
-        public void StopPropagation()
-        {
-            PropagationStopped = true;
-        }
     }
 
     public class DomUIEvent : DomEvent
     {
-        public DomUIEvent(string type, bool bubbles, bool cancelable, int detail) : base(type, bubbles, cancelable)
+        public DomUIEvent(string type, bool bubbles, bool cancelable) : base(type, bubbles, cancelable)
         {
-            Detail = detail;
         }
-
-        public int Detail { get; private set; }
     }
 
     public class DomMouseEvent : DomUIEvent
     {
-        public DomMouseEvent(string type, bool bubbles, bool cancelable, int detail, DomNode relatedTarget) : base(type, bubbles, cancelable, detail)
+        public DomMouseEvent(string type, bool bubbles, bool cancelable, DomNode relatedTarget) : base(type, bubbles, cancelable)
         {
             RelatedTarget = relatedTarget;
         }

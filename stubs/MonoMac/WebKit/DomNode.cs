@@ -64,18 +64,8 @@ namespace MonoMac.WebKit
         public DomEventListener AddEventListener(string type, Action<DomEvent> callback, bool useCapture)
         {
             var listener = new ActionEventListener(callback);
-            AddEventListener(type, listener, useCapture);
-            return listener;
-        }
-
-        public void AddEventListener(string type, DomEventListener listener, bool useCapture)
-        {
-            if (listener == null)
-                return;
-            foreach (var r in listeners)
-                if (r.Type == type && r.Listener == listener && r.UseCapture == useCapture)
-                    return;
             listeners.Add(new Registration { Type = type, Listener = listener, UseCapture = useCapture });
+            return listener;
         }
 
         public void RemoveEventListener(string type, DomEventListener listener, bool useCapture)
@@ -94,25 +84,20 @@ namespace MonoMac.WebKit
             var path = new List<DomNode>();
             for (var node = ParentNode; node != null; node = node.ParentNode)
                 path.Add(node);
-            for (int i = path.Count - 1; i >= 0 && !evt.PropagationStopped; i--)
-                path[i].Invoke(evt, DomEvent.CapturingPhase);
-            if (!evt.PropagationStopped)
-                Invoke(evt, DomEvent.AtTarget);
-            for (int i = 0; i < path.Count && evt.Bubbles && !evt.PropagationStopped; i++)
-                path[i].Invoke(evt, DomEvent.BubblingPhase);
-            evt.CurrentTarget = null;
+            for (int i = path.Count - 1; i >= 0; i--)
+                path[i].Invoke(evt, true, false);
+            Invoke(evt, true, true);
+            for (int i = 0; i < path.Count && evt.Bubbles; i++)
+                path[i].Invoke(evt, false, true);
             return !evt.DefaultPrevented;
         }
 
-        void Invoke(DomEvent evt, ushort phase)
+        // Runs this node's listeners of the event's type: capture ones, bubble ones or (at the target) both.
+        void Invoke(DomEvent evt, bool capture, bool bubble)
         {
-            evt.CurrentTarget = this;
-            evt.EventPhase = phase;
             foreach (var r in listeners.ToArray())
             {
-                if (r.Removed || r.Type != evt.Type)
-                    continue;
-                if ((phase == DomEvent.CapturingPhase && !r.UseCapture) || (phase == DomEvent.BubblingPhase && r.UseCapture))
+                if (r.Removed || r.Type != evt.Type || !(r.UseCapture ? capture : bubble))
                     continue;
                 evt.ListenersRun++;
                 try
@@ -131,16 +116,6 @@ namespace MonoMac.WebKit
         {
             return NodeName;
         }
-    }
-
-    public class DomAttr : DomNode
-    {
-        internal DomAttr(XmlAttribute node, DomDocument owner) : base(node, owner) { }
-    }
-
-    public class DomText : DomNode
-    {
-        internal DomText(XmlNode node, DomDocument owner) : base(node, owner) { }
     }
 
     public class DomElement : DomNode

@@ -2,9 +2,11 @@
 // https: page off the main thread, then on the main loop parses it (PageParser) into a DomDocument and
 // tells the web view's frame load delegate, in WebKit's order: FailedProvisionalLoad when the fetch
 // fails; else WillCloseFrame (for the page it replaces), ClearedWindowObject, then FinishedLoad, or
-// FailedLoadWithError when the page does not parse.
+// FailedLoadWithError when the page does not parse. A meta refresh is a client redirect.
 using System;
+using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Net.Http;
 using System.Threading.Tasks;
 using MonoMac.Foundation;
@@ -24,8 +26,6 @@ namespace MonoMac.WebKit
             this.webView = webView;
             WindowObject = new WebScriptObject();
         }
-
-        public WebView WebView { get { return webView; } }
 
         public WebFrameView FrameView { get { return frameView; } }
 
@@ -59,7 +59,7 @@ namespace MonoMac.WebKit
                 Task.Run(fetch).ContinueWith(t => webView.BeginInvokeOnMainThread(() =>
                 {
                     if (load == loadCount)
-                        Complete(url, t);
+                        Complete(url, t, load);
                 }));
             });
         }
@@ -96,7 +96,7 @@ namespace MonoMac.WebKit
             }
         }
 
-        void Complete(string url, Task<string> fetch)
+        void Complete(string url, Task<string> fetch, int load)
         {
             var handler = webView.FrameLoadDelegate;
             if (fetch.IsFaulted || fetch.IsCanceled)
@@ -149,6 +149,36 @@ namespace MonoMac.WebKit
             {
                 DomConsole.PageLoaded(webView, url, null);
             }
+            ScheduleRefresh(document, load);
+        }
+
+        // A <meta http-equiv="refresh" content="N[; url=...]"> is a client redirect: announced to the
+        // delegate, then loaded after N seconds unless another load came first.
+        void ScheduleRefresh(DomDocument document, int load)
+        {
+            var meta = document.GetElementsByTagName("meta").OfType<DomElement>()
+                .FirstOrDefault(m => string.Equals(m.GetAttribute("http-equiv"), "refresh", StringComparison.OrdinalIgnoreCase));
+            if (meta == null)
+                return;
+            var parts = meta.GetAttribute("content").Split(new[] { ';', ',' }, 2);
+            double seconds;
+            if (!double.TryParse(parts[0].Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out seconds))
+                return;
+            string target = parts.Length > 1 ? parts[1].Trim() : "";
+            if (target.StartsWith("url", StringComparison.OrdinalIgnoreCase) && target.Substring(3).TrimStart().StartsWith("="))
+                target = target.Substring(target.IndexOf('=') + 1).Trim().Trim('\'', '"');
+            Uri baseUri, uri;
+            if (!Uri.TryCreate(Url, UriKind.Absolute, out baseUri) || !Uri.TryCreate(baseUri, target, out uri))
+                return;
+            var toUrl = new NSUrl(uri.AbsoluteUri);
+            var handler = webView.FrameLoadDelegate;
+            if (handler != null)
+                handler.WillPerformClientRedirect(webView, toUrl, seconds, new NSDate(DateTime.Now.AddSeconds(seconds)), this);
+            NSTimer.CreateScheduledTimer(seconds, () =>
+            {
+                if (load == loadCount)
+                    LoadRequest(new NSUrlRequest(toUrl));
+            });
         }
 
         static NSError ToError(Exception ex, string url)

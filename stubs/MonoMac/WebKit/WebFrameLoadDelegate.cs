@@ -4,7 +4,6 @@ using MonoMac.Foundation;
 
 namespace MonoMac.WebKit
 {
-    [Register("WebFrameLoadDelegate")]
     public class WebFrameLoadDelegate : NSObject
     {
         public WebFrameLoadDelegate() { }
