@@ -8,8 +8,6 @@ using Util.Statistics;
 using Util.IO;
 using Util.Net;
 using Util;
-using Util.Text.Json;
-using Util.Text;
 using Util.Services;
 
 

@@ -4,7 +4,6 @@ using GSClient;
 using Util;
 using Util.Cyan;
 using Util.IO;
-using Util.Notification.API;
 
 namespace Notifications
 {

@@ -2,16 +2,11 @@ using Util.Security;
 using Util;
 using Util.Cyan;
 using Util.Net;
-using Util.Logs;
-using Util.Configs;
 using System;
 using MonoMac.Foundation;
 using MonoMac.AppKit;
 using TrayAgent.JsApi;
 using Util.MonoMac.WebKit;
-using Util.Events;
-using Util.Threads;
-using Util.Models;
 
 namespace Notifications
 {

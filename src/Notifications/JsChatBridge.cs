@@ -5,8 +5,6 @@ using MonoMac.ObjCRuntime;
 using MonoMac.Foundation;
 using MonoMac.AppKit;
 using Util;
-using Util.Models;
-using Util.Logs;
 using Util.Net;
 using Util.Scripting.JavaScript;
 using Util.MonoMac.WebKit;

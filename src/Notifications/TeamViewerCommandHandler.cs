@@ -6,7 +6,6 @@ using System.Linq;
 using Chat.ViewModels;
 using TrayAgent.JsApi;
 using Util;
-using Util.Core;
 using Util.Cyan;
 using Util.IO;
 using Util.Native;

@@ -7,7 +7,6 @@ using Util;
 using Util.ResourceManagement;
 using Util.Scripting;
 using Util.Scripting.JavaScript;
-using Util.IManageSession;
 using Console = Util.Console;
 using ThreadState = System.Threading.ThreadState;
 

@@ -1,14 +1,10 @@
 using System;
 using System.Linq;
 using System.Collections.Concurrent;
-using ServiceStack;
 using Util.IO;
 using Util;
-using Util.MacOS;
 using Util.Cyan;
 using Util.Statistics;
-using ws.winx.platform;
-using GS;
 using Notifications;
 using TrayAgent.Notifications;
 using TrayAgent;

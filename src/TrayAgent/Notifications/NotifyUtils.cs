@@ -1,7 +1,6 @@
 using System;
 using System.Xml.Serialization;
 using Util;
-using Util.Core.Application;
 
 namespace TrayAgent.Notifications
 {
