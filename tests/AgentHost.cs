@@ -64,6 +64,12 @@ namespace TrayAgent.Tests
                 thread.IsBackground = true;
                 thread.Name = "main loop";
                 thread.Start();
+                // The run's domain is unloaded at the end: the agent quits first, as it does on `quit`.
+                AppDomain.CurrentDomain.DomainUnload += (sender, e) =>
+                {
+                    NSApplication.SharedApplication.Terminate(null);
+                    thread.Join(5000);
+                };
                 var until = DateTime.UtcNow.AddSeconds(30);
                 while (!(NSRunLoopHost.IsRunning && NSApplication.SharedApplication?.Delegate is AppDelegate))
                 {

@@ -89,7 +89,8 @@ namespace Notifications
 					chatWindowController.ShowChat();
 					break;
 				case "hide":
-					chatWindowController.HideChat();
+					// As the page's close: the window goes, the chat stays enabled (HideChat disables it).
+					((IChatBridge)chatWindowController).Open();
 					break;
 				case "signedin":
 					EventArgs.Empty.Raise(this, ref SignedIn);

@@ -8,6 +8,7 @@ namespace Notifications
 	using Util.MonoMac.WebKit;
 	using Util.Statistics;
 	using Util.IO;
+	using TrayAgent.JsApi;
 	
 	/// <summary>
 	/// Handles WebKit frame load callbacks for the chat view. It adds statistics listeners to the
@@ -37,8 +38,8 @@ namespace Notifications
 		public override void FinishedLoad(WebView sender, WebFrame forFrame)
 		{
 			// The tray menu is re-enabled before the null check, so it happens even when no frame
-			// is given.
-			r_parent.SetTrayMenuHidden(false);
+			// is given; a chat disabled meanwhile keeps it hidden.
+			r_parent.SetTrayMenuHidden(r_parent.CurrentChatState == ChatState.Disabled);
 			if ( forFrame == null)
 				return;
 			

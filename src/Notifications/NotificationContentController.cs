@@ -49,6 +49,8 @@ namespace Notifications
 			Check.ArgumentNotNull(notification, StringPool.ReadPooledString(6118));
 
 			BindModel(notification);
+			// A cached controller shows notifications with other display timeouts than the first.
+			SetRefreshInterval(notification.WaitBeforeClose);
 			// Configure and ViewDidLoad both add an area and a timer; each call stacks another
 			// tracking area, while the timer replaces the running one.
 			AddTrackingArea();

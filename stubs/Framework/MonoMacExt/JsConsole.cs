@@ -7,12 +7,14 @@
 // `@name` is a script function that prints `script callback <name>: <value>` when called.
 // Printed: `js <path> -> <value>` (undefined for a method with no result), then the script events the
 // call raised (`script event <name>: <data>`), or `js: <error>`.
+// A page subscribes to an event by reading its property, which makes the event object: do the same with
+// `js Executer.app.chat.onChatStateChanged` before expecting its `script event` lines (the program skips
+// raising an event nobody subscribed to); `js <event path>.addListener @name` adds a listener function.
 // A key that is a hidden (empty) string is written as an empty first segment: `js .info "text"`.
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
-using System.Text;
 using System.Web.Script.Serialization;
 using MonoMac.Foundation;
 using MonoMac.Host;
@@ -20,7 +22,7 @@ using MonoMac.WebKit;
 
 namespace Util.MonoMac.WebKit
 {
-    public static class JsConsole
+    internal static class JsConsole
     {
         const string Usage = "js <path> [json args...]  call a method or read a property of a page's script objects (`js` alone lists them); e.g. js Executer.app.chat.state, js Executer.app.chat.openUrl \"http://127.0.0.1/\"";
         static int registered;
