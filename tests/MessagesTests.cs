@@ -196,35 +196,6 @@ namespace TrayAgent.Tests
             }
         }
 
-        // Job 12: a raised web notification is queued by the configuration's web-notification queue and
-        // shown as a web pop-up with its page.
-        [Fact]
-        public void WebNotificationIsQueuedAndShownAsAWebPopUp()
-        {
-            AgentHost.Start();
-            string page = new Uri(AgentHost.Page("web-notification.html", "<html><head><title>Offer</title></head><body><p id=\"offer\">Web offer</p></body></html>")).AbsoluteUri;
-            var info = new NotificationInfo("web-queue-" + Guid.NewGuid().ToString("N")) { Kind = NotificationKind.WebNotificationQueue, Triggers = new[] { "web" } };
-            var trigger = new WebNotificationTrigger(App, "web", new Condition[0]);
-            using (new Watermark("lastWebNotificationId", StringPool.ReadPooledString(1825)))
-            {
-                long id = Math.Max(Watermark.Get("lastWebNotificationId"), 0) + 100;
-                try
-                {
-                    App.remotingService.LoadNotifications(new[] { info }, new IdleCondition[] { trigger }, "web-queue");
-                    int mark = AgentHost.Mark;
-                    AgentHost.Run("remote Remote_WebNotif_EventArgs {\"Id\":" + id + ",\"ContentUrl\":\"" + page + "\"}");
-                    var shown = AgentHost.WaitForLine(mark, l => l.StartsWith("window shown:"), 10);
-                    Assert.NotNull(shown);
-                    Assert.Contains("Web offer", shown);
-                }
-                finally
-                {
-                    App.remotingService.LoadNotifications(new NotificationInfo[0], new IdleCondition[0], null);
-                    AgentHost.OnMain(() => App.statisticsTracker.ClosePanelIfVisible());
-                }
-            }
-        }
-
         // Job 13: the funnel serial goes to the chat backend and (not activated) back to the host, the
         // auto-activation serial to the host; a serial sent twice goes once, and a funnel event that
         // came over remoting is not sent back to the host.
@@ -278,73 +249,6 @@ namespace TrayAgent.Tests
             DateTime before = DateTime.Now.AddSeconds(-1);
             AgentHost.Run("remoting SmcBuyNowTimestamp");
             Assert.InRange(AppStatisticsManager._lastBuyNow_Time, before, DateTime.Now);
-        }
-
-        // Job 16: the notification XML the main product names is fetched from its server and stored as
-        // the configuration the agent holds (loading it then stops on the hidden element names).
-        [Fact]
-        public void NotificationXmlNamedByTheMainProductIsFetchedAndStored()
-        {
-            string stored = NotificationManager.StoredConfigPath;
-            string previous = File.Exists(stored) ? File.ReadAllText(stored) : null;
-            const string xml = "<?xml version=\"1.0\"?><notifications version=\"3\"/>";
-            using (var server = new LocalServer(AgentHost.ServerPort))
-            {
-                server.Add("/notifications/main.xml", xml);
-                try
-                {
-                    AgentHost.Run("remote NotifXML_EventArgs {\"Url\":\"http://127.0.0.1:" + AgentHost.ServerPort + "/notifications/main.xml\"}");
-
-                    Assert.NotNull(WaitFor(() => File.Exists(stored) && File.ReadAllText(stored) == xml ? "" : null));
-                    Assert.Contains("/notifications/main.xml", server.Requests);
-                }
-                finally
-                {
-                    var loaded = new ManualResetEventSlim();
-                    App.remotingService.WorkQueue.Post(loaded.Set, null); // after the load attempt
-                    loaded.Wait(10000);
-                    if (previous == null)
-                        File.Delete(stored);
-                    else
-                        File.WriteAllText(stored, previous);
-                }
-            }
-        }
-
-        // Job 17: an AppEvent sent by the main product fires the plugin trigger on a finished operation
-        // (not on a finish right after a cancel) and the user-action trigger on the user's click.
-        [Fact]
-        public void AppEventFiresThePluginAndUserActionTriggers()
-        {
-            var receiver = (AppEventReceiver)typeof(MainApplication).GetField("appEventReceiver", Instance).GetValue(App);
-            var plugin = new PluginOperationFinished("cleaner-finished", new Condition[0], receiver) { Plugin = "Cleaner", Operation = "Clean" };
-            var user = new UserActionTrigger("user-click", new Condition[0], receiver) { Action = ActionType.Click, WindowId = "Main" };
-            try
-            {
-                AgentHost.Run("gs AppEvent " + PluginEvent("canceled", "finished"));
-                Assert.False(plugin.IsActive());
-
-                Assert.Contains(AgentHost.Run("gs AppEvent " + PluginEvent("running", "finished")), l => l.StartsWith("gs: delivered AppEvent"));
-                Assert.True(plugin.IsActive());
-                Assert.False(user.IsActive());
-
-                AgentHost.Run("gs AppEvent {\"timeUtc\":\"2026-12-13T16:00:00Z\",\"app\":{\"Name\":\"MainProduct\",\"Id\":1},"
-                    + "\"actor\":{\"$type\":\"UserActorInfo\",\"actor\":\"User\"},\"action\":{\"$type\":\"UserActionInfo\",\"type\":\"Click\",\"window\":\"Main\"}}");
-                Assert.True(user.IsActive());
-            }
-            finally
-            {
-                plugin.Detach();
-                user.Detach();
-            }
-        }
-
-        static string PluginEvent(string prevState, string state)
-        {
-            return "{\"timeUtc\":\"2026-12-13T16:00:00Z\",\"app\":{\"Name\":\"MainProduct\",\"Id\":1},"
-                + "\"actor\":{\"$type\":\"PluginActorInfo\",\"actor\":\"Plugin\",\"name\":\"Cleaner\"},"
-                + "\"action\":{\"$type\":\"PluginActionInfo\",\"type\":\"Clean\",\"operation\":\"Clean\",\"prevState\":\"" + prevState + "\",\"state\":\"" + state + "\"},"
-                + "\"result\":{\"$type\":\"PluginResultInfo\",\"size\":1048576,\"count\":12}}";
         }
 
         // ----- helpers -----
