@@ -23,7 +23,7 @@ namespace Notifications {
         /// Keeps the message for loadHistory.
         /// </summary>
         public void SaveMessage(MessageInfo message) {
-            var checkedMessage = Check.ArgumentNotNull(message, nameof(message));
+            Check.ArgumentNotNull(message, nameof(message));
             lock (this.messages) {
                 this.messages.Add(message);
             }
