@@ -168,25 +168,7 @@ namespace Util.MonoMac.WebKit
 
         public static string Quote(string s)
         {
-            var sb = new StringBuilder("\"");
-            foreach (char c in s)
-            {
-                switch (c)
-                {
-                    case '"': sb.Append("\\\""); break;
-                    case '\\': sb.Append("\\\\"); break;
-                    case '\n': sb.Append("\\n"); break;
-                    case '\r': sb.Append("\\r"); break;
-                    case '\t': sb.Append("\\t"); break;
-                    default:
-                        if (c < ' ')
-                            sb.AppendFormat("\\u{0:x4}", (int)c);
-                        else
-                            sb.Append(c);
-                        break;
-                }
-            }
-            return sb.Append('"').ToString();
+            return Util.Remoting.PayloadJson.Quote(s);
         }
     }
 }
