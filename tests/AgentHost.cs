@@ -98,11 +98,6 @@ namespace TrayAgent.Tests
             Idle();
         }
 
-        public static string WorkDirectoryOrTemp()
-        {
-            return WorkDirectory ?? Path.GetTempPath();
-        }
-
         public static int Mark
         {
             get { return recorder.Count; }

@@ -22,6 +22,7 @@ namespace TrayAgent.Tests
         [Fact]
         public void CrashSimulationEndsWithExitCodeTwoAndNoApplication()
         {
+            AgentHost.Start(); // its private settings file is handed on to the child
             string exe = typeof(MainApplication).Assembly.Location;
             var start = new ProcessStartInfo("mono", "\"" + exe + "\" /crashsim")
             {
@@ -30,13 +31,16 @@ namespace TrayAgent.Tests
                 RedirectStandardOutput = true,
                 RedirectStandardInput = true,
             };
-            start.EnvironmentVariables["TRAYAGENT_SETTINGS"] = Path.Combine(AgentHost.WorkDirectoryOrTemp(), "none.settings");
             using (var process = Process.Start(start))
             {
-                string log = process.StandardError.ReadToEnd() + process.StandardOutput.ReadToEnd();
-                Assert.True(process.WaitForExit(30000));
-                Assert.True(process.ExitCode == 2, log);
-                Assert.DoesNotContain("created", log);
+                var output = process.StandardOutput.ReadToEndAsync();
+                var log = process.StandardError.ReadToEndAsync();
+                bool exited = process.WaitForExit(30000);
+                if (!exited)
+                    process.Kill();
+                Assert.True(exited && process.ExitCode == 2, log.Result);
+                // An application object would have greeted the main product (SendABSettings).
+                Assert.DoesNotContain("main product <-", output.Result);
             }
         }
     }
