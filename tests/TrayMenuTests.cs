@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using Xunit;
 
 namespace TrayAgent.Tests
@@ -68,7 +69,12 @@ namespace TrayAgent.Tests
             string exe = Path.Combine(AgentHost.WorkDirectory, "MainProduct");
             if (!File.Exists(exe))
                 File.Copy("/bin/sleep", exe);
-            return Process.Start(new ProcessStartInfo(exe, "60") { UseShellExecute = false });
+            var process = Process.Start(new ProcessStartInfo(exe, "60") { UseShellExecute = false });
+            // Mono returns from Start before the child has executed the program, so wait for its name.
+            string comm = "/proc/" + process.Id + "/comm";
+            for (int i = 0; i < 100 && File.ReadAllText(comm).Trim() != "MainProduct"; i++)
+                Thread.Sleep(20);
+            return process;
         }
     }
 }
