@@ -6,7 +6,6 @@
 // licence state answers "not activated", and only a test's own call (SetActivatedForTest, visible to
 // the test assembly alone) may change that - no setting, option or environment variable can.
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using Util.IO;
@@ -78,40 +77,7 @@ namespace Util.Cyan
 
         public bool IsRunning
         {
-            get
-            {
-                string processName = HostSettings.Get("MainProductProcessName", Name);
-                if (string.IsNullOrWhiteSpace(processName))
-                    return false;
-                // Linux keeps the first 15 characters of a process name.
-                string shortName = processName.Length > 15 ? processName.Substring(0, 15) : processName;
-                try
-                {
-                    foreach (Process process in Process.GetProcesses())
-                    {
-                        using (process)
-                        {
-                            string candidate;
-                            try
-                            {
-                                candidate = process.ProcessName;
-                            }
-                            catch (Exception)
-                            {
-                                continue;
-                            }
-                            if (string.Equals(candidate, processName, StringComparison.OrdinalIgnoreCase)
-                                || string.Equals(candidate, shortName, StringComparison.OrdinalIgnoreCase))
-                                return true;
-                        }
-                    }
-                }
-                catch (Exception e)
-                {
-                    Log.Warn("main product: process list failed", e);
-                }
-                return false;
-            }
+            get { return ProcessManager.FindProcessIds(HostSettings.Get("MainProductProcessName", Name), false).Length > 0; }
         }
 
         // The update folder of the main product (made when missing).
