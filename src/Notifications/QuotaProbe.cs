@@ -8,8 +8,8 @@ using Util.IO;
 namespace Notifications
 {
     /// <summary>
-    /// Reads how much memory is free for new work: on Linux MemAvailable of /proc/meminfo, on
-    /// macOS the free, inactive and speculative pages of vm_stat.
+    /// Reads how much memory is free for new work: where /proc/meminfo exists, the available memory
+    /// the system information gives; on macOS the free, inactive and speculative pages of vm_stat.
     /// </summary>
     internal static class QuotaProbe
     {
@@ -23,7 +23,7 @@ namespace Notifications
             try
             {
                 if (File.Exists(MemInfoPath))
-                    return ReadMemInfo(File.ReadAllText(MemInfoPath));
+                    return Util.NativeHelpers.GetSystemInformation().AvailableMemory;
                 return ReadVmStat();
             }
             catch (Exception ex)
@@ -31,20 +31,6 @@ namespace Notifications
                 Log.Error(ex);
                 return 0;
             }
-        }
-
-        private static ulong ReadMemInfo(string text)
-        {
-            ulong available = ReadMemInfoValue(text, "MemAvailable");
-            if (available == 0)
-                available = ReadMemInfoValue(text, "MemFree") + ReadMemInfoValue(text, "Cached");
-            return available;
-        }
-
-        private static ulong ReadMemInfoValue(string text, string key)
-        {
-            Match match = Regex.Match(text, "^" + key + @":\s*(\d+)\s*kB", RegexOptions.Multiline);
-            return match.Success ? ulong.Parse(match.Groups[1].Value) * 1024UL : 0UL;
         }
 
         private static ulong ReadVmStat()
