@@ -3,7 +3,6 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net.Http;
 using System.Threading;
 
 using Util;
@@ -106,7 +105,7 @@ namespace Notifications
         /// </summary>
         private const int MaxChainedFiles = 52;
 
-        private static readonly TimeSpan DownloadTimeout = TimeSpan.FromSeconds(30);
+        private const int DownloadTimeoutSeconds = 30;
 
         private static NotificationManager current;
 
@@ -235,10 +234,10 @@ namespace Notifications
             }
             else
             {
-                using (var client = new HttpClient { Timeout = DownloadTimeout })
-                {
-                    text = client.GetStringAsync(source).GetAwaiter().GetResult();
-                }
+                int status = 0;
+                text = Util.Net.Web.HttpGet(source.AbsoluteUri, DownloadTimeoutSeconds, ref status);
+                if (status < 200 || status > 299)
+                    throw new System.Net.WebException(string.Format("GET {0} answered {1}", source, status));
             }
 
             string tempPath = targetPath + ".part";
