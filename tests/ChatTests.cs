@@ -75,8 +75,11 @@ namespace TrayAgent.Tests
                 Assert.Empty(evt.Where(l => l.StartsWith("script event") || l.StartsWith("window")));
 
                 Assert.Contains(AgentHost.Run(Chat + "openUrl \"http://127.0.0.1:9/help\""), l => l == "browser <- http://127.0.0.1:9/help");
-                AgentHost.Run(Chat + "savePhone \"+1 555 0100\"");
-                Assert.Equal("\"\"", Result(Chat + "getPhone"));
+                foreach (string phone in new[] { "+1 555 0100", "+1 555 0199" })
+                {
+                    AgentHost.Run(Chat + "savePhone \"" + phone + "\"");
+                    Assert.Equal("\"" + phone + "\"", Result(Chat + "getPhone"));
+                }
 
                 var close = AgentHost.Run(Chat + "close");
                 Assert.Contains(close, l => l == "window hidden: \"Chat\" (ChatWindow)");

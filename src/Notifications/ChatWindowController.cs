@@ -694,11 +694,13 @@ namespace Notifications
 		void IChatBridge.SetTitle(string readyState)
 		{
 			Log.Info<string>(StringPool.ReadPooledString(41301), readyState);
+			statusText = readyState;
 		}
+		
+		private string statusText = string.Empty;
 		
 		string IChatBridge.GetStatusText()
 		{
-			string statusText = string.Empty;
 			return (statusText);
 		}
 		
