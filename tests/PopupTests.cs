@@ -252,11 +252,13 @@ namespace TrayAgent.Tests
                     info.Width = 300;
                     info.Height = 200;
                     info.DisplayPosition = DisplayPosition.Center;
+                    info.JDatFreeDiskSpace = 1;
                     int mark = AgentHost.Mark;
                     Pipeline.Load(new[] { info }, new DefaultIdleCondition("now", new Condition[0]));
 
                     Assert.Equal("window shown: \"\" (NotifPanel) texts: [\"Configured page\"] buttons: []", Pipeline.WaitShown(mark, "Configured page"));
                     Assert.Contains(server.Requests, r => r.StartsWith("/content.html?x=1&Width=300&Height=200&DisplayPosition=Center&"));
+                    Assert.Contains(server.Requests, r => r.Contains("&ae_Notification_Disk_Info=") && !r.Contains("&&"));
                 }
                 finally
                 {

@@ -3,6 +3,9 @@
 // System.IO.FileSystemWatcher. Events are raised on the watcher's thread, one per file system
 // notification, with full paths (a rename carries the old and the new path). A lost notification
 // (the watcher's buffer overflowed) is raised as Changed with AreEventsCoalesced set and the root as path.
+// The root's own entries are watched without recursion; with IncludeSubdirectories a second, recursive
+// watcher reports only the paths below them (Mono's recursive mode sometimes misses a new entry of
+// the root, such as a bundle renamed from X.tmp to X.app, and then stops reporting altogether).
 // With WatchRoot a missing root is waited for: its creation is reported as Created and watching starts;
 // its removal is reported as Removed.
 using System;
@@ -155,7 +158,7 @@ namespace Util.IO
             Raise(Changed, paths, coalesced);
         }
 
-        // One watched root: a FileSystemWatcher on the root folder itself and, with WatchRoot, one on
+        // One watched root: FileSystemWatchers on the root folder itself and, with WatchRoot, one on
         // its parent folder that notices the root appearing, going away or being renamed.
         private sealed class RootWatch
         {
@@ -163,6 +166,7 @@ namespace Util.IO
             private readonly string path;
             private readonly object sync = new object();
             private FileSystemWatcher contentWatcher;
+            private FileSystemWatcher subtreeWatcher;
             private FileSystemWatcher parentWatcher;
             private bool stopped;
 
@@ -192,6 +196,7 @@ namespace Util.IO
                 {
                     stopped = true;
                     DisposeWatcher(ref contentWatcher);
+                    DisposeWatcher(ref subtreeWatcher);
                     DisposeWatcher(ref parentWatcher);
                 }
             }
@@ -204,26 +209,39 @@ namespace Util.IO
                     {
                         return;
                     }
-                    var watcher = new FileSystemWatcher(path)
+                    contentWatcher = CreateWatcher(false);
+                    if (contentWatcher != null && owner.IncludeSubdirectories)
                     {
-                        IncludeSubdirectories = owner.IncludeSubdirectories,
-                        NotifyFilter = NotifyFilters.FileName | NotifyFilters.DirectoryName | NotifyFilters.LastWrite
-                                       | NotifyFilters.Size | NotifyFilters.Attributes
-                    };
-                    watcher.Created += (s, e) => owner.OnCreated(e.FullPath);
-                    watcher.Deleted += (s, e) => owner.OnRemoved(e.FullPath);
-                    watcher.Renamed += (s, e) => owner.OnRenamed(e.OldFullPath, e.FullPath);
-                    watcher.Changed += (s, e) => owner.OnChanged(false, e.FullPath);
-                    watcher.Error += (s, e) => OnContentError();
-                    try
-                    {
-                        watcher.EnableRaisingEvents = true;
-                        contentWatcher = watcher;
+                        subtreeWatcher = CreateWatcher(true);
                     }
-                    catch (Exception)
-                    {
-                        watcher.Dispose();
-                    }
+                }
+            }
+
+            // The recursive watcher reports only paths below the root's own entries: those come from
+            // the plain watcher, as Mono's recursive mode sometimes loses them (and then everything).
+            private FileSystemWatcher CreateWatcher(bool recursive)
+            {
+                Func<string, bool> skip = p => recursive && string.Equals(Path.GetDirectoryName(p), path, StringComparison.Ordinal);
+                var watcher = new FileSystemWatcher(path)
+                {
+                    IncludeSubdirectories = recursive,
+                    NotifyFilter = NotifyFilters.FileName | NotifyFilters.DirectoryName | NotifyFilters.LastWrite
+                                   | NotifyFilters.Size | NotifyFilters.Attributes
+                };
+                watcher.Created += (s, e) => { if (!skip(e.FullPath)) owner.OnCreated(e.FullPath); };
+                watcher.Deleted += (s, e) => { if (!skip(e.FullPath)) owner.OnRemoved(e.FullPath); };
+                watcher.Renamed += (s, e) => { if (!skip(e.FullPath)) owner.OnRenamed(e.OldFullPath, e.FullPath); };
+                watcher.Changed += (s, e) => { if (!skip(e.FullPath)) owner.OnChanged(false, e.FullPath); };
+                watcher.Error += (s, e) => OnContentError();
+                try
+                {
+                    watcher.EnableRaisingEvents = true;
+                    return watcher;
+                }
+                catch (Exception)
+                {
+                    watcher.Dispose();
+                    return null;
                 }
             }
 
@@ -268,6 +286,7 @@ namespace Util.IO
                 lock (sync)
                 {
                     DisposeWatcher(ref contentWatcher);
+                    DisposeWatcher(ref subtreeWatcher);
                 }
                 owner.OnRemoved(rootPath);
             }
@@ -283,6 +302,7 @@ namespace Util.IO
                     lock (sync)
                     {
                         DisposeWatcher(ref contentWatcher);
+                        DisposeWatcher(ref subtreeWatcher);
                     }
                 }
                 owner.OnRenamed(oldPath, newPath);
@@ -294,6 +314,7 @@ namespace Util.IO
                 lock (sync)
                 {
                     DisposeWatcher(ref contentWatcher);
+                    DisposeWatcher(ref subtreeWatcher);
                 }
                 StartContentWatcher();
                 owner.OnChanged(true, path);

@@ -31,12 +31,12 @@ namespace util_AppConfig
             return Convert.ToBase64String(Encoding.UTF8.GetBytes(json ?? string.Empty));
         }
 
-        // The query parameter an app event's JSON goes in ("&ae_<key>="), or null for a key without one.
+        // The query parameter an app event's JSON goes in ("ae_<key>="; the caller adds the "&"), or null for a key without one.
         public static string Get_ValuePrefix_AppEvent_Json(AppEvent_KeyId keyId)
         {
             if (keyId == AppEvent_KeyId.None || !Enum.IsDefined(typeof(AppEvent_KeyId), keyId))
                 return null;
-            return "&ae_" + keyId + "=";
+            return "ae_" + keyId + "=";
         }
     }
 }

@@ -21,7 +21,8 @@ namespace MonoMac.Foundation
 
         public static NSUrl FromFilename(string path)
         {
-            return new NSUrl(new Uri(System.IO.Path.GetFullPath(path)).AbsoluteUri);
+            // Built from its parts: Mono's Uri rejects a bare "/" as a file path.
+            return new NSUrl(new UriBuilder(Uri.UriSchemeFile, string.Empty) { Path = System.IO.Path.GetFullPath(path) }.Uri.AbsoluteUri);
         }
 
         public string AbsoluteString { get; private set; }
