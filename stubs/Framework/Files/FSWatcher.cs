@@ -195,8 +195,7 @@ namespace Util.IO
                 lock (sync)
                 {
                     stopped = true;
-                    DisposeWatcher(ref contentWatcher);
-                    DisposeWatcher(ref subtreeWatcher);
+                    DisposeContentWatchers();
                     DisposeWatcher(ref parentWatcher);
                 }
             }
@@ -285,8 +284,7 @@ namespace Util.IO
             {
                 lock (sync)
                 {
-                    DisposeWatcher(ref contentWatcher);
-                    DisposeWatcher(ref subtreeWatcher);
+                    DisposeContentWatchers();
                 }
                 owner.OnRemoved(rootPath);
             }
@@ -301,8 +299,7 @@ namespace Util.IO
                 {
                     lock (sync)
                     {
-                        DisposeWatcher(ref contentWatcher);
-                        DisposeWatcher(ref subtreeWatcher);
+                        DisposeContentWatchers();
                     }
                 }
                 owner.OnRenamed(oldPath, newPath);
@@ -313,11 +310,16 @@ namespace Util.IO
                 // Notifications were lost: listeners must rescan the root.
                 lock (sync)
                 {
-                    DisposeWatcher(ref contentWatcher);
-                    DisposeWatcher(ref subtreeWatcher);
+                    DisposeContentWatchers();
                 }
                 StartContentWatcher();
                 owner.OnChanged(true, path);
+            }
+
+            private void DisposeContentWatchers()
+            {
+                DisposeWatcher(ref contentWatcher);
+                DisposeWatcher(ref subtreeWatcher);
             }
 
             private static void DisposeWatcher(ref FileSystemWatcher watcher)
