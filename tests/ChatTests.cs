@@ -64,8 +64,10 @@ namespace TrayAgent.Tests
                 Assert.Equal("\"" + MainApplication.Current.Settings.Version + "\"", Result(Chat + "appVersion"));
                 Assert.Equal("\"" + CyanProductInfo.ABSettings.AppConfigNumberStr + "\"", Result(Chat + "appConfig"));
 
+                int mark = StatisticsLines();
                 var text = AgentHost.Run(Chat + "handleMessage {\"Id\":2601,\"Body\":\"Hello\",\"Type\":0,\"SenderType\":0}");
                 Assert.Contains(text, l => l.StartsWith("window shown: \"Chat\""));
+                Assert.Contains(StatisticsSince(mark), l => l.Contains("Hello"));
                 Assert.Equal(new[] { "1" }, Events(text, "onChatStateChanged"));
 
                 var command = AgentHost.Run(Chat + "handleMessage {\"Type\":1,\"SubType\":\"trayagent://teamviewer/ConnectionStatus\"}");

@@ -36,6 +36,11 @@ namespace TrayAgent.Tests
             get { return App.statisticsTracker; }
         }
 
+        public static NotificationPanelController Panel
+        {
+            get { return (NotificationPanelController)typeof(PopupPolicy).GetField("_panel", Private).GetValue(Policy); }
+        }
+
         public static AppEventReceiver Receiver
         {
             get { return (AppEventReceiver)typeof(MainApplication).GetField("appEventReceiver", Private).GetValue(App); }

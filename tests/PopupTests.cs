@@ -136,6 +136,7 @@ namespace TrayAgent.Tests
                 Pipeline.ClosePanel();
 
                 Show("Short timeout", i => i.DisplayTimeoutSeconds = 1);
+                Assert.Single(Pipeline.Panel.PanelWindow.ContentView.Subviews[0].TrackingAreas());
                 AgentHost.Run("mouse enter (NotifPanel)");
                 Thread.Sleep(1500);
                 Assert.Contains("Short timeout", PanelLine());
@@ -165,6 +166,11 @@ namespace TrayAgent.Tests
                 Assert.True(first.TryShow(null));
                 Assert.NotNull(Pipeline.WaitShown(mark, "First notice"));
                 Assert.False(second.TryShow(null));
+                // A show that reaches the panel while it is up is refused there too, and the panel
+                // keeps its own notification.
+                var secondItem = (Notification)typeof(ExtraInfo).GetMethod("PeekItem", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(second, null);
+                AgentHost.OnMain(() => Pipeline.Panel.Show(secondItem, DisplayPosition.TopRight, DisplayEffect.Splash));
+                Assert.Equal("First notice", Pipeline.Panel.CurrentItem.Title);
                 Pipeline.ClosePanel();
                 Assert.Null(Pipeline.WaitShown(mark, "Second notice", 1));
 

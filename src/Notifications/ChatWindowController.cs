@@ -437,21 +437,20 @@ namespace Notifications
 				dict[StringPool.ReadPooledString(40097)] = message.SenderType.ToString();
 				dict[StringPool.ReadPooledString(40118)] = message.Type.ToString();
 				dict[StringPool.ReadPooledString(40127)] = message.Status.ToString();
-				// Each field is added only when it is null or empty, so a non-empty body, sender
-				// name, server time or subtype is never written to the statistics entry.
-				if (string.IsNullOrEmpty(message.Body))
+				// Each field is added only when it is not empty.
+				if (!string.IsNullOrEmpty(message.Body))
 				{
 					dict[StringPool.ReadPooledString(40140)] = app.StatisticsController.EscapeForJson(message.Body);
 				}
-				if (string.IsNullOrEmpty(message.SenderName))
+				if (!string.IsNullOrEmpty(message.SenderName))
 				{
 					dict[StringPool.ReadPooledString(40149)] = app.StatisticsController.EscapeForJson(message.SenderName);
 				}
-				if (string.IsNullOrEmpty(message.ServerTime))
+				if (!string.IsNullOrEmpty(message.ServerTime))
 				{
 					dict[StringPool.ReadPooledString(40170)] = app.StatisticsController.EscapeForJson(message.ServerTime);
 				}
-				if (string.IsNullOrEmpty(message.SubType))
+				if (!string.IsNullOrEmpty(message.SubType))
 				{
 					dict[StringPool.ReadPooledString(40191)] = app.StatisticsController.EscapeForJson(message.SubType);
 				}

@@ -50,10 +50,9 @@ namespace Notifications
             //Hide & reset panel from last usage
             panelView.AlphaValue = 0f;
 
-            panelView.SetFrame(panelFrame, true);
-            // The second SetFrame overrides the first, leaving a 30 by 30 frame in the top right
-            // corner.
+            // The 30 by 30 corner frame resets the panel before it gets the computed frame.
             panelView.SetFrame(dumyFrame, true);
+            panelView.SetFrame(panelFrame, true);
             panelView.MakeKeyAndOrderFront (this);
         }
 

@@ -51,8 +51,7 @@ namespace Notifications
 			BindModel(notification);
 			// A cached controller shows notifications with other display timeouts than the first.
 			SetRefreshInterval(notification.WaitBeforeClose);
-			// Configure and ViewDidLoad both add an area and a timer; each call stacks another
-			// tracking area, while the timer replaces the running one.
+			// Configure and ViewDidLoad both add an area and a timer; each replaces the one before.
 			AddTrackingArea();
 			AddRefreshLoop();
 		}
@@ -130,6 +129,8 @@ namespace Notifications
 		/// <summary>Add a tracking rectangle to this screen.</summary>
 		void AddTrackingArea()
 		{
+			// An earlier area is removed first, so only one sends enter and exit events.
+			RemoveTrackingArea();
 			var view = this.View;
 			// The area uses the frame at the time of the call; ActiveAlways lets enter and exit
 			// events arrive even when the app is not active, which a non-activating panel needs.
@@ -176,7 +177,7 @@ namespace Notifications
 			if (MainApplication.LogLevel > 0)
 				Log.Info ("CloseButton Activated");
 
-			if (Shown == null)
+			if (PrimaryActivated == null)
 				Log.Error ("No subscribers for the close event!");
 
 			// Every action handler resets state before raising its event so no timer tick can fire
@@ -203,7 +204,7 @@ namespace Notifications
 			if (MainApplication.LogLevel > 0)
 				Log.Info("OnMoved");
 
-			if (Shown == null)
+			if (Dismissed == null)
 				Log.Error("No subscribers for the close event!");
 
 			ResetState ();
@@ -215,7 +216,7 @@ namespace Notifications
 			if (MainApplication.LogLevel > 0)
 				Log.Info("OnOnRefreshLoop");
 
-			if (Shown == null)
+			if (TimerFired == null)
 				Log.Error(StringPool.ReadPooledString(16996));
 
 			// The timer is stopped before TimerFired is raised, so each tick is delivered once and

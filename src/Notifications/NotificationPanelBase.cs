@@ -51,14 +51,26 @@ namespace Notifications
 			}
 		}
 
+		bool m_SoundPlayed;
+
 		/// <summary>Event: Called when the view is about to be drawn.</summary>
 		public override void ViewWillDraw()
 		{
-			// The arpeggio plays only on platforms newer than 10.6, and on every ViewWillDraw
-			// call, so each redraw of the panel can replay it.
-			if (PlatformInfo.Platform > Platform.MacOSX_10_6)
+			// The arpeggio plays only on platforms newer than 10.6, on the first draw after the
+			// panel is put on screen; later redraws do not replay it.
+			if (!m_SoundPlayed && PlatformInfo.Platform > Platform.MacOSX_10_6)
+			{
+				m_SoundPlayed = true;
 				App.Sounds.PlaySound(TrayAgent.Sounds.Arpeggio.AsString());
+			}
 			base.ViewWillDraw();
+		}
+
+		/// <summary>Event: The view was added to or removed from the panel.</summary>
+		public override void ViewDidMoveToSuperview()
+		{
+			base.ViewDidMoveToSuperview();
+			m_SoundPlayed = false;
 		}
 	}
 }

@@ -114,15 +114,14 @@ namespace Notifications
         #region Show/Hide
         public void Show(Notification args, DisplayPosition position, DisplayEffect anim)
         {
-            // The new notification is stored before the re-entry check, so a rejected Show still
-            // replaces CurrentItem while the earlier panel is on screen.
-            fNotificationArgs = args;
-
+            // A rejected Show leaves CurrentItem to the panel on screen.
             if (fIsDisplaying)
             {
                 Log.Error(StringPool.ReadPooledString(33806));
                 return;
             }
+
+            fNotificationArgs = args;
 
             if (MainApplication.LogLevel > 2)
             {

@@ -41,7 +41,7 @@ namespace Notifications
 			m_TitleLabel = view.TitleLabel;
 			m_DetailLabel = view.DetailLabel;
 
-			// Configure runs before base.ViewDidLoad, which adds a second tracking area and timer;
+			// Configure runs before base.ViewDidLoad, which replaces its tracking area and timer;
 			// the buttons must be fetched first because ApplyContent reads the primary button's
 			// font.
 			Configure (m_Notification);

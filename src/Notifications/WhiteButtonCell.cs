@@ -61,12 +61,14 @@ namespace Notifications {
 	/// <summary>
 	/// Returns the input unchanged when its first character already has a paragraph style.
 	/// Otherwise it returns a copy with a centred style on the first character only, which is
-	/// enough to set the alignment of the first paragraph. Null input is rejected. An empty string
-	/// would fail on the index-0 lookup.
+	/// enough to set the alignment of the first paragraph. Null input is rejected; an empty string,
+	/// which has no first character, is returned unchanged.
 	/// </summary>
 	NSAttributedString ApplyAlignment( NSAttributedString text, NSTextAlignment alignment )
 		{
 		Check.ArgumentNotNull( text, StringPool.ReadPooledString(7266) );
+		if( text.Length == 0 )
+			return text;
 		NSRange lol;
 		var attribs = text.GetAttributes( 0, out lol );
 		NSString prop = NSAttributedString.ParagraphStyleAttributeName;

@@ -290,8 +290,8 @@ namespace Notifications
 		}
 
 		/// <summary>
-		/// A short strip at the bottom of the screen. OnMinimize while minimized restores the
-		/// window to VisibleState.
+		/// A short strip at the top of the screen's visible frame. OnMinimize while minimized
+		/// restores the window to VisibleState.
 		/// </summary>
 		public sealed class MinimizedState : WindowState
 		{
@@ -322,8 +322,8 @@ namespace Notifications
 			{
 				RectangleF current = base.ComputeFrame();
 				current.Height = INITIAL_WINDOW_HEIGHT;
-				// The Y origin is set from the screen's visible frame. Example: a visible frame
-				// with Bottom=877 gives Y=877-210=667, with height 210.
+				// The Y origin is set from the screen's visible frame, whose Bottom is its upper
+				// edge in AppKit's upward y. Example: Bottom=877 gives Y=877-210=667, height 210.
 				current.Y = NSScreen.MainScreen.VisibleFrame.Bottom - current.Height;
 				
 				RectangleF frameRectangle = current;

@@ -204,6 +204,7 @@ namespace MonoMac.AppKit
             aView.RemoveFromSuperview();
             subviews.Add(aView);
             aView.Superview = this;
+            aView.ViewDidMoveToSuperview();
         }
 
         public virtual void RemoveFromSuperview()
@@ -212,6 +213,7 @@ namespace MonoMac.AppKit
                 return;
             Superview.subviews.Remove(this);
             Superview = null;
+            ViewDidMoveToSuperview();
         }
 
         public virtual void AddTrackingArea(NSTrackingArea trackingArea)
@@ -230,6 +232,8 @@ namespace MonoMac.AppKit
         }
 
         public virtual void ViewWillDraw() { }
+
+        public virtual void ViewDidMoveToSuperview() { }
 
         public virtual SizeF FittingSize
         {
