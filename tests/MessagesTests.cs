@@ -130,38 +130,35 @@ namespace TrayAgent.Tests
             }
         }
 
-        // Job 11: a TeamViewer command runs once, only when its timestamp is newer than the last, and
-        // the timestamp is remembered; a command TeamViewer does not support only logs.
+        // Job 11: a TeamViewer command runs once, only when its timestamp is newer than the last of
+        // its kind, and the timestamp is remembered; a command TeamViewer does not support only logs.
         [Fact]
         public void TeamViewerCommandRunsOnceWhenNewerAndSupported()
         {
             var processed = new List<TeamViewerCommand>();
             EventHandler<TeamViewerCommandEventArgs> handler = (s, e) => { lock (processed) processed.Add(e.Command); };
             var teamViewer = App.TeamViewerClient;
-            using (new Watermark("lastReceivedCommandTimestamp", StringPool.ReadPooledString(1677) + "ConnectionStatus", StringPool.ReadPooledString(1677) + "99"))
+            long stamp = DateTime.UtcNow.Ticks; // newer than any stamp of an earlier run
+            teamViewer.CommandProcessed += handler;
+            int statistics = StatisticsLines().Length;
+            try
             {
-                long stamp = Math.Max(Watermark.Get("lastReceivedCommandTimestamp"), 0) + 1000;
-                teamViewer.CommandProcessed += handler;
-                int statistics = StatisticsLines().Length;
-                try
-                {
-                    AgentHost.Run("remote TeamViewerCommand_EventArgs {\"Key\":\"ConnectionStatus\",\"Timestamp\":" + stamp + "}");
-                    AgentHost.Run("remoting CommandEvent {\"Key\":\"ConnectionStatus\",\"Timestamp\":" + stamp + "}");
-                    AgentHost.Run("remoting CommandEvent {\"Key\":\"ConnectionStatus\",\"Timestamp\":" + (stamp - 1) + "}");
-                    AgentHost.Run("remoting CommandEvent {\"Key\":99,\"Timestamp\":" + (stamp + 1) + "}");
-                    AgentHost.Run("remoting CommandEvent {\"Key\":\"ConnectionStatus\",\"Timestamp\":" + (stamp + 2) + "}");
+                AgentHost.Run("remote TeamViewerCommand_EventArgs {\"Key\":\"ConnectionStatus\",\"Timestamp\":" + stamp + "}");
+                AgentHost.Run("remoting CommandEvent {\"Key\":\"ConnectionStatus\",\"Timestamp\":" + stamp + "}");
+                AgentHost.Run("remoting CommandEvent {\"Key\":\"ConnectionStatus\",\"Timestamp\":" + (stamp - 1) + "}");
+                AgentHost.Run("remoting CommandEvent {\"Key\":99,\"Timestamp\":" + (stamp + 3) + "}");
+                AgentHost.Run("remoting CommandEvent {\"Key\":\"ConnectionStatus\",\"Timestamp\":" + (stamp + 2) + "}");
 
-                    Assert.NotNull(WaitFor(() => { lock (processed) return processed.Count >= 2 ? "" : null; }));
-                    AgentHost.Idle();
-                    lock (processed)
-                        Assert.Equal(new[] { "ConnectionStatus", "ConnectionStatus" }, processed.Select(c => c.ToString()));
-                    Assert.DoesNotContain(StatisticsLines().Skip(statistics), l => l.Contains("\"Command\":\"99\""));
-                    Assert.Equal((stamp + 2).ToString(), App.ProductInfo.GetRegistryValue(StringPool.ReadPooledString(1677) + "ConnectionStatus"));
-                }
-                finally
-                {
-                    teamViewer.CommandProcessed -= handler;
-                }
+                Assert.NotNull(WaitFor(() => { lock (processed) return processed.Count >= 2 ? "" : null; }));
+                AgentHost.Idle();
+                lock (processed)
+                    Assert.Equal(new[] { "ConnectionStatus", "ConnectionStatus" }, processed.Select(c => c.ToString()));
+                Assert.DoesNotContain(StatisticsLines().Skip(statistics), l => l.Contains("\"Command\":\"99\""));
+                Assert.Equal((stamp + 2).ToString(), App.ProductInfo.GetRegistryValue(StringPool.ReadPooledString(1677) + "ConnectionStatus"));
+            }
+            finally
+            {
+                teamViewer.CommandProcessed -= handler;
             }
         }
 

@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
@@ -93,6 +94,33 @@ namespace TrayAgent.Tests
             }
             finally
             {
+                Pipeline.Clear();
+            }
+        }
+
+        // Job 21: the cleanup rescan first removes the plugin results the main product stored (a
+        // folder), then asks it for the scan.
+        [Fact]
+        public void RescanRemovesTheStoredPluginResultsAndStartsTheScan()
+        {
+            AgentHost.Start();
+            string saved = MainApplication.ServiceStateStorageDirPath;
+            string state = Path.Combine(AgentHost.WorkDirectory, "state-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(state, "Cleaner"));
+            File.WriteAllText(Path.Combine(state, "Cleaner", "event.json"), "{}");
+            MainApplication.ServiceStateStorageDirPath = state;
+            try
+            {
+                Show("Rescan", i => i.SubmitCommand = NotificationAction.SelectAutoCleanupPluginAndStartReScan);
+
+                var lines = AgentHost.Run("click \"Open it\"");
+
+                Assert.False(Directory.Exists(state));
+                Assert.Contains(lines, l => l.StartsWith("main product <- "));
+            }
+            finally
+            {
+                MainApplication.ServiceStateStorageDirPath = saved;
                 Pipeline.Clear();
             }
         }

@@ -333,12 +333,10 @@ namespace Notifications
                     lastResponse = response;
                     if (responseLogCount++ < 10)
                     {
-                        if (response.IndexOf ('<') != -1 || response.Length >= 1024)
+                        if (response.IndexOf ('<') == -1 && response.Length < 1024)
                         {
-                            return;
+                            Log.Info (StringPool.ReadPooledString (8780) + response);
                         }
-
-                        Log.Info (StringPool.ReadPooledString (8780) + response);
                     }
                 }
 

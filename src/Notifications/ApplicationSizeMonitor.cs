@@ -57,6 +57,14 @@ namespace Notifications
             
             SystemVersion = PlatformInfo.SystemVersion;
             
+            // Size scans run through a throttle so a new request during a running scan does not
+            // start a second concurrent scan.
+            sizeCalculation = new ThrottledAction(CalculateSizeRecusive, MaxSizeUpdateTimeMs, 10, 60);
+            applicationsThrottle = new ActionThrottle(DefaultMaxUpdateTimeMs, 10, 20);
+            CoalescedEventTimer = new Timer(SingleNotification);
+            ApplicationSizeTimer = new Timer(AsyncCalculateSize);
+            
+            // The watcher is built last, so its first event finds the throttles and timers.
             var applicationsPath = Extensions.ExpandTildeInPath("~/Applications/");
             Watcher = new FSWatcherBuilder(new[] { applicationsPath })
             {
@@ -67,19 +75,9 @@ namespace Notifications
             Watcher.Created += OnApplicationFoldersCreated;
             Watcher.Removed += OnApplicationFoldersRemoved;
             Watcher.Changed += OnApplicationFoldersChanged;
-            
-            // Size scans run through a throttle so a new request during a running scan does not
-            // start a second concurrent scan.
-            sizeCalculation = new ThrottledAction(CalculateSizeRecusive, MaxSizeUpdateTimeMs, 10, 60);
-            applicationsThrottle = new ActionThrottle(DefaultMaxUpdateTimeMs, 10, 20);
             // Initial scan with fullRefresh false fills the name list without raising any change
             // notification.
             UpdateApplications(fullRefresh: false);
-            
-            // Timers are created after the watcher is wired up, so a watcher event arriving before
-            // this point would hit a null timer.
-            CoalescedEventTimer = new Timer(SingleNotification);
-            ApplicationSizeTimer = new Timer(AsyncCalculateSize);
         }
         
         public override long DirectorySize
@@ -99,6 +97,9 @@ namespace Notifications
             
             if (calledExplicitly)
             {
+                if (Watcher != null)
+                    Watcher.Dispose();
+                
                 if (CoalescedEventTimer != null)
                     CoalescedEventTimer.Dispose();
                 

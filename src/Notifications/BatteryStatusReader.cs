@@ -120,7 +120,7 @@ namespace Notifications
 			// returned. The count goes past ten on each later call, so the message is logged once.
 			if (pmset_errCount >= 10)
 			{
-				if (pmset_errCount == 10)
+				if (pmset_errCount++ == 10)
 					Log.Error("Error querying PMSET every minute, disabling it.");
 
 				return GetCachedPower(out powerStatus, out remaining);

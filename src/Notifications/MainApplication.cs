@@ -163,11 +163,12 @@ namespace Notifications
         private DateTime startTime = DateTime.Now;
 
         /// <summary>
-        /// -1 marks "not yet loaded from storage" for each of these three watermarks.
+        /// -1 marks "not yet loaded from storage" for each of these watermarks; each TeamViewer
+        /// command kind has its own, and a kind not in the dictionary is not yet loaded.
         /// </summary>
         private long lastWebNotificationId = -1L;
         private long lastReceivedActivationTimestamp = -1L;
-        private long lastReceivedCommandTimestamp = -1L;
+        private readonly Dictionary<TeamViewerCommand, long> lastReceivedCommandTimestamps = new Dictionary<TeamViewerCommand, long>();
 
 
         private readonly string launcherPath;
@@ -438,7 +439,11 @@ namespace Notifications
         {
             Log.Info(StringPool.ReadPooledString(1576), args.Key);
             long timestamp = args.Timestamp;
+            long lastReceivedCommandTimestamp;
+            if (!lastReceivedCommandTimestamps.TryGetValue(args.Key, out lastReceivedCommandTimestamp))
+                lastReceivedCommandTimestamp = -1L;
             UpdateCommandTimestamp(ref lastReceivedCommandTimestamp, timestamp, args.Key);
+            lastReceivedCommandTimestamps[args.Key] = lastReceivedCommandTimestamp;
         }
 
         /// <summary>

@@ -212,17 +212,16 @@ namespace Notifications
 				Log.Error ("Failed to remove file " + path, ex);
 			}
 
-			// ServiceStateStorageDirPath is removed with File.Delete, so only a plain file at that
-			// path is removed; a directory there makes File.Exists false and is left alone.
+			// ServiceStateStorageDirPath is a folder; it is removed with everything in it.
 			path = MainApplication.ServiceStateStorageDirPath.ExpandTildeInPath ();
 			try {
-				if (File.Exists (path)) {
-					File.Delete (path);
-					Log.Info ("Removed file " + path);
+				if (Directory.Exists (path)) {
+					Directory.Delete (path, true);
+					Log.Info ("Removed directory " + path);
 				}
 
 			} catch (Exception ex) {
-				Log.Error ("Failed to remove file " + path, ex);
+				Log.Error ("Failed to remove directory " + path, ex);
 			}
 
 			StartAutoCleanupScan ();

@@ -25,7 +25,7 @@ namespace Notifications
     {
         /// <summary>
         /// This is used by LoadFromXml. Without a file path, relative chained files resolve against
-        /// Path.GetDirectoryName of an empty string. Nothing is hashed or uploaded here.
+        /// the current directory. Nothing is hashed or uploaded here.
         /// </summary>
         private NotificationConfigLoader(NotificationFactory cCore, XmlNode xmlRoot, string filePath)
         {
@@ -40,6 +40,18 @@ namespace Notifications
             _cCore = cCore;
             _filePath = filePath;
             ProcessNestedNotifs(xmlRoot);
+
+            // As in the file constructor: shared settings once every chained file is parsed, then
+            // the test time factor.
+            foreach (NotificationInfo notificationInfo in _ncNotifs)
+            {
+                if (notificationInfo._sharedNotifSettings_Names != null)
+                    notificationInfo._sharedNotifSettings = ResolveSharedSettings(notificationInfo._sharedNotifSettings_Names);
+                if (notificationInfo._sharedNotifSettings_SubsetOnly_Names != null)
+                    notificationInfo._sharedNotifSettings_SubsetOnly = ResolveSharedSettings(notificationInfo._sharedNotifSettings_SubsetOnly_Names);
+            }
+
+            _tickAllAttempslessNotifs(TestTimeFactor);
         }
 
         /// <summary>
@@ -151,10 +163,10 @@ namespace Notifications
                             string resp = httpPostTask.GetAwaiter().GetResult();
 
                             Log.Info(string.Format("EVNT: NOTIFs: sendStatistics92-resp: {0}", resp));
-                        }
 
-                        // Store succesful send (even w/o response) as ok
-                        cpi.SetRegistryValue("_nlfh", ContentHash, RegistryValueKind.String, false);
+                            // Store succesful send (even w/o response) as ok
+                            cpi.SetRegistryValue("_nlfh", ContentHash, RegistryValueKind.String, false);
+                        }
                     }
                 }
             }
@@ -896,8 +908,8 @@ namespace Notifications
             {
                 // The path is resolved against the directory of the root file (_filePath), not the
                 // directory of the file that names it, since _filePath is not changed while the
-                // chain loads.
-                string sBaseDir = Path.GetDirectoryName(_filePath);
+                // chain loads; without a root file, against the current directory.
+                string sBaseDir = string.IsNullOrEmpty(_filePath) ? string.Empty : Path.GetDirectoryName(_filePath);
                 sNextFile = Path.Combine(sBaseDir, nodeURL.Value);
             }
 
@@ -1459,7 +1471,7 @@ namespace Notifications
             {
                 if (_debugLevelEffective > 1)
                 {
-                    Log.Info(string.Format("_replaceNotificationInfo: INFO: Notification '{0}' is replaced.", pathOfNotifStateJsJsonFile, notifCur.Name));
+                    Log.Info(string.Format("_replaceNotificationInfo: INFO: Notification '{0}' is replaced.", notifCur.Name, pathOfNotifStateJsJsonFile));
                 }
 
                 if (!string.IsNullOrEmpty(notifCur.ContentUrl))

@@ -116,7 +116,7 @@ namespace Notifications
                     var uri = new Uri(_browseUrl);
                     int count = uri.Segments.Length;
                     if (count > 1)
-                        return uri.Segments[count - 2] + "/" + uri.Segments[count - 1];
+                        return uri.Segments[count - 2] + uri.Segments[count - 1];
                     // Only the root path "/" gives one segment, and then the result is "/".
                     if (count == 1)
                         return uri.Segments[count - 1];

@@ -313,8 +313,8 @@ namespace Notifications
             {
                 json = _state;
                 // When no JSON was saved for this operation, a fixed summary is used, but only if
-                // the builder asks for a plugin summary. Otherwise json stays null and the
-                // progress fallback below is used.
+                // the builder asks for a plugin summary. Otherwise json stays null or empty and
+                // the progress fallback below is used.
                 if (String.IsNullOrEmpty(json) && jsonBuilder.WantPluginSummary)
                     json = StringPool.ReadPooledString(31095);
             }
@@ -329,7 +329,7 @@ namespace Notifications
                 Util.IO.Log.Error(string.Format(StringPool.ReadPooledString(32223), Operation));
             }
 
-            if (json != null)
+            if (!String.IsNullOrEmpty(json))
             {
                 wasContextJson = true;
                 String s = IdleCondition.BuildEventParam(EventKey, json);

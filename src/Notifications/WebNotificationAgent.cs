@@ -704,9 +704,9 @@ namespace Notifications
             else
             {
                 var t = remainingTime.Value;
-                // Spans over a day include the days. For example, 26 hours becomes "(1.02:00:00)".
+                // Spans of a day or more include the days. For example, 26 hours becomes "(1.02:00:00)".
                 // Shorter spans use hh:mm:ss, so 90 minutes becomes "(01:30:00)".
-                if (t.TotalHours > 24)
+                if (t.TotalHours >= 24)
                 {
                     remainingTimeString = t.ToString("\\(d\\.hh\\:mm\\:ss\\)");
                 }

@@ -94,12 +94,12 @@ namespace Notifications
 					string json = param.Get("commpayload");
 					if (!string.IsNullOrEmpty(json))
 					{
-						controller.JDat = HttpUtility.UrlDecode(json);
+						controller.JDat = json;
 					}
 					string title = param.Get("windowtitle");
 					if (!string.IsNullOrEmpty(title))
 					{
-						controller.WindowTitle = HttpUtility.UrlDecode(title);
+						controller.WindowTitle = title;
 					}
 					// Set window size
 					int width, height;

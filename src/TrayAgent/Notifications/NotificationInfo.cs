@@ -640,14 +640,14 @@ public sealed class NotificationInfo
                 if (groupShowDate < _regShowDate)
                 {
                     var strMsg = string.Format("TrayAgent.NotificationInfo: minor consistency inconsistency noticed: _dict_GroupShowDate[{0}] {1} is < _regShowDate [{2}]",
-                        GroupName, groupShowDate, Name, _regShowDate);
+                        GroupName, groupShowDate, _regShowDate);
                     Log.Error(strMsg);
                     AddLogInfoStr(ref logInfoStr, strMsg);
                 }
                 else if (logInfoStr != null)
                 {
                     AddLogInfoStr(ref logInfoStr, string.Format("_dict_GroupShowDate[{0}] {1} is > than _regShowDate [{2}]",
-                        GroupName, groupShowDate, Name, _regShowDate));
+                        GroupName, groupShowDate, _regShowDate));
                 }
                 showDate = groupShowDate;
             }
@@ -950,7 +950,7 @@ public sealed class NotificationInfo
             s += ",name=" + Name ;
             s += ",priority=" + Priority;
             if (ToXml != null)
-                s += ",priority=" + ToXml;
+                s += ",toXml=" + ToXml;
             if (Title != null)
                 s += ",title=" + Title;
             if (Message != null)
