@@ -753,6 +753,9 @@ namespace Notifications
 		[DllImport("/System/Library/Frameworks/QuartzCore.framework/QuartzCore", EntryPoint = "CGWindowListCopyWindowInfo")]
 		private static extern System.IntPtr CopyWindowInfo(CGWindowListOption option, uint relativeToWindow);
 		
+		[DllImport("/System/Library/Frameworks/CoreFoundation.framework/CoreFoundation")]
+		private static extern void CFRelease(System.IntPtr cf);
+		
 		private void OnRouterMessageReceived(object sender, MessageEventArgs e)
 		{
 			SendMessage2(e.Message);
@@ -1022,6 +1025,8 @@ namespace Notifications
 			System.IntPtr windowListHandle = CopyWindowInfo(CGWindowListOption.ExcludeDesktopElements | CGWindowListOption.OnScreenAboveWindow | CGWindowListOption.OnScreenOnly, (uint)ChatWindowController.LastWindowNumber);
 			NSArray windowList = global::MonoMac.ObjCRuntime.Runtime.GetNSObject<NSArray>(windowListHandle);
 			NSDictionary[] windows = NSArray.FromArray<NSDictionary>(windowList);
+			// The copied list is owned by the caller; the wrapper keeps its own reference.
+			CFRelease(windowListHandle);
 			Log.Info(StringPool.ReadPooledString(41681));
 			foreach (NSDictionary windowInfo in windows)
 			{
