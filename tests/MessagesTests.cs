@@ -75,7 +75,7 @@ namespace TrayAgent.Tests
         public void ChatActiveRemotingMessageRaisesOnlyRealChanges()
         {
             var raised = new List<bool>();
-            EventHandler<StateChangedEventArgs2> handler = (s, e) => raised.Add(e.State);
+            EventHandler<ChatActiveChangedEventArgs> handler = (s, e) => raised.Add(e.State);
             AgentHost.Run("remote ChatActive_EventArgs {\"ChatActive\":\"Never\"}");
             App.ChatActiveChanged += handler;
             try

@@ -55,10 +55,10 @@ namespace Notifications
 
 			MainApplication app = MainApplication.Current;
 			chatWindowController = new ChatWindowController();
-			app.ChatActiveChanged += new EventHandler<StateChangedEventArgs2>(OnChatActiveChanged);
+			app.ChatActiveChanged += new EventHandler<ChatActiveChangedEventArgs>(OnChatActiveChanged);
 		}
 
-		private void OnChatActiveChanged(object sender, StateChangedEventArgs2 e)
+		private void OnChatActiveChanged(object sender, ChatActiveChangedEventArgs e)
 		{
 			if (e.State)
 			{

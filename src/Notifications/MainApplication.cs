@@ -62,22 +62,22 @@ namespace Notifications
         }
 
 
-        EventHandler<StateChangedEventArgs2> chatActiveChanged;
-        public event EventHandler<StateChangedEventArgs2> ChatActiveChanged {
+        EventHandler<ChatActiveChangedEventArgs> chatActiveChanged;
+        public event EventHandler<ChatActiveChangedEventArgs> ChatActiveChanged {
             add {
-                EventHandler<StateChangedEventArgs2> n = chatActiveChanged;
-                EventHandler<StateChangedEventArgs2> s;
+                EventHandler<ChatActiveChangedEventArgs> n = chatActiveChanged;
+                EventHandler<ChatActiveChangedEventArgs> s;
                 do {
 			        s = n;
-			        n = Interlocked.CompareExchange(ref chatActiveChanged, (EventHandler<StateChangedEventArgs2>)System.Delegate.Combine(s, value), n);
+			        n = Interlocked.CompareExchange(ref chatActiveChanged, (EventHandler<ChatActiveChangedEventArgs>)System.Delegate.Combine(s, value), n);
 		        } while (n != s);
             }
             remove {
-		        EventHandler<StateChangedEventArgs2> n = chatActiveChanged;
-                EventHandler<StateChangedEventArgs2> s;
+		        EventHandler<ChatActiveChangedEventArgs> n = chatActiveChanged;
+                EventHandler<ChatActiveChangedEventArgs> s;
                 do {
 			        s = n;
-			        n = Interlocked.CompareExchange(ref chatActiveChanged, (EventHandler<StateChangedEventArgs2>)System.Delegate.Remove(s, value), n);
+			        n = Interlocked.CompareExchange(ref chatActiveChanged, (EventHandler<ChatActiveChangedEventArgs>)System.Delegate.Remove(s, value), n);
 		        } while (n != s);
             }
         }
@@ -541,7 +541,7 @@ namespace Notifications
             Log.Info(StringPool.ReadPooledString(1955), isActive);
             ChatWindowController.ScreenshotLimit = args.qaScreenshots;
             ProductInfo.SetRegistryValue(StringPool.ReadPooledString(2002), isActive.ToString(), RegistryValueKind.String, true);
-            StateChangedEventArgs2 changedArgs = new StateChangedEventArgs2(isActive);
+            ChatActiveChangedEventArgs changedArgs = new ChatActiveChangedEventArgs(isActive);
             EventArgsExtensionMethods.Raise(changedArgs, this, ref chatActiveChanged);
         }
 

@@ -6,17 +6,17 @@ namespace Notifications
 	/// Carries the resolved on/off state of a setting (the chat-active state) to listeners. It
 	/// cannot be changed after it is created.
 	/// </summary>
-	public sealed class StateChangedEventArgs2 : EventArgs
+	public sealed class ChatActiveChangedEventArgs : EventArgs
 	{
-		private readonly bool r_state;
+		private readonly bool state;
 
-		public StateChangedEventArgs2(bool state)
+		public ChatActiveChangedEventArgs(bool state)
 		{
-			r_state = state;
+			this.state = state;
 		}
 
 		public bool State {
-			get { return r_state; }
+			get { return state; }
 		}
 	}
 }
