@@ -18,7 +18,7 @@ namespace Notifications
     /// </summary>
     class ProductNotification : Notification
     {
-        long guid;
+        long messageId;
         public NameValueCollection QueryValues;
         string _browseUrl;
         string _url;
@@ -70,7 +70,7 @@ namespace Notifications
             // Checking arguments here to enhance debugability.
             Check.ArgumentNotWhiteSpace(browseUrl, "browseUrl");
             
-            guid = id;
+            messageId = id;
             _browseUrl = browseUrl;
             _url = url;
         }
@@ -142,9 +142,8 @@ namespace Notifications
             get {
                 // The version string is passed to FormatUrl as its first argument, always with a
                 // null second argument.
-                string url = AppUpdateChecker.GetCurrentVersionString();
-                string urlArgument = null;
-                string cyan_url = Util.Cyan.CyanProductInfo.FormatUrl(url, urlArgument, _browseUrl);
+                string version = AppUpdateChecker.GetCurrentVersionString();
+                string cyan_url = Util.Cyan.CyanProductInfo.FormatUrl(version, null, _browseUrl);
 
                 var info = Util.Cyan.CyanProductInfo.Current;
                 if (info != null && info.AppInfo != null) {
@@ -154,11 +153,11 @@ namespace Notifications
                         cyan_url += "&cs_num=" + info.AppInfo.ChangeSetNumber;
                     }
                 }
-                var plugInInfo = Agent.remotingService;
+                var manager = Agent.remotingService;
                 // The browser version is added only when the remoting service exists and reports a
                 // loaded label.
-                if (plugInInfo != null && plugInInfo.LoadedLabel != null) {
-                    cyan_url += "&browser_vsn=" + plugInInfo.LoadedLabel;
+                if (manager != null && manager.LoadedLabel != null) {
+                    cyan_url += "&browser_vsn=" + manager.LoadedLabel;
                 }
 
                 // _url is appended without a separator, so it must carry its own leading "&" or
@@ -181,12 +180,12 @@ namespace Notifications
         /// <summary>
         /// ID of the notification message.
         /// </summary>
-        public override long SortOrder { get { return guid; } }
+        public override long SortOrder { get { return messageId; } }
 
         /// <summary>
         /// Size of the notification window (including browser).
         /// </summary>
-        public SizeF MessageSize2 {
+        public SizeF WindowSize {
             // An unset size falls back to the large message size, so the getter never returns an
             // empty size.
             get { return _size.IsEmpty
@@ -195,7 +194,7 @@ namespace Notifications
             set {
                 // Empty sizes are rejected here, because an empty _size is what marks the size as
                 // unset.
-                var _=Check.Argument(value, "value", sz=>!sz.IsEmpty);
+                Check.Argument(value, "value", sz=>!sz.IsEmpty);
                 _size = value;
             }
         }

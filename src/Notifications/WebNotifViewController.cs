@@ -101,7 +101,7 @@ namespace Notifications
 			if(!CheckModel(productNotification))
 				return;
 			var browseUrl=productNotification.ProductUrl;
-			SizeF clientSize=productNotification.MessageSize2;
+			SizeF clientSize=productNotification.WindowSize;
 			// A height of zero means "as tall as possible": the pop-up takes the visible height of
 			// the first screen.
 			if(clientSize.Height==0)

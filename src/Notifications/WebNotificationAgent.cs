@@ -367,7 +367,7 @@ namespace Notifications
                     // unset. One positive side is enough, and the other is then passed as 0.
                     if (width > 0 || height > 0)
                     {
-                        notification.MessageSize2 = new System.Drawing.SizeF(width, height);
+                        notification.WindowSize = new System.Drawing.SizeF(width, height);
                     }
                 }
 

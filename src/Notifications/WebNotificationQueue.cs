@@ -109,7 +109,7 @@ namespace Notifications
 					{
 						if (width > 0 && height > 0)
 						{
-							controller.MessageSize2 = new SizeF(width, height);
+							controller.WindowSize = new SizeF(width, height);
 						}
 					}
 
