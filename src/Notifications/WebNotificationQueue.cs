@@ -16,7 +16,7 @@ namespace Notifications
 		/// <summary>
 		/// Pending pop-ups in arrival order; index 0 is the one shown and released next.
 		/// </summary>
-		List<ProductNotification> paddingWebNotifViewControllers = new List<ProductNotification>();
+		List<ProductNotification> pendingNotifications = new List<ProductNotification>();
 
 		/// <summary>
 		/// 初始化实例
@@ -30,9 +30,8 @@ namespace Notifications
 		{
 			Util.IO.Log.Info(StringPool.ReadPooledString(45080));
 			
-			var _app = MainApplication.Current;
 			// The handler subscribes once per instance and is removed by Detach.
-			_app.WebNotification += OnWebNotification;
+			MainApplication.Current.WebNotification += OnWebNotification;
 		}
 
 		internal override void Detach()
@@ -52,54 +51,54 @@ namespace Notifications
 				if (string.IsNullOrWhiteSpace(url))
 					return;
 
-				ProductNotification controller = new ProductNotification(this, url, url, e.Id, null);
+				ProductNotification notification = new ProductNotification(this, url, url, e.Id, null);
 				// Only the part after the first '?' is parsed, e.g. "a?b=1" gives b=1.
 				var questionIndex = url.IndexOf('?');
 				if (questionIndex != -1)
 				{
-					controller.QueryValues = HttpUtility.ParseQueryString(url.Substring(questionIndex + 1));
+					notification.QueryValues = HttpUtility.ParseQueryString(url.Substring(questionIndex + 1));
 				}
 				long notifDisplayTimeoutSeconds = NotificationOptions.DisplayTimeoutSeconds;
-				// Zero or negative leaves the controller's own close delay in place.
+				// Zero or negative leaves the notification's own close delay in place.
 				if (notifDisplayTimeoutSeconds > 0)
 				{
-					controller.WaitBeforeClose = notifDisplayTimeoutSeconds;
+					notification.WaitBeforeClose = notifDisplayTimeoutSeconds;
 				}
-				controller.DisplayPosition = NotificationOptions.DisplayPosition;
-				if (controller.QueryValues != null)
+				notification.DisplayPosition = NotificationOptions.DisplayPosition;
+				if (notification.QueryValues != null)
 				{
-					var param = controller.QueryValues;
+					var param = notification.QueryValues;
 					if (param["urlbase64"] != null)
 					{
-						bool urlbase64 = TriggerHelper.ScheduleDisplay(null);
+						TriggerHelper.ScheduleDisplay(null);
 					}
 
 					#region test
-					string angle = param.Get("rotatetoscreen");
-					if (!string.IsNullOrEmpty(angle))
+					string positionText = param.Get("rotatetoscreen");
+					if (!string.IsNullOrEmpty(positionText))
 					{
 						DisplayPosition position;
 						// Enum.TryParse is case-sensitive here, so the value must match a
 						// DisplayPosition name exactly; otherwise the configured default stays.
-						if (Enum.TryParse(angle, out position))
+						if (Enum.TryParse(positionText, out position))
 						{
-							controller.DisplayPosition = position;
+							notification.DisplayPosition = position;
 						}
 						else
 						{
-							Util.IO.Log.Info("无法解析窗口位置:",angle);
+							Util.IO.Log.Info("无法解析窗口位置:",positionText);
 						}
 					}
 
 					string json = param.Get("commpayload");
 					if (!string.IsNullOrEmpty(json))
 					{
-						controller.JDat = json;
+						notification.JDat = json;
 					}
 					string title = param.Get("windowtitle");
 					if (!string.IsNullOrEmpty(title))
 					{
-						controller.WindowTitle = title;
+						notification.WindowTitle = title;
 					}
 					// Set window size
 					int width, height;
@@ -109,7 +108,7 @@ namespace Notifications
 					{
 						if (width > 0 && height > 0)
 						{
-							controller.WindowSize = new SizeF(width, height);
+							notification.WindowSize = new SizeF(width, height);
 						}
 					}
 
@@ -117,7 +116,7 @@ namespace Notifications
 				}
 				// Reached only if every step above succeeded; any exception skips queuing and is
 				// logged below.
-				paddingWebNotifViewControllers.Add(controller);
+				pendingNotifications.Add(notification);
 			}
 			catch
 			{
@@ -131,13 +130,13 @@ namespace Notifications
 		protected override void DequeueItem(Notification current)
 		{
 			string name = string.Empty;
-			var vc = current as ProductNotification;
-			if (vc != null)
-				name = vc.ProductUrl;
+			var webNotification = current as ProductNotification;
+			if (webNotification != null)
+				name = webNotification.ProductUrl;
 
 			// An empty queue is logged and left alone, so a stray close event never removes
 			// anything.
-			if (paddingWebNotifViewControllers.Count == 0)
+			if (pendingNotifications.Count == 0)
 			{
                 if (MainApplication.LogLevel > 0)
                 {
@@ -150,7 +149,7 @@ namespace Notifications
 
 			// Always removes the head, whatever current is, so it relies on the head being the
 			// view that just closed.
-			paddingWebNotifViewControllers.RemoveAt(0);
+			pendingNotifications.RemoveAt(0);
 		}
 
 		/// <summary>
@@ -159,10 +158,10 @@ namespace Notifications
 		protected override Notification PeekItem()
 		{
 			// Returns null on an empty queue instead of throwing.
-			if (paddingWebNotifViewControllers.Count == 0)
+			if (pendingNotifications.Count == 0)
 				return null;
 
-			return paddingWebNotifViewControllers[0];
+			return pendingNotifications[0];
 		}
 
 		/// <summary>
@@ -171,7 +170,7 @@ namespace Notifications
 		public override bool CanProcess()
 		{
 			// An empty queue blocks processing before the base checks run.
-			if (paddingWebNotifViewControllers.Count == 0)
+			if (pendingNotifications.Count == 0)
 				return false;
 
 			return base.CanProcess();
