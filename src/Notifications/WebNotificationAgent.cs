@@ -52,7 +52,7 @@ namespace Notifications
             var n = notification as ProductNotification;
             // This is the time elapsed since the item was last displayed. It is reported as total
             // seconds, so for 90.5 seconds it sends "90.5".
-            var tt = DateTime.Now - notification.LastDisplayedAt;
+            var elapsed = DateTime.Now - notification.LastDisplayedAt;
 
 			CyanApplication.SharedApplication.StatisticsController.Append(EventKey.Notification_Controller_Complete,
 				notification.Name,
@@ -60,7 +60,7 @@ namespace Notifications
 				EventParameter.Value_GracePeriod, notification.SortOrder.ToString(),
 				EventParameter.Value_DisplayDuration, notification.CreatedSeconds.ToString(),
 				EventParameter.Value_Priority, notification.Kind.ToString(),
-				EventParameter.Value_TimingTotalSeconds, tt.TotalSeconds.ToString(),
+				EventParameter.Value_TimingTotalSeconds, elapsed.TotalSeconds.ToString(),
 				EventParameter.Value_ControllerCommand, n.Command.ToString(),
 				EventParameter.Value_ControllerCommandElementId, n.CommandElementId ?? string.Empty,
 				EventParameter.Value_ControllerCommandName, n.CommandName ?? string.Empty,
@@ -70,11 +70,11 @@ namespace Notifications
         public override void OnSnoozed(Notification notification)
         {
             var n = notification as ProductNotification;
-            var tt = DateTime.Now - notification.LastDisplayedAt;
+            var elapsed = DateTime.Now - notification.LastDisplayedAt;
 
 			CyanApplication.SharedApplication.StatisticsController.Append(EventKey.Notification_Snoozed,
 				notification.Name,
-				EventParameter.Value_TimingTotalSeconds, tt.TotalSeconds.ToString(),
+				EventParameter.Value_TimingTotalSeconds, elapsed.TotalSeconds.ToString(),
 				EventParameter.Value_GracePeriod, notification.SortOrder.ToString(),
 				EventParameter.Value_DisplayDuration, notification.CreatedSeconds.ToString(),
 				EventParameter.Value_Priority, notification.Kind.ToString(),
@@ -82,13 +82,12 @@ namespace Notifications
 
 			// After a snooze, a screenshot of the window is requested under the shared screenshot
 			// key.
-			var key = Strings._Application_Notification_TakeScreenshot;
-			CyanApplication.SharedApplication.TakeWindowScreen__MainThreadContext(key, string.Empty);
+			CyanApplication.SharedApplication.TakeWindowScreen__MainThreadContext(Strings._Application_Notification_TakeScreenshot, string.Empty);
         }
 
         public override void OnClosed(Notification notification, EventKey eventKey, string screenshotKey)
         {
-            var tt = DateTime.Now - notification.LastDisplayedAt;
+            var elapsed = DateTime.Now - notification.LastDisplayedAt;
 
             var n = notification as ProductNotification;
 
@@ -98,7 +97,7 @@ namespace Notifications
 				EventParameter.Value_GracePeriod, notification.SortOrder.ToString(),
 				EventParameter.Value_DisplayDuration, notification.CreatedSeconds.ToString(),
 				EventParameter.Value_Priority, notification.Kind.ToString(),
-				EventParameter.Value_TimingTotalSeconds, tt.TotalSeconds.ToString(),
+				EventParameter.Value_TimingTotalSeconds, elapsed.TotalSeconds.ToString(),
 				EventParameter.Value_ControllerCommand, n.Command.ToString(),
 				EventParameter.Value_ControllerCommandElementId, n.CommandElementId ?? string.Empty,
 				EventParameter.Value_ControllerCommandName, n.CommandName ?? string.Empty,
@@ -111,7 +110,7 @@ namespace Notifications
 
         public override void OnTimeout(Notification notification)
         {
-            var tt = DateTime.Now - notification.LastDisplayedAt;
+            var elapsed = DateTime.Now - notification.LastDisplayedAt;
 
             var n = notification as ProductNotification;
 
@@ -120,14 +119,13 @@ namespace Notifications
 				EventParameter.Value_GracePeriod, notification.SortOrder.ToString(),
 				EventParameter.Value_DisplayDuration, notification.CreatedSeconds.ToString(),
 				EventParameter.Value_Priority, notification.Kind.ToString(),
-				EventParameter.Value_TimingTotalSeconds, tt.TotalSeconds.ToString(),
+				EventParameter.Value_TimingTotalSeconds, elapsed.TotalSeconds.ToString(),
 				EventParameter.Value_ControllerCommand, n.Command.ToString(),
 				EventParameter.Value_ControllerCommandElementId, n.CommandElementId ?? string.Empty,
 				EventParameter.Value_ControllerCommandName, n.CommandName ?? string.Empty,
 				EventParameter.EntityId_CyanMessageId, n.Url);
 
-			var key = Strings._Application_Notification_TakeScreenshot;
-			CyanApplication.SharedApplication.TakeWindowScreen__MainThreadContext(key, string.Empty);
+			CyanApplication.SharedApplication.TakeWindowScreen__MainThreadContext(Strings._Application_Notification_TakeScreenshot, string.Empty);
         }
 
         public override void OnCommand(Notification notification)
@@ -136,7 +134,6 @@ namespace Notifications
 
             Log.Info(Strings.Controller_Notify_Command, notification.Name, n.Command);
 
-            var _procAppMgr = actionHandler;
             var command = NotificationAction.None;
 
             var commandParam = string.Empty;
@@ -168,7 +165,7 @@ namespace Notifications
             // Only items with a sort order of 0 report their name as the channel. All others are
             // sent as "(Not Broadcast)".
             var commandChannel = notification.SortOrder == 0? notification.Name : "(Not Broadcast)";
-            _procAppMgr.HandleAction(command,
+            actionHandler.HandleAction(command,
                 commandParam,
                 commandChannel,
                 n.ShortPath,
@@ -202,8 +199,7 @@ namespace Notifications
             CopyValue(source, info, EventParameter.EntityId_MachineId.ToString());
 
             var serializer = new System.Web.Script.Serialization.JavaScriptSerializer();
-            var result = serializer.Serialize(info);
-            return result;
+            return serializer.Serialize(info);
         }
 
         private string GetSystemInfoJson()
@@ -361,8 +357,8 @@ namespace Notifications
 
                     var width = 0;
                     var height = 0;
-                    var hasWidth = Int32.TryParse(values.Get("Width"), out width);
-                    var hasHeight = Int32.TryParse(values.Get("Height"), out height);
+                    Int32.TryParse(values.Get("Width"), out width);
+                    Int32.TryParse(values.Get("Height"), out height);
                     // TryParse leaves 0 when it fails, so an unparsable or missing size counts as
                     // unset. One positive side is enough, and the other is then passed as 0.
                     if (width > 0 || height > 0)
@@ -509,8 +505,7 @@ namespace Notifications
                 rootUrl = mountedVolumeNSUrls[0];
                 NSObject localizedName;
                 NSError error;
-                var r = rootUrl.TryGetResource(NSUrl.LocalizedNameKey, out localizedName, out error);
-                if (!r)
+                if (!rootUrl.TryGetResource(NSUrl.LocalizedNameKey, out localizedName, out error))
                 {
                     const string volumeNameError = "c0725a0f897bccb609df47e1e85c7d671";
                     Log.Error(volumeNameError);
@@ -591,10 +586,10 @@ namespace Notifications
             {
                 // This cast is not checked for null. If the provider is not this type, the access
                 // throws and the values stay empty.
-                var wmiMountedVolume = SystemInfoProvider as MountWatchCheck;
-                mountedVolumeName = wmiMountedVolume.ActiveName;
-                mountedVolumeFileSystem = wmiMountedVolume.ActiveType;
-                mountedVolumePath = wmiMountedVolume.ActivePath;
+                var mountWatch = SystemInfoProvider as MountWatchCheck;
+                mountedVolumeName = mountWatch.ActiveName;
+                mountedVolumeFileSystem = mountWatch.ActiveType;
+                mountedVolumePath = mountWatch.ActivePath;
             }
             catch (Exception e)
             {
@@ -635,10 +630,10 @@ namespace Notifications
                 isDisconnected = 1;
             try
             {
-                var wmiNetwork = SystemInfoProvider as NonEmptyCheck;
-                if (wmiNetwork != null)
+                var networkCheck = SystemInfoProvider as NonEmptyCheck;
+                if (networkCheck != null)
                 {
-                    adapterName = wmiNetwork.Target;
+                    adapterName = networkCheck.Target;
                 }
 
                 // A NetworkDetails provider overrides any adapter name set by the check above and
@@ -683,12 +678,12 @@ namespace Notifications
             int? remainingPercent = 10;
             try
             {
-                var wmiBattery = SystemInfoProvider as BatteryThresholdCheck;
-                if (wmiBattery != null)
+                var batteryCheck = SystemInfoProvider as BatteryThresholdCheck;
+                if (batteryCheck != null)
                 {
-                    batteryStatus = wmiBattery.lastPowerSource;
-                    remainingTime = wmiBattery.lastRemaining;
-                    remainingPercent = wmiBattery.lastPercent;
+                    batteryStatus = batteryCheck.lastPowerSource;
+                    remainingTime = batteryCheck.lastRemaining;
+                    remainingPercent = batteryCheck.lastPercent;
                 }
             }
             catch (Exception e)
