@@ -46,10 +46,10 @@ namespace Notifications
             // Requires 100 <= updateTimeMs <= maxUpdateTimeMs, so the coalescing delay can never
             // exceed its own cap.
             Check.ArgumentInRange(updateTimeMs, "updateTimeMs", UpdateIntervalMin, maxUpdateTimeMs);
-            var checkedMaxUpdateTimeMs = Check.ArgumentInRange(maxUpdateTimeMs, "maxUpdateTimeMs", updateTimeMs, int.MaxValue);
+            Check.ArgumentInRange(maxUpdateTimeMs, "maxUpdateTimeMs", updateTimeMs, int.MaxValue);
             // The size recalculation delay may not be shorter than one second, which keeps bursts
             // from triggering repeated full directory scans.
-            var checkedSizeUpdateTimeMs = Check.ArgumentInRange(sizeUpdateTimeMs, "sizeUpdateTimeMs", MaxSizeUpdateTimeMs, int.MaxValue);
+            Check.ArgumentInRange(sizeUpdateTimeMs, "sizeUpdateTimeMs", MaxSizeUpdateTimeMs, int.MaxValue);
             
             UpdateTimeMs = updateTimeMs;
             MaxUpdateTimeMs = maxUpdateTimeMs;
@@ -59,7 +59,7 @@ namespace Notifications
             
             // Size scans run through a throttle so a new request during a running scan does not
             // start a second concurrent scan.
-            sizeCalculation = new ThrottledAction(CalculateSizeRecusive, MaxSizeUpdateTimeMs, 10, 60);
+            sizeCalculation = new ThrottledAction(CalculateApplicationsSize, MaxSizeUpdateTimeMs, 10, 60);
             applicationsThrottle = new ActionThrottle(DefaultMaxUpdateTimeMs, 10, 20);
             CoalescedEventTimer = new Timer(SingleNotification);
             ApplicationSizeTimer = new Timer(AsyncCalculateSize);
@@ -91,9 +91,9 @@ namespace Notifications
         }
         
         protected override void
-        Dispose2(bool calledExplicitly)
+        Dispose(bool calledExplicitly)
         {
-            base.Dispose2(calledExplicitly);
+            base.Dispose(calledExplicitly);
             
             if (calledExplicitly)
             {
@@ -170,12 +170,12 @@ namespace Notifications
                 var milliseconds = stopwatch.ElapsedMilliseconds;
                 stopwatch.Stop();
                 
-                var num = addedApps.Length;
-                Log.Trace("[Apps] Updated from file system; applications={0}, time_ms={1}", num, milliseconds);
+                var addedCount = addedApps.Length;
+                Log.Trace("[Apps] Updated from file system; applications={0}, time_ms={1}", addedCount, milliseconds);
                 
                 // Only refreshes triggered by changes report additions; the initial scan merely
                 // records the baseline.
-                if (!fullRefresh || num <= 0)
+                if (!fullRefresh || addedCount <= 0)
                     return;
                 
                 lock (syncRoot)
@@ -190,7 +190,7 @@ namespace Notifications
         private bool
         AggregatePathNames(IEnumerable<string> paths)
         {
-            var numAdded = false;
+            var anyAdded = false;
             
             try
             {
@@ -202,11 +202,11 @@ namespace Notifications
                 {
                     // Names already pending are skipped so one burst does not report the same
                     // application twice.
-                    var intersected = distinct.Except(pendingApplications).ToArray();
-                    if (intersected.Length > 0)
+                    var newApplications = distinct.Except(pendingApplications).ToArray();
+                    if (newApplications.Length > 0)
                     {
-                        numAdded = true;
-                        pendingApplications.AddRange(intersected);
+                        anyAdded = true;
+                        pendingApplications.AddRange(newApplications);
                     }
                 }
             }
@@ -215,7 +215,7 @@ namespace Notifications
                 Log.Warn("Thrown exception while coalescing path names", x);
             }
             
-            return numAdded;
+            return anyAdded;
         }
         
         private void
@@ -239,7 +239,7 @@ namespace Notifications
             // MaxUpdateTimeMs after the burst began. Example: update 300, max 1000, 900 ms elapsed
             // gives min(300, 100) = 100 ms.
             var dueTimeMs = Math.Min(UpdateTimeMs, Math.Max(0, MaxUpdateTimeMs - elapsedMilliseconds));
-            var changed = CoalescedEventTimer.Change(TimeSpan.FromMilliseconds(dueTimeMs), Timeout.InfiniteTimeSpan);
+            CoalescedEventTimer.Change(TimeSpan.FromMilliseconds(dueTimeMs), Timeout.InfiniteTimeSpan);
         }
     
         private void
@@ -272,7 +272,7 @@ namespace Notifications
         {
             // Restarting the one-shot timer on every change means the size is only recalculated
             // once changes stop for SizeUpdateTimeMs.
-            var changed = ApplicationSizeTimer.Change(TimeSpan.FromMilliseconds(SizeUpdateTimeMs), Timeout.InfiniteTimeSpan);
+            ApplicationSizeTimer.Change(TimeSpan.FromMilliseconds(SizeUpdateTimeMs), Timeout.InfiniteTimeSpan);
         }
         
         private void
@@ -282,7 +282,7 @@ namespace Notifications
         }
         
         private void
-        CalculateSizeRecusive()
+        CalculateApplicationsSize()
         {
             try
             {

@@ -33,36 +33,33 @@ namespace Notifications
         protected void
         OnPathsChanged(IEnumerable<string> paths)
         {
-            var arguments = new FilesChangedEventArgs(paths);
-            EventArgsExtensionMethods.Raise(arguments, this, ref PathsChanged);
+            EventArgsExtensionMethods.Raise(new FilesChangedEventArgs(paths), this, ref PathsChanged);
         }
 
         protected void
         OnSizeChanged(long size)
         {
-            var arguments = new SizeChangedEventArgs(size);
-            EventArgsExtensionMethods.Raise(arguments, this, ref SizeChanged);
+            EventArgsExtensionMethods.Raise(new SizeChangedEventArgs(size), this, ref SizeChanged);
         }
         
         protected void
         OnApplicationsChanged(IEnumerable<Util.ApplicationManagement.ApplicationInfo> information)
         {
-            var arguments = new ApplicationsChangedEventArgs(information);
-            EventArgsExtensionMethods.Raise(arguments, this, ref ApplicationsChanged);
+            EventArgsExtensionMethods.Raise(new ApplicationsChangedEventArgs(information), this, ref ApplicationsChanged);
         }
         
         /// <summary>
-        /// Only explicit disposal reaches Dispose2, always with true; no finalizer is declared
+        /// Only explicit disposal reaches Dispose(bool), always with true; no finalizer is declared
         /// here.
         /// </summary>
         public void
         Dispose()
         {
-            Dispose2(true);
+            Dispose(true);
         }
         
         protected virtual void
-        Dispose2(bool calledExplicitly)
+        Dispose(bool calledExplicitly)
         {
         }
         
