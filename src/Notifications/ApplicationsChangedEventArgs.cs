@@ -18,7 +18,7 @@ namespace Notifications
         public
         ApplicationsChangedEventArgs(IEnumerable<ApplicationInfo> applications)
         {
-            var checkedApplications = Check.ArgumentNotNull(applications, "installations");
+            Check.ArgumentNotNull(applications, "installations");
             this.applications = applications.ToArray();
         }
         

@@ -17,7 +17,7 @@ namespace Notifications
         public
         FilesChangedEventArgs(IEnumerable<string> paths)
         {
-            var checkedPaths = Check.ArgumentNotNull(paths, "paths");
+            Check.ArgumentNotNull(paths, "paths");
             this.paths = paths.ToArray();
         }
         

@@ -12,7 +12,7 @@ namespace Notifications
         SizeChangedEventArgs(long size)
         {
             // Sizes are byte counts on disk, so a negative value is rejected.
-            var checkedSize = Check.Argument(size, "size", x => x >= 0L);
+            Check.Argument(size, "size", x => x >= 0L);
             this.size = size;
         }
         
