@@ -112,8 +112,7 @@ namespace Notifications
 
         public void RunCheck()
         {
-            int new_value = Interlocked.Increment (ref runningChecks);
-            if (new_value == 1)
+            if (Interlocked.Increment (ref runningChecks) == 1)
             {
                 try
                 {
@@ -160,9 +159,9 @@ namespace Notifications
 
         bool HasDownloadedUpdate(MainProductInfo productInfo, Version currentVersion, ref string installType, bool ignoreVersion)
         {
-            var dic = (Dictionary<string, object>) null;
-            var currentKey = (string) null;
-            bool noUpdate = default(bool);
+            Dictionary<string, object> remoteSettings = null;
+            string parseError = null;
+            bool noUpdate = false;
 
             try
             {
@@ -193,8 +192,8 @@ namespace Notifications
                 if (!updaterParser.GetParametersFromResponse (
                     ref parametersText,
                     ref noUpdate,
-                    ref dic,
-                    ref currentKey))
+                    ref remoteSettings,
+                    ref parseError))
                 {
                     Log.Error ("" + parametersFile.FullName);
                     // Faild to parse the file of prameters
