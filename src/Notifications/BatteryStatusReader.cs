@@ -53,7 +53,7 @@ namespace Notifications
 
 		const string TimeoutResult = "timeout";
 
-		static string queryPmsetOutput = null;
+		static string overrideOutput = null;
 
 		/// <summary>
 		/// Sets a fixed text to parse instead of running pmset, and clears the timer and error
@@ -61,16 +61,16 @@ namespace Notifications
 		/// </summary>
 		public static void SetOverrideOutput(string text)
 		{
-			queryPmsetOutput = text;
+			overrideOutput = text;
 			lastQueried = DateTime.MinValue;
 			pmset_errCount = 0;
 		}
 
 		static string Query_pmset_Output()
 		{
-			if (queryPmsetOutput != null)
+			if (overrideOutput != null)
 			{
-				return queryPmsetOutput;
+				return overrideOutput;
 			}
 
 			try
@@ -78,7 +78,7 @@ namespace Notifications
 				string sOutput = null;
 
 				var task = Task.Factory.StartNew(() => {
-					var result = Bash.ExecuteScriptAndReadOutput("pmset -g batt", out sOutput);
+					Bash.ExecuteScriptAndReadOutput("pmset -g batt", out sOutput);
 				}, TaskCreationOptions.LongRunning);
 
 				// max 5 seconds
@@ -182,27 +182,27 @@ namespace Notifications
 
 				powerStatus = statusText.Trim();
 
-				var x = text.IndexOf("remaining");
+				var timeEnd = text.IndexOf("remaining");
 
-				if (x != -1)
+				if (timeEnd != -1)
 				{
 					// Steps back from "remaining" over spaces and tabs to the last character of
 					// the time token.
-					x--;
-					while (x > 0)
+					timeEnd--;
+					while (timeEnd > 0)
 					{
-						if (text[x] != ' ' && text[x] != '\t')
+						if (text[timeEnd] != ' ' && text[timeEnd] != '\t')
 							break;
 
-						x--;
+						timeEnd--;
 					}
 					var chars = new char[] { ' ', '\t' };
 					// The token starts after the space or tab before it, which Trim removes from
 					// the substring.
-					var y = text.LastIndexOfAny(chars, x);
-					if (y != -1)
+					var timeStart = text.LastIndexOfAny(chars, timeEnd);
+					if (timeStart != -1)
 					{
-						var timeString = text.Substring(y, x - y + 1).Trim();
+						var timeString = text.Substring(timeStart, timeEnd - timeStart + 1).Trim();
 
 						// now timestring is '7:04'
 						var split = timeString.Split(new char[] { ':' });
@@ -214,28 +214,28 @@ namespace Notifications
 							vals[i] = Int32.Parse(split[i]);
 						}
 
-						int? ri = null;
+						int? remainingMinutes = null;
 
 						if (split.Length == 3)
 						{
 							// Three parts are read as days, hours and minutes: "12:07:44" gives
 							// 12*1440 + 7*60 + 44 = 17744 minutes.
-							ri = vals[0] * 60 * 24 + vals[1] * 60 + vals[2];
+							remainingMinutes = vals[0] * 60 * 24 + vals[1] * 60 + vals[2];
 						}
 						else if (split.Length == 2)
 						{
 							// "7:04" gives 7*60 + 4 = 424 minutes; a single part such as "7" is
 							// plain minutes.
-							ri = (vals[0] * 60 + vals[1]);
+							remainingMinutes = (vals[0] * 60 + vals[1]);
 						}
 						else if (split.Length == 1)
 						{
-							ri = vals[0];
+							remainingMinutes = vals[0];
 						}
 
-						if (ri.HasValue)
+						if (remainingMinutes.HasValue)
 						{
-							remaining = TimeSpan.FromMinutes(ri.Value);
+							remaining = TimeSpan.FromMinutes(remainingMinutes.Value);
 						}
 					}
 				}
