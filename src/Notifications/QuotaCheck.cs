@@ -37,7 +37,7 @@ namespace Notifications
 			if (!MayFire(item))
 				return null;
 
-			ulong free = QuotaProbe.GetLimit();
+			ulong free = QuotaProbe.GetFreeMemory();
 			if (MaxAvailableSize > 0 && free > (ulong)MaxAvailableSize)
 				return null;
 

@@ -18,7 +18,7 @@ namespace Notifications
         /// <summary>
         /// Free memory in bytes; 0 when it cannot be read.
         /// </summary>
-        public static ulong GetLimit()
+        public static ulong GetFreeMemory()
         {
             try
             {

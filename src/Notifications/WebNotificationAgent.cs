@@ -548,9 +548,9 @@ namespace Notifications
             ulong totalFreeSpace = 0;
             try
             {
-                // Free memory is read from QuotaProbe's limit, while the total comes from physical
+                // Free memory is read from QuotaProbe, while the total comes from physical
                 // memory.
-                totalFreeSpace = QuotaProbe.GetLimit();
+                totalFreeSpace = QuotaProbe.GetFreeMemory();
 
                 var sysInfo = NativeHelpers.GetSystemInformation();
                 totalSize = sysInfo.PhysicalMemory;
