@@ -17,9 +17,9 @@ namespace Notifications
 
 		public ActionThrottle(int throttleInterval, int fixedPercent, int maxMultiple)
 		{
-			int throttleInterval_ = Util.Check.ArgumentInRange(throttleInterval, nameof(throttleInterval), 100, int.MaxValue);
-			int fixedPercent_ = Util.Check.ArgumentInRange(fixedPercent, nameof(fixedPercent), 1, int.MaxValue);
-			int maxMultiple_ = Util.Check.ArgumentInRange(maxMultiple, nameof(maxMultiple), 1, int.MaxValue);
+			Util.Check.ArgumentInRange(throttleInterval, nameof(throttleInterval), 100, int.MaxValue);
+			Util.Check.ArgumentInRange(fixedPercent, nameof(fixedPercent), 1, int.MaxValue);
+			Util.Check.ArgumentInRange(maxMultiple, nameof(maxMultiple), 1, int.MaxValue);
 			mFixedInterval = throttleInterval;
 			mFixedPercent = fixedPercent;
 			mMaxMultiple = maxMultiple;
@@ -27,7 +27,7 @@ namespace Notifications
 
 		public void Schedule(Action action)
 		{
-			Action target = Util.Check.ArgumentNotNull(action, nameof(action));
+			Util.Check.ArgumentNotNull(action, nameof(action));
 			int dynamicWaitingTime = 0;
 
 			lock (mLockObject) {

@@ -18,10 +18,10 @@ namespace Notifications
         {
             Check.ArgumentNotNull (runNowCheck, nameof(runNowCheck));
             Check.ArgumentNotNull (needsFrequentRunsCheck, nameof(needsFrequentRunsCheck));
-            Func<bool> inCriticalWindowCheck1 = Check.ArgumentNotNull (inCriticalWindowCheck, nameof(inCriticalWindowCheck));
+            Check.ArgumentNotNull (inCriticalWindowCheck, nameof(inCriticalWindowCheck));
             // nextRunChecker can be null (aka disabled)
-            Func<TimeSpan> rescheduleIntervalAccessor1 = Check.ArgumentNotNull (rescheduleIntervalAccessor, nameof(rescheduleIntervalAccessor));
-            string name1 = Check.ArgumentNotWhiteSpace (name, nameof(name));
+            Check.ArgumentNotNull (rescheduleIntervalAccessor, nameof(rescheduleIntervalAccessor));
+            Check.ArgumentNotWhiteSpace (name, nameof(name));
 
             _runNowCheck = runNowCheck;
 			_needsFrequentRunsCheck = needsFrequentRunsCheck;

@@ -201,7 +201,7 @@ namespace Notifications
                 throw;
             }
 
-            var waitLock = Interlocked.Decrement (ref _schedulingTimerIsBusy);
+            Interlocked.Decrement (ref _schedulingTimerIsBusy);
 
             // Read outside the lock, so a concurrent Add or Unschedule can make the count off by
             // one.
@@ -218,9 +218,9 @@ namespace Notifications
 
             // A due time of 0 queues a tick at once on a thread-pool thread; the tick itself ends
             // with Reschedule.
-            var stillSchedulingTimer = _schedulingTimer.Change (0, Timeout.Infinite);
+            var timerChanged = _schedulingTimer.Change (0, Timeout.Infinite);
             
-            if (!stillSchedulingTimer)
+            if (!timerChanged)
             {
                 Log.Error ("SchedulingTimer::StopTimer() - Failed to change the timer");
             }
@@ -291,7 +291,7 @@ namespace Notifications
             // job waits for the current timer.
             if (!deferReschedule)
             {
-                var dueTime = Reschedule ();
+                Reschedule ();
             }
         }
 
@@ -328,7 +328,7 @@ namespace Notifications
                 // When nothing was removed the timer is left as it was.
                 if (count > 0)
                 {
-                    var dueTime = Reschedule();
+                    Reschedule();
                 }
             }
 
@@ -448,7 +448,7 @@ namespace Notifications
             if (CompletedCallback != null)
             {
                 // The callback's result is ignored.
-                var rebuildTrayIcon = CompletedCallback ();
+                CompletedCallback ();
             }
         }
 

@@ -17,7 +17,7 @@ namespace Notifications
 
 		public ThrottledAction(Action action, int throttleInterval, int fixedPercent, int maxMultiple)
 		{
-			Action target = Util.Check.ArgumentNotNull(action, nameof(action));
+			Util.Check.ArgumentNotNull(action, nameof(action));
 
 			mThrottle = new ActionThrottle(throttleInterval, fixedPercent, maxMultiple);
 			mAction = action;
