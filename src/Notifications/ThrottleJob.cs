@@ -6,35 +6,35 @@ namespace Notifications
 {
     public abstract class ThrottleJob
     {
-		private readonly Func<bool> _runNowCheck;
-		private readonly Func<bool> _needsFrequentRunsCheck;
-        private readonly Func<bool> _inCriticalWindowCheck;
-		private readonly Func<DateTime> _nextRunChecker;
+		private readonly Func<bool> _run;
+		private readonly Func<bool> _cancelledCheck;
+        private readonly Func<bool> _canRunCheck;
+		private readonly Func<DateTime> _lastRunAccessor;
 		private readonly Func<TimeSpan> _rescheduleIntervalAccessor;
-        private readonly string _description;
+        private readonly string _name;
         private readonly int _priority;
 
-		protected ThrottleJob (Func<bool> runNowCheck, Func<bool> needsFrequentRunsCheck, Func<bool> inCriticalWindowCheck, Func<DateTime> nextRunChecker, Func<TimeSpan> rescheduleIntervalAccessor, string name, int priority)
+		protected ThrottleJob (Func<bool> run, Func<bool> cancelledCheck, Func<bool> canRunCheck, Func<DateTime> lastRunAccessor, Func<TimeSpan> rescheduleIntervalAccessor, string name, int priority)
         {
-            Check.ArgumentNotNull (runNowCheck, nameof(runNowCheck));
-            Check.ArgumentNotNull (needsFrequentRunsCheck, nameof(needsFrequentRunsCheck));
-            Check.ArgumentNotNull (inCriticalWindowCheck, nameof(inCriticalWindowCheck));
-            // nextRunChecker can be null (aka disabled)
+            Check.ArgumentNotNull (run, nameof(run));
+            Check.ArgumentNotNull (cancelledCheck, nameof(cancelledCheck));
+            Check.ArgumentNotNull (canRunCheck, nameof(canRunCheck));
+            // lastRunAccessor can be null (aka disabled)
             Check.ArgumentNotNull (rescheduleIntervalAccessor, nameof(rescheduleIntervalAccessor));
             Check.ArgumentNotWhiteSpace (name, nameof(name));
 
-            _runNowCheck = runNowCheck;
-			_needsFrequentRunsCheck = needsFrequentRunsCheck;
-            _inCriticalWindowCheck = inCriticalWindowCheck;
-			_nextRunChecker = nextRunChecker;
+            _run = run;
+			_cancelledCheck = cancelledCheck;
+            _canRunCheck = canRunCheck;
+			_lastRunAccessor = lastRunAccessor;
 			_rescheduleIntervalAccessor = rescheduleIntervalAccessor;
-            _description = name;
+            _name = name;
             _priority = priority;
         }
 
 		public string Name
 		{
-			get { return _description; }
+			get { return _name; }
 		}
 
         public int Priority
@@ -46,9 +46,9 @@ namespace Notifications
         {
             get
             {
-                // Cancellation is whatever the needsFrequentRunsCheck delegate returns; the
+                // Cancellation is whatever the cancelledCheck delegate returns; the
                 // scheduler drops the job on its next reschedule once this is true.
-                return _needsFrequentRunsCheck ();
+                return _cancelledCheck ();
             }
         }
 
@@ -58,25 +58,25 @@ namespace Notifications
             {
                 // A null delegate means disabled; MinValue then sorts before every real time when
                 // priorities tie.
-                if (_nextRunChecker == null)
+                if (_lastRunAccessor == null)
                     return DateTime.MinValue;
-                return _nextRunChecker();
+                return _lastRunAccessor();
             }
         }
 
-        protected Func<bool> ReadyCheck
+        protected Func<bool> RunAction
         {
-            get { return _runNowCheck; }
+            get { return _run; }
         }
 
         protected Func<bool> CancelCheck
         {
-            get { return _needsFrequentRunsCheck; }
+            get { return _cancelledCheck; }
         }
 
-        protected Func<bool> RunCheck
+        protected Func<bool> CanRunCheck
         {
-            get { return _inCriticalWindowCheck; }
+            get { return _canRunCheck; }
         }
 
         /// <summary>
@@ -96,6 +96,6 @@ namespace Notifications
         /// <summary>
         /// Performs the job when the scheduler picks it.
         /// </summary>
-        public abstract bool IsReady();
+        public abstract bool Run();
     }
 }

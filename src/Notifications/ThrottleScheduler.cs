@@ -236,10 +236,10 @@ namespace Notifications
         public ThrottleJob Schedule (
             DateTime timeLastRun,
             TimeSpan degenerateCaseSubstitutionInterval,
-            Func<bool> runNowCheck,
-            Func<bool> needFrequentRunsCheck,
-            Func<bool> criticalWindowCheck,
-            Func<DateTime> nextRunCheck,
+            Func<bool> run,
+            Func<bool> cancelledCheck,
+            Func<bool> canRunCheck,
+            Func<DateTime> lastRunAccessor,
             Func<TimeSpan> rescheduleIntervalAccessor,
             string name,
             bool deferReschedule,
@@ -248,10 +248,10 @@ namespace Notifications
             var check = new TimedThrottleJob(
                 timeLastRun,
                 degenerateCaseSubstitutionInterval,
-                runNowCheck,
-                needFrequentRunsCheck,
-                criticalWindowCheck,
-                nextRunCheck,
+                run,
+                cancelledCheck,
+                canRunCheck,
+                lastRunAccessor,
                 rescheduleIntervalAccessor,
                 name,
                 priority);
@@ -264,27 +264,27 @@ namespace Notifications
         /// <summary>
         /// Add a new check to the existing array of checks.
         /// </summary>
-        /// <param name="successor">the new check</param>
+        /// <param name="check">the new check</param>
         /// <param name="deferReschedule"><c>false</c> to reschedule right away</param>
-        internal void Add (ThrottleJob successor, bool deferReschedule)
+        internal void Add (ThrottleJob check, bool deferReschedule)
         {
-            Check.ArgumentNotNull (successor, nameof (successor));
+            Check.ArgumentNotNull (check, nameof (check));
 
             lock (_knownChecks)
             {
                 
                 // Duplicates are checked by reference equality, so two distinct jobs with the same
                 // name are both kept.
-                if (_knownChecks.Contains (successor))
+                if (_knownChecks.Contains (check))
                 {
-                    var eMessage = string.Format ("SchedulingTimer::SubScribe() - The check '{0}' has already been registered", successor);
+                    var eMessage = string.Format ("SchedulingTimer::SubScribe() - The check '{0}' has already been registered", check);
 
                     Log.Error (eMessage);
 
                     return;
                 }
 
-                _knownChecks.Add (successor);
+                _knownChecks.Add (check);
             }
 
             // Deferring lets many jobs be added with one Reschedule at the end; until then a new
@@ -374,36 +374,36 @@ namespace Notifications
                 Log.Info ("SchedulingTimer::OnTimerTick() - stack trace");
             }
 
-            ThrottleJob[] needsForeguardPulses;
+            ThrottleJob[] dueChecks;
 
             lock (_knownChecks)
             {
                 // The due set is copied under the lock so the chosen job runs without holding it,
                 // which lets it call Add or Unschedule.
-                needsForeguardPulses = _knownChecks
+                dueChecks = _knownChecks
                     .Where (check => GetTimeToNextScheduledRun(check) == 0)
                     .ToArray ();
             }
 
             if (LogLevel > 3)
             {
-                Log.Info (string.Format ("SchedulingTimer::OnTimerTick() - {0} needs foreground pulses", needsForeguardPulses.Length));
+                Log.Info (string.Format ("SchedulingTimer::OnTimerTick() - {0} needs foreground pulses", dueChecks.Length));
             }
 
-            if (needsForeguardPulses.Length > 0)
+            if (dueChecks.Length > 0)
             {
                 // Ascending sort puts the lowest Priority value first, so a lower number is a
                 // higher priority.
-                Array.Sort (needsForeguardPulses, OnComparePriority);
+                Array.Sort (dueChecks, ComparePriority);
                 var countTopPriority = 0;
                 ThrottleJob priorityCheck = null;
 
-                foreach (ThrottleJob check in needsForeguardPulses)
+                foreach (ThrottleJob check in dueChecks)
                 {
                     // Count the leading run that compares equal to the first; since ties also
                     // compare LastRunTime, this is the set with the same priority and same last
                     // run.
-                    if ((priorityCheck != null) && (OnComparePriority (check, priorityCheck) != 0))
+                    if ((priorityCheck != null) && (ComparePriority (check, priorityCheck) != 0))
                         break;
 
                     priorityCheck = check;
@@ -415,29 +415,29 @@ namespace Notifications
                 // Next(count) returns 0 to count - 1, always inside the leading run, as count is
                 // at least 1 here.
                 var pickIndex = random.Next (countTopPriority);
-                var randomCHeck = needsForeguardPulses[pickIndex];
+                var pickedCheck = dueChecks[pickIndex];
 
                 if (LogLevel > 0)
                 {
-                    Log.Info ("SchedulingTimer::OnTimerTick() - Calling {0} - index {1}", randomCHeck, pickIndex);
+                    Log.Info ("SchedulingTimer::OnTimerTick() - Calling {0} - index {1}", pickedCheck, pickIndex);
                 }
 
                 // An exception thrown here escapes the timer callback and skips the Reschedule
                 // below, leaving the timer stopped.
-                var done = randomCHeck.IsReady ();
+                var done = pickedCheck.Run ();
 
                 if (done)
                 {
                     if (LogLevel > 1)
                     {
-                        Log.Info ("SchedulingTimer::OnTimerTick() - Performed check : {0}", randomCHeck);
+                        Log.Info ("SchedulingTimer::OnTimerTick() - Performed check : {0}", pickedCheck);
                     }
                 }
                 else
                 {
                     if (LogLevel > 1)
                     {
-                        Log.Info ("SchedulingTimer::OnTimerTick() - No performed check : {0}", randomCHeck);
+                        Log.Info ("SchedulingTimer::OnTimerTick() - No performed check : {0}", pickedCheck);
                     }
                 }
             }
@@ -459,7 +459,7 @@ namespace Notifications
         /// <param name="rhsCheck">right hand check operand to compare</param>
         /// 
         /// <return>negative relationship, zero equals or positive rlationship as expected in normal comparers</return>
-        private int OnComparePriority (ThrottleJob lhsCheck, ThrottleJob rhsCheck)
+        private int ComparePriority (ThrottleJob lhsCheck, ThrottleJob rhsCheck)
         {
             if (lhsCheck.Priority > rhsCheck.Priority)
             {

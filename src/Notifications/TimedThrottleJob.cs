@@ -12,14 +12,14 @@ namespace Notifications
         public TimedThrottleJob (
             DateTime timeLastRun,
             TimeSpan degenerateCaseSubstitutionInterval,
-            Func<bool> runNowCheck,
-            Func<bool> needFrequentRunsCheck,
-            Func<bool> criticalWindowCheck,
-            Func<DateTime> nextRunCheck,
+            Func<bool> run,
+            Func<bool> cancelledCheck,
+            Func<bool> canRunCheck,
+            Func<DateTime> lastRunAccessor,
             Func<TimeSpan> rescheduleIntervalAccessor,
             string name,
             int priority)
-            : base (runNowCheck, needFrequentRunsCheck, criticalWindowCheck, nextRunCheck, rescheduleIntervalAccessor, name, priority)
+            : base (run, cancelledCheck, canRunCheck, lastRunAccessor, rescheduleIntervalAccessor, name, priority)
         {
             // Zero or negative substitution intervals are rejected here; the value is stored but
             // nothing in this class reads it.
@@ -31,15 +31,15 @@ namespace Notifications
 
         public override bool CanRun ()
         {
-            // Being due is decided by the criticalWindowCheck delegate, not by the run-now check.
-            return RunCheck ();
+            // Being due is decided by the canRunCheck delegate.
+            return CanRunCheck ();
         }
 
-        public override bool IsReady ()
+        public override bool Run ()
         {
-            // Running the job means calling the runNowCheck delegate; its result only selects the
+            // Running the job means calling the run delegate; its result only selects the
             // log message.
-            return ReadyCheck ();
+            return RunAction ();
         }
 
         private static bool IsPositive (TimeSpan interval)
