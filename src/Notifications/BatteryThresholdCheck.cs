@@ -49,9 +49,9 @@ namespace Notifications
 				string status;
 				TimeSpan? remaining;
 
-				var batt = BatteryStatusReader.GetBatteryStatus(out status, out remaining);
+				var percent = BatteryStatusReader.GetBatteryStatus(out status, out remaining);
 
-				if (!batt.HasValue)
+				if (!percent.HasValue)
 				{
 					// this machine does not have a battery!
 					return false;
@@ -61,7 +61,7 @@ namespace Notifications
 				// true if the battery is 10% or lower. 
 				if (Threshold > 0)
 				{
-					if (batt.Value > Threshold)
+					if (percent.Value > Threshold)
 						return false;
 				}
 
@@ -77,7 +77,7 @@ namespace Notifications
 				// last time it was active.
 				lastPowerSource = status;
 				lastRemaining = remaining;
-				lastPercent = batt;
+				lastPercent = percent;
 
 				return true;
 			}

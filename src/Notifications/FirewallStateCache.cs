@@ -13,8 +13,7 @@ namespace Notifications
 	{
 		private static ExecutorResult Firewall_Executor(string path, string arg, System.Threading.CancellationToken ct)
 		{
-			var ret = Firewall_Executor_String(path, arg);
-			return new ExecutorResult(ret, null, 0);
+			return new ExecutorResult(Firewall_Executor_String(path, arg), null, 0);
 		}
 
 		static int errCount = 0;

@@ -29,7 +29,7 @@ namespace Notifications
             string  name,
             IEnumerable<Condition> children)
         {
-            string  checkedName = Util.Check.ArgumentNotWhiteSpace ( name,"AbstractCondition..ctor():name" );
+            Util.Check.ArgumentNotWhiteSpace ( name,"AbstractCondition..ctor():name" );
             Util.Check.ArgumentNotNull(children, "AbstractCondition..ctor():args");
 
             this.name = name;
@@ -71,24 +71,24 @@ namespace Notifications
         /// </summary>
         public static int GetSecondsSinceFileWrite()
         {
-            int  @default = int.MaxValue;
+            int  idleSeconds = int.MaxValue;
             if (IdleCondition.lastActivityUtc != DateTime.MinValue)
             {
-                long  elapsed0 = (long)(DateTime.UtcNow - IdleCondition.lastActivityUtc).TotalSeconds;
+                long  elapsed = (long)(DateTime.UtcNow - IdleCondition.lastActivityUtc).TotalSeconds;
                 // Recent enough activity is trusted as it is, so the file check is skipped.
-                if (elapsed0 < IdleCondition.CheckIntervalSeconds)
-                    return (int)elapsed0;
-                @default = (int)elapsed0;
+                if (elapsed < IdleCondition.CheckIntervalSeconds)
+                    return (int)elapsed;
+                idleSeconds = (int)elapsed;
             }
 
-            if (@default >= IdleCondition.CheckIntervalSeconds)
+            if (idleSeconds >= IdleCondition.CheckIntervalSeconds)
             {
                 string  dirPath = null;
                 string  jsonPath = null;
                 try
                 {
-                    long  throttle0 = (long)(DateTime.UtcNow - IdleCondition.lastFileCheckUtc).TotalSeconds;
-                    if (throttle0 > IdleCondition.CheckIntervalSeconds)
+                    long  sinceFileCheck = (long)(DateTime.UtcNow - IdleCondition.lastFileCheckUtc).TotalSeconds;
+                    if (sinceFileCheck > IdleCondition.CheckIntervalSeconds)
                     {
                         // Stamped before the file access so a failing check is also throttled.
                         IdleCondition.lastFileCheckUtc = DateTime.UtcNow;
@@ -99,14 +99,14 @@ namespace Notifications
 
                         if (fi.Exists)
                         {
-                            System.DateTime  t1 = fi.LastWriteTimeUtc;
+                            System.DateTime  writeTime = fi.LastWriteTimeUtc;
                             // Only moves the activity time forward, so an older file write cannot
                             // hide a newer mouse event.
-                            if (t1 > IdleCondition.lastActivityUtc)
-                                IdleCondition.lastActivityUtc = t1;
+                            if (writeTime > IdleCondition.lastActivityUtc)
+                                IdleCondition.lastActivityUtc = writeTime;
 
-                            long  elapsed1 = (long)(DateTime.UtcNow - IdleCondition.lastActivityUtc).TotalSeconds;
-                            @default = (int)elapsed1;
+                            long  elapsedSinceWrite = (long)(DateTime.UtcNow - IdleCondition.lastActivityUtc).TotalSeconds;
+                            idleSeconds = (int)elapsedSinceWrite;
                         }
                     }
                 }
@@ -117,7 +117,7 @@ namespace Notifications
                     if (IdleCondition.errorCount++ < 3 ) Util.IO.Log.Error(string.Format("AbstractAppEventCondition error checking {0} + {1}", dirPath, jsonPath), ex);
                 }
             }
-            return @default;
+            return idleSeconds;
         }
 
         public virtual bool IsMatch(string key, string value)
@@ -158,13 +158,13 @@ namespace Notifications
             }
 
             // check user viewed something recently
-            int  user_idle_seconds_0 = GetSecondsSinceFileWrite();
+            int  secondsSinceActivity = GetSecondsSinceFileWrite();
             // Three independent signals are checked in order (file or mouse, web event, click);
             // any one that is too recent blocks the notice.
-            if (user_idle_seconds_0  < UserIdleTimeSeconds)
+            if (secondsSinceActivity  < UserIdleTimeSeconds)
             {
                 if (MainApplication.LogLevel > 6)
-                    Util.IO.Log.Info("ApplicationEventReporter. idlePredicate ({0}) user_idle_seconds_0 {1} < UserIdleTimeSeconds {2}", Name, user_idle_seconds_0 , UserIdleTimeSeconds );
+                    Util.IO.Log.Info("ApplicationEventReporter. idlePredicate ({0}) user_idle_seconds_0 {1} < UserIdleTimeSeconds {2}", Name, secondsSinceActivity , UserIdleTimeSeconds );
                 return false;
             }
 
@@ -182,11 +182,11 @@ namespace Notifications
             // check the last mouse click
             if ( Util.Statistics.AppStatistics._cnt_TrackUserActivity > 0)
             {
-                long user_idle_seconds_1 = (long)(DateTime.UtcNow - Util.Statistics.AppStatistics._time_LastClickUtc).TotalSeconds;
-                if (user_idle_seconds_1  < UserIdleTimeSeconds)
+                long secondsSinceClick = (long)(DateTime.UtcNow - Util.Statistics.AppStatistics._time_LastClickUtc).TotalSeconds;
+                if (secondsSinceClick  < UserIdleTimeSeconds)
                 {
                     if (MainApplication.LogLevel > 6)
-                        Util.IO.Log.Info("ApplicationEventReporter. idlePredicate ({0}) user_idle_seconds_1 {1} < UserIdleTimeSeconds {2}", Name, user_idle_seconds_1 , UserIdleTimeSeconds );
+                        Util.IO.Log.Info("ApplicationEventReporter. idlePredicate ({0}) user_idle_seconds_1 {1} < UserIdleTimeSeconds {2}", Name, secondsSinceClick , UserIdleTimeSeconds );
                     return false;
                 }
             }
@@ -200,8 +200,7 @@ namespace Notifications
 
             // All() on an empty child list is true, so a condition without children depends only
             // on idleness.
-            bool active_Results = this.children.All(child => child.IsActive());
-            return active_Results;
+            return this.children.All(child => child.IsActive());
         }
 
         public virtual void Reset()
@@ -255,7 +254,7 @@ namespace Notifications
             {
                 // Non-positive limits mean unlimited and are left as they are.
                 if (UserIdleTimeSeconds > 0)
-                    UserIdleTimeSeconds = (long)Math.Sqrt((double)UserIdleTimeSeconds);
+                    UserIdleTimeSeconds = (long)Math.Sqrt(UserIdleTimeSeconds);
             } // for
         }
 
@@ -272,8 +271,7 @@ namespace Notifications
             string  valuePrefix = util_AppConfig.ServerClient_Definitions.Get_ValuePrefix_AppEvent_Json(keyId);
             if (valuePrefix == null)
             {
-                string  message0 = "AppEventResponse_Url() no prefix found for " + keyId;
-                Util.IO.Log.Error(message0);
+                Util.IO.Log.Error("AppEventResponse_Url() no prefix found for " + keyId);
                 return null;
             }
             return string.Format("{0}{1}", valuePrefix, HttpUtility.UrlEncode(encodedJsonParam ) );
@@ -292,8 +290,7 @@ namespace Notifications
         /// </summary>
         public virtual void ToCSV(ref string s)
         {
-            string  className = ClassName();
-            s = s + "," + className;
+            s = s + "," + ClassName();
             s = s + "," + Name;
             if (JsonAppEvent != null)
                 s = s + "," + JsonAppEvent;

@@ -372,9 +372,9 @@ namespace Notifications
 
         #region Event Handlers
 
-        void OnPathsChanged (object sender, FilesChangedEventArgs ae)
+        void OnPathsChanged (object sender, FilesChangedEventArgs filesChangedEventArgs)
         {
-            var updatedFilePaths = ae.Paths;
+            var updatedFilePaths = filesChangedEventArgs.Paths;
 
             // The count is rebuilt from each change event, not added to the previous total.
             int appCount = 0;

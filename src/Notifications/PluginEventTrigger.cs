@@ -8,7 +8,7 @@ namespace Notifications
 {
     internal sealed class PluginEventTrigger : TriggerBase
     {
-        private const Int32 MaxCleaningtateCount = 50;
+        private const Int32 MaxCleaningStateCount = 50;
 
         private
         MessageStorage<AppEvent>
@@ -33,20 +33,20 @@ namespace Notifications
         _scanState;
         private
         Int32
-        _otherOpEventCount;
+        _operationEventCount;
         private
         Int32
-        _checkAlways;
+        _failedLoadCount;
         private
         Boolean
         _haveLoaded;
 
         public
-        PluginEventTrigger(String context,
-                           IEnumerable<Condition> events,
-                           AppEventReceiver actions,
+        PluginEventTrigger(String name,
+                           IEnumerable<Condition> conditions,
+                           AppEventReceiver appEventListener,
                            MessageStorage<AppEvent> appEventStorage)
-            : base(context, events, actions)
+            : base(name, conditions, appEventListener)
         {
             _appEventStorage = Check.ArgumentNotNull(appEventStorage, StringPool.ReadPooledString(25714));
 
@@ -144,10 +144,10 @@ namespace Notifications
             PluginActionInfo action = (PluginActionInfo)appEvent.Action;
             if (action != null)
             {
-                // Despite the field name, this counts events whose operation equals this trigger's
-                // Operation; CheckEventHistory reads the count when no saved result was loaded.
+                // Counts the events whose operation equals this trigger's Operation;
+                // CheckEventHistory reads the count when no saved result was loaded.
                 if (action.Operation == Operation)
-                    _otherOpEventCount++;
+                    _operationEventCount++;
             }
 
             if (MainApplication.LogLevel > 0)
@@ -183,7 +183,7 @@ namespace Notifications
                     // Counts failed loads while nothing was ever loaded; only after more than four
                     // such misses (the post-increment compares the old value) does the history
                     // fallback apply, and only for the operation named by pooled string 30150.
-                    if (_checkAlways++ > 3) {
+                    if (_failedLoadCount++ > 3) {
                         if (Operation == StringPool.ReadPooledString(30150))
                         {
                             checkEventHistory = true;
@@ -253,12 +253,12 @@ namespace Notifications
             // retried on each check.
             if (MaxEventCount == 0)
             {
-                if (_otherOpEventCount == 0)
+                if (_operationEventCount == 0)
                 {
                     if (MainApplication.LogLevel > 0)
                         Util.IO.Log.Info(
                             StringPool.ReadPooledString(30764),
-                            Name, Plugin, Operation, _otherOpEventCount);
+                            Name, Plugin, Operation, _operationEventCount);
 
                     // Activates only when no matching plugin event was seen. Both outcomes set
                     // _found so the decision sticks until the next reset.
@@ -269,7 +269,7 @@ namespace Notifications
 
                 if (MainApplication.LogLevel > 0)
                     Util.IO.Log.Info(StringPool.ReadPooledString(30494),
-                        Name, Plugin, Operation, _otherOpEventCount);
+                        Name, Plugin, Operation, _operationEventCount);
 
                 _isActive = false;
                 _found = true;
@@ -285,12 +285,12 @@ namespace Notifications
             get
             {
                 // Clamps to 1. For example, 20 items give 20 / 50 = 0.4, and 50 or more give 1.
-                if (_stateCount >= MaxCleaningtateCount)
+                if (_stateCount >= MaxCleaningStateCount)
                     return 1;
 
                 // The cast to Double prevents integer division, which would yield 0 for every
                 // count below 50.
-                return _stateCount / (Double)MaxCleaningtateCount;
+                return _stateCount / (Double)MaxCleaningStateCount;
             }
         }
 
@@ -332,8 +332,7 @@ namespace Notifications
             if (!String.IsNullOrEmpty(json))
             {
                 wasContextJson = true;
-                String s = IdleCondition.BuildEventParam(EventKey, json);
-                return s;
+                return IdleCondition.BuildEventParam(EventKey, json);
             }
 
             Util.IO.Log.Error(string.Format(StringPool.ReadPooledString(32302), Operation));
@@ -352,8 +351,7 @@ namespace Notifications
             if (MainApplication.LogLevel > 0)
                 Util.IO.Log.Info(StringPool.ReadPooledString(32676), json);
 
-            String s2 = IdleCondition.BuildEventParam(EventKey, json);
-            return s2;
+            return IdleCondition.BuildEventParam(EventKey, json);
         }
 
         private

@@ -12,7 +12,7 @@ namespace Notifications
 	/// </summary>
 	internal abstract class RegistryBackedCheck : IdleCondition
 	{
-		protected long parsedValue;
+		protected long intervalSeconds;
 
 		public RegistryBackedCheck(string name, IEnumerable<Condition> conditions)
 			: base(name, conditions)
@@ -28,8 +28,8 @@ namespace Notifications
 
 			if (key == StringPool.ReadPooledString(74243))
 			{
-				// The parsed duration is kept in parsedValue and written out by ToCSV.
-				parsedValue = NotificationConfigLoader.ParseDuration(value);
+				// The parsed duration is kept in intervalSeconds and written out by ToCSV.
+				intervalSeconds = NotificationConfigLoader.ParseDuration(value);
 				return true;
 			}
 
@@ -39,7 +39,7 @@ namespace Notifications
 		public override void ToCSV(ref string s)
 		{
 			base.ToCSV(ref s);
-			s += StringPool.ReadPooledString(74282) + parsedValue;
+			s += StringPool.ReadPooledString(74282) + intervalSeconds;
 			s += StringPool.ReadPooledString(74325) + MaxCountPerName;
 		}
 

@@ -78,10 +78,10 @@ namespace Notifications
 			if (MaxCountPerName > 0 && ReadRegistryInt(item, CountKeyPrefix, true) >= MaxCountPerName)
 				return false;
 
-			if (parsedValue > 0)
+			if (intervalSeconds > 0)
 			{
 				DateTime last = ReadRegistryDateTime(DateKeyPrefix, item, true);
-				if (last != DateTime.MinValue && (DateTime.UtcNow - last).TotalSeconds < parsedValue)
+				if (last != DateTime.MinValue && (DateTime.UtcNow - last).TotalSeconds < intervalSeconds)
 					return false;
 			}
 			return true;

@@ -162,12 +162,12 @@ namespace Notifications {
 			// Diagnostic only; App, Actor and Action may each be null, so each is read behind its
 			// own check.
 			if (MainApplication.LogLevel > 0) {
-				DateTime dt1 = appEventReceivedArgs.AppEvent.EventTimeUtc;
-				string val1 = null, val2 = null, val3 = null;
-				if(appEventReceivedArgs.AppEvent.App!=null) val1 = appEventReceivedArgs.AppEvent.App.DumpInfo();
-				if(appEventReceivedArgs.AppEvent.Actor!=null) val2 = appEventReceivedArgs.AppEvent.Actor.Type.ToString();
-				if(appEventReceivedArgs.AppEvent.Action!=null) val3 = appEventReceivedArgs.AppEvent.Action.Type.ToString();
-				Log.Info(string.Format("AppEventObserverBase.OnAppEventReceived {0} was called by event at {1}-{2}-{3}, results={4})", this.ToString(), dt1.ToString("sffff"), val2, val3, val1));
+				DateTime eventTime = appEventReceivedArgs.AppEvent.EventTimeUtc;
+				string appInfo = null, actorType = null, actionType = null;
+				if(appEventReceivedArgs.AppEvent.App!=null) appInfo = appEventReceivedArgs.AppEvent.App.DumpInfo();
+				if(appEventReceivedArgs.AppEvent.Actor!=null) actorType = appEventReceivedArgs.AppEvent.Actor.Type.ToString();
+				if(appEventReceivedArgs.AppEvent.Action!=null) actionType = appEventReceivedArgs.AppEvent.Action.Type.ToString();
+				Log.Info(string.Format("AppEventObserverBase.OnAppEventReceived {0} was called by event at {1}-{2}-{3}, results={4})", this.ToString(), eventTime.ToString("sffff"), actorType, actionType, appInfo));
 			}
 			// Any received event, accepted or not, starts the timer once, so IsIdleEnough can
 			// measure from it instead of returning false forever.

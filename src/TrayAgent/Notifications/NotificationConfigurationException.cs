@@ -25,12 +25,12 @@ namespace TrayAgent.Notifications {
 		private static string GetXmlMessage(XmlNode node, string message) {
 			// With no node, only the message is returned, and a null message yields an empty
 			// string.
-			string xmlErr = (message != null ? message : String.Empty);
+			string text = (message != null ? message : String.Empty);
 			if (node == null)
-				return xmlErr;
+				return text;
 			// Output puts the node's inner text first, then a newline, then the message; a null
 			// message becomes empty, so the result ends with the newline.
-			return String.Format("{0}{1}{2}", node.InnerText, Environment.NewLine, xmlErr);
+			return String.Format("{0}{1}{2}", node.InnerText, Environment.NewLine, text);
 		}
 	}
 

@@ -20,7 +20,7 @@ namespace TrayAgent.Notifications.Triggers
 			base(name, conditions)
 		{
 			// Only checks that app is not null; the instance is not kept.
-			var _ = Util.Check.ArgumentNotNull(app, nameof(app));
+			Util.Check.ArgumentNotNull(app, nameof(app));
 		}
 
 		#endregion
