@@ -54,7 +54,7 @@ public sealed class NotificationInfo
         /// </summary>
         public NotificationInfo(string id)
         {
-            var x = Check.ArgumentNotWhiteSpace(id, "id");
+            Check.ArgumentNotWhiteSpace(id, "id");
             _id = id;
 
             Priority = c_defaultNotificationPriority;
@@ -96,7 +96,7 @@ public sealed class NotificationInfo
             get { return _triggerNames; }
             set
             {
-                var names = Util.Check.ArgumentNotNullAndValid(value, "value", list => list.All(n => !string.IsNullOrWhiteSpace(n)));
+                Util.Check.ArgumentNotNullAndValid(value, "value", list => list.All(n => !string.IsNullOrWhiteSpace(n)));
                 _triggerNames = value;
             }
         }
@@ -106,7 +106,7 @@ public sealed class NotificationInfo
             get { return _expiredConditions; }
             set
             {
-                var conditions = Util.Check.ArgumentNotNull(value, "value");
+                Util.Check.ArgumentNotNull(value, "value");
                 _expiredConditions = value;
             }
         }
@@ -116,13 +116,13 @@ public sealed class NotificationInfo
             get { return _conditions; }
             set
             {
-                var conditions = Util.Check.ArgumentNotNull(value, "value");
+                Util.Check.ArgumentNotNull(value, "value");
                 _conditions = value;
             }
         }
         public long StartDelaySeconds { get; set; }
         public long PeriodSeconds { get; set; }
-        public long PeriodSecondsCap { get { var ret = _periodSecondsCap; return ret; } set { _periodSecondsCap = value; } }
+        public long PeriodSecondsCap { get { return _periodSecondsCap; } set { _periodSecondsCap = value; } }
         public long DisplayTimeoutSeconds { get; set; }
         public string BuyNowUrl { get; set; }
         public NotificationKind Kind { get; set; }
@@ -217,18 +217,18 @@ public sealed class NotificationInfo
             {
                 if (!_dict_GroupShowDate.ContainsKey(GroupName))
                 {
-                    DateTime? sd = null;
+                    DateTime? savedDate = null;
                     try
                     {
-                        sd = cyanProductInfo.GetRegistryDateTime("trayagent/$group_Date/" + GroupName);
+                        savedDate = cyanProductInfo.GetRegistryDateTime("trayagent/$group_Date/" + GroupName);
                     }
                     catch (Exception ex)
                     {
                         Log.Error(ex);
                     }
 
-                    if (sd.HasValue)
-                        _dict_GroupShowDate[GroupName] = sd.Value;
+                    if (savedDate.HasValue)
+                        _dict_GroupShowDate[GroupName] = savedDate.Value;
                     else
                         _dict_GroupShowDate[GroupName] = DateTime.MinValue;
                 }
@@ -237,9 +237,9 @@ public sealed class NotificationInfo
             // Should load from Registry LastShowDate. Only registry, no dict used
             try
             {
-                var sd = cyanProductInfo.GetRegistryDateTime("trayagent/" + Name + "/Date");
-                if (sd.HasValue)
-                    _regShowDate = sd.Value;
+                var savedDate = cyanProductInfo.GetRegistryDateTime("trayagent/" + Name + "/Date");
+                if (savedDate.HasValue)
+                    _regShowDate = savedDate.Value;
             }
             catch (Exception ex)
             {
@@ -577,7 +577,7 @@ public sealed class NotificationInfo
 
             string strAdjSharedShowDate, strAdjSharedPeriodSecond;
             long capAfterSeconds;
-            var capAfter = Get_IsCapAfter(out capAfterSeconds, ref logInfoStr, true);
+            Get_IsCapAfter(out capAfterSeconds, ref logInfoStr, true);
 
             SharedNotifSettings_SubsetOnly_Adjust_ShowDate(ref date, ref logInfoStr, out strAdjSharedShowDate);
             var tsFromShow = DateTime.UtcNow - date;
@@ -655,16 +655,16 @@ public sealed class NotificationInfo
             {
                 // The subset-only result wins only while it is still pending, i.e. not negative.
                 // Once it has elapsed, the general cap and period rules below decide.
-                var til = DontShowBefore_SubsetOnly(ref logInfoStr, showDate);
-                if (til.HasValue)
+                var subsetWait = DontShowBefore_SubsetOnly(ref logInfoStr, showDate);
+                if (subsetWait.HasValue)
                 {
-                    if (til.Value.TotalMilliseconds >= 0)
-                        return til.Value;
+                    if (subsetWait.Value.TotalMilliseconds >= 0)
+                        return subsetWait.Value;
                 }
             }
 
             long capAfterSeconds;
-            var capAfter = Get_IsCapAfter(out capAfterSeconds, ref logInfoStr, false);
+            Get_IsCapAfter(out capAfterSeconds, ref logInfoStr, false);
 
             SharedNotifSettings_Adjust_ShowDate(ref showDate, ref logInfoStr, out strAdjSharedShowDate);
             var tsFromShow = DateTime.UtcNow - showDate;
@@ -807,16 +807,16 @@ public sealed class NotificationInfo
         /// Each shared adjuster keeps the maximum over its trackers and never lowers the incoming
         /// value. The info text reflects only the last tracker that raised it.
         /// </summary>
-        private  void SharedNotifSettings_Adjust_ShowCount(ref int sc)
+        private  void SharedNotifSettings_Adjust_ShowCount(ref int showCount)
         {
             if (_sharedNotifSettings == null)
                 return;
 
-            foreach (var nis in _sharedNotifSettings)
+            foreach (var tracker in _sharedNotifSettings)
             {
-                var sc2 = nis.UseCount;
-                if (sc2 > sc)
-                    sc = sc2;
+                var trackerCount = tracker.UseCount;
+                if (trackerCount > showCount)
+                    showCount = trackerCount;
             }
             return;
         }
@@ -827,31 +827,31 @@ public sealed class NotificationInfo
             if (_sharedNotifSettings == null)
                 return;
 
-            foreach(var nis in _sharedNotifSettings)
+            foreach(var tracker in _sharedNotifSettings)
             {
-                var cap2 = nis.CurrentValue;
-                if (cap2 > cap)
+                var trackerCap = tracker.CurrentValue;
+                if (trackerCap > cap)
                 {
-                    cap = cap2;
+                    cap = trackerCap;
                     if(logInfoStr != null)
-                        info = string.Format("SharedNotifSettings_Adjust_PeriodSecondsCap: Name={1}, cap2={0}", cap, nis.KeySuffix);
+                        info = string.Format("SharedNotifSettings_Adjust_PeriodSecondsCap: Name={1}, cap2={0}", cap, tracker.KeySuffix);
                 }
             }
         } // SharedNotifSettings_Adjust_PeriodSecondsCap
 
-        private  void SharedNotifSettings_Adjust_ShowDate(ref DateTime sc, ref string logInfoStr, out string info)
+        private  void SharedNotifSettings_Adjust_ShowDate(ref DateTime showDate, ref string logInfoStr, out string info)
         {
             info = null;
             if (_sharedNotifSettings == null)
                 return;
-            foreach (var nis in _sharedNotifSettings)
+            foreach (var tracker in _sharedNotifSettings)
             {
-                var sc2 = nis.LastSavedUtc;
-                if (sc2 > sc)
+                var trackerDate = tracker.LastSavedUtc;
+                if (trackerDate > showDate)
                 {
-                    sc = sc2;
+                    showDate = trackerDate;
                     if(logInfoStr != null)
-                        info = string.Format("nis.LastTimeShowUtc() [from SharedNotifSettings] [to-be] {0}", sc);
+                        info = string.Format("nis.LastTimeShowUtc() [from SharedNotifSettings] [to-be] {0}", showDate);
                 }
             }
         }
@@ -860,9 +860,9 @@ public sealed class NotificationInfo
         {
             if (_sharedNotifSettings == null)
                 return;
-            foreach (var nis in _sharedNotifSettings)
+            foreach (var tracker in _sharedNotifSettings)
             {
-                nis.IncrementAndSave();
+                tracker.IncrementAndSave();
             }
         }
 
@@ -870,22 +870,22 @@ public sealed class NotificationInfo
         {
             if (_sharedNotifSettings == null)
                 return;
-            foreach (var nis in _sharedNotifSettings)
+            foreach (var tracker in _sharedNotifSettings)
             {
-                nis.SaveTimestamp();
+                tracker.SaveTimestamp();
             }
         }
 
-        private  void SharedNotifSettings_SubsetOnly_Adjust_ShowCount(ref int sc)
+        private  void SharedNotifSettings_SubsetOnly_Adjust_ShowCount(ref int showCount)
         {
             if (_sharedNotifSettings_SubsetOnly == null)
                 return;
 
-            foreach (var nis in _sharedNotifSettings_SubsetOnly)
+            foreach (var tracker in _sharedNotifSettings_SubsetOnly)
             {
-                var sc2 = nis.UseCount;
-                if (sc2 > sc)
-                    sc = sc2;
+                var trackerCount = tracker.UseCount;
+                if (trackerCount > showCount)
+                    showCount = trackerCount;
             }
             return;
         } // SharedNotifSettings_SubsetOnly_Adjust_ShowCount()
@@ -896,31 +896,31 @@ public sealed class NotificationInfo
             if (_sharedNotifSettings_SubsetOnly == null)
                 return;
 
-            foreach (var nis in _sharedNotifSettings_SubsetOnly)
+            foreach (var tracker in _sharedNotifSettings_SubsetOnly)
             {
-                var cap2 = nis.CurrentValue;
-                if (cap2 > cap)
+                var trackerCap = tracker.CurrentValue;
+                if (trackerCap > cap)
                 {
-                    cap = cap2;
+                    cap = trackerCap;
                     if(logInfoStr != null)
                         info = string.Format("SharedNotifSettings_SubsetOnly_Adjust_PeriodSecondsCap [cap to-be] {0}", cap);
                 }
             }
         } // SharedNotifSettings_SubsetOnly_Adjust_PeriodSecondsCap()
 
-        private  void SharedNotifSettings_SubsetOnly_Adjust_ShowDate(ref DateTime sc, ref string logInfoStr, out string info)
+        private  void SharedNotifSettings_SubsetOnly_Adjust_ShowDate(ref DateTime showDate, ref string logInfoStr, out string info)
         {
             info = null;
             if (_sharedNotifSettings_SubsetOnly == null)
                 return;
-            foreach (var nis in _sharedNotifSettings_SubsetOnly)
+            foreach (var tracker in _sharedNotifSettings_SubsetOnly)
             {
-                var sc2 = nis.LastSavedUtc;
-                if (sc2 > sc)
+                var trackerDate = tracker.LastSavedUtc;
+                if (trackerDate > showDate)
                 {
-                    sc = sc2;
+                    showDate = trackerDate;
                     if(logInfoStr != null)
-                        info = string.Format("SharedNotifSettings_SubsetOnly_Adjust_PeriodSecondsCap [showDate to-be] {0}", sc);
+                        info = string.Format("SharedNotifSettings_SubsetOnly_Adjust_PeriodSecondsCap [showDate to-be] {0}", showDate);
                 }
             }
         } // SharedNotifSettings_SubsetOnly_Adjust_ShowDate()
@@ -929,9 +929,9 @@ public sealed class NotificationInfo
         {
             if (_sharedNotifSettings_SubsetOnly == null)
                 return;
-            foreach (var nis in _sharedNotifSettings_SubsetOnly)
+            foreach (var tracker in _sharedNotifSettings_SubsetOnly)
             {
-                nis.IncrementAndSave();
+                tracker.IncrementAndSave();
             }
         }
 
@@ -939,9 +939,9 @@ public sealed class NotificationInfo
         {
             if (_sharedNotifSettings_SubsetOnly == null)
                 return;
-            foreach (var nis in _sharedNotifSettings_SubsetOnly)
+            foreach (var tracker in _sharedNotifSettings_SubsetOnly)
             {
-                nis.SaveTimestamp();
+                tracker.SaveTimestamp();
             }
         }
 
