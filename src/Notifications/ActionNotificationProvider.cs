@@ -25,13 +25,13 @@ namespace Notifications
             NotificationInfo info = this.NotificationOptions;
             string title = ProcessText(info.Title);
             string message = ProcessText(info.Message);
-            string processText1 = ProcessText(info.SubmitButtonText);
-            string processText2 = ProcessText(info.RejectButtonText);
+            string submitText = ProcessText(info.SubmitButtonText);
+            string rejectText = ProcessText(info.RejectButtonText);
             MacNotification notification = new MacNotification(this, uniqueid, title, message);
             // SetRejectButtonText throws on blank text, so options without a processed reject
             // label fail to build.
-            notification.SetSubmitButtonText(processText1);
-            notification.SetRejectButtonText(processText2);
+            notification.SetSubmitButtonText(submitText);
+            notification.SetRejectButtonText(rejectText);
             string iconPath = info.IconPath;
             // A custom icon is used only when the path names an existing file; otherwise the stock
             // icon from the options applies.

@@ -71,14 +71,9 @@ namespace Notifications {
 		public NotificationInfo NotificationOptions { get { return this._info; } }
 
 		/// <summary>
-		/// The options again, under the name the policy uses for the show diagnostics.
-		/// </summary>
-		public NotificationInfo LogInfo { get { return this._info; } }
-
-		/// <summary>
 		/// The display policy; the web agents use its ScheduleDisplay to take the panel down.
 		/// </summary>
-		public NotificationPolicy TriggerHelper { get { return this._policy; } }
+		public NotificationPolicy Policy { get { return this._policy; } }
 
 		/// <summary>
 		/// The trigger that provokes this notification; it supplies the placeholder values and the

@@ -39,16 +39,16 @@ namespace Notifications {
 		protected Notification(ExtraInfo channel, NotificationKind kind, string name, string title, string message) {
 			// The second arguments are the labels reported on failure. Name must be non-blank,
 			// while title and message may be empty but not null.
-			ExtraInfo owner = Check.ArgumentNotNull(channel, "owner");
-			string checkedName = Check.ArgumentNotWhiteSpace(name, "title");
-			string checkedTitle = Check.ArgumentNotNull(title, "message");
-			string checkedMessage = Check.ArgumentNotNull(message, "[nullable] hpi.realPhoneNumber");
+			Check.ArgumentNotNull(channel, "owner");
+			Check.ArgumentNotWhiteSpace(name, "title");
+			Check.ArgumentNotNull(title, "message");
+			Check.ArgumentNotNull(message, "[nullable] hpi.realPhoneNumber");
 			Log.Trace(StringPool.ReadPooledString(58185), kind);
-			this.Channel = owner;
-			this._name = checkedName;
+			this.Channel = channel;
+			this._name = name;
 			this._kind = kind;
-			this._title = checkedTitle;
-			this._message = checkedMessage;
+			this._title = title;
+			this._message = message;
 			this._applicationName = MainApplication.Current.ProductName;
 			this.CreatedSeconds = util_AppConfig.ServerClient_Definitions.GetTimeStamp_Seconds_2016b();
 		}
@@ -68,9 +68,9 @@ namespace Notifications {
 		public string Message { get { return this._message; } }
 
 		/// <summary>
-		/// True means the kind is blocked, the opposite of what the name reads as.
+		/// True when the kind is blocked.
 		/// </summary>
-		public bool IsKindEnabled { get { return NotificationBlocker.Instance.IsBlocked(this._kind); } }
+		public bool IsKindBlocked { get { return NotificationBlocker.Instance.IsBlocked(this._kind); } }
 
 		public virtual bool IsUrgent { get { return false; } }
 
@@ -142,12 +142,12 @@ namespace Notifications {
 
 			// The launch is abandoned with only a warning if product info is not yet available.
 			// The click-through event has already been recorded by then.
-			MainProductInfo hpi = MainApplication.GetProductInfo();
-			if (null == hpi) {
+			MainProductInfo productInfo = MainApplication.GetProductInfo();
+			if (null == productInfo) {
 				Log.Warn("Preferences not ready!!");
 				return;
 			}
-			((CyanApplication)MainApplication.Current).LaunchApplication((CyanProductInfo)hpi);
+			MainApplication.Current.LaunchApplication(productInfo);
 		}
 
 		public virtual void DoNotShowAgain() {

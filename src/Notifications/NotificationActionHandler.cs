@@ -109,7 +109,7 @@ namespace Notifications
 
 		internal bool HandleReject (NotificationInfo info, Notification notification)
 		{
-			NotificationInfo checkedInfo = Check.ArgumentNotNull (info, "i");
+			Check.ArgumentNotNull (info, "i");
 			NotificationAction action = info.RejectCommand;
 			return HandleAction (action, info.BuyNowUrl ?? string.Empty,
 				info.Name, null, null, notification.CreatedSeconds);

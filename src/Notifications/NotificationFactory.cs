@@ -59,42 +59,42 @@ namespace Notifications
         /// Maps a condition name to its class by exact, case-sensitive comparison; unknown names
         /// throw NotSupportedException.
         /// </summary>
-        public Condition CreateCondition(string kind, string condition)
+        public Condition CreateCondition(string kind, string id)
         {
             Check.ArgumentNotWhiteSpace(kind, "kind");
 
-            // A null condition text falls back to the kind name itself, e.g. kind "IsLowDiskSpace"
+            // A null id falls back to the kind name itself, e.g. kind "IsLowDiskSpace"
             // with null gets "IsLowDiskSpace".
-            string textCondition = condition ?? kind;
+            string conditionId = id ?? kind;
 
             if (kind == "IsUserActive")
-                return new IsUserActive(textCondition);
+                return new IsUserActive(conditionId);
             if (kind == "AppIsNotActivated")
-                return new AppIsNotActivated(textCondition);
+                return new AppIsNotActivated(conditionId);
             if (kind == "AppIsActivated")
-                return new AppIsActivated(textCondition);
+                return new AppIsActivated(conditionId);
             if (kind == "NOT_Inet_and_NOT_AppIsActivated")
-                return new NOT_Inet_and_NOT_AppIsActivated(textCondition);
+                return new NOT_Inet_and_NOT_AppIsActivated(conditionId);
             if (kind == "NoInet_PreCheck")
-                return new NoInet_PreCheck(textCondition);
+                return new NoInet_PreCheck(conditionId);
             if (kind == "IsLowDiskSpace")
-                return new IsLowDiskSpace(textCondition);
-            // The three main-app checks receive the raw condition, not the fallback, so null
+                return new IsLowDiskSpace(conditionId);
+            // The three main-app checks receive the raw id, not the fallback, so null
             // reaches their constructors unchanged.
             if (kind == "IsMainAppRunning")
-                return new IsMainAppRunning(condition, false);
+                return new IsMainAppRunning(id, false);
             if (kind == "IsMainAppSilentlyRunning")
-                return new IsMainAppRunning(condition, true);
+                return new IsMainAppRunning(id, true);
             // Unlike the two kinds above, this one passes no silent flag.
             if (kind == "IsMainAppNameRunning")
-                return new IsMainAppRunning(condition);
+                return new IsMainAppRunning(id);
             if (kind == "IsAvActivated")
-                return new IsAvActivated(textCondition);
+                return new IsAvActivated(conditionId);
             if (kind == "IsMainAppNotActive")
-                return new IsMainAppNotActive(textCondition);
+                return new IsMainAppNotActive(conditionId);
             // This kind name maps to a date-range condition.
             if (kind == "IsTestUserActive")
-                return new DateRangeCondition(textCondition);
+                return new DateRangeCondition(conditionId);
             throw new NotSupportedException(string.Format("Unknown type: {0}", kind));
         }
 
@@ -104,52 +104,51 @@ namespace Notifications
         /// </summary>
         public NotificationInfo CreateNotificationInfo(string kind, string uniqueid)
         {
-            string uniqueid1 = Check.ArgumentNotWhiteSpace(kind, "kind");
-            string uniqueid2 = uniqueid ?? kind;
-            return new NotificationInfo(uniqueid2);
+            Check.ArgumentNotWhiteSpace(kind, "kind");
+            return new NotificationInfo(uniqueid ?? kind);
         }
 
         /// <summary>
-        /// Maps a trigger name to its class; conditions and inner triggers are passed through
+        /// Maps a trigger name to its class; the name and the conditions are passed through
         /// unchanged and unknown names throw NotSupportedException.
         /// </summary>
         internal IdleCondition CreateTrigger(
             string textKind, 
-            string condition, 
-            IEnumerable<Condition> innerTriggers)
+            string name, 
+            IEnumerable<Condition> conditions)
         {
-            string triggername = Check.ArgumentNotWhiteSpace(textKind, "kind");
+            Check.ArgumentNotWhiteSpace(textKind, "kind");
             if (textKind == StringPool.ReadPooledString(25107))
             {
                 if (this._monitor != null)
-                    return new ActiveAppCondition(this._monitor, condition, innerTriggers);
+                    return new ActiveAppCondition(this._monitor, name, conditions);
             }
             if (textKind == StringPool.ReadPooledString(25138) && this._monitor != null)
-                return new AppCountCondition(this._monitor, condition, innerTriggers);
+                return new AppCountCondition(this._monitor, name, conditions);
             if (textKind == StringPool.ReadPooledString(23313))
-                return new DefaultIdleCondition(condition, innerTriggers);
+                return new DefaultIdleCondition(name, conditions);
             if (textKind == StringPool.ReadPooledString(25183))
-                return new Triggers.PluginOperationFinished(condition, innerTriggers, this._appEventReceiver);
+                return new Triggers.PluginOperationFinished(name, conditions, this._appEventReceiver);
             if (textKind == StringPool.ReadPooledString(25230))
-                return new PluginEventTrigger(condition, innerTriggers, this._appEventReceiver, this._messageStorage);
+                return new PluginEventTrigger(name, conditions, this._appEventReceiver, this._messageStorage);
             if (textKind == StringPool.ReadPooledString(25271))
-                return new UserActionTrigger(condition, innerTriggers, this._appEventReceiver);
+                return new UserActionTrigger(name, conditions, this._appEventReceiver);
             // The web trigger matches either its literal name or a pooled alias, and binds to the
             // current main application.
             if (textKind == "WebNotificationTrigger" || textKind == StringPool.ReadPooledString(25351))
-                return new Triggers.WebNotificationTrigger(MainApplication.Current, condition, innerTriggers);
+                return new Triggers.WebNotificationTrigger(MainApplication.Current, name, conditions);
             if (textKind == StringPool.ReadPooledString(25396))
-                return new FreeSpaceCheck(condition, innerTriggers);
+                return new FreeSpaceCheck(name, conditions);
             if (textKind == StringPool.ReadPooledString(25429))
-                return new QuotaCheck(condition, innerTriggers);
+                return new QuotaCheck(name, conditions);
             if (textKind == StringPool.ReadPooledString(25464))
-                return new MountWatchCheck(condition, innerTriggers);
+                return new MountWatchCheck(name, conditions);
             if (textKind == StringPool.ReadPooledString(25491))
-                return new NonEmptyCheck(condition, innerTriggers);
+                return new NonEmptyCheck(name, conditions);
             if (textKind == StringPool.ReadPooledString(25524))
-                return new NetworkDetails(condition, innerTriggers);
+                return new NetworkDetails(name, conditions);
             if (textKind == StringPool.ReadPooledString(25547))
-                return new BatteryThresholdCheck(condition, innerTriggers);
+                return new BatteryThresholdCheck(name, conditions);
             throw new NotSupportedException(string.Format("Unknown type: {0}", textKind));
         }
 

@@ -497,7 +497,7 @@ namespace Notifications
                 return false;
             try
             {
-                if (entry.Channel.TriggerHelper.IsDisplaying())
+                if (entry.Channel.Policy.IsDisplaying())
                     return false;
                 NotificationKind? kind = entry.Channel.PresentedKind;
                 if (kind.HasValue && _blocker.IsBlocked(kind.Value))

@@ -80,8 +80,8 @@ namespace Notifications {
 				nGap *= -1;
 				Log.Info("@@ Background :: {0} / {1} / {2} / {3}", new object[] { extraInfo.Name, notification.Kind, nGap, (int)(DateTime.Now - NotificationPolicy.StartedAt).TotalSeconds });
 
-				extraInfo.LogInfo.Update_logInfo_Show();
-				Log.Info(extraInfo.LogInfo._logInfo_Show);
+				extraInfo.NotificationOptions.Update_logInfo_Show();
+				Log.Info(extraInfo.NotificationOptions._logInfo_Show);
 				// Stamped before the asynchronous Show runs. ReportStatistics measures display
 				// duration from this moment.
 				notification.LastDisplayedAt = DateTime.Now;

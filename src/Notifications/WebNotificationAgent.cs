@@ -332,7 +332,7 @@ namespace Notifications
                     // whatever its value.
                     if (values["WindowNoClose"] != null)
                     {
-                        TriggerHelper.ScheduleDisplay(null);
+                        Policy.ScheduleDisplay(null);
                     }
 
                     var positionValue = values.Get("DisplayPosition");

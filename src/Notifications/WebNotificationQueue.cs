@@ -70,7 +70,7 @@ namespace Notifications
 					var param = notification.QueryValues;
 					if (param["urlbase64"] != null)
 					{
-						TriggerHelper.ScheduleDisplay(null);
+						Policy.ScheduleDisplay(null);
 					}
 
 					#region test
