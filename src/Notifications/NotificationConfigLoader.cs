@@ -27,7 +27,7 @@ namespace Notifications
         /// This is used by LoadFromXml. Without a file path, relative chained files resolve against
         /// the current directory. Nothing is hashed or uploaded here.
         /// </summary>
-        private NotificationConfigLoader(NotificationFactory cCore, XmlNode xmlRoot, string filePath)
+        private NotificationConfigLoader(NotificationFactory factory, XmlNode xmlRoot, string filePath)
         {
             // When OnlyNotif is set, it seeds the visit list, and readAllNotifsContent then drops
             // every notification not in that list.
@@ -37,13 +37,13 @@ namespace Notifications
                 _hmVisitList[_sOnlyNotifName] = true;
             }
 
-            _cCore = cCore;
+            _factory = factory;
             _filePath = filePath;
             ProcessNestedNotifs(xmlRoot);
 
             // As in the file constructor: shared settings once every chained file is parsed, then
             // the test time factor.
-            foreach (NotificationInfo notificationInfo in _ncNotifs)
+            foreach (NotificationInfo notificationInfo in _notifications)
             {
                 if (notificationInfo._sharedNotifSettings_Names != null)
                     notificationInfo._sharedNotifSettings = ResolveSharedSettings(notificationInfo._sharedNotifSettings_Names);
@@ -51,7 +51,7 @@ namespace Notifications
                     notificationInfo._sharedNotifSettings_SubsetOnly = ResolveSharedSettings(notificationInfo._sharedNotifSettings_SubsetOnly_Names);
             }
 
-            _tickAllAttempslessNotifs(TestTimeFactor);
+            ApplyTestTimeFactor(TestTimeFactor);
         }
 
         /// <summary>
@@ -61,26 +61,26 @@ namespace Notifications
         /// </summary>
         public NotificationConfigLoader(string filePath)
         {
-            string sFilePath = Check.ArgumentNotWhiteSpace(filePath, "filePath");
+            Check.ArgumentNotWhiteSpace(filePath, "filePath");
 
             XmlDocument xmlDoc = new XmlDocument();
             xmlDoc.XmlResolver = null;
             xmlDoc.Load(filePath);
             _filePath = filePath;
             XmlElement eleRoot = xmlDoc.DocumentElement;
-            RootHash = ProcessNotifSubElements(eleRoot);
+            RootHash = ReadRootAttributes(eleRoot);
         }
 
-        public NotificationConfigLoader(NotificationFactory cCore, string filePath)
+        public NotificationConfigLoader(NotificationFactory factory, string filePath)
         {
-            Check.ArgumentNotNull(cCore, "cCore");
+            Check.ArgumentNotNull(factory, "factory");
             Check.ArgumentNotWhiteSpace(filePath, "filePath");
 
-            _allFilesCntnt_forHash = new List<object>();
-            _allFilesCntnt_forStats = new List<object>();
+            _fileHashes = new List<object>();
+            _fileContents = new List<object>();
             AllContents = string.Empty;
 
-            _cCore = cCore;
+            _factory = factory;
 
             if (!string.IsNullOrWhiteSpace(_sOnlyNotifName))
             {
@@ -91,7 +91,7 @@ namespace Notifications
             // The root file's text must go into AllContents before ProcessNestedNotifs appends
             // each chained file. The hash below depends on this order: root first, then the chain
             // in load order.
-            LoadNotifContentAndProcess(filePath);
+            RecordFileContent(filePath);
 
             XmlDocument xmlDoc = new XmlDocument();
             xmlDoc.XmlResolver = null;
@@ -102,7 +102,7 @@ namespace Notifications
 
             // Shared settings are resolved only after every chained file is parsed, because a
             // notification may name a setting that a later file defines. An unknown name throws.
-            foreach (NotificationInfo notificationInfo in _ncNotifs)
+            foreach (NotificationInfo notificationInfo in _notifications)
             {
                 // If we have only names specified - create actual shared settings array.
                 if (notificationInfo._sharedNotifSettings_Names != null)
@@ -111,7 +111,7 @@ namespace Notifications
                 }
             }
 
-            foreach (NotificationInfo notificationInfo in _ncNotifs)
+            foreach (NotificationInfo notificationInfo in _notifications)
             {
                 // If we have only names specified - create actual shared settings array.
                 if (notificationInfo._sharedNotifSettings_SubsetOnly_Names != null)
@@ -123,7 +123,7 @@ namespace Notifications
             // Calculate All Files Content Hash...
             ContentHash = Util.Cyan.CyanApplication.CalculateMd5Hash(AllContents);
 
-            CyanApplication.SharedApplication.StatisticsController.AddObject(Util.Statistics.EventKey.NOTIF_ALL, ContentHash, _allFilesCntnt_forHash, null, null);
+            CyanApplication.SharedApplication.StatisticsController.AddObject(Util.Statistics.EventKey.NOTIF_ALL, ContentHash, _fileHashes, null, null);
 
             string uri = string.Empty;
 
@@ -141,7 +141,7 @@ namespace Notifications
                     if (sStoredHash != ContentHash)
                     {
                         JavaScriptSerializer jsSerializer = new JavaScriptSerializer();
-                        string jsString = jsSerializer.Serialize(_allFilesCntnt_forStats);
+                        string jsString = jsSerializer.Serialize(_fileContents);
 
                         byte[] bytes2_jc = Encoding.UTF8.GetBytes(jsString);
                         // The upload is the UTF-8 JSON of all (hash, text) pairs, gzipped at level
@@ -177,28 +177,27 @@ namespace Notifications
 
             // TestTimeFactor is applied only once, after all files are loaded, so notifications,
             // triggers and shared timers all get the final merged factor.
-            _tickAllAttempslessNotifs(TestTimeFactor);
+            ApplyTestTimeFactor(TestTimeFactor);
         }
 
-        public static NotificationConfigLoader LoadFromXml(NotificationFactory cCore, string xmlContent)
+        public static NotificationConfigLoader LoadFromXml(NotificationFactory factory, string xmlContent)
         {
-            return LoadFromXml(cCore, xmlContent, string.Empty);
+            return LoadFromXml(factory, xmlContent, string.Empty);
         }
 
-        public static NotificationConfigLoader LoadFromXml(NotificationFactory cCore, string xmlContent, string filePath)
+        public static NotificationConfigLoader LoadFromXml(NotificationFactory factory, string xmlContent, string filePath)
         {
             XmlDocument xmlDoc = new XmlDocument();
             xmlDoc.XmlResolver = null;
             xmlDoc.LoadXml(xmlContent);
-            NotificationConfigLoader loader = new NotificationConfigLoader(cCore, xmlDoc.FirstChild, filePath);
-            return loader;
+            return new NotificationConfigLoader(factory, xmlDoc.FirstChild, filePath);
         }
 
-        public IReadOnlyList<IdleCondition> AppEventTriggerList { get { return _ncSettings; } }
-        public IReadOnlyList<NotificationInfo> NotificationList { get { return _ncNotifs; } }
+        public IReadOnlyList<IdleCondition> AppEventTriggerList { get { return _triggers; } }
+        public IReadOnlyList<NotificationInfo> NotificationList { get { return _notifications; } }
         public string SourcePath { get { return _filePath; } }
 
-        private readonly NotificationFactory _cCore;
+        private readonly NotificationFactory _factory;
 
         public int TestTimeFactor;
         public int[] SnoozeMinutes;
@@ -207,8 +206,8 @@ namespace Notifications
         public int MaxRetryCount;
         public string ExtraNotes;
 
-        private List<object> _allFilesCntnt_forHash;
-        private List<object> _allFilesCntnt_forStats;
+        private List<object> _fileHashes;
+        private List<object> _fileContents;
 
         public string AllContents;
         public string ContentHash;
@@ -216,9 +215,9 @@ namespace Notifications
 
         public const char ListSeparator = ',';
 
-        private readonly List<IdleCondition> _ncSettings = new List<IdleCondition>();
-        private readonly Dictionary<string, Condition> _hmConds = new Dictionary<string, Condition>();
-        private readonly List<NotificationInfo> _ncNotifs = new List<NotificationInfo>();
+        private readonly List<IdleCondition> _triggers = new List<IdleCondition>();
+        private readonly Dictionary<string, Condition> _sharedConditions = new Dictionary<string, Condition>();
+        private readonly List<NotificationInfo> _notifications = new List<NotificationInfo>();
 
         public ConcurrentDictionary<string, DecayTracker> EventTimers = new ConcurrentDictionary<string, DecayTracker>();
 
@@ -229,9 +228,9 @@ namespace Notifications
 
         public int DebugLevel = -1;
 
-        int _iVersion;
+        int _version;
 
-        public int MinimumVersion { get { return _iVersion; } }
+        public int MinimumVersion { get { return _version; } }
 
         [ExternalField("OnlyNotif")]
         static string _sOnlyNotifName = string.Empty;
@@ -267,7 +266,7 @@ namespace Notifications
         /// The effective level is the larger of the configuration level and the application's log
         /// level.
         /// </summary>
-        int _debugLevelEffective
+        int EffectiveDebugLevel
         {
             get
             {
@@ -285,13 +284,13 @@ namespace Notifications
         /// the hash object and (MD5, full text) for the uploaded copy. Read errors are logged and
         /// swallowed here, so the later XmlDocument.Load of the same path is what fails.
         /// </summary>
-        private void LoadNotifContentAndProcess(string sFilePath)
+        private void RecordFileContent(string sFilePath)
         {
             try
             {
-                string s2 = File.ReadAllText(sFilePath);
-                AllContents += s2;
-                string sFileHash = Util.Cyan.CyanApplication.CalculateMd5Hash(s2);
+                string content = File.ReadAllText(sFilePath);
+                AllContents += content;
+                string sFileHash = Util.Cyan.CyanApplication.CalculateMd5Hash(content);
                 string sBaseName = sFilePath;
                 // The base name keeps everything after the first character of the first "NTFI"
                 // match, case-insensitive. For example, "C:\cfg\NTFI_main.xml" gives
@@ -303,11 +302,11 @@ namespace Notifications
                     sBaseName = sBaseName.Substring(i+1);
                 }
 
-                FunctionHashPair<string, string> fss = new FunctionHashPair<string, string>(sBaseName, sFileHash);
-                _allFilesCntnt_forHash.Add(fss);
+                FunctionHashPair<string, string> nameHash = new FunctionHashPair<string, string>(sBaseName, sFileHash);
+                _fileHashes.Add(nameHash);
 
-                HashXmlPair<string, string> fs = new HashXmlPair<string, string>(sFileHash, s2);
-                _allFilesCntnt_forStats.Add(fs);
+                HashXmlPair<string, string> hashContent = new HashXmlPair<string, string>(sFileHash, content);
+                _fileContents.Add(hashContent);
             }
             catch (Exception ex)
             {
@@ -315,21 +314,21 @@ namespace Notifications
             }
         }
 
-        private void _tickAllAttempslessNotifs(int tickNo)
+        private void ApplyTestTimeFactor(int factor)
         {
-            foreach (NotificationInfo notifInfo in _ncNotifs)
+            foreach (NotificationInfo notifInfo in _notifications)
             {
-                notifInfo.TEST_FasterTime(tickNo);
+                notifInfo.TEST_FasterTime(factor);
             }
 
-            foreach (IdleCondition trigger in _ncSettings)
+            foreach (IdleCondition trigger in _triggers)
             {
-                trigger.ApplyScaling(tickNo);
+                trigger.ApplyScaling(factor);
             }
 
             foreach (var kvp in EventTimers)
             {
-                kvp.Value.ApplyDecay(tickNo);
+                kvp.Value.ApplyDecay(factor);
             }
         }
 
@@ -394,7 +393,7 @@ namespace Notifications
             return result;
         }
 
-        private static bool _testNode(XmlNode xmlNode)
+        private static bool IsComment(XmlNode xmlNode)
         {
             if (xmlNode.NodeType == System.Xml.XmlNodeType.Comment)
             {
@@ -410,7 +409,7 @@ namespace Notifications
         /// character is replaced by the root file's directory. Otherwise the value is returned
         /// unchanged.
         /// </summary>
-        string _cutFileName(string f)
+        string ResolveFromRootDirectory(string f)
         {
             if (!f.StartsWith(c_SPECIAL_ABS))
             {
@@ -428,17 +427,17 @@ namespace Notifications
         }
 
         /// <summary>
-        /// Returns null for a single value and puts it in timeLongVal. For a comma list, it returns
-        /// every parsed value and puts the first in timeLongVal.
+        /// Returns null for a single value and puts it in firstValue. For a comma list, it returns
+        /// every parsed value and puts the first in firstValue.
         /// </summary>
-        long[] calculateNextTriggerTimeoutArray(string sPeriodSeconds, out long timeLongVal)
+        long[] ParseDurationList(string text, out long firstValue)
         {
             // Maybe just single element, not "array"...
-            string[] sArray = sPeriodSeconds.Split(',');
+            string[] sArray = text.Split(',');
 
             if (sArray.Length == 1)
             {
-                timeLongVal = ParseDuration(sArray[0]);
+                firstValue = ParseDuration(sArray[0]);
                 return null;
             }
 
@@ -451,7 +450,7 @@ namespace Notifications
                 ++i;
             }
 
-            timeLongVal = result[0];
+            firstValue = result[0];
             return result;
         }
 
@@ -503,15 +502,15 @@ namespace Notifications
 
                 if (innerTextLow.Contains("k"))
                 {
-                    return ulong.Parse(innerTextLow.Replace("k", "")) * (ulong)1024;
+                    return ulong.Parse(innerTextLow.Replace("k", "")) * 1024;
                 }
                 else if (innerTextLow.Contains("m"))
                 {
-                    return ulong.Parse(innerTextLow.Replace("m", "")) * (ulong) 1024 * (ulong) 1024;
+                    return ulong.Parse(innerTextLow.Replace("m", "")) * 1024 * 1024;
                 }
                 else if (innerTextLow.Contains("g"))
                 {
-                    return ulong.Parse(innerTextLow.Replace("g", "")) * (ulong)1024 * (ulong)1024 * (ulong)1024;
+                    return ulong.Parse(innerTextLow.Replace("g", "")) * 1024 * 1024 * 1024;
                 }
 
                 return ulong.Parse(innerTextLow);
@@ -523,24 +522,24 @@ namespace Notifications
             }
         }
 
-        private string LoadNotifContentAndProcess(string cf, ref List<Tuple<XmlNode, string>> subStruct)
+        private string LoadChainedFile(string filePath, ref List<Tuple<XmlNode, string>> stackOfNesteds)
         {
-            Log.Info(string.Format("LoadNotifContentAndProcess: Next: {0}", cf));
+            Log.Info(string.Format("LoadNotifContentAndProcess: Next: {0}", filePath));
 
-            LoadNotifContentAndProcess(cf);
+            RecordFileContent(filePath);
 
             XmlDocument xmlDoc = new XmlDocument();
             xmlDoc.XmlResolver = null;
-            xmlDoc.Load(cf);
+            xmlDoc.Load(filePath);
 
-            subStruct.Add(new Tuple<XmlNode, string>( xmlDoc.DocumentElement, cf ) );
+            stackOfNesteds.Add(new Tuple<XmlNode, string>( xmlDoc.DocumentElement, filePath ) );
 
             // Settings read from a chained file may only raise TestTimeFactor and DebugLevel. The
             // larger of the old and new value is kept, so a later file cannot lower them.
             int iOldTestTimeFactor = TestTimeFactor;
             int iOldDebugLevel = DebugLevel;
 
-            string sNextFile = ProcessNotifSubElements2(xmlDoc.DocumentElement);
+            string sNextFile = ProcessRootElement(xmlDoc.DocumentElement);
 
             if (iOldTestTimeFactor > TestTimeFactor)
             {
@@ -565,14 +564,14 @@ namespace Notifications
         {
             _checkNode(ref eleRoot);
 
-            string sNextFile = ProcessNotifSubElements2(eleRoot);
+            string sNextFile = ProcessRootElement(eleRoot);
 
             if (!string.IsNullOrEmpty(sNextFile))
             {
                 List<Tuple<XmlNode, string>> stackOfNesteds = new List<Tuple<XmlNode, string>>();
                 stackOfNesteds.Add(new Tuple<XmlNode, string>(eleRoot, _filePath));
 
-                sNextFile = LoadNotifContentAndProcess(sNextFile, ref stackOfNesteds);
+                sNextFile = LoadChainedFile(sNextFile, ref stackOfNesteds);
 
                 // The guard counts loads after the first chained file. More than 51 further loads
                 // is taken as a cycle of conditionsFile references, and loading throws.
@@ -580,7 +579,7 @@ namespace Notifications
                 while (!string.IsNullOrEmpty(sNextFile))
                 {
                     Log.Info(string.Format("InitNotifFile: Processing nested file: {0}", sNextFile));
-                    sNextFile = LoadNotifContentAndProcess(sNextFile, ref stackOfNesteds);
+                    sNextFile = LoadChainedFile(sNextFile, ref stackOfNesteds);
 
                     if (cntSafeGuard++ > 50) { throw new Exception("InitNotifFile: Probably reference recursion"); }
                 }
@@ -591,7 +590,7 @@ namespace Notifications
                 XmlNode r = t.Item1;
                 stackOfNesteds.RemoveAt(stackOfNesteds.Count - 1);
 
-                _processNesteds(r, null);
+                _processContent(r, null);
 
                 while (stackOfNesteds.Count > 0)
                 {
@@ -599,12 +598,12 @@ namespace Notifications
                     r = t.Item1;
                     stackOfNesteds.RemoveAt(stackOfNesteds.Count - 1);
 
-                    _processNesteds(r, t.Item2);
+                    _processContent(r, t.Item2);
                 }
             }
             else
             {
-                _processNesteds(eleRoot, null);
+                _processContent(eleRoot, null);
             }
 
             // Once we've added specs from nested...
@@ -614,7 +613,7 @@ namespace Notifications
         // This must be done after all Nested(s)...
         private void NoContentUrlParamsWModify_AddContentUrlChecks()
         {
-            foreach (NotificationInfo ntfi in _ncNotifs)
+            foreach (NotificationInfo ntfi in _notifications)
             {
                 if (!string.IsNullOrEmpty(ntfi.UrlParams))
                 {
@@ -632,7 +631,7 @@ namespace Notifications
                         ntfi.ContentUrl = ntfi.ContentUrl + "&" + ntfi.UrlParams;
                     }
 
-                    if (_debugLevelEffective > 2)
+                    if (EffectiveDebugLevel > 2)
                     {
                         Log.Info(string.Format("XmlNotifGenerator: NotificationInfo appended by UrlParams '{0}': {1}", ntfi.UrlParams, ntfi.ContentUrl));
                     }
@@ -643,43 +642,43 @@ namespace Notifications
         /// <summary>
         /// Child elements are dispatched by case-insensitive local name, in document order, so
         /// shared conditions must appear before the groups that use them. The visit and version
-        /// lists were already read by ProcessNotifSubElements2 and are skipped here. Any other
+        /// lists were already read by ProcessRootElement and are skipped here. Any other
         /// element throws.
         /// </summary>
-        private void _processNesteds(XmlNode eleNotifState, string sGroupContext)
+        private void _processContent(XmlNode xmlRoot, string sGroupContext)
         {
-            foreach (XmlNode xmlNode in eleNotifState.ChildNodes)
+            foreach (XmlNode xmlNode in xmlRoot.ChildNodes)
             {
-                if (_testNode(xmlNode))
+                if (IsComment(xmlNode))
                 {
                     continue;
                 }
 
-                if (_hasAttr(xmlNode, xmlAttr_Tags))
+                if (_isNamed(xmlNode, xmlAttr_Tags))
                 {
                     readAllTriggersContent(xmlNode);
                 }
-                else if (_hasAttr(xmlNode, ele_Group))
+                else if (_isNamed(xmlNode, ele_Group))
                 {
                     readAllNotifsContent(xmlNode, sGroupContext);
                 }
-                else if (_hasAttr(xmlNode, ele_shared_notifSettings))
+                else if (_isNamed(xmlNode, ele_shared_notifSettings))
                 {
                     readAllSharedSettingsContent(xmlNode, sGroupContext, false);
                 }
-                else if (_hasAttr(xmlNode, ele_shared_notif_subsettings))
+                else if (_isNamed(xmlNode, ele_shared_notif_subsettings))
                 {
                     readAllSharedSettingsContent(xmlNode, sGroupContext, true);
                 }
-                else if (_hasAttr(xmlNode, ele_SharedConditions))
+                else if (_isNamed(xmlNode, ele_SharedConditions))
                 {
                     readAllSharedConditionsContent(xmlNode, sGroupContext);
                 }
-                else if (_hasAttr(xmlNode, ele_Visiteds))
+                else if (_isNamed(xmlNode, ele_Visiteds))
                 {
                     continue;
                 }
-                else if (_hasAttr(xmlNode, ele_VersionDepends))
+                else if (_isNamed(xmlNode, ele_VersionDepends))
                 {
                     continue;
                 }
@@ -690,9 +689,9 @@ namespace Notifications
             }
         }
 
-        private void readVisitedContent2(XmlNode eleNoVisitedRoot, Dictionary<string, bool> hmVisitedTarget)
+        private void readVisitedContent(XmlNode eleNoVisitedRoot, Dictionary<string, bool> hmVisitedTarget)
         {
-            string[] arrNoVisitNotifsNames = getVisitedAsFlatContent(eleNoVisitedRoot, ele_Visiteds_Item).ToArray();
+            string[] arrNoVisitNotifsNames = getItemNames(eleNoVisitedRoot, ele_Visiteds_Item).ToArray();
 
             foreach (string sNotifName in arrNoVisitNotifsNames)
             {
@@ -725,7 +724,7 @@ namespace Notifications
             throw new ArgumentException(StringPool.ReadPooledString(47684));
         }
 
-        private string ProcessNotifSubElements(XmlNode xmlAll)
+        private string ReadRootAttributes(XmlNode xmlAll)
         {
             _checkNode(ref xmlAll);
 
@@ -735,23 +734,23 @@ namespace Notifications
 
             XmlAttributeCollection attrs = xmlAll.Attributes;
 
-            XmlAttribute nodeDepVer = attrs["formatVersion"];
+            XmlAttribute nodeFormatVersion = attrs["formatVersion"];
             // formatVersion and version are required: a missing attribute fails on .Value and a
             // non-number fails in int.Parse. Version may not fall below the highest version seen
             // so far.
-            int iFileFormatVersion = int.Parse(nodeDepVer.Value);
+            int iFileFormatVersion = int.Parse(nodeFormatVersion.Value);
             if (iFileFormatVersion > MaxSupportedVersion)
             {
                 throw new NotificationConfigurationException(string.Format("FormatVersion {0} not supported, maximum supported is: {1}", iFileFormatVersion, MaxSupportedVersion));
             }
 
-            XmlAttribute nodeVer = attrs["version"];
-            int iVersionLocal = int.Parse(nodeVer.Value);
-            if (iVersionLocal < _iVersion)
+            XmlAttribute nodeVersion = attrs["version"];
+            int iVersionLocal = int.Parse(nodeVersion.Value);
+            if (iVersionLocal < _version)
             {
-                throw new NotificationConfigurationException(string.Format("Bad version number: {0}, can't be lower than: {1}", iVersionLocal, _iVersion));
+                throw new NotificationConfigurationException(string.Format("Bad version number: {0}, can't be lower than: {1}", iVersionLocal, _version));
             }
-            _iVersion = iVersionLocal;
+            _version = iVersionLocal;
             XmlAttribute nodeGroup = attrs[xmlAttr_Group];
             if (nodeGroup != null)
             {
@@ -769,17 +768,17 @@ namespace Notifications
                 }
             }
 
-            XmlAttribute nodeURL = attrs[xmlAttr_ConditionsFile];
-            if (nodeURL != null)
+            XmlAttribute nodeConditionsFile = attrs[xmlAttr_ConditionsFile];
+            if (nodeConditionsFile != null)
             {
-                return nodeURL.Value;
+                return nodeConditionsFile.Value;
             }
 
             return null;
         }
 
         // Returns next file to be loaded...
-        private string ProcessNotifSubElements2(XmlNode xmlAll)
+        private string ProcessRootElement(XmlNode xmlAll)
         {
             _checkNode(ref xmlAll);
 
@@ -789,8 +788,8 @@ namespace Notifications
 
             XmlAttributeCollection attrs = xmlAll.Attributes;
 
-            XmlAttribute nodeVersDepCheck = attrs["formatVersion"];
-            int iFileFormatVersion = int.Parse(nodeVersDepCheck.Value);
+            XmlAttribute nodeFormatVersion = attrs["formatVersion"];
+            int iFileFormatVersion = int.Parse(nodeFormatVersion.Value);
 
             if (iFileFormatVersion > MaxSupportedVersion)
             {
@@ -799,24 +798,24 @@ namespace Notifications
 
             Log.Info("INFO: File format version: {0}, max. supported: {1}", iFileFormatVersion, MaxSupportedVersion);
 
-            XmlAttribute nodeDepVer = attrs["version"];
-            int iVersionLocal = int.Parse(nodeDepVer.Value);
+            XmlAttribute nodeVersion = attrs["version"];
+            int iVersionLocal = int.Parse(nodeVersion.Value);
 
             // Versions must not decrease along the chain. For example, root 5 followed by a
             // chained file with version 4 throws. MinimumVersion ends as the last value read.
-            if (iVersionLocal < _iVersion)
+            if (iVersionLocal < _version)
             {
-                throw new NotificationConfigurationException(string.Format("Bad version number: {0}, can't be lower than: {1}", iVersionLocal, _iVersion));
+                throw new NotificationConfigurationException(string.Format("Bad version number: {0}, can't be lower than: {1}", iVersionLocal, _version));
             }
 
-            _iVersion = iVersionLocal;
+            _version = iVersionLocal;
 
             XmlAttribute nodeTestTime = attrs[xmlAttr_TestTime];
 
             if (nodeTestTime != null)
             {
                 int iTestTime;
-                bool bTTParsed = int.TryParse(nodeTestTime.Value, out iTestTime);
+                int.TryParse(nodeTestTime.Value, out iTestTime);
 
                 // A TryParse failure leaves iTestTime at 0, which is ignored, so a bad value keeps
                 // the current factor.
@@ -833,7 +832,7 @@ namespace Notifications
             {
                 // A parse failure sets DebugLevel to 0. For chained files, the caller then
                 // restores the larger previous level.
-                bool bDLParsed = int.TryParse(nodeDebugLev.Value, out DebugLevel);
+                int.TryParse(nodeDebugLev.Value, out DebugLevel);
 
                 if (DebugLevel != 0)
                 {
@@ -846,7 +845,7 @@ namespace Notifications
             if (nodeMinuteRepeat != null)
             {
                 int iMinuteRepeat;
-                bool bMinuteParsed = int.TryParse(nodeMinuteRepeat.Value, out iMinuteRepeat);
+                int.TryParse(nodeMinuteRepeat.Value, out iMinuteRepeat);
 
                 // minuteRepeat, minuteReboot and minuteViewUpdates only ever raise MaxRevision,
                 // MaxDisplayCount and MaxRetryCount across files.
@@ -862,7 +861,7 @@ namespace Notifications
             if (nodeMinuteReboot != null)
             {
                 int iMinuteReboot;
-                bool bMinuteParsed = int.TryParse(nodeMinuteReboot.Value, out iMinuteReboot);
+                int.TryParse(nodeMinuteReboot.Value, out iMinuteReboot);
 
                 if (iMinuteReboot > MaxDisplayCount)
                 {
@@ -876,7 +875,7 @@ namespace Notifications
             if (nodeViewUpdates != null)
             {
                 int minuteViewUpdates;
-                bool bMinuteParsed = int.TryParse(nodeViewUpdates.Value, out minuteViewUpdates);
+                int.TryParse(nodeViewUpdates.Value, out minuteViewUpdates);
 
                 if (minuteViewUpdates > MaxRetryCount)
                 {
@@ -902,44 +901,44 @@ namespace Notifications
 
             string sNextFile = null;
 
-            XmlAttribute nodeURL = attrs[xmlAttr_ConditionsFile];
+            XmlAttribute nodeConditionsFile = attrs[xmlAttr_ConditionsFile];
 
-            if (nodeURL != null)
+            if (nodeConditionsFile != null)
             {
                 // The path is resolved against the directory of the root file (_filePath), not the
                 // directory of the file that names it, since _filePath is not changed while the
                 // chain loads; without a root file, against the current directory.
                 string sBaseDir = string.IsNullOrEmpty(_filePath) ? string.Empty : Path.GetDirectoryName(_filePath);
-                sNextFile = Path.Combine(sBaseDir, nodeURL.Value);
+                sNextFile = Path.Combine(sBaseDir, nodeConditionsFile.Value);
             }
 
             foreach (XmlNode xmlNode in xmlAll.ChildNodes)
             {
-                if (_testNode(xmlNode))
+                if (IsComment(xmlNode))
                 {
                     continue;
                 }
 
-                if (_hasAttr(xmlNode, ele_Visiteds))
+                if (_isNamed(xmlNode, ele_Visiteds))
                 {
-                    readVisitedContent2(xmlNode, _hmVisitList);
+                    readVisitedContent(xmlNode, _hmVisitList);
                 }
-                else if (_hasAttr(xmlNode, ele_VersionDepends))
+                else if (_isNamed(xmlNode, ele_VersionDepends))
                 {
-                    readVisitedContent2(xmlNode, _hmVersionDependentList);
+                    readVisitedContent(xmlNode, _hmVersionDependentList);
                 }
             }
 
             return sNextFile;
         }
 
-        private void readAllSharedConditionsContent(XmlNode eleNotifState, string sGroupContext)
+        private void readAllSharedConditionsContent(XmlNode xmlRoot, string sGroupContext)
         {
-            _checkNode(eleNotifState, ele_SharedConditions, StringPool.ReadPooledString(50012));
+            _checkNode(xmlRoot, ele_SharedConditions, StringPool.ReadPooledString(50012));
 
-            foreach (XmlNode xmlNode in eleNotifState.ChildNodes)
+            foreach (XmlNode xmlNode in xmlRoot.ChildNodes)
             {
-                if (_testNode(xmlNode))
+                if (IsComment(xmlNode))
                 {
                     continue;
                 }
@@ -950,13 +949,13 @@ namespace Notifications
 
                     // Shared condition ids must be unique across all files. A second definition
                     // throws, whichever file it comes from.
-                    if (_hmConds.ContainsKey(ceCur.Id))
+                    if (_sharedConditions.ContainsKey(ceCur.Id))
                     {
                         string err = string.Format("ERROR: Shared condition '{0}' encountered twice", ceCur.Id);
                         throw new NotificationConfigurationException(err);
                     }
 
-                    _hmConds[ceCur.Id] = ceCur;
+                    _sharedConditions[ceCur.Id] = ceCur;
                 }
                 catch (Exception ex)
                 {
@@ -975,7 +974,7 @@ namespace Notifications
         {
             foreach (XmlNode xmlNode in xmlRoot.ChildNodes)
             {
-                if (_testNode(xmlNode))
+                if (IsComment(xmlNode))
                 {
                     continue;
                 }
@@ -990,13 +989,13 @@ namespace Notifications
                         throw new NotificationConfigurationException(xmlNode, StringPool.ReadPooledString(49320));
                     }
 
-                    DecayTracker notifSettiCur = new DecayTracker();
-                    notifSettiCur.KeySuffix = xmlNamAttr.Value;
-                    notifSettiCur.IsEnabled = bIsEnabled;
+                    DecayTracker trackerCur = new DecayTracker();
+                    trackerCur.KeySuffix = xmlNamAttr.Value;
+                    trackerCur.IsEnabled = bIsEnabled;
 
                     foreach (XmlNode xmlVal in xmlNode.ChildNodes)
                     {
-                        if (_testNode(xmlVal))
+                        if (IsComment(xmlVal))
                         {
                             continue;
                         }
@@ -1009,8 +1008,8 @@ namespace Notifications
                                 // A single value sets only CurrentValue and leaves Values null. A
                                 // list such as "10m,1h" gives Values [600, 3600] and CurrentValue
                                 // 600.
-                                notifSettiCur.Values = calculateNextTriggerTimeoutArray(xmlVal.InnerText, out lCurrentValue);
-                                notifSettiCur.CurrentValue = lCurrentValue;
+                                trackerCur.Values = ParseDurationList(xmlVal.InnerText, out lCurrentValue);
+                                trackerCur.CurrentValue = lCurrentValue;
                             }
                         }
                         catch (Exception ex)
@@ -1020,8 +1019,8 @@ namespace Notifications
                         }
                     }
 
-                    notifSettiCur.Load();
-                    EventTimers[notifSettiCur.KeySuffix] = notifSettiCur;
+                    trackerCur.Load();
+                    EventTimers[trackerCur.KeySuffix] = trackerCur;
                 }
                 catch (Exception ex)
                 {
@@ -1067,7 +1066,7 @@ namespace Notifications
                 throw new NotificationConfigurationException(xmlRoot, "Name attribute required");
             }
 
-            NotificationInfo notifCur = _cCore.CreateNotificationInfo(xmlRoot.LocalName, xmlNamAttr?.Value);
+            NotificationInfo notifCur = _factory.CreateNotificationInfo(xmlRoot.LocalName, xmlNamAttr?.Value);
 
             foreach (XmlAttribute xmlAttr in attrCol)
             {
@@ -1088,69 +1087,69 @@ namespace Notifications
                 }
             }
 
-            string periodSeconds_cur = null;
+            string periodSecondsCapText = null;
 
-            foreach (XmlNode xmlVs in xmlRoot.ChildNodes)
+            foreach (XmlNode xmlChild in xmlRoot.ChildNodes)
             {
-                if (_testNode(xmlVs))
+                if (IsComment(xmlChild))
                 {
                     continue;
                 }
 
-                string sELeName = xmlVs.LocalName;
+                string sEleName = xmlChild.LocalName;
 
-                if (_hasAttr(xmlVs, xmlAttr_Tags))
+                if (_isNamed(xmlChild, xmlAttr_Tags))
                 {
-                    string[] arTags = getVisitedAsFlatContent(xmlVs, xmlAttr_Tags_Item).ToArray();
-                    _setAttrArrayVal(notifCur, sELeName, arTags);
+                    string[] arTags = getItemNames(xmlChild, xmlAttr_Tags_Item).ToArray();
+                    _setArrayPropVal(notifCur, sEleName, arTags);
                 }
-                else if (_hasAttr(xmlVs, ele_Conditions))
+                else if (_isNamed(xmlChild, ele_Conditions))
                 {
-                    IEnumerable<Condition> conds_cur = readAllConditionsContent2(xmlVs, ele_Conditions);
+                    IEnumerable<Condition> conds_cur = readAllConditionsContent(xmlChild, ele_Conditions);
                     notifCur.Conditions = conds_cur.ToArray();
                 }
-                else if (_hasAttr(xmlVs, ele_ConditionsShared))
+                else if (_isNamed(xmlChild, ele_ConditionsShared))
                 {
-                    IEnumerable<Condition> conds_cur = readAllConditionsContent2(xmlVs, ele_ConditionsShared);
-                    _setAttrArrayVal(notifCur, sELeName, conds_cur.ToArray());
+                    IEnumerable<Condition> conds_cur = readAllConditionsContent(xmlChild, ele_ConditionsShared);
+                    _setArrayPropVal(notifCur, sEleName, conds_cur.ToArray());
                 }
-                else if (_hasAttr(xmlVs, ele_shared_notifSettings))
+                else if (_isNamed(xmlChild, ele_shared_notifSettings))
                 {
-                    notifCur._sharedNotifSettings_Names = getVisitedAsFlatContent(xmlVs, ele_shared_notifSettings_Item).ToArray();
+                    notifCur._sharedNotifSettings_Names = getItemNames(xmlChild, ele_shared_notifSettings_Item).ToArray();
                 }
-                else if (_hasAttr(xmlVs, ele_shared_notif_subsettings))
+                else if (_isNamed(xmlChild, ele_shared_notif_subsettings))
                 {
-                    notifCur._sharedNotifSettings_SubsetOnly_Names = getVisitedAsFlatContent(xmlVs, ele_shared_notif_subsettings_Item).ToArray();
+                    notifCur._sharedNotifSettings_SubsetOnly_Names = getItemNames(xmlChild, ele_shared_notif_subsettings_Item).ToArray();
                 }
-                else if (sELeName == "StartDelaySeconds")
+                else if (sEleName == "StartDelaySeconds")
                 {
-                    notifCur.StartDelaySeconds = ParseDuration(xmlVs.InnerText);
+                    notifCur.StartDelaySeconds = ParseDuration(xmlChild.InnerText);
                 }
-                else if (sELeName == "PeriodSeconds")
+                else if (sEleName == "PeriodSeconds")
                 {
-                    notifCur.PeriodSeconds = ParseDuration(xmlVs.InnerText);
+                    notifCur.PeriodSeconds = ParseDuration(xmlChild.InnerText);
                 }
-                else if (sELeName == "PeriodSecondsCap")
+                else if (sEleName == "PeriodSecondsCap")
                 {
-                    periodSeconds_cur = xmlVs.InnerText;
+                    periodSecondsCapText = xmlChild.InnerText;
                 }
-                else if (sELeName == "CapAfterInstDateSeconds")
+                else if (sEleName == "CapAfterInstDateSeconds")
                 {
-                    notifCur.CapAfterInstDateSeconds = ParseDuration(xmlVs.InnerText);
+                    notifCur.CapAfterInstDateSeconds = ParseDuration(xmlChild.InnerText);
                 }
                 else
                 {
-                    setPropVal(notifCur, sELeName, xmlVs.InnerText);
+                    setPropVal(notifCur, sEleName, xmlChild.InnerText);
                 }
             }
 
             // PeriodSecondsCap is parsed after all children have been read, so it does not depend
             // on element order. The cap state is initialised only for a list value with cap-after
             // enabled.
-            if (periodSeconds_cur != null)
+            if (periodSecondsCapText != null)
             {
                 long lPeriodSecondsCap;
-                notifCur.PeriodSecondsCap_arr = calculateNextTriggerTimeoutArray(periodSeconds_cur, out lPeriodSecondsCap);
+                notifCur.PeriodSecondsCap_arr = ParseDurationList(periodSecondsCapText, out lPeriodSecondsCap);
                 notifCur.PeriodSecondsCap = lPeriodSecondsCap;
 
                 if (notifCur.PeriodSecondsCap_arr != null)
@@ -1171,7 +1170,7 @@ namespace Notifications
 
             foreach (XmlNode xmlNode in xmlRoot.ChildNodes)
             {
-                if (_testNode(xmlNode))
+                if (IsComment(xmlNode))
                 {
                     continue;
                 }
@@ -1218,7 +1217,7 @@ namespace Notifications
 
             foreach (XmlNode xmlNode in xmlRoot.ChildNodes)
             {
-                if (_testNode(xmlNode))
+                if (IsComment(xmlNode))
                 {
                     continue;
                 }
@@ -1251,23 +1250,23 @@ namespace Notifications
 
             List<Condition> conds = new List<Condition>();
 
-            foreach (XmlNode xmlVs in xmlRoot.ChildNodes)
+            foreach (XmlNode xmlChild in xmlRoot.ChildNodes)
             {
-                if (_testNode(xmlVs))
+                if (IsComment(xmlChild))
                 {
                     continue;
                 }
 
-                if (!_hasAttr(xmlVs, ele_Conditions))
+                if (!_isNamed(xmlChild, ele_Conditions))
                 {
-                    throw new NotificationConfigurationException(xmlRoot, string.Format(StringPool.ReadPooledString(50575), xmlVs.LocalName));
+                    throw new NotificationConfigurationException(xmlRoot, string.Format(StringPool.ReadPooledString(50575), xmlChild.LocalName));
                 }
 
-                IEnumerable<Condition> conds_cur = readAllConditionsContent2(xmlVs, ele_Conditions);
+                IEnumerable<Condition> conds_cur = readAllConditionsContent(xmlChild, ele_Conditions);
                 conds.AddRange(conds_cur);
             }
 
-            IdleCondition triggerCur = _cCore.CreateTrigger(xmlRoot.LocalName, xmlNamAttr.Value, conds);
+            IdleCondition triggerCur = _factory.CreateTrigger(xmlRoot.LocalName, xmlNamAttr.Value, conds);
 
             foreach (XmlAttribute xmlAttr in attrCol)
             {
@@ -1306,7 +1305,7 @@ namespace Notifications
             return triggerCur;
         }
 
-        private IEnumerable<Condition> readAllConditionsContent2(XmlNode xmlRoot, string sEleName)
+        private IEnumerable<Condition> readAllConditionsContent(XmlNode xmlRoot, string sEleName)
         {
             _checkNode(xmlRoot, sEleName, StringPool.ReadPooledString(50785));
 
@@ -1314,7 +1313,7 @@ namespace Notifications
 
             foreach (XmlNode xmlNode in xmlRoot.ChildNodes)
             {
-                if (_testNode(xmlNode))
+                if (IsComment(xmlNode))
                 {
                     continue;
                 }
@@ -1340,7 +1339,7 @@ namespace Notifications
             }
 
             string sEleName = xmlRoot.LocalName;
-            Condition condCur = _cCore.CreateCondition(sEleName, xmlNamAttr.Value);
+            Condition condCur = _factory.CreateCondition(sEleName, xmlNamAttr.Value);
 
             foreach (XmlAttribute xmlAttr in attrCol)
             {
@@ -1370,13 +1369,13 @@ namespace Notifications
 
             // A condition whose name matches a shared condition reuses that same instance. Its
             // attributes are then set on the shared object and seen by every other user of it.
-            if (_hmConds.ContainsKey(sCondName))
+            if (_sharedConditions.ContainsKey(sCondName))
             {
-                condCur = _hmConds[sCondName];
+                condCur = _sharedConditions[sCondName];
             }
             else
             {
-                condCur = _cCore.CreateCondition(sEleName, sCondName);
+                condCur = _factory.CreateCondition(sEleName, sCondName);
             }
 
             foreach (XmlAttribute xmlAttr in attrCol)
@@ -1396,20 +1395,20 @@ namespace Notifications
         /// An item element yields its inner text, or its name attribute when the text is blank. If
         /// both are blank it throws. Any other child element yields its own local name.
         /// </summary>
-        private static IEnumerable<string> getVisitedAsFlatContent(XmlNode xmlRoot, string sItemName)
+        private static IEnumerable<string> getItemNames(XmlNode xmlRoot, string sItemName)
         {
             List<string> result = new List<string>();
 
             foreach (XmlNode xmlNode in xmlRoot.ChildNodes)
             {
-                if (_testNode(xmlNode))
+                if (IsComment(xmlNode))
                 {
                     continue;
                 }
 
                 Util.Check.OperationValid(xmlRoot.NodeType == System.Xml.XmlNodeType.Element);
 
-                if (_hasAttr(xmlNode, sItemName))
+                if (_isNamed(xmlNode, sItemName))
                 {
                     string sAttrVal = xmlNode.InnerText;
                     if (string.IsNullOrWhiteSpace(sAttrVal))
@@ -1437,22 +1436,22 @@ namespace Notifications
         {
             // Triggers and notifications must have unique names, compared case-insensitively,
             // across all files.
-            if (_ncSettings.FirstOrDefault(t => string.Compare(t.Name, triggerCur.Name, StringComparison.OrdinalIgnoreCase) == 0) != null)
+            if (_triggers.FirstOrDefault(t => string.Compare(t.Name, triggerCur.Name, StringComparison.OrdinalIgnoreCase) == 0) != null)
             {
                 throw new NotificationConfigurationException(string.Format(StringPool.ReadPooledString(50911), triggerCur.Name));
             }
 
-            _ncSettings.Add(triggerCur);
+            _triggers.Add(triggerCur);
         }
 
         private void _addNotificationInfo(NotificationInfo notifCur)
         {
-            if (_ncNotifs.FirstOrDefault(n => string.Compare(n.Name, notifCur.Name, StringComparison.OrdinalIgnoreCase) == 0) != null)
+            if (_notifications.FirstOrDefault(n => string.Compare(n.Name, notifCur.Name, StringComparison.OrdinalIgnoreCase) == 0) != null)
             {
                 throw new NotificationConfigurationException(string.Format(StringPool.ReadPooledString(50994), notifCur.Name));
             }
 
-            _ncNotifs.Add(notifCur);
+            _notifications.Add(notifCur);
         }
 
         /// <summary>
@@ -1463,67 +1462,67 @@ namespace Notifications
         private void _replaceNotificationInfo(
             NotificationInfo notifCur,
             XmlNode xmlNode,
-            string pathOfNotifStateJsJsonFile)
+            string sGroupContext)
         {
-            NotificationInfo notifOlde = _ncNotifs.FirstOrDefault(n => string.Compare(n.Name, notifCur.Name, StringComparison.OrdinalIgnoreCase) == 0);
+            NotificationInfo notifOld = _notifications.FirstOrDefault(n => string.Compare(n.Name, notifCur.Name, StringComparison.OrdinalIgnoreCase) == 0);
 
-            if (notifOlde != null)
+            if (notifOld != null)
             {
-                if (_debugLevelEffective > 1)
+                if (EffectiveDebugLevel > 1)
                 {
-                    Log.Info(string.Format("_replaceNotificationInfo: INFO: Notification '{0}' is replaced.", notifCur.Name, pathOfNotifStateJsJsonFile));
+                    Log.Info(string.Format("_replaceNotificationInfo: INFO: Notification '{0}' is replaced.", notifCur.Name, sGroupContext));
                 }
 
                 if (!string.IsNullOrEmpty(notifCur.ContentUrl))
                 {
-                    if (_debugLevelEffective > 1)
+                    if (EffectiveDebugLevel > 1)
                     {
-                        Log.Info(string.Format("_replaceNotificationInfo: Override old '{0}' content by new '{1}'", notifOlde.ContentUrl, notifCur.ContentUrl));
+                        Log.Info(string.Format("_replaceNotificationInfo: Override old '{0}' content by new '{1}'", notifOld.ContentUrl, notifCur.ContentUrl));
                     }
 
-                    notifOlde.ContentUrl = notifCur.ContentUrl;
+                    notifOld.ContentUrl = notifCur.ContentUrl;
                 }
 
                 if (!string.IsNullOrEmpty(notifCur.UrlParams))
                 {
-                    if (_debugLevelEffective > 1)
+                    if (EffectiveDebugLevel > 1)
                     {
-                        Log.Info(string.Format("_replaceNotificationInfo: Override old '{0}' UrlParams by new '{1}'", notifOlde.UrlParams, notifCur.UrlParams));
+                        Log.Info(string.Format("_replaceNotificationInfo: Override old '{0}' UrlParams by new '{1}'", notifOld.UrlParams, notifCur.UrlParams));
                     }
 
-                    notifOlde.UrlParams = notifCur.UrlParams;
+                    notifOld.UrlParams = notifCur.UrlParams;
                 }
 
                 if (notifCur.Width != 0)
                 {
-                    if (_debugLevelEffective > 1)
+                    if (EffectiveDebugLevel > 1)
                     {
-                        Log.Info(string.Format("_replaceNotificationInfo: Override old '{0}' Width by new '{1}'", notifOlde.Width, notifCur.Width));
+                        Log.Info(string.Format("_replaceNotificationInfo: Override old '{0}' Width by new '{1}'", notifOld.Width, notifCur.Width));
                     }
 
-                    notifOlde.Width = notifCur.Width;
+                    notifOld.Width = notifCur.Width;
                 }
 
                 if (notifCur.Height != 0)
                 {
-                    if (_debugLevelEffective > 1)
+                    if (EffectiveDebugLevel > 1)
                     {
-                        Log.Info(string.Format("_replaceNotificationInfo: Override old '{0}' Height by new '{1}'", notifOlde.Height, notifCur.Height));
+                        Log.Info(string.Format("_replaceNotificationInfo: Override old '{0}' Height by new '{1}'", notifOld.Height, notifCur.Height));
                     }
 
-                    notifOlde.Height = notifCur.Height;
+                    notifOld.Height = notifCur.Height;
                 }
 
                 XmlNode xmlDP = _getChildNodeOfInfoNode(xmlNode, xmlAttr_DisplayPostion);
 
                 if (xmlDP != null)
                 {
-                    if (_debugLevelEffective > 1)
+                    if (EffectiveDebugLevel > 1)
                     {
-                        Log.Info(string.Format("_replaceNotificationInfo: INFO: Display position '{0}' is replaced by '{1}'", notifOlde.DisplayPosition, notifCur.DisplayPosition));
+                        Log.Info(string.Format("_replaceNotificationInfo: INFO: Display position '{0}' is replaced by '{1}'", notifOld.DisplayPosition, notifCur.DisplayPosition));
                     }
 
-                    notifOlde.DisplayPosition = notifCur.DisplayPosition;
+                    notifOld.DisplayPosition = notifCur.DisplayPosition;
                 }
             }
             else
@@ -1533,22 +1532,22 @@ namespace Notifications
                     Log.Info(string.Format(StringPool.ReadPooledString(51582), notifCur.Name));
                 }
 
-                _ncNotifs.Add(notifCur);
+                _notifications.Add(notifCur);
             }
         }
 
-        private XmlNode _getChildNodeOfInfoNode(XmlNode notifInfoNode, string xmlAttr_DisplayPostion)
+        private XmlNode _getChildNodeOfInfoNode(XmlNode notifInfoNode, string childName)
         {
-            XmlNodeList child_cs = notifInfoNode.ChildNodes;
+            XmlNodeList children = notifInfoNode.ChildNodes;
 
-            if (child_cs == null)
+            if (children == null)
             {
                 return null;
             }
 
-            foreach (XmlNode child in child_cs)
+            foreach (XmlNode child in children)
             {
-                if (child.Name == xmlAttr_DisplayPostion)
+                if (child.Name == childName)
                 {
                     return child;
                 }
@@ -1559,7 +1558,7 @@ namespace Notifications
 
         private static void _checkNode(XmlNode xmlNode, string elemName, string valueToDisplay = null)
         {
-            if (!_hasAttr(xmlNode, elemName))
+            if (!_isNamed(xmlNode, elemName))
             {
                 string subNodeName = xmlNode.LocalName;
 
@@ -1576,12 +1575,9 @@ namespace Notifications
         /// This compares the node's local name with the given name case-insensitively. Attributes
         /// are not involved.
         /// </summary>
-        private static bool _hasAttr(XmlNode xmlNode, string elemName)
+        private static bool _isNamed(XmlNode xmlNode, string elemName)
         {
-            string tst = xmlNode.LocalName;
-            bool ret = tst.ToLower() == elemName.ToLower();
-
-            return ret;
+            return xmlNode.LocalName.ToLower() == elemName.ToLower();
         }
 
         public static void LogProperties(object ob)
@@ -1600,7 +1596,7 @@ namespace Notifications
 
         /// <summary>
         /// Property names match case-insensitively. Enum values go through
-        /// _tryConstructBasedOnString, and other values through Convert.ChangeType with the
+        /// _tryParseEnum, and other values through Convert.ChangeType with the
         /// invariant culture. For CapAfterInstDateSeconds, the converted value is replaced by the
         /// path-adjusted string.
         /// </summary>
@@ -1620,25 +1616,25 @@ namespace Notifications
                 }
 
                 Type setPropType = setPropInfo.PropertyType;
-                Type setPropTypeUndel = Nullable.GetUnderlyingType(setPropType) ?? setPropType;
+                Type underlyingType = Nullable.GetUnderlyingType(setPropType) ?? setPropType;
 
-                object propValu = null;
+                object converted = null;
 
-                bool bHanled = _tryConstructBasedOnString(setPropTypeUndel, propValue, out propValu);
+                bool handled = _tryParseEnum(underlyingType, propValue, out converted);
 
-                if (!bHanled)
+                if (!handled)
                 {
-                    propValu = Convert.ChangeType(propValue, setPropTypeUndel, CultureInfo.InvariantCulture);
+                    converted = Convert.ChangeType(propValue, underlyingType, CultureInfo.InvariantCulture);
                 }
 
                 if (propName.Contains("CapAfterInstDateSeconds"))
                 {
-                    string newIestlablVal = _cutFileName(propValue);
-                    Log.Trace("XmlNotifGenerator: CapAfterInstDateSeconds hack: Set {0} value: {1} => {2}", propName, propValue, newIestlablVal);
-                    propValu = newIestlablVal;
+                    string resolvedValue = ResolveFromRootDirectory(propValue);
+                    Log.Trace("XmlNotifGenerator: CapAfterInstDateSeconds hack: Set {0} value: {1} => {2}", propName, propValue, resolvedValue);
+                    converted = resolvedValue;
                 }
 
-                setPropInfo.SetValue(cObj, propValu, null);
+                setPropInfo.SetValue(cObj, converted, null);
             }
             catch (Exception ex)
             {
@@ -1647,7 +1643,7 @@ namespace Notifications
             }
         }
 
-        private static void _setAttrArrayVal<TAttrType>(object cObj, string propName, TAttrType propValue)
+        private static void _setArrayPropVal<TAttrType>(object cObj, string propName, TAttrType propValue)
         {
             try
             {
@@ -1663,10 +1659,10 @@ namespace Notifications
                 }
 
                 Type setPropType = setPropInfo.PropertyType;
-                Type setPropTypeUnderl = Nullable.GetUnderlyingType(setPropType) ?? setPropType;
+                Type underlyingType = Nullable.GetUnderlyingType(setPropType) ?? setPropType;
 
                 // If fails - expect exception
-                if (typeof(TAttrType) != setPropTypeUnderl)
+                if (typeof(TAttrType) != underlyingType)
                 {
                     throw new NotificationConfigurationException("ConditionArr: Encountered wrong array type");
                 }
@@ -1697,9 +1693,9 @@ namespace Notifications
             return false;
         }
 
-        private static bool _tryConstructBasedOnString(Type conditionType, string valString, out object result)
+        private static bool _tryParseEnum(Type enumType, string valString, out object result)
         {
-            if (!conditionType.IsEnum)
+            if (!enumType.IsEnum)
             {
                 result = null;
                 return false;
@@ -1707,7 +1703,7 @@ namespace Notifications
 
             // Flag names are split on ',', trimmed, matched case-insensitively and OR'ed together.
             // An unknown name throws.
-            if (conditionType.IsDefined(typeof(FlagsAttribute), false))
+            if (enumType.IsDefined(typeof(FlagsAttribute), false))
             {
                 // Comma separated enum:
                 // If type is [Flags] attribute enum with combined values e.g.
@@ -1717,7 +1713,7 @@ namespace Notifications
 
                 foreach (string flgName in valString.Split(','))
                 {
-                    FieldInfo fieldInfo = conditionType.GetField(flgName.Trim(), BindingFlags.Public | BindingFlags.Static | BindingFlags.IgnoreCase | BindingFlags.FlattenHierarchy);
+                    FieldInfo fieldInfo = enumType.GetField(flgName.Trim(), BindingFlags.Public | BindingFlags.Static | BindingFlags.IgnoreCase | BindingFlags.FlattenHierarchy);
 
                     if (fieldInfo == null)
                     {
@@ -1727,13 +1723,13 @@ namespace Notifications
                     ulVal |= Convert.ToUInt64(fieldInfo.GetValue(null), CultureInfo.InvariantCulture);
                 }
 
-                result = Convert.ChangeType(ulVal, Enum.GetUnderlyingType(conditionType), CultureInfo.InvariantCulture);
-                result = Enum.ToObject(conditionType, result);
+                result = Convert.ChangeType(ulVal, Enum.GetUnderlyingType(enumType), CultureInfo.InvariantCulture);
+                result = Enum.ToObject(enumType, result);
             }
             else
             {
                 // Simple enum:
-                FieldInfo fieldInfo = conditionType.GetField(valString, BindingFlags.Public | BindingFlags.Static | BindingFlags.IgnoreCase | BindingFlags.FlattenHierarchy);
+                FieldInfo fieldInfo = enumType.GetField(valString, BindingFlags.Public | BindingFlags.Static | BindingFlags.IgnoreCase | BindingFlags.FlattenHierarchy);
 
                 if (fieldInfo == null)
                 {
