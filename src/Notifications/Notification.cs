@@ -115,8 +115,8 @@ namespace Notifications {
 		protected void ReportStatistics(bool appUserClickThrough) {
 			// Uses LastDisplayedAt, which stays at its default until the first display. Reporting
 			// before any display gives a very large duration.
-			TimeSpan gap = DateTime.Now - this.LastDisplayedAt;
-			CyanApplication.SharedApplication.StatisticsController.Append(EventKey.NotifierAction, this.Name, EventParameter.AppUserProductCode, this.Message, EventParameter.StyledNotificationKind, this.Title, EventParameter.MenuCommandForAppNotification, (appUserClickThrough ? "StartAppMenuItem_P" : "StartAppMenuItem_A"), EventParameter.DisplayTimeDuration1, gap.TotalSeconds.ToString());
+			TimeSpan displayDuration = DateTime.Now - this.LastDisplayedAt;
+			CyanApplication.SharedApplication.StatisticsController.Append(EventKey.NotifierAction, this.Name, EventParameter.AppUserProductCode, this.Message, EventParameter.StyledNotificationKind, this.Title, EventParameter.MenuCommandForAppNotification, (appUserClickThrough ? "StartAppMenuItem_P" : "StartAppMenuItem_A"), EventParameter.DisplayTimeDuration1, displayDuration.TotalSeconds.ToString());
 
 			string fileName = "ClosednotifyYPos";
 			// The screenshot is taken after the statistics entry is appended.
