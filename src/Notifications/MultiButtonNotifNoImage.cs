@@ -18,13 +18,13 @@ namespace Notifications
 		#region Overrides
 		public override NSButton PrimaryButton { get { return _submitButtonOutlet; } }
 
-		public override NSButton CloseButton { get { return _secondSubmitButtonOutlet; } }
+		public override NSButton DoNotShowAgainButton { get { return _secondSubmitButtonOutlet; } }
 
-		public override NSButton SecondaryButton { get { return _closeButtonOutlet; } }
+		public override NSButton CloseButton { get { return _closeButtonOutlet; } }
 
-		public override NSTextField DetailLabel { get { return _titleLabelOutlet; } }
+		public override NSTextField TitleLabel { get { return _titleLabelOutlet; } }
 
-		public override NSTextField TitleLabel { get { return _messageLabelOutlet; } }
+		public override NSTextField MessageLabel { get { return _messageLabelOutlet; } }
 
 		public override NSImageView Icon { get { return _imageViewOutlet; } }
 		#endregion
@@ -34,20 +34,20 @@ namespace Notifications
 		/// Sizes from the model first. For urgent notifications, SetImageViewData then replaces
 		/// that frame size.
 		/// </summary>
-		public void BindModel(Notification multiButtonNotifier) {
+		public void BindModel(Notification notification) {
 			
-			SetMessageAndTitleSizes(multiButtonNotifier);
+			SetMessageAndTitleSizes(notification);
 			// The icon is enabled and visible only for urgent notifications.
-			_imageViewOutlet.Enabled = multiButtonNotifier.IsUrgent;
-			_imageViewOutlet.Hidden = !multiButtonNotifier.IsUrgent;
+			_imageViewOutlet.Enabled = notification.IsUrgent;
+			_imageViewOutlet.Hidden = !notification.IsUrgent;
 			
 
-			if (multiButtonNotifier.IsUrgent)
-				SetImageViewData(multiButtonNotifier);
+			if (notification.IsUrgent)
+				SetImageViewData(notification);
 		}
 
-		private void SetImageViewData(Notification multiButtonNotifier) {
-			_imageViewOutlet.Image = multiButtonNotifier.Icon;
+		private void SetImageViewData(Notification notification) {
+			_imageViewOutlet.Image = notification.Icon;
 
 			var titleFrame = _titleLabelOutlet.Frame;
 			// Centres the title, shifted 10 down. Example: frame height 100 and title height 20
@@ -66,9 +66,9 @@ namespace Notifications
 			SetFrameSize(new SizeF(width, height));
 		}
 
-		private void SetMessageAndTitleSizes(Notification multiButtonNotifier) {
-			_messageLabelOutlet.SetFrameSize(multiButtonNotifier.MessageSize);
-			_titleLabelOutlet.SetFrameSize(multiButtonNotifier.TitleSize);
+		private void SetMessageAndTitleSizes(Notification notification) {
+			_messageLabelOutlet.SetFrameSize(notification.MessageSize);
+			_titleLabelOutlet.SetFrameSize(notification.TitleSize);
 			// Adds 60 of padding. Example: message height 40 and title height 20 give a frame
 			// height of 120.
 			var height = (_messageLabelOutlet.Frame.Height + _titleLabelOutlet.Frame.Height) + 60;

@@ -10,27 +10,27 @@ namespace Notifications
 	internal sealed class MultiButtonNotifNoImageController : NotificationContentController
 	{
 		#region Private Members
-		private Notification _multiButtonNotifier;
+		private Notification _notification;
 
 		private NotificationPanel _parentWindow;
-		private NSButton _submitButtonOutlet;
-		private NSButton _secondSubmitButtonOutlet;
-		private NSButton _closeButtonOutlet;
-		private NSTextField _titleLabelOutlet;
-		private NSTextField _messageLabelOutlet;
+		private NSButton _launchButton;
+		private NSButton _doNotShowAgainButton;
+		private NSButton _closeButton;
+		private NSTextField _messageLabel;
+		private NSTextField _titleLabel;
 
-		public MultiButtonNotifNoImageController(Notification multiButtonNotifier)
-			: base("MultiButtonNotifNoImage", multiButtonNotifier.WaitBeforeClose) {
+		public MultiButtonNotifNoImageController(Notification notification)
+			: base("MultiButtonNotifNoImage", notification.WaitBeforeClose) {
 			// Requires all four button texts to be non-null. The base constructor reads
 			// WaitBeforeClose before this check runs.
-			Check.ArgumentNotNullAndValid(multiButtonNotifier, "multiButtonNotifier", x => IsValid(x));
-			this._multiButtonNotifier = multiButtonNotifier;
+			Check.ArgumentNotNullAndValid(notification, "notification", x => IsValid(x));
+			this._notification = notification;
 		}
 		#endregion
 
 
 		#region Properties
-		public MultiButtonNotifNoImage NotificationView {
+		public MultiButtonNotifNoImage TypedView {
 			get { return (MultiButtonNotifNoImage)base.View; }
 		}
 		#endregion
@@ -38,28 +38,28 @@ namespace Notifications
 		#region Event Handlers
 		#region Overrides
 		public override void ViewDidLoad() {
-			var notifierView = NotificationView;
+			var view = TypedView;
 
-			// The three buttons are wired to handlers whose names differ from the outlets:
-			// PrimaryButton launches the product, and CloseButton is "don't show again".
-			_submitButtonOutlet = notifierView.PrimaryButton;
-			if (_submitButtonOutlet != null)
-				_submitButtonOutlet.Activated += (sender, e) => OnShown();
+			// The three buttons are wired to handlers whose names differ from the buttons': the
+			// launch button raises Shown, and "don't show again" raises Dismissed.
+			_launchButton = view.PrimaryButton;
+			if (_launchButton != null)
+				_launchButton.Activated += (sender, e) => OnShown();
 
-			_secondSubmitButtonOutlet = notifierView.CloseButton;
-			if (_secondSubmitButtonOutlet != null)
-				_secondSubmitButtonOutlet.Activated += (sender, e) => OnDismissed();
+			_doNotShowAgainButton = view.DoNotShowAgainButton;
+			if (_doNotShowAgainButton != null)
+				_doNotShowAgainButton.Activated += (sender, e) => OnDismissed();
 
-			_titleLabelOutlet = notifierView.TitleLabel;
-			_messageLabelOutlet = notifierView.DetailLabel;
-			_closeButtonOutlet = notifierView.SecondaryButton;
+			_messageLabel = view.MessageLabel;
+			_titleLabel = view.TitleLabel;
+			_closeButton = view.CloseButton;
 			// This outlet is wired with no null check, so the view must always supply
-			// SecondaryButton.
-			_closeButtonOutlet.Activated += (sender, e) => OnPrimaryActivated();
+			// CloseButton.
+			_closeButton.Activated += (sender, e) => OnPrimaryActivated();
 
 			// Starts with the buttons faded out. _parentWindow is still unset at this point, so
 			// the first border change is skipped.
-			Configure(_multiButtonNotifier);
+			Configure(_notification);
 			Animate_CloseSubmitAlpha(false);
 			FindParentWindow();
 
@@ -87,33 +87,33 @@ namespace Notifications
 
 		protected override void OnDismissed() {
 			base.OnDismissed();
-			_multiButtonNotifier.DoNotShowAgain();
+			_notification.DoNotShowAgain();
 		}
 
 		/// <summary>
 		/// SetData depends on ViewDidLoad having already fetched the outlets, and writes into them.
 		/// </summary>
-		protected override void BindModel(Notification multiButtonNotifier) {
-			Check.ArgumentNotNull(multiButtonNotifier, "multiButtonNotifier");
-			this._multiButtonNotifier = multiButtonNotifier;
+		protected override void BindModel(Notification notification) {
+			Check.ArgumentNotNull(notification, "notification");
+			this._notification = notification;
 
 			SetViewSizeFromNotifier();
 			SetData();
 		}
 
 		private void SetViewSizeFromNotifier() {
-			NotificationView.BindModel(_multiButtonNotifier);
+			TypedView.BindModel(_notification);
 		}
 
 		private void SetData() {
 			// The hover text is shown on mouse-over and the "out" text otherwise. The flag decides
 			// whether the title is applied at all.
-			ApplyButtonTitle(_submitButtonOutlet, _multiButtonNotifier.ShowsInPanel, _multiButtonNotifier.LaunchOutText, _multiButtonNotifier.LaunchOverText);
-			ApplyButtonTitle(_secondSubmitButtonOutlet, _multiButtonNotifier.HasCloseButton, _multiButtonNotifier.DoNotShowAgainOutText, _multiButtonNotifier.DoNotShowAgainOverText);
+			ApplyButtonTitle(_launchButton, _notification.ShowsInPanel, _notification.LaunchOutText, _notification.LaunchOverText);
+			ApplyButtonTitle(_doNotShowAgainButton, _notification.HasCloseButton, _notification.DoNotShowAgainOutText, _notification.DoNotShowAgainOverText);
 
-			// The title label receives Message and the detail label receives Title.
-			SetLabelText(_titleLabelOutlet, StringPool.ReadPooledString(6151), _multiButtonNotifier.Message, TrayAgent.Colors.MessageText.AsNSColor());
-			SetLabelText(_messageLabelOutlet, StringPool.ReadPooledString(6176), _multiButtonNotifier.Title, TrayAgent.Colors.MessageTitle.AsNSColor());
+			// The message label receives Message and the title label receives Title.
+			SetLabelText(_messageLabel, StringPool.ReadPooledString(6151), _notification.Message, TrayAgent.Colors.MessageText.AsNSColor());
+			SetLabelText(_titleLabel, StringPool.ReadPooledString(6176), _notification.Title, TrayAgent.Colors.MessageTitle.AsNSColor());
 		}
 		#endregion
 
@@ -128,20 +128,20 @@ namespace Notifications
 					notification.LaunchOverText != null;
 		}
 
-		private static void AnimateAlpha(bool animated, bool visible, params NSButton[] args) {
+		private static void AnimateAlpha(bool animated, bool visible, params NSButton[] buttons) {
 			float alpha = visible ? 1.0f : 0f;
 			if (animated) {
 				// Groups the changes into a 0.2 s animation. The cast requires every button's
 				// animator to be a HoverButton, or it throws.
 				using (new CNAnimationContextGrouper(0.2f)) {
-					foreach (var button in args) {
+					foreach (var button in buttons) {
 						var animator = (HoverButton)button.Animator;
 
 						animator.AlphaValue = alpha;
 					}
 				}
 			} else {
-				foreach (var button in args)
+				foreach (var button in buttons)
 					button.AlphaValue = alpha;
 			}
 		}
@@ -149,19 +149,19 @@ namespace Notifications
 		private void Animate_CloseSubmitAlpha() {
 			// When disabled, the close button is hidden instead of faded, and the second button is
 			// left untouched.
-			if (_multiButtonNotifier.IsEnabled)
-				AnimateAlpha(true, true, _closeButtonOutlet, _secondSubmitButtonOutlet);
+			if (_notification.IsEnabled)
+				AnimateAlpha(true, true, _closeButton, _doNotShowAgainButton);
 			else
-				_closeButtonOutlet.Hidden = true;
+				_closeButton.Hidden = true;
 
 			OnMouseEntered();
 		}
 
 		private void Animate_CloseSubmitAlpha(bool animated) {
-			if (_multiButtonNotifier.IsEnabled)
-				AnimateAlpha(animated, /*revert*/false, _closeButtonOutlet, _secondSubmitButtonOutlet);
+			if (_notification.IsEnabled)
+				AnimateAlpha(animated, /*revert*/false, _closeButton, _doNotShowAgainButton);
 			else
-				_closeButtonOutlet.Hidden = true;
+				_closeButton.Hidden = true;
 
 			OnMouseExited();
 		}

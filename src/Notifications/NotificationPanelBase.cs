@@ -15,13 +15,13 @@ namespace Notifications
 	{
 		public abstract NSButton PrimaryButton { get; }
 
+		public abstract NSButton DoNotShowAgainButton { get; }
+
 		public abstract NSButton CloseButton { get; }
 
-		public abstract NSButton SecondaryButton { get; }
-
-		public abstract NSTextField DetailLabel { get; }
-
 		public abstract NSTextField TitleLabel { get; }
+
+		public abstract NSTextField MessageLabel { get; }
 
 		public abstract NSImageView Icon { get; }
 

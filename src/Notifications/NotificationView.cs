@@ -47,7 +47,7 @@ namespace Notifications
 		#endregion
 
 		#region Properties
-	    public override NSButton SecondaryButton
+	    public override NSButton CloseButton
 	    {
 	        get { return this._closeButtonOutlet; }
 	    }
@@ -57,17 +57,17 @@ namespace Notifications
             get { return this._submitButtonOutlet; }
         }
 
-        public override NSButton CloseButton
+        public override NSButton DoNotShowAgainButton
         {
             get { return this._secondSubmitButtonOutlet; }
         }
 
-        public override NSTextField DetailLabel
+        public override NSTextField TitleLabel
         {
             get { return this._titleLabelOutlet; }
         }
 
-        public override NSTextField TitleLabel
+        public override NSTextField MessageLabel
         {
             get { return this._messageLabelOutlet; }
         }

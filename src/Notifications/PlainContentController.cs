@@ -10,9 +10,9 @@ namespace Notifications
 	{
 		Notification m_Notification;
 		NSButton m_PrimaryButton;
-		NSButton m_SecondaryButton;
+		NSButton m_CloseButton;
+		NSTextField m_MessageLabel;
 		NSTextField m_TitleLabel;
-		NSTextField m_DetailLabel;
 
 		public PlainContentController(Notification notification)
 			: base(StringPool.ReadPooledString(16444), notification.WaitBeforeClose)
@@ -34,12 +34,12 @@ namespace Notifications
 			if (m_PrimaryButton != null)
 				m_PrimaryButton.Activated += PrimaryButton_Activated;
 
-			m_SecondaryButton = view.SecondaryButton;
-			if (m_SecondaryButton != null)
-				m_SecondaryButton.Activated += SecondaryButton_Activated;
+			m_CloseButton = view.CloseButton;
+			if (m_CloseButton != null)
+				m_CloseButton.Activated += CloseButton_Activated;
 
+			m_MessageLabel = view.MessageLabel;
 			m_TitleLabel = view.TitleLabel;
-			m_DetailLabel = view.DetailLabel;
 
 			// Configure runs before base.ViewDidLoad, which replaces its tracking area and timer;
 			// the buttons must be fetched first because ApplyContent reads the primary button's
@@ -73,11 +73,11 @@ namespace Notifications
 			var closeTitle = new NSAttributedString (notification.CloseOutText.Value, grayAttributes);
 
 			ApplyButtonTitle (m_PrimaryButton, notification.ShowsInPanel, launchTitle, notification.LaunchOverText);
-			ApplyButtonTitle (m_SecondaryButton, true, closeTitle, notification.CloseOverText);
+			ApplyButtonTitle (m_CloseButton, true, closeTitle, notification.CloseOverText);
 
-			// The detail label receives the title text and the title label the message text.
-			SetAttributedText (m_DetailLabel, notification.CreateTitle ());
-			SetAttributedText (m_TitleLabel, notification.CreateMessage ());
+			// The title label receives the title text and the message label the message text.
+			SetAttributedText (m_TitleLabel, notification.CreateTitle ());
+			SetAttributedText (m_MessageLabel, notification.CreateMessage ());
 		}
 
 		static void SetAttributedText(NSTextField field, NSMutableAttributedString text)
@@ -111,9 +111,9 @@ namespace Notifications
 		}
 
 		/// <summary>
-		/// The secondary button raises PrimaryActivated, while the primary button raises Shown.
+		/// The close button raises PrimaryActivated, while the primary button raises Shown.
 		/// </summary>
-		void SecondaryButton_Activated(object sender, EventArgs e)
+		void CloseButton_Activated(object sender, EventArgs e)
 		{
 			OnPrimaryActivated ();
 		}
