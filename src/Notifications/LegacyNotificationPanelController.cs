@@ -34,26 +34,26 @@ namespace Notifications
         protected override void PlaceWindow(TrayAgent.DisplayPosition position)
         {
             RectangleF screenRect = NSScreen.Screens[0].Frame;
-            NotificationPanel panelView = PanelWindow;
-            RectangleF panelFrame = panelView.Frame;
-            float dumpBarWidth = 30f;
-            RectangleF dumyFrame = new RectangleF(screenRect.Width - dumpBarWidth,
-                screenRect.Height - dumpBarWidth,
-                dumpBarWidth, dumpBarWidth);
+            NotificationPanel panel = PanelWindow;
+            RectangleF panelFrame = panel.Frame;
+            float barWidth = 30f;
+            RectangleF resetFrame = new RectangleF(screenRect.Width - barWidth,
+                screenRect.Height - barWidth,
+                barWidth, barWidth);
 
             // Top right with a margin of half the bar width, for example 1440 wide with a 300 wide
             // panel gives X 1125.
-            panelFrame.X = (float) Math.Round(screenRect.Width - panelFrame.Width - dumpBarWidth/2f);
+            panelFrame.X = (float) Math.Round(screenRect.Width - panelFrame.Width - barWidth/2f);
             panelFrame.Y = (float) Math.Round(screenRect.Height - panelFrame.Height -
-                                              dumpBarWidth);
+                                              barWidth);
 
             //Hide & reset panel from last usage
-            panelView.AlphaValue = 0f;
+            panel.AlphaValue = 0f;
 
             // The 30 by 30 corner frame resets the panel before it gets the computed frame.
-            panelView.SetFrame(dumyFrame, true);
-            panelView.SetFrame(panelFrame, true);
-            panelView.MakeKeyAndOrderFront (this);
+            panel.SetFrame(resetFrame, true);
+            panel.SetFrame(panelFrame, true);
+            panel.MakeKeyAndOrderFront (this);
         }
 
 

@@ -21,14 +21,14 @@ namespace Notifications
         public const float TransparentAlpha = 0.0f;
 
         private volatile bool fIsDisplaying = false;
-        private volatile bool fIsVisible = false;
+        private volatile bool fIsShown = false;
         private volatile bool fIsClosing = false;
 
-        private NotificationContentController currentItemView;
+        private NotificationContentController currentContent;
         private readonly Dictionary<NotificationKind, NotificationContentController>
-            itemViews = new Dictionary<NotificationKind, NotificationContentController>();
+            contentControllers = new Dictionary<NotificationKind, NotificationContentController>();
 
-        private Notification fNotificationArgs;
+        private Notification fNotification;
 
         #region Constructors
 
@@ -100,19 +100,19 @@ namespace Notifications
 
         public bool IsShown
         {
-            get { return fIsVisible; }
+            get { return fIsShown; }
         }
 
 
         public Notification CurrentItem
         {
-            get { return fNotificationArgs; }
+            get { return fNotification; }
         }
 
         #endregion
 
         #region Show/Hide
-        public void Show(Notification args, DisplayPosition position, DisplayEffect anim)
+        public void Show(Notification notification, DisplayPosition position, DisplayEffect anim)
         {
             // A rejected Show leaves CurrentItem to the panel on screen.
             if (fIsDisplaying)
@@ -121,7 +121,7 @@ namespace Notifications
                 return;
             }
 
-            fNotificationArgs = args;
+            fNotification = notification;
 
             if (MainApplication.LogLevel > 2)
             {
@@ -129,15 +129,15 @@ namespace Notifications
             }
 
             // The content view must be built first, because placement reads the panel frame that
-            // updateButtonView sets from the view.
-            updateButtonView();
+            // updateContentView sets from the view.
+            updateContentView();
 
             // Update Notification Panel's position
             PlaceWindow(position);
 
             // Agent notifications are not shown here; their web view controller calls
             // ShowWithoutAnimation itself once it is ready.
-            if (fNotificationArgs.Kind != NotificationKind.Agent)
+            if (fNotification.Kind != NotificationKind.Agent)
             {
                 ShowWithoutAnimation();
             }
@@ -146,8 +146,8 @@ namespace Notifications
             // rejected and Hide still runs.
             fIsDisplaying = true;
 
-            args.Channel.OnDisplaying(
-                args, position, anim);
+            notification.Channel.OnDisplaying(
+                notification, position, anim);
 
         }
 
@@ -170,10 +170,10 @@ namespace Notifications
             }
 
             // Close out notification
-            var args = CurrentItem;
-            if(args != null)
+            var notification = CurrentItem;
+            if(notification != null)
             {
-                args.Channel.OnClosed(args);
+                notification.Channel.OnClosed(notification);
             }
             else
             {
@@ -185,11 +185,11 @@ namespace Notifications
             PanelWindow.AlphaValue = 0.0f;;
 
             fIsDisplaying = false;
-            fIsVisible = false;
+            fIsShown = false;
 
             // Detaches the content view last, after the channel has had a chance to read the
             // notification.
-            releaseNotificationArgs();
+            releaseContentView();
         }
 
 
@@ -221,8 +221,8 @@ namespace Notifications
                 Log.Info(StringPool.ReadPooledString(34070));
             }
 
-            NotificationPanel panelView = PanelWindow;
-            RectangleF newFrame = panelView.Frame;
+            NotificationPanel panel = PanelWindow;
+            RectangleF newFrame = panel.Frame;
 
             //If we animate the dialog's arrival, then we'll get a nice slide animation, plus,
             //only pay the sizing penalty once
@@ -239,14 +239,14 @@ namespace Notifications
                     return;
                 }
 
-                NSWindow animator = (NSWindow)panelView.Animator;
+                NSWindow animator = (NSWindow)panel.Animator;
                 animator.SetFrame(newFrame, true);
                 animator.AlphaValue = 1f;
             } //End using
 
             // Not reached when either closing check returns early, so IsShown stays false for a
             // panel dismissed before it faded in.
-            fIsVisible = true;
+            fIsShown = true;
         }
 
 
@@ -261,9 +261,9 @@ namespace Notifications
 
         #region Build the window
 
-        private void releaseNotificationArgs()
+        private void releaseContentView()
         {
-            if(currentItemView != null)
+            if(currentContent != null)
             {
                 foreach (NSView view in PanelWindow.ContentView.Subviews)
                 {
@@ -271,8 +271,8 @@ namespace Notifications
                 }
                 // Cached views are reused per kind, so their state is reset instead of disposing
                 // them.
-                currentItemView.ResetState();
-                currentItemView = null;
+                currentContent.ResetState();
+                currentContent = null;
             }
         }
 
@@ -296,7 +296,7 @@ namespace Notifications
                 // again.
                 fIsClosing = true;
                 // The channel gets the message before Hide clears the current notification.
-                fNotificationArgs.Dispatch(message);
+                fNotification.Dispatch(message);
                 Hide();
 
                 try
@@ -330,7 +330,7 @@ namespace Notifications
                 return;
             }
 
-            var webContent = currentItemView as WebNotifViewController;
+            var webContent = currentContent as WebNotifViewController;
             if (webContent == null || !webContent.ShowFailurePage(message))
             {
                 Hide();
@@ -354,7 +354,7 @@ namespace Notifications
 
 
 
-        private void updateButtonView()
+        private void updateContentView()
         {
             if (MainApplication.LogLevel > 2)
             {
@@ -364,37 +364,37 @@ namespace Notifications
             // Each new notification clears the closing flag left by the previous dismiss.
             fIsClosing = false;
 
-            releaseNotificationArgs();
+            releaseContentView();
 
-            NotificationKind notifKind = fNotificationArgs.Kind;
+            NotificationKind notifKind = fNotification.Kind;
             // One content controller is kept per kind; handlers are attached only when it is
             // created, so they are never added twice.
-            if (! itemViews.TryGetValue(notifKind, out currentItemView))
+            if (! contentControllers.TryGetValue(notifKind, out currentContent))
             {
-                currentItemView = createItemView();
+                currentContent = createContentController();
 
-                itemViews.Add(notifKind, currentItemView);
+                contentControllers.Add(notifKind, currentContent);
 
-                currentItemView.TimerFired += timerFired;
-                currentItemView.PrimaryActivated += primaryActivated;
-                currentItemView.Dismissed += dismissed;
-                currentItemView.Shown += shown;
-                currentItemView.MouseClicked += mouseClicked;
+                currentContent.TimerFired += timerFired;
+                currentContent.PrimaryActivated += primaryActivated;
+                currentContent.Dismissed += dismissed;
+                currentContent.Shown += shown;
+                currentContent.MouseClicked += mouseClicked;
             }
             else
             {
                 // A fresh controller is built from the notification, while a cached one must be
                 // configured with it again.
-                currentItemView.Configure(fNotificationArgs);
+                currentContent.Configure(fNotification);
             }
 
             NotificationPanel panel = PanelWindow;
 
-            var cView = currentItemView.View;
-            panel.SetFrame(cView.Frame, true);
-            panel.ContentView.AddSubview(cView);
-            PanelWindow.StyleMask = currentItemView.WindowStyle;
-            panel.ContentView.WantsLayer = currentItemView.ShowsCloseButton;
+            var contentView = currentContent.View;
+            panel.SetFrame(contentView.Frame, true);
+            panel.ContentView.AddSubview(contentView);
+            PanelWindow.StyleMask = currentContent.WindowStyle;
+            panel.ContentView.WantsLayer = currentContent.ShowsCloseButton;
         }
 
 
@@ -436,19 +436,19 @@ namespace Notifications
         #region event handling
 
 
-        NotificationContentController createItemView()
+        NotificationContentController createContentController()
         {
-            var notifKind = fNotificationArgs.Kind;
+            var notifKind = fNotification.Kind;
 
             switch (notifKind)
             {
             case NotificationKind.Close:
-                return new PlainContentController(fNotificationArgs);
+                return new PlainContentController(fNotification);
             case NotificationKind.Agent:
-                return new WebNotifViewController(fNotificationArgs, 
+                return new WebNotifViewController(fNotification, 
                     ShowWithoutAnimation, this);
             default:
-                return new MultiButtonNotifNoImageController(fNotificationArgs);
+                return new MultiButtonNotifNoImageController(fNotification);
             }
         }
 
@@ -466,7 +466,7 @@ namespace Notifications
                 return;
             }
 
-            fNotificationArgs.Accept();
+            fNotification.Accept();
 
             Hide();
         }
@@ -474,7 +474,7 @@ namespace Notifications
 
         private void primaryActivated(object sender, EventArgs e)
         {
-            fNotificationArgs.Dismiss();
+            fNotification.Dismiss();
             Hide();
         }
 
@@ -487,14 +487,14 @@ namespace Notifications
 
         private void shown(object sender, EventArgs e)
         {
-            fNotificationArgs.LaunchProduct();
+            fNotification.LaunchProduct();
             Hide();
         }
 
 
         private void mouseClicked(object sender, EventArgs e)
         {
-            fNotificationArgs.CaptureScreen();
+            fNotification.CaptureScreen();
         }
 
 
