@@ -48,7 +48,7 @@ namespace Notifications
                                               barWidth);
 
             //Hide & reset panel from last usage
-            panel.AlphaValue = 0f;
+            panel.AlphaValue = TransparentAlpha;
 
             // The 30 by 30 corner frame resets the panel before it gets the computed frame.
             panel.SetFrame(resetFrame, true);

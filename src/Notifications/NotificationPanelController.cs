@@ -182,7 +182,7 @@ namespace Notifications
 
             // The panel is made transparent rather than closed, so it can be reused by the next
             // Show without reloading.
-            PanelWindow.AlphaValue = 0.0f;;
+            PanelWindow.AlphaValue = TransparentAlpha;
 
             fIsDisplaying = false;
             fIsShown = false;
@@ -199,7 +199,7 @@ namespace Notifications
 
             NotificationPanel window = PanelWindow;
             // Starts transparent so the frame change is not seen before FadeIn raises the alpha.
-            window.AlphaValue = 0f;
+            window.AlphaValue = TransparentAlpha;
             window.SetFrame(frame, true);
         }
 
