@@ -252,7 +252,7 @@ namespace Notifications
 
             // For testing to check memory management and refetch, dispose; refetch, dispose ...
             if (EnableNotificationsStressTest)
-                RunOnMainThread();
+                AddStressTestButton();
         }
 
         /// <summary>
@@ -298,25 +298,25 @@ namespace Notifications
             // still points at the last good file.
             try
             {
-                var nv = MainView.ContentView;
+                var contentView = MainView.ContentView;
                 // The old cards are removed before the new file is parsed, so a failed load leaves
                 // the view empty rather than showing stale cards.
-                if (nv.Subviews.Length > 0)
+                if (contentView.Subviews.Length > 0)
                 {
                     // Remove the controls
-                    nv.Subviews = new NSView[0];
+                    contentView.Subviews = new NSView[0];
                 }
 
                 // Use the config file to load notifications param and tray image specs
-                var c = new NotificationConfigLoader(Factory, path);
+                var loader = new NotificationConfigLoader(Factory, path);
 
                 // Each of these NotificationInfo items represents a worklist notification
-                List<ExtraInfo> notifImgsConfigs = new List<ExtraInfo>();
-                foreach (var notifInfo in c.NotificationList)
+                List<ExtraInfo> channels = new List<ExtraInfo>();
+                foreach (var notifInfo in loader.NotificationList)
                 {
-                    var imgs = Factory.BuildNotification(notifInfo, PanelSpecs);
+                    var channel = Factory.BuildNotification(notifInfo, PanelSpecs);
 
-                    notifImgsConfigs.Add(imgs);
+                    channels.Add(channel);
                 }
 
                 // Cards are stacked from y = 5 with no gap between them. For example, cards 40 and
@@ -326,25 +326,25 @@ namespace Notifications
                 float maxWidth = 0f;
                 List<NSView> viewList = new List<NSView>();
 
-                foreach (var imgsConfig in notifImgsConfigs)
+                foreach (var channel in channels)
                 {
                     // Create content for rendering
-                    var ct = new NotificationItemViewController(imgsConfig);
+                    var card = new NotificationItemViewController(channel);
                     // ItemView, Width and Height are only usable after the view has loaded.
-                    ct.LoadView ();//this call forces the view controller to load the view
-                    var notifView = ct.ItemView;
-                    notifView.Frame = new RectangleF (x, y, ct.Width, ct.Height);
-                    viewList.Add(notifView);
-                    y = y + ct.Height;
-                    if (ct.Width > maxWidth)
-                        maxWidth = ct.Width;
+                    card.LoadView ();//this call forces the view controller to load the view
+                    var cardView = card.ItemView;
+                    cardView.Frame = new RectangleF (x, y, card.Width, card.Height);
+                    viewList.Add(cardView);
+                    y = y + card.Height;
+                    if (card.Width > maxWidth)
+                        maxWidth = card.Width;
                 }
 
                 // Views are attached only after all of them have been built, so an exception on
                 // any card adds none of them.
                 foreach (var v in viewList)
                 {
-                    nv.AddSubview(v);
+                    contentView.AddSubview(v);
                 }
 
                 LblPath.StringValue = path;
@@ -356,7 +356,7 @@ namespace Notifications
                 {
                     alert.MessageText = "Unable to load notifs configs.\nFile path: " +
                         path + "\nError: " + ex.Message;
-                    var discard = alert.RunModal ();
+                    alert.RunModal ();
                 }
                 
             }
@@ -435,7 +435,7 @@ namespace Notifications
             using (var alert = new NSAlert ())
             {
                 alert.MessageText = "File does not exist: " + path;
-                var discard = alert.RunModal ();
+                alert.RunModal ();
             }
 
             sender.Enabled = true;
@@ -444,21 +444,21 @@ namespace Notifications
         // A simple memory management test
         // Fetch latest notifs sources + reset notifs controls, dispose them then fetch again and reset, and dispose
         // Keep timing of that, also check memory growth externally.
-        void RunOnMainThread()
+        void AddStressTestButton()
         {
             // The button is built in code and placed at (5, 0) in the window content view, sized
             // to fit its title.
-            var loadBtn = new NSButton ();
-            loadBtn.Title = "Stress Test";
-            loadBtn.BezelStyle = NSBezelStyle.Rounded;
-            var sz = loadBtn.FittingSize;
+            var stressTestBtn = new NSButton ();
+            stressTestBtn.Title = "Stress Test";
+            stressTestBtn.BezelStyle = NSBezelStyle.Rounded;
+            var sz = stressTestBtn.FittingSize;
             // Convenience for setting up btn frame
             var frame = new RectangleF(5f, 0f, sz.Width, sz.Height);
-            loadBtn.Frame = frame;
-            loadBtn.Activated +=((sender, e) =>
+            stressTestBtn.Frame = frame;
+            stressTestBtn.Activated +=((sender, e) =>
             {
-                var test = new PopupPolicy ();
-                var runner = new EventHandler2 (test);
+                var policy = new PopupPolicy ();
+                var runner = new EventHandler2 (policy);
                 // The run happens on the thread pool so the window stays responsive. Each click
                 // starts another run, and runs can overlap.
                 Task.Run(()=>
@@ -466,7 +466,7 @@ namespace Notifications
                         runner.Handle (StressTestIterationCount);
                     }); 
             });
-            OwnerWindow.ContentView.AddSubview(loadBtn);
+            OwnerWindow.ContentView.AddSubview(stressTestBtn);
         }
         #endregion
     }

@@ -25,7 +25,7 @@ namespace Notifications
     [Register("DbgNotif_ItemViewController")]
     public class NotificationItemViewController : NSViewController
     {
-        ExtraInfo fArgs;
+        ExtraInfo fChannel;
 
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
         private float width;
@@ -48,10 +48,10 @@ namespace Notifications
         /// Loads its layout from a nib in the main bundle; the layout itself is built in
         /// AwakeFromNib.
         /// </summary>
-        internal NotificationItemViewController(ExtraInfo args) :
+        internal NotificationItemViewController(ExtraInfo channel) :
             base(StringPool.ReadPooledString(34365) , NSBundle.MainBundle)
         {
-            fArgs = args;
+            fChannel = channel;
         }
 
         public float Width
@@ -70,7 +70,7 @@ namespace Notifications
         {
             base.AwakeFromNib();
 
-            string kindString = fArgs.Name;
+            string kindString = fChannel.Name;
 
             // Lays out label and button left to right, with widthMargin before the label and
             // between label and button, but none after the button.
@@ -99,7 +99,7 @@ namespace Notifications
             RectangleF button_rect = new RectangleF(xpos, 0,
                 button_size.Width, button_size.Height);
             button.Frame = button_rect;
-            button.Activated += buttonIndex0Clicked;
+            button.Activated += showButtonClicked;
             xpos += button_rect.Width;
 
             NotificationItemView parent = ItemView;
@@ -118,13 +118,12 @@ namespace Notifications
             base.ViewDidLoad();
         }
         
-        private void buttonIndex0Clicked(object sender, EventArgs e)
+        private void showButtonClicked(object sender, EventArgs e)
         {
             // The click action runs on a thread-pool task so the UI thread is not blocked; its
             // result is not awaited.
-            Task<bool> healthCheck =
-                Task.Factory.StartNew(
-                    (Func<bool>) fArgs.TreatClickedAction);
+            Task.Factory.StartNew(
+                fChannel.TreatClickedAction);
         }
         
 
