@@ -219,17 +219,16 @@ namespace Notifications
 		/// </summary>
 		public override void ClearedWindowObject(WebView webView, WebScriptObject windowObject, WebFrame forFrame)
 		{
-			ProductNotification javaBindings = m_Manager.Content as ProductNotification;
-			if (javaBindings != null) {
-				string bindingResult = javaBindings.JDat;
-				if (!string.IsNullOrWhiteSpace(javaBindings.JDat)) {
-					windowObject.SetValueForKey((NSString)bindingResult, (NSString)StringPool.ReadPooledString(60374));
+			ProductNotification productNotification = m_Manager.Content as ProductNotification;
+			if (productNotification != null) {
+				if (!string.IsNullOrWhiteSpace(productNotification.JDat)) {
+					windowObject.SetValueForKey((NSString)productNotification.JDat, (NSString)StringPool.ReadPooledString(60374));
 				}
 			} else {
 				Log.Error(StringPool.ReadPooledString(60399));
 			}
-			// Settings are exposed even when the content is not a product notification.
-			windowObject.SetValueForKey(m_Manager.Settings, (NSString)StringPool.ReadPooledString(59565));
+			// The bridge is exposed even when the content is not a product notification.
+			windowObject.SetValueForKey(m_Manager.Bridge, (NSString)StringPool.ReadPooledString(59565));
 		}
 
 		public override void FinishedLoad(WebView sender, WebFrame forFrame)
@@ -261,7 +260,7 @@ namespace Notifications
 				return;
 			}
 			string dataMessage = string.Format(StringPool.ReadPooledString(60860), error);
-			m_Manager.urlOpener.ShowFailurePage(dataMessage);
+			m_Manager.panelController.ShowFailurePage(dataMessage);
 		}
 
 		public override void FailedProvisionalLoad(WebView sender, NSError error, WebFrame forFrame)
@@ -272,7 +271,7 @@ namespace Notifications
 				return;
 			}
 			string dataMessage = string.Format(StringPool.ReadPooledString(61115), error.Code, error.Domain, error);
-			m_Manager.urlOpener.ShowFailurePage(dataMessage);
+			m_Manager.panelController.ShowFailurePage(dataMessage);
 		}
 
 		public override void WillCloseFrame(WebView sender, WebFrame forFrame)

@@ -27,8 +27,8 @@ namespace Notifications
 		Dictionary<DomNode,string> changeUrls;
 		DomDocument document;
 		WebFrameLoadHandler frameLoadHandler;
-		readonly JsNotificationBridge settings;
-		public readonly NotificationPanelController urlOpener;
+		readonly JsNotificationBridge bridge;
+		public readonly NotificationPanelController panelController;
 
 		public static string LastUrl;
 
@@ -40,11 +40,11 @@ namespace Notifications
 		{
 			Check.ArgumentNotNull(showCallback,"showCallback");
 			model=notification;
-			urlOpener=Check.ArgumentNotNull(panel,"panel");
+			panelController=Check.ArgumentNotNull(panel,"panel");
 			elementListeners=new List<System.Tuple<DomEventListener,DomNode>>();
 			trackedNodes=new Dictionary<DomNode,bool>();
 			changeUrls=new Dictionary<DomNode,string>();
-			settings=new JsNotificationBridge(this);
+			bridge=new JsNotificationBridge(this);
 			// The page is bound and the panel shown only once its document has loaded.
 			frameLoadHandler=new WebFrameLoadHandler(doc=>{ AttachListeners(doc); BindBrowseUrl(doc); BindTitle(); showCallback(); },this);
 			// The handlers are kept in static fields, so the delegates stay alive while WebKit holds
@@ -106,8 +106,7 @@ namespace Notifications
 			// the first screen.
 			if(clientSize.Height==0)
 				clientSize.Height=NSScreen.Screens[0].VisibleFrame.Height;
-			var rc=new RectangleF(PointF.Empty,clientSize);
-			HostView.Frame=rc;
+			HostView.Frame=new RectangleF(PointF.Empty,clientSize);
 			webView.Frame=HostView.Frame;
 			// Unlocks the frame load handler for the new page. DetachListeners locks it again.
 			frameLoadHandler.IsLocked=false;
@@ -117,7 +116,7 @@ namespace Notifications
 			ClearUrlCache();
 			// Scrolling is turned off when the notification has a secondary entry and left on
 			// otherwise.
-			webView.MainFrame.FrameView.AllowsScrolling=!productNotification.HasSecondaryEntry||false;
+			webView.MainFrame.FrameView.AllowsScrolling=!productNotification.HasSecondaryEntry;
 			var url=new NSUrl(browseUrl);
 			var request=new NSUrlRequest(url);
 			IO.Log.Info($"WebNotif Load Html:{url}");
@@ -462,7 +461,7 @@ namespace Notifications
 			return true;
 		}
 
-		internal JsNotificationBridge Settings { get { return settings; } }
+		internal JsNotificationBridge Bridge { get { return bridge; } }
 
 		bool failurePageShown;
 
@@ -502,7 +501,7 @@ namespace Notifications
 			// An empty or null URL does not dismiss anything.
 			if(!string.IsNullOrEmpty(url))
 			{
-				urlOpener.DismissOnMainThread(url);
+				panelController.DismissOnMainThread(url);
 			}
 		}
 
