@@ -22,10 +22,10 @@ namespace Notifications
 		public string KeySuffix;
 		public long CurrentValue;
 		public long[] Values;
-		private long[] CacheTimespans; 
+		private long[] LoadedValues; 
 		public int UseCount;
 		public DateTime LastSavedUtc;
-		private int m_StopWatch;
+		private int m_DecayCallCount;
 
 		public DecayTracker()
 		{
@@ -37,7 +37,7 @@ namespace Notifications
 			if (Values != null) {
 				if (Values.Length > 0) {
 					builder = builder + StringPool.ReadPooledString(60095);
-					builder = builder + NotificationConfigLoader.JoinValues(CacheTimespans);
+					builder = builder + NotificationConfigLoader.JoinValues(LoadedValues);
 				}
 			}
 		}
@@ -46,13 +46,13 @@ namespace Notifications
 		{
 			// The counter is bumped before the check, so only the first call ever decays; every
 			// later call just logs and returns, however many times it is called.
-			if (m_StopWatch++ > 0) {
+			if (m_DecayCallCount++ > 0) {
 				Log.Info(StringPool.ReadPooledString(19849));
 				return;
 			}
 			// The copy is taken before any square root, so diagnostics report the values as they
 			// were loaded, not the decayed ones.
-			CacheTimespans = NotificationInfo.Copy_Array(Values);
+			LoadedValues = NotificationInfo.Copy_Array(Values);
 			if (count == 0) return;
 			// Each pass takes an integer square root, so repeated passes shrink fast: with count
 			// 2, a value of 10000 becomes 100 and then 10. Values of zero or below are left as
@@ -121,9 +121,9 @@ namespace Notifications
 			try {
 				CyanProductInfo info = CyanProductInfo.Current;
 
-				var firstTime = info.GetRegistryDateTime(StringPool.ReadPooledString(60177) + KeySuffix);
-				if (firstTime.HasValue == true) {
-					LastSavedUtc = firstTime.Value;
+				var lastSaved = info.GetRegistryDateTime(StringPool.ReadPooledString(60177) + KeySuffix);
+				if (lastSaved.HasValue == true) {
+					LastSavedUtc = lastSaved.Value;
 				}
 
 				object value = info.GetRegistryValue(StringPool.ReadPooledString(60118) + KeySuffix);
