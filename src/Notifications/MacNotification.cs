@@ -13,10 +13,10 @@ namespace Notifications
     internal sealed class MacNotification : Notification
     {
         private Icons _icon;
-        private NSImage _nsicon;
+        private NSImage _customImage;
         private PanelDimension _size;
-        private string _vtxt = string.Empty;
-        private string _ctxt = string.Empty;
+        private string _submitText = string.Empty;
+        private string _rejectText = string.Empty;
 
         public MacNotification(ExtraInfo owner, string uniqueid, string title, string message)
           : base(owner, NotificationKind.NotificationResult, uniqueid, title, message)
@@ -25,26 +25,26 @@ namespace Notifications
 
         public override NSAttributedString LaunchOutText
         {
-            get { return Notification.CreateAttributedText(base.LaunchOutText, _vtxt); }
+            get { return Notification.CreateAttributedText(base.LaunchOutText, _submitText); }
         }
 
         public override bool IsEnabled
         {
             // The reject button text gates the panel: with no reject text set the notification
             // reports itself as disabled.
-            get { return !string.IsNullOrWhiteSpace(_ctxt); }
+            get { return !string.IsNullOrWhiteSpace(_rejectText); }
         }
 
         public override NSAttributedString CloseOutText
         {
-            get { return Notification.CreateAttributedText(base.CloseOutText, _ctxt); }
+            get { return Notification.CreateAttributedText(base.CloseOutText, _rejectText); }
         }
 
         public override NSImage Icon
         {
             // A custom image set from a file takes precedence; otherwise the stock icon chosen by
             // SetIcon is converted on each read.
-            get { return _nsicon ?? _icon.AsNSImage(); }
+            get { return _customImage ?? _icon.AsNSImage(); }
         }
 
         public override PanelDimension PanelSize { get { return this._size; } }
@@ -56,7 +56,7 @@ namespace Notifications
 
         public void SetCustomImage(NSImage value)
         {
-            _nsicon = value;
+            _customImage = value;
         }
 
         public void SetIcon(Icons value)
@@ -71,7 +71,7 @@ namespace Notifications
         public void SetSubmitButtonText(string value)
         {
             Check.ArgumentNotWhiteSpace(value, "value");
-            _vtxt = value;
+            _submitText = value;
         }
 
         /// <summary>
@@ -79,8 +79,8 @@ namespace Notifications
         /// </summary>
         public void SetRejectButtonText(string value)
         {
-            string text = Check.ArgumentNotWhiteSpace(value, "value");
-            _ctxt = value;
+            Check.ArgumentNotWhiteSpace(value, "value");
+            _rejectText = value;
         }
 
         /// <summary>
