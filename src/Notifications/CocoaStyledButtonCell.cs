@@ -46,8 +46,8 @@ namespace Notifications {
 	/// </summary>
 	static NSAttributedString ApplyAlignment( NSAttributedString text, NSTextAlignment alignment )
 		{
-		NSRange lol;
-		var attribs = text.GetAttributes( 0, out lol );
+		NSRange effectiveRange;
+		var attribs = text.GetAttributes( 0, out effectiveRange );
 		NSString prop = NSAttributedString.ParagraphStyleAttributeName;
 		if( attribs.ContainsKey( prop ) )
 			// value already set (or, we get the same attributed string for both Title and AlternateTitle)

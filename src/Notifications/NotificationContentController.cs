@@ -11,7 +11,7 @@ namespace Notifications
 	{
 		float m_RefreshInterval;
 		NSTimer _refreshTimer;
-		NSTrackingArea m_TrackingRectangle;
+		NSTrackingArea m_TrackingArea;
 
 		/// <summary>Event: The timer has fired.</summary>
 		public EventHandler<EventArgs> TimerFired;
@@ -134,18 +134,18 @@ namespace Notifications
 			var view = this.View;
 			// The area uses the frame at the time of the call; ActiveAlways lets enter and exit
 			// events arrive even when the app is not active, which a non-activating panel needs.
-			m_TrackingRectangle = new NSTrackingArea (view.Frame,NSTrackingAreaOptions.MouseEnteredAndExited | NSTrackingAreaOptions.ActiveAlways, this, null);
-			view.AddTrackingArea (m_TrackingRectangle);
+			m_TrackingArea = new NSTrackingArea (view.Frame,NSTrackingAreaOptions.MouseEnteredAndExited | NSTrackingAreaOptions.ActiveAlways, this, null);
+			view.AddTrackingArea (m_TrackingArea);
 		}
 
 		/// <summary>Remove the tracking rectangle.</summary>
 		void RemoveTrackingArea()
 		{
 			var view = this.View;
-			if (m_TrackingRectangle != null)
+			if (m_TrackingArea != null)
 			{
-				view.RemoveTrackingArea (m_TrackingRectangle);
-				m_TrackingRectangle = null;
+				view.RemoveTrackingArea (m_TrackingArea);
+				m_TrackingArea = null;
 			}
 		}
 

@@ -69,8 +69,8 @@ namespace Notifications {
 		Check.ArgumentNotNull( text, StringPool.ReadPooledString(7266) );
 		if( text.Length == 0 )
 			return text;
-		NSRange lol;
-		var attribs = text.GetAttributes( 0, out lol );
+		NSRange effectiveRange;
+		var attribs = text.GetAttributes( 0, out effectiveRange );
 		NSString prop = NSAttributedString.ParagraphStyleAttributeName;
 		// Checking first avoids wrapping a string that has already been processed, for example
 		// when the same object is set as both title and alternate title.
