@@ -33,7 +33,7 @@ namespace Notifications
 		}
 		private void OnMouseClick(DomEvent domEvent)
 		{
-			((CyanApplication)r_parent.App).StatisticsController.OnWebViewClickEvent(domEvent, false, null);
+			r_parent.App.StatisticsController.OnWebViewClickEvent(domEvent, false, null);
 		}
 		public override void FinishedLoad(WebView sender, WebFrame forFrame)
 		{
@@ -48,11 +48,11 @@ namespace Notifications
 			
 			// Listeners are added to the document element on every finished load. Each new
 			// document gets fresh listeners, which are only ever added here.
-			DomEventListener applicationStatisticsListener = element.AddEventListener("click", OnMouseClick, true);
-			DomEventListener applicationStatisticsListener1 = element.AddEventListener(StringPool.ReadPooledString(59531), OnMouseMoveChange, true);
+			element.AddEventListener("click", OnMouseClick, true);
+			element.AddEventListener(StringPool.ReadPooledString(59531), OnMouseMoveChange, true);
 			// This listener is added for the bubbling phase (false), while the two above it use
 			// capture (true).
-			DomEventListener applicationStatisticsListener2 = element.AddEventListener(StringPool.ReadPooledString(59550), OnMouseMoveMake, false);
+			element.AddEventListener(StringPool.ReadPooledString(59550), OnMouseMoveMake, false);
 		}
 		/// <summary>
 		/// WebKit clears the window object before scripts run for each new page load. The bridge is
@@ -60,7 +60,7 @@ namespace Notifications
 		/// </summary>
 		public override void ClearedWindowObject(WebView webView, WebScriptObject windowObject, WebFrame forFrame)
 		{
-			((NSObject)windowObject).SetValueForKey((NSObject)r_parent.Bridge, (NSString) "Executer");
+			windowObject.SetValueForKey(r_parent.Bridge, (NSString) "Executer");
 		}
 		
 		public override void FailedLoadWithError(WebView sender, NSError error, WebFrame forFrame)
@@ -79,8 +79,7 @@ namespace Notifications
 
 		private void LogLoadError(NSError error)
 		{
-			string str = String.Format("FailedLoadError: {0}", error);
-			Log.Error(str);
+			Log.Error(String.Format("FailedLoadError: {0}", error));
 		}
 	}
 }

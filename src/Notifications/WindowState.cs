@@ -326,8 +326,7 @@ namespace Notifications
 				// edge in AppKit's upward y. Example: Bottom=877 gives Y=877-210=667, height 210.
 				current.Y = NSScreen.MainScreen.VisibleFrame.Bottom - current.Height;
 				
-				RectangleF frameRectangle = current;
-				Log.Info(String.Format("Updated initial window frame: {0}, {1}, {2}, {3}", frameRectangle.X, frameRectangle.Y, frameRectangle.Width, frameRectangle.Height));
+				Log.Info(String.Format("Updated initial window frame: {0}, {1}, {2}, {3}", current.X, current.Y, current.Width, current.Height));
 				return current;
 			}
 		}
