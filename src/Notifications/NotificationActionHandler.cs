@@ -126,7 +126,7 @@ namespace Notifications
 			// A running instance is asked to show itself via a remote message; only a stopped one
 			// is launched, avoiding a second copy.
 			if (productInfo.IsRunning) {
-				_application.SendRemoteMessage (UiTexts.UiText3, null);
+				_application.SendRemoteMessage (UiTexts.ShowMainApplication, null);
 
 			} else {
 				_application.LaunchApplication (productInfo, LaunchSource);
@@ -139,16 +139,16 @@ namespace Notifications
 		{
 			// The first message carries LaunchSource and the follow-ups pass null; the order
 			// matters, because the plugin selection message is sent after the first one.
-			_application.SendRemoteMessage (UiTexts.UiText3, LaunchSource);
-			_application.SendRemoteMessage (UiTexts.UiText6, null);
+			_application.SendRemoteMessage (UiTexts.ShowMainApplication, LaunchSource);
+			_application.SendRemoteMessage (UiTexts.SelectUninstallerPlugin, null);
 			return true;
 		}
 
 		private bool StartAutoCleanupScan ()
 		{
-			_application.SendRemoteMessage (UiTexts.UiText3, LaunchSource);
-			_application.SendRemoteMessage (UiTexts.UiText5, null);
-			_application.SendRemoteMessage (UiTexts.UiText2, null);
+			_application.SendRemoteMessage (UiTexts.ShowMainApplication, LaunchSource);
+			_application.SendRemoteMessage (UiTexts.SelectAutoCleanupPlugin, null);
+			_application.SendRemoteMessage (UiTexts.StartScan, null);
 			return true;
 		}
 
@@ -249,9 +249,9 @@ namespace Notifications
 
 		private bool StartAutoCleanupClean ()
 		{
-			_application.SendRemoteMessage (UiTexts.UiText3, LaunchSource);
-			_application.SendRemoteMessage (UiTexts.UiText5, null);
-			_application.SendRemoteMessage (UiTexts.UiText1, null);
+			_application.SendRemoteMessage (UiTexts.ShowMainApplication, LaunchSource);
+			_application.SendRemoteMessage (UiTexts.SelectAutoCleanupPlugin, null);
+			_application.SendRemoteMessage (UiTexts.StartClean, null);
 			return true;
 		}
 
@@ -317,7 +317,7 @@ namespace Notifications
 				}
 
 				if (productInfo.IsRunning) {
-					MainApplication.Current.SendRemoteMessageNoReply (UiTexts.UiText8);
+					MainApplication.Current.SendRemoteMessageNoReply (UiTexts.ActivateProduct);
 					return true;
 				}
 

@@ -6,17 +6,17 @@ namespace Notifications
 	/// </summary>
 	public static class UiTexts
 	{
-		public static string UiText1 {
+		public static string StartClean {
 			get {
 				return StringPool.ReadPooledString(59698);
 			}
 		}
-		public static string UiText2 {
+		public static string StartScan {
 			get {
 				return StringPool.ReadPooledString(59719);
 			}
 		}
-		public static string UiText3 {
+		public static string ShowMainApplication {
 			get {
 				return StringPool.ReadPooledString(59738);
 			}
@@ -26,12 +26,12 @@ namespace Notifications
 				return StringPool.ReadPooledString(59835);
 			}
 		}
-		public static string UiText5 {
+		public static string SelectAutoCleanupPlugin {
 			get {
 				return StringPool.ReadPooledString(59880);
 			}
 		}
-		public static string UiText6 {
+		public static string SelectUninstallerPlugin {
 			get {
 				return StringPool.ReadPooledString(59929);
 			}
@@ -41,7 +41,7 @@ namespace Notifications
 				return StringPool.ReadPooledString(59976);
 			}
 		}
-		public static string UiText8 {
+		public static string ActivateProduct {
 			get {
 				return StringPool.ReadPooledString(60027);
 			}
