@@ -172,17 +172,17 @@ namespace Notifications
 			// Image
 			var horizontalBorderPadding = (float)Math.Round(_imageViewOutlet.Frame.Width + contentWidthSpace + (width * kImageViewHorizontalPaddingDivider * 3f));
 			// The buttons fill whatever width remains to the right of the content.
-			var mask = width - horizontalBorderPadding;
+			var buttonsWidth = width - horizontalBorderPadding;
 			// Rounding can make the two stacked buttons end 1 point past the panel height. For
 			// example, a height of 95 gives two halves of 48.
 			var half = (float)Math.Round(baseHeight / 2f);
 
 			// Position buttons
 			_submitButtonOutlet.SetFrameOrigin(new PointF(horizontalBorderPadding, 0));
-			_submitButtonOutlet.SetFrameSize(new SizeF(mask, half));
+			_submitButtonOutlet.SetFrameSize(new SizeF(buttonsWidth, half));
 
 			_closeButtonOutlet.SetFrameOrigin(new PointF(horizontalBorderPadding, half));
-			_closeButtonOutlet.SetFrameSize(new SizeF(mask, half));
+			_closeButtonOutlet.SetFrameSize(new SizeF(buttonsWidth, half));
 
 			// Lines
 			_verticalLineOutlet.SetFrameOrigin(new PointF(horizontalBorderPadding, 0));  // X == buttons.Width
@@ -191,7 +191,7 @@ namespace Notifications
 			// The line starts 1 point right of the 1-point vertical line and is 1 point shorter,
 			// so the two lines do not overlap.
 			_horizontalLineOutlet.SetFrameOrigin(new PointF(horizontalBorderPadding + 1f, half));
-			_horizontalLineOutlet.SetFrameSize(new SizeF(mask - 1, 1));
+			_horizontalLineOutlet.SetFrameSize(new SizeF(buttonsWidth - 1, 1));
 		}
 
         private static float GetBaseWidthForDimension(PanelDimension dimension)
