@@ -344,8 +344,7 @@ namespace Notifications
         /// </summary>
         public void DismissOnMainThread(string message)
         {
-            CyanApplication app = CyanApplication.SharedApplication;
-            app.MainThreadContext.Post(() =>
+            CyanApplication.SharedApplication.MainThreadContext.Post(() =>
             {
                 dismissWithMessage(message);
             });

@@ -76,8 +76,7 @@ namespace Notifications
 			// The frame is recomputed on every call because the virtual ComputeFrame lets
 			// MinimizedState give a shorter frame. This also picks up any change to the main
 			// screen's visible area.
-			RectangleF frameRectangle = ComputeFrame();
-			r_StateController.Window.SetFrame(frameRectangle, true);
+			r_StateController.Window.SetFrame(ComputeFrame(), true);
 		}
 		#region Event Handling
 		/// <summary>
