@@ -1,4 +1,4 @@
-// Replacement for the maker's library (Util): the maker's console facade (ChatDataProvider.cs aliases
+// Replacement for the maker's library (Util): the maker's console facade (ChatEnums.cs aliases
 // `Console = Util.Console`). It writes to the process console. Inside the Util.* namespaces this name
 // hides System.Console, so it forwards what such code would use.
 using System.IO;
