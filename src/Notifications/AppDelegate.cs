@@ -90,7 +90,7 @@ namespace Notifications
 					break;
 				case "hide":
 					// As the page's close: the window goes, the chat stays enabled (HideChat disables it).
-					((IChatBridge)chatWindowController).Open();
+					((IChatBridge)chatWindowController).Close();
 					break;
 				case "signedin":
 					EventArgs.Empty.Raise(this, ref SignedIn);

@@ -224,8 +224,8 @@ namespace Notifications
 		}
 		
 		/// <summary>
-		/// This raises the Closed event, so subscribers of Closed are notified on every unread
-		/// count change.
+		/// This raises the UnreadMessageCountChanged event, so its subscribers are notified on
+		/// every unread count change.
 		/// </summary>
 		private void RaiseUnreadCountChanged()
 		{
@@ -233,7 +233,7 @@ namespace Notifications
 			{
 				Log.Info(StringPool.ReadPooledString(38315));
 			}
-			EventArgs.Empty.Raise(this, ref Closed);
+			EventArgs.Empty.Raise(this, ref UnreadMessageCountChanged);
 		}
 		
 		private void CreateChatMenuItem()
@@ -328,7 +328,7 @@ namespace Notifications
 
 		public event EventHandler<MessageEventArgs2> MessageReceived;
 
-		public event EventHandler<EventArgs> Closed;
+		public event EventHandler<EventArgs> UnreadMessageCountChanged;
 		
 		public ChatState CurrentChatState {
 			get {
@@ -336,7 +336,7 @@ namespace Notifications
 			}
 		}
 		
-		bool IChatBridge.IsVisible
+		bool IChatBridge.VerboseLogging
 		{
 			get {
 				return verboseLogging;
@@ -346,7 +346,7 @@ namespace Notifications
 		/// <summary>
 		/// Returns the application version, or an empty string if reading the settings throws.
 		/// </summary>
-		string IChatBridge.DisplayName
+		string IChatBridge.AppVersion
 		{
 			get {
 				try
@@ -362,7 +362,7 @@ namespace Notifications
 			}
 		}
 		
-		string IChatBridge.Subtitle
+		string IChatBridge.AppConfig
 		{
 			get {
 				try
@@ -392,16 +392,16 @@ namespace Notifications
 			}
 		}
 		
-		MessageInfo[] IChatBridge.GetMessagesAfter(int startId, long startTime)
+		MessageInfo[] IChatBridge.GetMessagesAfter(int count, long fromMessageId)
 		{
 			if (verboseLogging)
 			{
-				Log.Info<int, long>(StringPool.ReadPooledString(39359), startId, startTime);
+				Log.Info<int, long>(StringPool.ReadPooledString(39359), count, fromMessageId);
 			}
-			return (messageRepository.GetMessages(startId, startTime));
+			return (messageRepository.GetMessages(count, fromMessageId));
 		}
 		
-		MessageInfo[] IChatBridge.GetMessages()
+		MessageInfo[] IChatBridge.GetUnreadMessages()
 		{
 			if (verboseLogging)
 			{
@@ -488,10 +488,10 @@ namespace Notifications
 			}
 		}
 		
-		void IChatBridge.PostToHost(object data)
+		void IChatBridge.CustomerMessageHistoryDone(object messages)
 		{
 			Log.Info(StringPool.ReadPooledString(40482));
-			Log.Info<object>(data);
+			Log.Info<object>(messages);
 		}
 		
 		private static bool verboseLogging = true;
@@ -566,14 +566,14 @@ namespace Notifications
 			Task task = Task.Run(new Action(saveTask.Run));
 		}
 
-		void IChatBridge.Open()
+		void IChatBridge.Close()
 		{
 			Log.Info(StringPool.ReadPooledString(40579));
 			app.StatisticsController.Append(EventKey.Handler, StringPool.ReadPooledString(40634), EventParameter.Handler, StringPool.ReadPooledString(40661));
 			chatState.OnHide();
 		}
 		
-		void IChatBridge.Close()
+		void IChatBridge.Maximize()
 		{
 			chatState.OnMinimize();
 		}
@@ -582,7 +582,7 @@ namespace Notifications
 		/// Runs the actions queued by ShowWhenReady before the page had loaded; initCount counts
 		/// calls, and any count above one is logged.
 		/// </summary>
-		void IChatBridge.Minimize()
+		void IChatBridge.Handshake()
 		{
 			initCount++;
 			if (verboseLogging)
@@ -658,7 +658,7 @@ namespace Notifications
 			App.OpenUrl(url);
 		}
 		
-		void IChatBridge.OpenUrl(string text)
+		void IChatBridge.LogInfo(string text)
 		{
 			if (verboseLogging)
 			{
@@ -666,7 +666,7 @@ namespace Notifications
 			}
 		}
 		
-		void IChatBridge.ShowPanel(string text)
+		void IChatBridge.LogWarn(string text)
 		{
 			if (verboseLogging)
 			{
@@ -674,7 +674,7 @@ namespace Notifications
 			}
 		}
 		
-		void IChatBridge.LogEvent(string text)
+		void IChatBridge.LogDebug(string text)
 		{
 			if (verboseLogging)
 			{
@@ -682,7 +682,7 @@ namespace Notifications
 			}
 		}
 		
-		void IChatBridge.ShowNotice(string text)
+		void IChatBridge.LogError(string text)
 		{
 			if (verboseLogging)
 			{
@@ -690,17 +690,17 @@ namespace Notifications
 			}
 		}
 		
-		void IChatBridge.SetTitle(string readyState)
+		void IChatBridge.SavePhone(string phone)
 		{
-			Log.Info<string>(StringPool.ReadPooledString(41301), readyState);
-			statusText = readyState;
+			Log.Info<string>(StringPool.ReadPooledString(41301), phone);
+			savedPhone = phone;
 		}
 		
-		private string statusText = string.Empty;
+		private string savedPhone = string.Empty;
 		
-		string IChatBridge.GetStatusText()
+		string IChatBridge.GetPhone()
 		{
-			return (statusText);
+			return (savedPhone);
 		}
 		
 		private int initCount = 0;
@@ -811,7 +811,7 @@ namespace Notifications
 		}
 		
 		/// <summary>
-		/// Before the window has loaded, the opened notification is queued to run when Minimize
+		/// Before the window has loaded, the opened notification is queued to run when Handshake
 		/// drains the queue; once loaded, the window is enabled and notified at once.
 		/// </summary>
 		public void ShowWhenReady()

@@ -15,7 +15,7 @@ namespace Notifications
 {
 	/// <summary>
 	/// Exposes an IChatBridge to the page as the JsChat object and forwards its StateChanged,
-	/// MessageReceived and Closed events as page events.
+	/// MessageReceived and UnreadMessageCountChanged events as page events.
 	/// </summary>
 	[JsClass("JsChat")]
 	sealed class JsChatBridge : CNJsObject
@@ -31,7 +31,7 @@ namespace Notifications
 			// reaches the page through the Raise methods below.
 			bridge.StateChanged += OnBridgeStateChanged;
 			bridge.MessageReceived += OnBridgeMessageReceived;
-			bridge.Closed += OnBridgeClosed;
+			bridge.UnreadMessageCountChanged += OnBridgeUnreadMessageCountChanged;
 		}
 
 		/// <summary>
@@ -47,8 +47,8 @@ namespace Notifications
 		[JsProperty( "dbgVerbose_Chat", ReturnType = typeof( int ) ), Connect( "dbgVerbose_Chat" )]
 		NSNumber DebugVerbose {
 			get {
-				// The page sees 1 while the bridge is visible and 0 otherwise.
-				if ( bridge.IsVisible ) {
+				// The page sees 1 while the bridge logs verbosely and 0 otherwise.
+				if ( bridge.VerboseLogging ) {
 					return NSNumber.FromInt32( 1 );
 				} else {
 					return NSNumber.FromInt32( 0 );
@@ -59,12 +59,12 @@ namespace Notifications
 		[JsProperty( "appVersion", ReturnType = typeof( string ) ), Connect( "appVersion" )]
 		NSString AppVersion {
 			// A null name is sent as an empty string so the page always gets a string.
-			get { return (NSString)( bridge.DisplayName ?? string.Empty ); }
+			get { return (NSString)( bridge.AppVersion ?? string.Empty ); }
 		}
 
 		[JsProperty( "appConfig", ReturnType = typeof( string ) ), Connect( "appConfig" )]
 		NSString AppConfig {
-			get { return (NSString)( bridge.Subtitle ?? string.Empty ); }
+			get { return (NSString)( bridge.AppConfig ?? string.Empty ); }
 		}
 
 		[JsMethod( "handleMessage:a1" )]
@@ -76,19 +76,19 @@ namespace Notifications
 		[JsMethod( "getCustomerMessageHistory_Done:a1" )]
 		void OnCustomerMessageHistoryDone( [JsParameter( "messages", typeof( object ) )] NSObject messages )
 		{
-			Call<MessageInfo>( bridge.PostToHost, messages );
+			Call<MessageInfo>( bridge.CustomerMessageHistoryDone, messages );
 		}
 
 		[JsMethod( "close" )]
 		void CloseChat()
 		{
-			bridge.Open();
+			bridge.Close();
 		}
 
 		[JsMethod( "maximize" )]
 		void Maximize()
 		{
-			bridge.Close();
+			bridge.Maximize();
 		}
 
 		[JsMethod( "openUrl:" )]
@@ -100,13 +100,13 @@ namespace Notifications
 		[JsMethod( "handshake" )]
 		void Handshake()
 		{
-			bridge.Minimize();
+			bridge.Handshake();
 		}
 
 		[JsMethod( "getUnreadMessages", ReturnType = typeof( MessageInfo[] ) )]
 		NSString GetUnreadMessages()
 		{
-			return Call<MessageInfo[], NSString>( bridge.GetMessages );
+			return Call<MessageInfo[], NSString>( bridge.GetUnreadMessages );
 		}
 
 		[JsMethod( "loadHistory:a1:a2:a3:a4" )]
@@ -173,57 +173,57 @@ namespace Notifications
 			// A null argument and an argument of one specific Objective-C class each get a fixed
 			// pooled string and return early; only other values go through the generic conversion.
 			if ( msg == null ) {
-				bridge.OpenUrl( StringPool.ReadPooledString( 37011 ) );
+				bridge.LogInfo( StringPool.ReadPooledString( 37011 ) );
 				return;
 			}
 			// Compared by runtime class name because the value arrives untyped as NSObject.
 			if ( msg.Class.Name == StringPool.ReadPooledString( 37052 ) ) {
-				bridge.OpenUrl( StringPool.ReadPooledString( 37077 ) );
+				bridge.LogInfo( StringPool.ReadPooledString( 37077 ) );
 				return;
 			}
-			Call<string>( bridge.OpenUrl, msg );
+			Call<string>( bridge.LogInfo, msg );
 		}
 
 		[JsMethod( "logWarn:" )]
 		void LogWarn( [JsParameter( "msg", typeof( string ) )] NSObject msg )
 		{
 			if ( msg == null ) {
-				bridge.OpenUrl( StringPool.ReadPooledString( 37128 ) );
+				bridge.LogInfo( StringPool.ReadPooledString( 37128 ) );
 				return;
 			}
 			if ( msg.Class.Name == StringPool.ReadPooledString( 37052 ) ) {
-				bridge.OpenUrl( StringPool.ReadPooledString( 37169 ) );
+				bridge.LogInfo( StringPool.ReadPooledString( 37169 ) );
 				return;
 			}
-			Call<string>( bridge.ShowPanel, msg );
+			Call<string>( bridge.LogWarn, msg );
 		}
 
 		[JsMethod( "logDebug:" )]
 		void LogDebug( [JsParameter( "msg", typeof( string ) )] NSObject msg )
 		{
 			if ( msg == null ) {
-				bridge.OpenUrl( StringPool.ReadPooledString( 37220 ) );
+				bridge.LogInfo( StringPool.ReadPooledString( 37220 ) );
 				return;
 			}
 			if ( msg.Class.Name == StringPool.ReadPooledString( 37052 ) ) {
-				bridge.OpenUrl( StringPool.ReadPooledString( 37263 ) );
+				bridge.LogInfo( StringPool.ReadPooledString( 37263 ) );
 				return;
 			}
-			Call<string>( bridge.LogEvent, msg );
+			Call<string>( bridge.LogDebug, msg );
 		}
 
 		[JsMethod( "logError:" )]
 		void LogError( [JsParameter( "msg", typeof( string ) )] NSObject msg )
 		{
 			if ( msg == null ) {
-				bridge.OpenUrl( StringPool.ReadPooledString( 37316 ) );
+				bridge.LogInfo( StringPool.ReadPooledString( 37316 ) );
 				return;
 			}
 			if ( msg.Class.Name == StringPool.ReadPooledString( 37052 ) ) {
-				bridge.OpenUrl( StringPool.ReadPooledString( 37359 ) );
+				bridge.LogInfo( StringPool.ReadPooledString( 37359 ) );
 				return;
 			}
-			Call<string>( bridge.ShowNotice, msg );
+			Call<string>( bridge.LogError, msg );
 		}
 
 		[JsMethod( "savePhone:" )]
@@ -232,27 +232,27 @@ namespace Notifications
 			// Same early-return guards as the log methods: null and the one special class are
 			// handled before conversion.
 			if ( phone == null ) {
-				bridge.OpenUrl( StringPool.ReadPooledString( 37412 ) );
+				bridge.LogInfo( StringPool.ReadPooledString( 37412 ) );
 				return;
 			}
 			if ( phone.Class.Name == StringPool.ReadPooledString( 37052 ) ) {
-				bridge.OpenUrl( StringPool.ReadPooledString( 37457 ) );
+				bridge.LogInfo( StringPool.ReadPooledString( 37457 ) );
 				return;
 			}
-			Call<string>( bridge.SetTitle, phone );
+			Call<string>( bridge.SavePhone, phone );
 		}
 
 		[JsMethod( "getPhone", ReturnType = typeof( string ) )]
 		NSString GetPhone()
 		{
 			// Whatever text the bridge holds is returned as is.
-			string phone = bridge.GetStatusText();
+			string phone = bridge.GetPhone();
 			return (NSString)phone;
 		}
 
 		private void OnBridgeStateChanged( object sender, ChatStateChangedEventArgs e ) { RaiseChatStateChanged( e.State ); }
 		private void OnBridgeMessageReceived( object sender, MessageEventArgs2 e ) { RaiseMessageReceived( e.Message ); }
-		private void OnBridgeClosed( object sender, EventArgs e ) { RaiseUnreadMessageCountChanged(); }
+		private void OnBridgeUnreadMessageCountChanged( object sender, EventArgs e ) { RaiseUnreadMessageCountChanged(); }
 		private ChatState GetChatState() { return bridge.CurrentChatState; }
 		private UserInfo GetCurrentUser() { return bridge.CurrentUser; }
 	}

@@ -24,38 +24,38 @@ namespace Notifications
 
     public interface IChatBridge
     {
-        void Open();
         void Close();
-        void Minimize();
+        void Maximize();
+        void Handshake();
         void NavigateTo(string target);
 
         TrayAgent.JsApi.UserInfo CurrentUser { get; }
         TrayAgent.JsApi.ChatState CurrentChatState { get; }
 
-        TrayAgent.JsApi.MessageInfo[] GetMessages();
+        TrayAgent.JsApi.MessageInfo[] GetUnreadMessages();
         /// <summary>
-        /// The call takes both a count and a timestamp, so callers must supply both values.
+        /// The call takes both a count and a message id, so callers must supply both values.
         /// </summary>
-        TrayAgent.JsApi.MessageInfo[] GetMessagesAfter(int count, long timestamp);
+        TrayAgent.JsApi.MessageInfo[] GetMessagesAfter(int count, long fromMessageId);
         void SendMessage(TrayAgent.JsApi.MessageInfo message);
 
         event System.EventHandler<MessageEventArgs2> MessageReceived;
         event System.EventHandler<ChatStateChangedEventArgs> StateChanged;
-        event System.EventHandler<System.EventArgs> Closed;
+        event System.EventHandler<System.EventArgs> UnreadMessageCountChanged;
 
-        void PostToHost(object data);
-        void OpenUrl(string value);
-        void ShowPanel(string value);
-        void LogEvent(string value);
-        void ShowNotice(string value);
+        void CustomerMessageHistoryDone(object messages);
+        void LogInfo(string value);
+        void LogWarn(string value);
+        void LogDebug(string value);
+        void LogError(string value);
 
-        bool IsVisible { get; }
+        bool VerboseLogging { get; }
 
-        void SetTitle(string title);
+        void SavePhone(string phone);
    
-        string GetStatusText();
-        string DisplayName { get; }
-        string Subtitle { get; }
+        string GetPhone();
+        string AppVersion { get; }
+        string AppConfig { get; }
     }
 }
 
