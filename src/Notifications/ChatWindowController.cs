@@ -72,7 +72,7 @@ namespace Notifications
 
 		public static int LastWindowNumber;
 
-		public AppDelegate AppDelegateProperty {
+		public AppDelegate AppDelegate {
 			get {
 				return ((AppDelegate)(NSApplication.SharedApplication.Delegate));
 			}
@@ -142,7 +142,7 @@ namespace Notifications
 
 			webView.MainFrame.LoadRequest(new NSUrlRequest(new NSUrl(url)));
 			Window.ContentView.AddSubview(webView);
-			AppDelegateProperty.SignedIn += new EventHandler<EventArgs>(OnSignedIn);
+			AppDelegate.SignedIn += new EventHandler<EventArgs>(OnSignedIn);
 			ChatWindow window = Window;
 			
 			window.DidMoved += new EventHandler(OnWindowMoved);
@@ -240,12 +240,12 @@ namespace Notifications
 		{
 			chatMenuItem = new NSMenuItem(MenuTitles.Chat.AsString(), new EventHandler(OnChatMenuItemClicked));
 			chatMenuItem.Hidden = true;
-			StatusMenuController statusMenu = AppDelegateProperty.StatusMenu;
+			StatusMenuController statusMenu = AppDelegate.StatusMenu;
 			// The menu item is only added when the status menu exists; otherwise it stays
 			// unattached and hidden.
 			if (statusMenu != null)
 			{
-				AppDelegateProperty.StatusMenu.AddMenuItem(chatMenuItem);
+				AppDelegate.StatusMenu.AddMenuItem(chatMenuItem);
 			}
 		}
 		
@@ -579,19 +579,19 @@ namespace Notifications
 		}
 		
 		/// <summary>
-		/// Runs the actions queued by ShowWhenReady before the page had loaded; initCount counts
+		/// Runs the actions queued by ShowWhenReady before the page had loaded; handshakeCount counts
 		/// calls, and any count above one is logged.
 		/// </summary>
 		void IChatBridge.Handshake()
 		{
-			initCount++;
+			handshakeCount++;
 			if (verboseLogging)
 			{
 				Log.Info<int>(StringPool.ReadPooledString(40672), pendingActions.Count);
 			}
-			if (initCount > 1)
+			if (handshakeCount > 1)
 			{
-				Log.Info<int>(StringPool.ReadPooledString(40749), initCount);
+				Log.Info<int>(StringPool.ReadPooledString(40749), handshakeCount);
 			}
 			// With nothing queued, the remote help check is not started.
 			if (pendingActions.Count == 0)
@@ -703,7 +703,7 @@ namespace Notifications
 			return (savedPhone);
 		}
 		
-		private int initCount = 0;
+		private int handshakeCount = 0;
 		
 		private static RectangleF GetEmptyFrame(WebView sender)
 		{
@@ -758,10 +758,10 @@ namespace Notifications
 		
 		private void OnRouterMessageReceived(object sender, MessageEventArgs e)
 		{
-			SendMessage2(e.Message);
+			SendMessageToPage(e.Message);
 		}
 		
-		public void SendMessage2(MessageInfo message)
+		public void SendMessageToPage(MessageInfo message)
 		{
 			RaiseMessageReceived(message);
 		}

@@ -8,14 +8,14 @@ namespace Notifications {
         private readonly List<MessageInfo> messages = new List<MessageInfo>();
 
         /// <summary>
-        /// The page's loadHistory: at most receiverType (the chunk size) of the saved messages that
-        /// follow the one whose Id is receiverId (the page's fromMessageId), in the order they were
+        /// The page's loadHistory: at most count (the chunk size) of the saved messages that
+        /// follow the one whose Id is fromMessageId, in the order they were
         /// saved; an Id that was not saved starts from the first message.
         /// </summary>
-        public MessageInfo[] GetMessages(int receiverType, long receiverId) {
+        public MessageInfo[] GetMessages(int count, long fromMessageId) {
             lock (this.messages) {
-                var start = this.messages.FindLastIndex(m => m.Id == receiverId) + 1;
-                return this.messages.Skip(start).Take(receiverType).ToArray();
+                var start = this.messages.FindLastIndex(m => m.Id == fromMessageId) + 1;
+                return this.messages.Skip(start).Take(count).ToArray();
             }
         }
 
