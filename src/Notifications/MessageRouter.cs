@@ -18,24 +18,24 @@ namespace Notifications {
         private readonly List<CommandHandler> handlers = new List<CommandHandler>();
 
         public MessageRouter(MessageRepository repository) {
-            var checkedRepository = Check.ArgumentNotNull(
+            Check.ArgumentNotNull(
                 repository, StringPool.ReadPooledString(42604));
             this.repository = repository;
         }
 
         private void RaiseMessageReceived(MessageInfo message) {
-            var checkedMessage = Check.ArgumentNotNull(message,
+            Check.ArgumentNotNull(message,
                 StringPool.ReadPooledString(24488));
-            var n = new MessageEventArgs(message);
+            var args = new MessageEventArgs(message);
             // Raises the event with the router, not the handler, as the sender.
-            n.Raise(this, ref this.MessageReceived);
+            args.Raise(this, ref this.MessageReceived);
         }
 
         /// <summary>
         /// 增加一个前端消息处理器
         /// </summary>
         public void RegisterCommandHandler(CommandHandler handler) {
-            var n = Check.ArgumentNotNull(handler, StringPool.ReadPooledString(42352));
+            Check.ArgumentNotNull(handler, StringPool.ReadPooledString(42352));
             // 订阅前端消息处理器对“向前端发消息请求”的事件
             handler.MessageReceived += this.OnHandlerMessageReceived;
             this.handlers.Add(handler);
@@ -46,8 +46,8 @@ namespace Notifications {
         /// 如果是消息，则保存；如果是事件，则记录警告
         /// </summary>
         public void Dispatch(MessageInfo message) {
-            var n = message.Type;
-            switch (n) {
+            var type = message.Type;
+            switch (type) {
                 case MessageType.Message:
                     this.repository.SaveMessage(message);
                     break;
@@ -84,7 +84,7 @@ namespace Notifications {
                     // Unknown types are not swallowed like events; the caller receives this
                     // exception.
                     throw new InvalidOperationException(
-                        String.Format(StringPool.ReadPooledString(42487), n));
+                        String.Format(StringPool.ReadPooledString(42487), type));
             }
         }
 
