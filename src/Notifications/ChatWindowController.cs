@@ -66,7 +66,7 @@ namespace Notifications
 		//strongly typed window accessor
 		public new ChatWindow Window {
 			get {
-				return ((ChatWindow)(base.Window));
+				return (ChatWindow)base.Window;
 			}
 		}
 
@@ -74,7 +74,7 @@ namespace Notifications
 
 		public AppDelegate AppDelegate {
 			get {
-				return ((AppDelegate)(NSApplication.SharedApplication.Delegate));
+				return (AppDelegate)NSApplication.SharedApplication.Delegate;
 			}
 		}
 		
@@ -167,7 +167,7 @@ namespace Notifications
 		
 		private void OnTeamViewerStateChanged(object sender, TeamViewerStateChangedEventArgs e)
 		{
-			TeamViewer teamViewer = (TeamViewer)(sender);
+			TeamViewer teamViewer = (TeamViewer)sender;
 			string userId = (teamViewer.UserId != null ? teamViewer.UserId.Id : string.Empty);
 			TvStateChangedEventArgsViewModel viewModel = new TvStateChangedEventArgsViewModel
 			{
@@ -258,8 +258,7 @@ namespace Notifications
 			{
 				Log.Info<bool>(StringPool.ReadPooledString(38410), hidden);
 			}
-			bool isHidden = chatMenuItem.Hidden;
-			if (isHidden == hidden)
+			if (chatMenuItem.Hidden == hidden)
 			{
 				return;
 			}
@@ -351,8 +350,7 @@ namespace Notifications
 			get {
 				try
 				{
-					Version version = MainApplication.Current.Settings.Version;
-					return version.ToString();
+					return MainApplication.Current.Settings.Version.ToString();
 				}
 				catch (Exception e)
 				{
@@ -367,8 +365,7 @@ namespace Notifications
 			get {
 				try
 				{
-					string configNumber = CyanProductInfo.ABSettings.AppConfigNumberStr;
-					return (configNumber);
+					return CyanProductInfo.ABSettings.AppConfigNumberStr;
 				}
 				catch (Exception e)
 				{
@@ -398,7 +395,7 @@ namespace Notifications
 			{
 				Log.Info<int, long>(StringPool.ReadPooledString(39359), count, fromMessageId);
 			}
-			return (messageRepository.GetMessages(count, fromMessageId));
+			return messageRepository.GetMessages(count, fromMessageId);
 		}
 		
 		MessageInfo[] IChatBridge.GetUnreadMessages()
@@ -454,7 +451,7 @@ namespace Notifications
 				{
 					dict[StringPool.ReadPooledString(40191)] = app.StatisticsController.EscapeForJson(message.SubType);
 				}
-				bool appended = app.StatisticsController.AppendDict(dict, null, false, false);
+				app.StatisticsController.AppendDict(dict, null, false, false);
 				// Only text messages feed the window state, so command and other messages do not
 				// change chat visibility through this path.
 				chatState.OnMessage(message);
@@ -507,7 +504,7 @@ namespace Notifications
 					object storedCount = app.ProductInfo.GetRegistryValue(StringPool.ReadPooledString(40543));
 					if (storedCount != null)
 					{
-						screenshotCount = (int)(storedCount);
+						screenshotCount = (int)storedCount;
 					}
 					if (screenshotCount == -1)
 					{
@@ -563,7 +560,7 @@ namespace Notifications
 			{
 				return;
 			}
-			Task task = Task.Run(new Action(saveTask.Run));
+			Task.Run(new Action(saveTask.Run));
 		}
 
 		void IChatBridge.Close()
@@ -607,14 +604,14 @@ namespace Notifications
 			pendingActions.Clear();
 			// The remote help check runs on a worker thread because it sleeps and then makes a
 			// blocking HTTP call.
-			Task task = Task.Factory.StartNew(new Action(DelayedRemoteHelpCheck));
+			Task.Factory.StartNew(new Action(DelayedRemoteHelpCheck));
 		}
 		
 		private void CheckRemoteHelpStatus()
 		{
 			string serialNumber = IOKit.SerialNumber;
 			string url = string.Concat(StringPool.ReadPooledString(40854), string.Format(StringPool.ReadPooledString(40917), serialNumber));
-			int statusCode = default(int);
+			int statusCode = 0;
 			try
 			{
 				if (verboseLogging)
@@ -636,10 +633,9 @@ namespace Notifications
 					if (code > 0)
 					{
 						Log.Info<int>(StringPool.ReadPooledString(41107), code);
-						CyanApplication application = CyanApplication.SharedApplication;
 						// Showing the window must happen on the main thread, so the call is posted
 						// there from the worker thread.
-						application.MainThreadContext.Post(new Action(OnRemoteHelpRequested));
+						CyanApplication.SharedApplication.MainThreadContext.Post(new Action(OnRemoteHelpRequested));
 					}
 				}
 			}
@@ -700,7 +696,7 @@ namespace Notifications
 		
 		string IChatBridge.GetPhone()
 		{
-			return (savedPhone);
+			return savedPhone;
 		}
 		
 		private int handshakeCount = 0;
@@ -724,7 +720,7 @@ namespace Notifications
 			chatState.PositionWindow();
 			string size = string.Empty;
 			string location = string.Empty;
-			bool hasGeometry = GetWindowGeometry(Window, out size, out location);
+			GetWindowGeometry(Window, out size, out location);
 			Log.Info(StringPool.ReadPooledString(42111) + size);
 			app.StatisticsController.Append(EventKey.WindowSignedIn, size, EventParameter.WindowSize, string.Empty, EventParameter.WindowLocation, location);
 		}
@@ -788,10 +784,7 @@ namespace Notifications
 			try
 			{
 				MainThread.EnsureGuiThread();
-				ChatWindow window = Window;
-				CGImage image;
-				image = Screensh.TakeWindowScreen(window, ref bounds, ref error, true, false);
-				return (image);
+				return Screensh.TakeWindowScreen(Window, ref bounds, ref error, true, false);
 			}
 			catch (Exception e)
 			{
@@ -870,7 +863,7 @@ namespace Notifications
 					{
 						firstShow = false;
 						Log.Info(StringPool.ReadPooledString(41456));
-						bool activated = NotificationActionHandler.ActivateRunningProduct();
+						NotificationActionHandler.ActivateRunningProduct();
 					}
 				}
 				AppStatistics.TrackUserActivity(false);
@@ -911,7 +904,7 @@ namespace Notifications
 				{
 					RectangleF frame = window.Frame;
 					Log.Info(string.Format(StringPool.ReadPooledString(41503), frame.X, frame.Y, frame.Width, frame.Height));
-					bool hasGeometry = GetWindowGeometry(window, out size, out location);
+					GetWindowGeometry(window, out size, out location);
 					SaveWindowInfo(window);
 				}
 			}
@@ -979,10 +972,6 @@ namespace Notifications
 		/// </summary>
 		private sealed class ScreenshotSaveTask
 		{
-			public ScreenshotSaveTask()
-			{
-			}
-			
 			internal string tag;
 			internal string comment;
 			internal CGImage image;

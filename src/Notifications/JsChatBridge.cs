@@ -117,7 +117,7 @@ namespace Notifications
 			, [JsParameter( "onRejected(error)", typeof( Action<string> ) )] NSObject onRejected )
 		{
 			// The task is not awaited; the page learns the outcome only through its callbacks.
-			Task task = CallAsync<int, long, Action<string>>( LoadHistoryAsync, chunkSize, fromMessageId, onFulfilled, onRejected );
+			CallAsync<int, long, Action<string>>( LoadHistoryAsync, chunkSize, fromMessageId, onFulfilled, onRejected );
 		}
 
 		async Task LoadHistoryAsync( int chunkSize, long fromMessageId, Action<string> callback )
@@ -126,8 +126,7 @@ namespace Notifications
 			// messages are fetched.
 			MessageInfo[] messages = await Task.Run<MessageInfo[]>( () => bridge.GetMessagesAfter( chunkSize, fromMessageId ) );
 			// The page receives the chunk as a JSON string, not as native objects.
-			string json = JsonHelper.Serialize( messages );
-			callback( json );
+			callback( JsonHelper.Serialize( messages ) );
 		}
 
 		[Connect( "onChatStateChanged" ), JsEvent( "onChatStateChanged", ArgType = typeof( ChatState ) )]
@@ -246,8 +245,7 @@ namespace Notifications
 		NSString GetPhone()
 		{
 			// Whatever text the bridge holds is returned as is.
-			string phone = bridge.GetPhone();
-			return (NSString)phone;
+			return (NSString)bridge.GetPhone();
 		}
 
 		private void OnBridgeStateChanged( object sender, ChatStateChangedEventArgs e ) { RaiseChatStateChanged( e.State ); }
