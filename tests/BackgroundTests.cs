@@ -56,7 +56,7 @@ namespace TrayAgent.Tests
                 using (var server = new LocalServer(AgentHost.ServerPort))
                 {
                     server.Add("/update/check", "version=2.0.0.0\ntype=\nurl=http://127.0.0.1:" + packagePort + "/held.pkg");
-                    var check = Background(() => MainApplication.Current.versionChecker.RunCheck());
+                    var check = Background(() => MainApplication.Current.updateChecker.RunCheck());
                     Assert.True(asked.Wait(10000), "the package was not asked for");
                     Assert.True(AppUpdateChecker.IsUpdateQueued());
 

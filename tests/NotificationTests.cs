@@ -23,7 +23,7 @@ namespace TrayAgent.Tests
 
         public static NotificationManager Manager
         {
-            get { return App.remotingService; }
+            get { return App.notificationManager; }
         }
 
         public static NotificationFactory Factory
@@ -33,7 +33,7 @@ namespace TrayAgent.Tests
 
         public static PopupPolicy Policy
         {
-            get { return App.statisticsTracker; }
+            get { return App.popupPolicy; }
         }
 
         public static NotificationPanelController Panel

@@ -37,7 +37,7 @@ namespace TrayAgent.Tests
 
         static AppUpdateChecker Checker
         {
-            get { return MainApplication.Current.versionChecker; }
+            get { return MainApplication.Current.updateChecker; }
         }
 
         static string[] Check(LocalServer server, string reply)

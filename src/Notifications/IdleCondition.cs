@@ -228,7 +228,7 @@ namespace Notifications
         {
             if (MainApplication.LogLevel > 0)
                 Util.IO.Log.Info ( "Marked appevent {0} as dt5_AppErrorRendered" , Name );
-            NotificationManager manager = this.Runtime.remotingService;
+            NotificationManager manager = this.Runtime.notificationManager;
             manager.FlushScheduler ( );
         }
 

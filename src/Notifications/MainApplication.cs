@@ -181,11 +181,11 @@ namespace Notifications
 
         private MonitorBase applicationMonitor;
 
-        public PopupPolicy statisticsTracker;
+        public PopupPolicy popupPolicy;
 
-        public NotificationManager remotingService;
+        public NotificationManager notificationManager;
 
-        public AppUpdateChecker versionChecker;
+        public AppUpdateChecker updateChecker;
 
         private AtAgentMonitor atAgentMonitor;
 
@@ -624,15 +624,15 @@ namespace Notifications
         #region Initialization
 
         /// <summary>
-        /// remotingService is null when initialization failed, so the guard is required.
+        /// notificationManager is null when initialization failed, so the guard is required.
         /// </summary>
-        public void RefreshRemotingService()
+        public void ShutdownNotificationManager()
         {
-            if (remotingService == null)
+            if (notificationManager == null)
             {
                 return;
             }
-            remotingService.Shutdown();
+            notificationManager.Shutdown();
         }
 
         /// <summary>
@@ -660,16 +660,16 @@ namespace Notifications
 
                 appEventReceiver = new AppEventReceiver(this, productInfo);
 
-                statisticsTracker = new PopupPolicy();
+                popupPolicy = new PopupPolicy();
 
                 notificationFactory = new NotificationFactory(
                     applicationMonitor,
                     appEventReceiver,
-                    statisticsTracker,
+                    popupPolicy,
                     new NotificationActionHandler(),
                     messageStorage);
 
-                remotingService = new NotificationManager(notificationFactory, NotificationBlocker.Instance);
+                notificationManager = new NotificationManager(notificationFactory, NotificationBlocker.Instance);
 
                 Task.Factory.StartNew(StartNotificationRefresh, TaskCreationOptions.LongRunning);
             }
@@ -682,14 +682,14 @@ namespace Notifications
 
 
         /// <summary>
-        /// versionChecker is created before the base initialization, so it already exists while
+        /// updateChecker is created before the base initialization, so it already exists while
         /// that runs.
         /// </summary>
         protected override void PostInitialize()
         {
             Log.Trace(StringPool.ReadPooledString(1));
 
-            versionChecker = new AppUpdateChecker();
+            updateChecker = new AppUpdateChecker();
 
             base.PostInitialize();
 
@@ -816,9 +816,9 @@ namespace Notifications
             get { return (MainApplication)SharedApplication; }
         }
 
-        public AppUpdateChecker VersionCheckerInstance
+        public AppUpdateChecker UpdateChecker
         {
-            get { return versionChecker; }
+            get { return updateChecker; }
         }
 
         #endregion
@@ -870,7 +870,8 @@ namespace Notifications
 
         /// <summary>
         /// Each argument type is tested separately. Handlers that touch UI or event state are
-        /// posted to the main thread, and notification XML downloads go to the remoting work queue.
+        /// posted to the main thread, and notification XML downloads go to the notification
+        /// manager's work queue.
         /// </summary>
         protected override void HandleRemoteSettingsRecieved(object sender, RemoteRequestEventArgs args)
         {
@@ -892,7 +893,7 @@ namespace Notifications
             NotifXML_EventArgs notifXmlArgs = args as NotifXML_EventArgs;
             if (notifXmlArgs != null)
             {
-                remotingService.WorkQueue.Post(() => remotingService.DownloadNotificationXml(notifXmlArgs), null);
+                notificationManager.WorkQueue.Post(() => notificationManager.DownloadNotificationXml(notifXmlArgs), null);
             }
 
             Remote_WebNotif_EventArgs webNotifArgs = args as Remote_WebNotif_EventArgs;
@@ -1249,13 +1250,13 @@ namespace Notifications
 
 
         /// <summary>
-        /// This waits 10 seconds after initialization and then refreshes on the remoting work
-        /// queue, so the refresh is serialized with notification XML downloads.
+        /// This waits 10 seconds after initialization and then refreshes on the notification
+        /// manager's work queue, so the refresh is serialized with notification XML downloads.
         /// </summary>
         private void StartNotificationRefresh()
         {
             Thread.Sleep(10 * 1000);
-            remotingService.WorkQueue.Post(RefreshNotificationsSafe, null);
+            notificationManager.WorkQueue.Post(RefreshNotificationsSafe, null);
         }
 
         /// <summary>
@@ -1265,13 +1266,13 @@ namespace Notifications
         /// </summary>
         private void OnFilesChanged(object sender, FilesChangedEventArgs e)
         {
-            foreach (string cProcessIdFileName in e.Paths)
+            foreach (string cAppPath in e.Paths)
             {
                 ApplicationInfo cAppInfo = null;
-                Boolean dummy = ApplicationInfo.TryCreateFromPath(cProcessIdFileName, out cAppInfo);
+                Boolean dummy = ApplicationInfo.TryCreateFromPath(cAppPath, out cAppInfo);
                 if (!dummy)
                 {
-                    Log.Debug($"Unhandled process with FileName <{cProcessIdFileName}>");
+                    Log.Debug($"Unhandled process with FileName <{cAppPath}>");
                     continue;
                 }
                 string cAppBundleId = cAppInfo.BundleId;
@@ -1325,7 +1326,7 @@ namespace Notifications
         {
             try
             {
-                remotingService.RefreshNotifications();
+                notificationManager.RefreshNotifications();
             }
             catch (Exception cex)
             {

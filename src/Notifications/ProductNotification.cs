@@ -153,7 +153,7 @@ namespace Notifications
                         cyan_url += "&cs_num=" + info.AppInfo.ChangeSetNumber;
                     }
                 }
-                var manager = Agent.remotingService;
+                var manager = Agent.notificationManager;
                 // The browser version is added only when the remoting service exists and reports a
                 // loaded label.
                 if (manager != null && manager.LoadedLabel != null) {
