@@ -298,9 +298,7 @@ namespace Notifications
         [SuppressMessage("ReSharper", "ConditionIsAlwaysTrueOrFalse")]
         public override void FatalException()
         {
-            DateTime ndtNow = DateTime.Now;
-            double fTotalSeconds = (ndtNow - startTime).TotalSeconds;
-            if (fTotalSeconds < 10.0) // 10 Seconds
+            if ((DateTime.Now - startTime).TotalSeconds < 10.0) // 10 Seconds
             {
                 Thread.Sleep(10 * 1000); // throttle 10 seconds
             }
@@ -335,7 +333,7 @@ namespace Notifications
                     // separator and the suffix are appended.
                     string suffixPart = string.IsNullOrEmpty(suffix) ? string.Empty : StringPool.ReadPooledString(1173) + suffix;
                     string where = prefix + suffixPart;
-                    Task task = SendRemoteMessageAsync(mainProduct, where, SerializedData.Create(payload), TimeSpan.FromSeconds(15), i_FireAndForget: true);
+                    SendRemoteMessageAsync(mainProduct, where, SerializedData.Create(payload), TimeSpan.FromSeconds(15), i_FireAndForget: true);
                 }
                 else
                 {
@@ -361,8 +359,7 @@ namespace Notifications
                 MainProductInfo mainProduct = GetProductInfo();
                 if (mainProduct != null)
                 {
-                    string where = string.Empty;
-                    Task task = SendRemoteMessageAsync(mainProduct, where, SerializedData.Create(payload), TimeSpan.FromSeconds(15), i_FireAndForget: false);
+                    SendRemoteMessageAsync(mainProduct, string.Empty, SerializedData.Create(payload), TimeSpan.FromSeconds(15), i_FireAndForget: false);
                 }
                 else
                 {
@@ -418,10 +415,9 @@ namespace Notifications
             lock (productInfoLock)
             {
                 if (cachedProductInfo == null
-                  || (DateTime.Now - productInfoTimestamp) > TimeSpan.FromMinutes(60))
+                  || (DateTime.Now - productInfoTimestamp) > TimeSpan.FromMinutes(ProductInfoRefreshMinutes))
                 {
-                    string name = Current.ProductName;
-                    if (MainProductInfo.TryCreateFromName(name, out cachedProductInfo))
+                    if (MainProductInfo.TryCreateFromName(Current.ProductName, out cachedProductInfo))
                     {
                         productInfoTimestamp = DateTime.Now;
                     }
@@ -1005,30 +1001,20 @@ namespace Notifications
                     switch (remoteMessage)
                     {
                         case eRemoting_Message.CommandEvent:
-                            TeamViewerCommand_EventArgs commandArgs;
-                            commandArgs = (TeamViewerCommand_EventArgs)data;
-                            OnTeamViewerCommand(commandArgs);
+                            OnTeamViewerCommand((TeamViewerCommand_EventArgs)data);
                             break;
 
                         case eRemoting_Message.ActivationEvent:
-                            ChatActive_EventArgs chatActiveArgs;
-                            chatActiveArgs = (ChatActive_EventArgs)data;
-                            OnChatActiveChanged(chatActiveArgs);
+                            OnChatActiveChanged((ChatActive_EventArgs)data);
                             break;
 
                         case eRemoting_Message.ChatAppCommandEvent:
-                            ChatAppCommand_EventArgs chatAppCommandArgs;
-                            chatAppCommandArgs = (ChatAppCommand_EventArgs)data;
-
-                            AppDelegate appDelegate;
-                            appDelegate = (AppDelegate)NSApplication.SharedApplication.Delegate;
-                            appDelegate.HandleChatAppCommand(chatAppCommandArgs);
+                            AppDelegate.HandleChatAppCommand((ChatAppCommand_EventArgs)data);
                             break;
 
 
                         case eRemoting_Message.Remote_WebNotifEvent:
-                            Remote_WebNotif_EventArgs webNotifArgs;
-                            webNotifArgs = (Remote_WebNotif_EventArgs)data;
+                            Remote_WebNotif_EventArgs webNotifArgs = (Remote_WebNotif_EventArgs)data;
                             Log.Info("ApplicationName received Remote_Web_Notif_Event with bar <{0}> and id <{1}>", webNotifArgs.ContentUrl, webNotifArgs.Id);
                             OnWebNotification(webNotifArgs);
                             break;
@@ -1069,9 +1055,7 @@ namespace Notifications
 
 
                 case eRemoting_Message.PAFunnelEvent:
-                    PAFunnel_EventArgs cPAFunnelEventArgs = data as PAFunnel_EventArgs;
-
-                    SendFunnelInfo(cPAFunnelEventArgs);
+                    SendFunnelInfo(data as PAFunnel_EventArgs);
                     break;
 
 
@@ -1225,8 +1209,7 @@ namespace Notifications
             foreach (string cAppPath in Directory.EnumerateDirectories(cAppsDirPath, StringPool.ReadPooledString(3545)))
             {
                 ApplicationInfo cAppInfo = null;
-                Boolean dummy = ApplicationInfo.TryCreateFromPath(cAppPath, out cAppInfo);
-                if (!dummy)
+                if (!ApplicationInfo.TryCreateFromPath(cAppPath, out cAppInfo))
                 {
                     continue;
                 }
@@ -1269,8 +1252,7 @@ namespace Notifications
             foreach (string cAppPath in e.Paths)
             {
                 ApplicationInfo cAppInfo = null;
-                Boolean dummy = ApplicationInfo.TryCreateFromPath(cAppPath, out cAppInfo);
-                if (!dummy)
+                if (!ApplicationInfo.TryCreateFromPath(cAppPath, out cAppInfo))
                 {
                     Log.Debug($"Unhandled process with FileName <{cAppPath}>");
                     continue;
@@ -1288,9 +1270,7 @@ namespace Notifications
                         string errorCode = string.Empty;
                         try
                         {
-                            bool cbFileExists = File.Exists(launcherPath);
-
-                            if (!cbFileExists)
+                            if (!File.Exists(launcherPath))
                             {
                                 errorCode = StringPool.ReadPooledString(3303);
                                 Log.Error(StringPool.ReadPooledString(3354) + launcherPath);
