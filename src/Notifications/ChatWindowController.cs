@@ -218,7 +218,7 @@ namespace Notifications
 			{
 				Log.Info(StringPool.ReadPooledString(38103), new object[] { message.Id, message.Status, message.SenderType, message.SubType, message.Type, message.Body });
 			}
-			MessageEventArgs2 args = new MessageEventArgs2(message);
+			ChatMessageEventArgs args = new ChatMessageEventArgs(message);
 			args.Raise(this, ref MessageReceived);
 			AppStatistics.TrackUserActivity(true);
 		}
@@ -325,7 +325,7 @@ namespace Notifications
 		
 		public event EventHandler<ChatStateChangedEventArgs> StateChanged;
 
-		public event EventHandler<MessageEventArgs2> MessageReceived;
+		public event EventHandler<ChatMessageEventArgs> MessageReceived;
 
 		public event EventHandler<EventArgs> UnreadMessageCountChanged;
 		

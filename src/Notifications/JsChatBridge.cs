@@ -249,7 +249,7 @@ namespace Notifications
 		}
 
 		private void OnBridgeStateChanged( object sender, ChatStateChangedEventArgs e ) { RaiseChatStateChanged( e.State ); }
-		private void OnBridgeMessageReceived( object sender, MessageEventArgs2 e ) { RaiseMessageReceived( e.Message ); }
+		private void OnBridgeMessageReceived( object sender, ChatMessageEventArgs e ) { RaiseMessageReceived( e.Message ); }
 		private void OnBridgeUnreadMessageCountChanged( object sender, EventArgs e ) { RaiseUnreadMessageCountChanged(); }
 		private ChatState GetChatState() { return bridge.CurrentChatState; }
 		private UserInfo GetCurrentUser() { return bridge.CurrentUser; }

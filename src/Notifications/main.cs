@@ -39,7 +39,7 @@ namespace Notifications
         TrayAgent.JsApi.MessageInfo[] GetMessagesAfter(int count, long fromMessageId);
         void SendMessage(TrayAgent.JsApi.MessageInfo message);
 
-        event System.EventHandler<MessageEventArgs2> MessageReceived;
+        event System.EventHandler<ChatMessageEventArgs> MessageReceived;
         event System.EventHandler<ChatStateChangedEventArgs> StateChanged;
         event System.EventHandler<System.EventArgs> UnreadMessageCountChanged;
 

@@ -8,11 +8,11 @@ namespace Notifications
 	/// Wraps one MessageInfo for event listeners. The constructor rejects a null message, so
 	/// Message is never null.
 	/// </summary>
-	public sealed class MessageEventArgs2 : EventArgs
+	public sealed class ChatMessageEventArgs : EventArgs
 	{
 		private readonly MessageInfo r_message;
 
-		public MessageEventArgs2(MessageInfo message)
+		public ChatMessageEventArgs(MessageInfo message)
 		{
 			Check.ArgumentNotNull(message, StringPool.ReadPooledString(24488));
 			r_message = message;
