@@ -458,12 +458,12 @@ namespace Notifications
             stressTestBtn.Activated +=((sender, e) =>
             {
                 var policy = new PopupPolicy ();
-                var runner = new EventHandler2 (policy);
+                var runner = new NotificationsStressTest (policy);
                 // The run happens on the thread pool so the window stays responsive. Each click
                 // starts another run, and runs can overlap.
                 Task.Run(()=>
                     {
-                        runner.Handle (StressTestIterationCount);
+                        runner.Run (StressTestIterationCount);
                     }); 
             });
             OwnerWindow.ContentView.AddSubview(stressTestBtn);

@@ -15,23 +15,23 @@ using MonoMac.Foundation;
 
 namespace Notifications
 {
-    sealed class EventHandler2
+    sealed class NotificationsStressTest
     {
         private readonly NotificationPolicy _policy;
 
-        public EventHandler2(NotificationPolicy policy)
+        public NotificationsStressTest(NotificationPolicy policy)
         {
             // The name reported on failure is "appConfig".
             _policy = Check.ArgumentNotNull(policy, "appConfig");
         }
 
         /// <summary>
-        /// The debug window's memory test, run value times: fetches the notification sources from
-        /// the configuration file, builds their channels with the given policy and a card for
-        /// each, then disposes the cards. Each round's time is logged; memory is watched from
-        /// outside.
+        /// The debug window's memory test, run the given number of iterations: fetches the
+        /// notification sources from the configuration file, builds their channels with the given
+        /// policy and a card for each, then disposes the cards. Each round's time is logged; memory
+        /// is watched from outside.
         /// </summary>
-        public void Handle(int value)
+        public void Run(int iterations)
         {
             var factory = new NotificationFactory(MonitorBase.Empty, AppEventReceiver.Instance, _policy,
                 new NotificationActionHandler(),
@@ -41,7 +41,7 @@ namespace Notifications
             var total = Stopwatch.StartNew();
             int failed = 0;
 
-            for (int i = 1; i <= value; i++)
+            for (int i = 1; i <= iterations; i++)
             {
                 var round = Stopwatch.StartNew();
                 try
@@ -66,18 +66,18 @@ namespace Notifications
                     }));
 
                     Log.Info(string.Format("Stress test {0}/{1}: {2} notifications in {3} ms",
-                        i, value, channels.Count, round.ElapsedMilliseconds));
+                        i, iterations, channels.Count, round.ElapsedMilliseconds));
                 }
                 catch (Exception ex)
                 {
                     failed++;
                     Log.Error(string.Format("Stress test {0}/{1} failed after {2} ms: {3}",
-                        i, value, round.ElapsedMilliseconds, ex.Message));
+                        i, iterations, round.ElapsedMilliseconds, ex.Message));
                 }
             }
 
             Log.Info(string.Format("Stress test done: {0} rounds, {1} failed, {2} ms",
-                value, failed, total.ElapsedMilliseconds));
+                iterations, failed, total.ElapsedMilliseconds));
         }
     }
 }
