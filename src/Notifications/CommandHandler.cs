@@ -27,7 +27,7 @@ namespace Notifications
     /// <summary>
     /// The application the handler reports its statistics to.
     /// </summary>
-    protected object TeamViewerClient
+    protected CyanApplication Application
     {
       get => CyanApplication.SharedApplication;
     }

@@ -54,7 +54,7 @@ namespace Notifications
           // A missing user id is reported as an empty Id rather than failing the status reply.
           var tvInfo = new TvInfoEventArgsViewModel { Id = _teamViewer.UserId != null ? _teamViewer.UserId.Id : string.Empty, State = _teamViewer.State.ToString() };
           Log.Info( $@"Received request - goto:[{url}], AccountId:[{tvInfo.Id}], TV_State:[{tvInfo.State}]" );
-          ( (CyanApplication)TeamViewerClient ).StatisticsController.Append( EventKey.TeamViewer, @"FetchTeamViewerStatus", EventParameter.AccountId, tvInfo.Id, EventParameter.State, tvInfo.State );
+          Application.StatisticsController.Append( EventKey.TeamViewer, @"FetchTeamViewerStatus", EventParameter.AccountId, tvInfo.Id, EventParameter.State, tvInfo.State );
           var message = EventMessageFactory.CreateEventMessage( tvInfo, LoadPhase.Loading );
           SendMessage( message );
         } else
@@ -66,7 +66,7 @@ namespace Notifications
           {
             Log.Error( $@"Command [{command}] is NOT supported by TV Agent - more likely a line feed or a parameter typing mistake" );
             // Log analytics event
-            ( (CyanApplication)TeamViewerClient ).StatisticsController.Append( EventKey.TeamViewer, @"UnsupportedTvAgentCommand", new KeyValuePair<EventParameter, string>[ 0 ] );
+            Application.StatisticsController.Append( EventKey.TeamViewer, @"UnsupportedTvAgentCommand", new KeyValuePair<EventParameter, string>[ 0 ] );
 
             var errorInfo = new AppErrorEventArgsViewModel { Message = $@"The command {command} is not supported by Tray Agent, please contact your IT support. Version={_teamViewer.State.ToString()}" };
             var errorMessage = EventMessageFactory.CreateEventMessage( errorInfo, LoadPhase.Retrying );
@@ -76,7 +76,7 @@ namespace Notifications
           }
           Log.Error( $@"Command [{command}] respond back" );
           // Log analytics event
-          ( (CyanApplication)TeamViewerClient ).StatisticsController.Append( EventKey.TeamViewer, commandName, new KeyValuePair<EventParameter, string>[ 0 ] );
+          Application.StatisticsController.Append( EventKey.TeamViewer, commandName, new KeyValuePair<EventParameter, string>[ 0 ] );
 
           // Analytics are recorded before the command runs, so a failing command still counts as
           // used.
@@ -89,7 +89,7 @@ namespace Notifications
       } catch( Exception ex )
       {
         Log.Error( ex );
-        ( (CyanApplication)TeamViewerClient ).StatisticsController.AppendException( ex, $@"TvProtocol: {url}" );
+        Application.StatisticsController.AppendException( ex, $@"TvProtocol: {url}" );
       }
 
       return false;
