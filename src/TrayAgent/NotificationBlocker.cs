@@ -22,10 +22,10 @@ internal class TrayAgentSettingsCore : System.Configuration.ApplicationSettingsB
 		// array, so callers can enumerate the result directly.
 		get {
 			try {
-				NotificationKind[] best = (NotificationKind[])this[ StringPool.ReadPooledString(7858) ];
-				if( best != null )
-					Log.Info( StringPool.ReadPooledString(7899) + best.Count().ToString() );
-				return best ?? EmptyArray<NotificationKind>.Value;
+				NotificationKind[] stored = (NotificationKind[])this[ StringPool.ReadPooledString(7858) ];
+				if( stored != null )
+					Log.Info( StringPool.ReadPooledString(7899) + stored.Count().ToString() );
+				return stored ?? EmptyArray<NotificationKind>.Value;
 			} catch( Exception ex ) {
 				Log.Error( ex );
 				return EmptyArray<NotificationKind>.Value;
@@ -34,7 +34,7 @@ internal class TrayAgentSettingsCore : System.Configuration.ApplicationSettingsB
 		// Null is rejected before anything is stored. A failure while storing or saving is only
 		// logged, so the caller is not told that the change did not persist.
 		set {
-			var safe_value = Check.ArgumentNotNull( value, StringPool.ReadPooledString(7360) );
+			Check.ArgumentNotNull( value, StringPool.ReadPooledString(7360) );
 			try {
 				this[ StringPool.ReadPooledString(7858) ] = value;
 				// Saving on every assignment means each Block or Unblock call is written out
@@ -60,10 +60,10 @@ class NotificationBlocker
 	private NotificationBlocker()
 	{
 		Log.Trace( StringPool.ReadPooledString(7801) );
-		Settings = new TrayAgent.TrayAgentSettingsCore();
+		settings = new TrayAgent.TrayAgentSettingsCore();
 		// The list is read once here. Later checks use only this copy, so changes made to the
 		// setting elsewhere are not seen.
-		BlockedNotifications_MirrorHack = Settings.BlockedNotifications.ToList();
+		blockedNotifications = settings.BlockedNotifications.ToList();
 	}
 
 	/// <summary>
@@ -73,34 +73,34 @@ class NotificationBlocker
 	static readonly Lazy<NotificationBlocker> s_lazy_singleton = new Lazy<NotificationBlocker>( () => new NotificationBlocker() );
 	public static NotificationBlocker Instance { get { return s_lazy_singleton.Value; } }
 
-	public bool IsBlocked( NotificationKind what )
+	public bool IsBlocked( NotificationKind kind )
 	{
 		Log.Trace( StringPool.ReadPooledString(7456) );
-		return BlockedNotifications_MirrorHack.Contains( what );
+		return blockedNotifications.Contains( kind );
 	}
 
-	public void Block( NotificationKind what )
+	public void Block( NotificationKind kind )
 	{
 		Log.Trace( StringPool.ReadPooledString(7543) );
 		// Blocking a kind twice throws, so the list never holds duplicates.
-		if( BlockedNotifications_MirrorHack.Contains( what ) )
-			throw new ArgumentException( String.Format( StringPool.ReadPooledString(7622), what ) );
-		BlockedNotifications_MirrorHack.Add( what );
+		if( blockedNotifications.Contains( kind ) )
+			throw new ArgumentException( String.Format( StringPool.ReadPooledString(7622), kind ) );
+		blockedNotifications.Add( kind );
 		// The whole list is written back each time, because the setting stores a complete array.
-		Settings.BlockedNotifications = BlockedNotifications_MirrorHack.ToArray();
+		settings.BlockedNotifications = blockedNotifications.ToArray();
 	}
 
-	public void Unblock( NotificationKind what )
+	public void Unblock( NotificationKind kind )
 	{
 		Log.Trace( StringPool.ReadPooledString(7671) );
 		// Remove returns false for a kind that is not blocked, so unblocking it throws instead of
 		// doing nothing.
-		if( !BlockedNotifications_MirrorHack.Remove( what ) )
-			throw new ArgumentException( String.Format( StringPool.ReadPooledString(7754), what ) );
-		Settings.BlockedNotifications = BlockedNotifications_MirrorHack.ToArray();
+		if( !blockedNotifications.Remove( kind ) )
+			throw new ArgumentException( String.Format( StringPool.ReadPooledString(7754), kind ) );
+		settings.BlockedNotifications = blockedNotifications.ToArray();
 	}
 
-	readonly TrayAgent.TrayAgentSettingsCore Settings;
-	readonly List<NotificationKind> BlockedNotifications_MirrorHack;
+	readonly TrayAgent.TrayAgentSettingsCore settings;
+	readonly List<NotificationKind> blockedNotifications;
 }
 }
