@@ -88,10 +88,10 @@ namespace BellaRio.AppEvents
 		internal AppEvent (AppInfo app, ActorInfo actor, ActionInfo action, ResultInfo result, DateTime creationTimeUtc)
 		{
 			// All four parts are required, so the getters below are non-null after construction.
-			AppInfo checkedApp = Check.ArgumentNotNull (app, "app");
+			Check.ArgumentNotNull (app, "app");
 			Check.ArgumentNotNull (actor, "actor");
-			ActionInfo checkedAction = Check.ArgumentNotNull (action, "action");
-			ResultInfo checkedResult = Check.ArgumentNotNull (result, "result");
+			Check.ArgumentNotNull (action, "action");
+			Check.ArgumentNotNull (result, "result");
 
 			_app = app;
 			_actor = actor;
@@ -133,9 +133,9 @@ namespace BellaRio.AppEvents
 		public PluginActionInfo (ActionType type, string operation, string prevState, string state)
 			: base (type)
 		{
-			string checkedOperation = Check.ArgumentNotWhiteSpace (operation, "operation");
-			string checkedPrevState = Check.ArgumentNotWhiteSpace (prevState, "prevState");
-			string checkedState = Check.ArgumentNotWhiteSpace (state, "state");
+			Check.ArgumentNotWhiteSpace (operation, "operation");
+			Check.ArgumentNotWhiteSpace (prevState, "prevState");
+			Check.ArgumentNotWhiteSpace (state, "state");
 
 			_operation = operation;
 			_prevState = prevState;
@@ -180,7 +180,7 @@ namespace BellaRio.AppEvents
 		public long Size {
 			get { return _size; }
 			set {
-				long checkedValue = Check.ArgumentInRange (value, "value", 0L, long.MaxValue);
+				Check.ArgumentInRange (value, "value", 0L, long.MaxValue);
 				_size = value;
 			}
 		}
@@ -188,7 +188,7 @@ namespace BellaRio.AppEvents
 		public int Count {
 			get { return _count; }
 			set {
-				int checkedValue = Check.ArgumentInRange (value, "value", 0, int.MaxValue);
+				Check.ArgumentInRange (value, "value", 0, int.MaxValue);
 				_count = value;
 			}
 		}
@@ -209,7 +209,7 @@ namespace BellaRio.AppEvents
 		public UserActionInfo (ActionType type, string window)
 			: base (type)
 		{
-			string checkedWindow = Check.ArgumentNotWhiteSpace (window, "window");
+			Check.ArgumentNotWhiteSpace (window, "window");
 			_window = window;
 		}
 
