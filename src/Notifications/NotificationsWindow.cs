@@ -315,21 +315,21 @@ namespace Notifications
 		[JsMethod("info:a1")]
 		void Info([JsParameter("message", typeof(string))] NSObject message)
 		{
-			// Page calls are routed to the controller: info goes to Register, error to Unregister,
-			// and validationDidFinish to Notify.
-			Call<string>(m_Controller.Register, message);
+			// Page calls are routed to the controller: info goes to ReportUrlOpened, error to
+			// ReportClosedByUser, and validationDidFinish to Dismiss.
+			Call<string>(m_Controller.ReportUrlOpened, message);
 		}
 
 		[JsMethod("error:a1")]
 		void Error([JsParameter("message", typeof(string))] NSObject message)
 		{
-			Call<string>(m_Controller.Unregister, message);
+			Call<string>(m_Controller.ReportClosedByUser, message);
 		}
 
 		[JsMethod("validationDidFinish:a1")]
 		void FinishV([JsParameter("error", typeof(string))] NSObject error)
 		{
-			Call<string>(m_Controller.Notify, error);
+			Call<string>(m_Controller.Dismiss, error);
 		}
 		#endregion
 	}

@@ -481,7 +481,7 @@ namespace Notifications
 		/// <summary>
 		/// Records a statistics event for the URL opened under this notification's name.
 		/// </summary>
-		void IPathRegistry.Register(string url)
+		void IPathRegistry.ReportUrlOpened(string url)
 		{
 			var name=Content.Name;
 			IO.Log.Info("自动关闭 browseUrl="+name+" url="+url);
@@ -490,13 +490,13 @@ namespace Notifications
 		/// <summary>
 		/// Records a statistics event for a pop-up closed by the user.
 		/// </summary>
-		void IPathRegistry.Unregister(string url)
+		void IPathRegistry.ReportClosedByUser(string url)
 		{
 			var name=Content.Name;
 			IO.Log.Error("手动关闭 browseUrl="+name+" url="+url);
 			Application.StatisticsController.Append(EventKey.dashboard_close_popups,name,EventParameter.url_with_encrypt,url);
 		}
-		void IPathRegistry.Notify(string url)
+		void IPathRegistry.Dismiss(string url)
 		{
 			// An empty or null URL does not dismiss anything.
 			if(!string.IsNullOrEmpty(url))

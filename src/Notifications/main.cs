@@ -7,9 +7,9 @@ namespace Notifications
 {
     internal interface IPathRegistry
     {
-        void Register(string path);
-        void Unregister(string path);
-        void Notify(string path);
+        void ReportUrlOpened(string url);
+        void ReportClosedByUser(string url);
+        void Dismiss(string message);
     }
 
     internal enum LoadPhase
