@@ -438,7 +438,7 @@ namespace Notifications
             long lastReceivedCommandTimestamp;
             if (!lastReceivedCommandTimestamps.TryGetValue(args.Key, out lastReceivedCommandTimestamp))
                 lastReceivedCommandTimestamp = -1L;
-            UpdateCommandTimestamp(ref lastReceivedCommandTimestamp, timestamp, args.Key);
+            ExecuteTeamViewerCommandIfNewer(ref lastReceivedCommandTimestamp, timestamp, args.Key);
             lastReceivedCommandTimestamps[args.Key] = lastReceivedCommandTimestamp;
         }
 
@@ -448,7 +448,7 @@ namespace Notifications
         /// stored value, if it parses, becomes the baseline. Only a strictly newer timestamp runs.
         /// For example, with 1000 stored, an incoming 1000 is dropped and 1001 runs.
         /// </summary>
-        private void UpdateCommandTimestamp(ref long lastTimestamp, long timestamp, TeamViewerCommand command)
+        private void ExecuteTeamViewerCommandIfNewer(ref long lastTimestamp, long timestamp, TeamViewerCommand command)
         {
             string commandName = command.ToString();
             if (lastTimestamp == -1L)
